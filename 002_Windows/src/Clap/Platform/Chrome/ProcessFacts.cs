@@ -1,0 +1,163 @@
+using System.Runtime.InteropServices;
+
+namespace Clap.Platform.Chrome;
+
+/// <summary>
+/// Facts about processes: image paths, parents, the job this one is in,
+/// its console and standard handles.
+/// </summary>
+public static class ProcessFacts
+{
+    public static string? ImagePath(int pid)
+    {
+        // Pids 0 and below are never real user processes, and the cast to uint would turn a
+        // negative into a large pid.
+        if (pid <= 0) return null;
+
+        using var process = ChromeNative.OpenProcess(ChromeNative.ProcessQueryLimitedInformation, false, (uint)pid);
+        if (process.IsInvalid) return null;
+
+        // Stack space, and the long path form.
+        unsafe
+        {
+            // 32768 characters covers the longest extended-length path Windows allows.
+            char* buffer = stackalloc char[32768];
+            uint length = 32768;
+            // On success length is overwritten with the number of characters written, without the
+            // terminator.
+            return ChromeNative.QueryFullProcessImageName(process, 0, buffer, ref length)
+                ? new string(buffer, 0, (int)length)
+                : null;
+        }
+    }
+
+    /// <summary>
+    /// One process by pid, from a Toolhelp snapshot: its parent's pid and its
+    /// exe name, or <c>null</c> if there is none.
+    /// </summary>
+    public static unsafe (int Parent, string Name)? Entry(int pid)
+    {
+        using var snapshot = ChromeNative.CreateToolhelp32Snapshot(ChromeNative.Th32CsSnapProcess, 0);
+        if (snapshot.IsInvalid) return null;
+
+        // dwSize has to be set before Process32FirstW, which rejects the struct otherwise.
+        var entry = new ChromeNative.PROCESSENTRY32W { dwSize = (uint)Marshal.SizeOf<ChromeNative.PROCESSENTRY32W>() };
+        if (!ChromeNative.Process32FirstW(snapshot, ref entry)) return null;
+
+        do
+        {
+            // The snapshot is one point in time, so a pid may have been reused by a later process.
+            if ((int)entry.th32ProcessID == pid)
+                return ((int)entry.th32ParentProcessID, new string(entry.szExeFile));
+        }
+        while (ChromeNative.Process32NextW(snapshot, ref entry));
+
+        return null;
+    }
+
+    /// <summary>
+    /// The browser a process is serving: its parent, or its grandparent when
+    /// the parent is cmd.exe.
+    /// </summary>
+    public static int BrowserOf(int pid)
+    {
+        // 0 means the process wasn't found in the snapshot.
+        if (Entry(pid) is not (var parent, _)) return 0;
+        // When a browser starts the host through cmd.exe, the parent is the shell and the
+        // grandparent is the browser; grand > 0 keeps a missing parent from being returned.
+        if (Entry(parent) is (var grand, var name)
+            && string.Equals(name, "cmd.exe", StringComparison.OrdinalIgnoreCase) && grand > 0)
+            return grand;
+
+        return parent;
+    }
+
+    /// <summary>
+    /// Whether this process is in a job, and that job's limit flags.
+    /// </summary>
+    public static unsafe (bool Assigned, uint LimitFlags) Job()
+    {
+        if (!ChromeNative.IsProcessInJob(ChromeNative.GetCurrentProcess(), 0, out bool assigned) || !assigned)
+            return (false, 0);
+
+        ChromeNative.JOBOBJECT_EXTENDED_LIMIT_INFORMATION limits = default;
+        // A null job handle asks about the job this process is in.
+        if (!ChromeNative.QueryInformationJobObject(
+                0, ChromeNative.JobObjectExtendedLimitInformation,
+                &limits, (uint)sizeof(ChromeNative.JOBOBJECT_EXTENDED_LIMIT_INFORMATION), out _))
+            return (true, 0);
+
+        return (true, limits.BasicLimitInformation.LimitFlags);
+    }
+
+    public static string DescribeJob()
+    {
+        var (assigned, flags) = Job();
+        if (!assigned) return "none";
+
+        var names = new List<string>();
+        if ((flags & ChromeNative.JobObjectLimitKillOnJobClose) != 0) names.Add("kill-on-close");
+        if ((flags & ChromeNative.JobObjectLimitBreakawayOk) != 0) names.Add("breakaway-ok");
+        if ((flags & ChromeNative.JobObjectLimitSilentBreakawayOk) != 0) names.Add("silent-breakaway");
+        // When none of the three known flags is set, the raw flags are shown in hex, e.g. 0x0.
+        return names.Count > 0 ? string.Join(",", names) : $"0x{flags:X}";
+    }
+
+    /// <summary>
+    /// An argv element, quoted so that CommandLineToArgvW splits it back out
+    /// unchanged.
+    /// </summary>
+    /// <remarks>
+    /// Left as it is only when it's non-empty and has no whitespace or quotes.
+    /// </remarks>
+    public static string Quote(string arg)
+    {
+        // An empty argument still gets quotes, or it would vanish when the line is split.
+        if (arg.Length > 0 && arg.IndexOfAny([' ', '\t', '\n', '\v', '"']) < 0) return arg;
+
+        var sb = new System.Text.StringBuilder("\"");
+        for (int i = 0; i < arg.Length; i++)
+        {
+            int slashes = 0;
+            while (i < arg.Length && arg[i] == '\\') { slashes++; i++; }
+
+            if (i == arg.Length)
+            {
+                // A run of backslashes at the end sits in front of the closing
+                // quote, and has to be doubled or it takes the quote with it.
+                sb.Append('\\', slashes * 2);
+                break;
+            }
+
+            if (arg[i] == '"')
+                sb.Append('\\', slashes * 2 + 1).Append('"');
+            else
+                sb.Append('\\', slashes).Append(arg[i]);
+        }
+        return sb.Append('"').ToString();
+    }
+
+    // Whether the window's process runs from an exe of that name.
+    public static bool WindowBelongsTo(IntPtr hwnd, string exeName, out int pid)
+    {
+        // A window that doesn't exist gives pid 0, which ImagePath turns into null and so false.
+        ChromeNative.GetWindowThreadProcessId(hwnd, out uint id);
+        pid = (int)id;
+        string? image = ImagePath(pid);
+        return image is not null
+            && string.Equals(Path.GetFileName(image), exeName, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// The standard input or output handle.
+    public static IntPtr StandardHandle(bool input) =>
+        ChromeNative.GetStdHandle(input ? ChromeNative.StdInputHandle : ChromeNative.StdOutputHandle);
+
+    /// The process's own console window: none, hidden or visible.
+    public static string DescribeConsole()
+    {
+        IntPtr own = ChromeNative.GetConsoleWindow();
+        // A process with no console, like one started detached, has no window at all.
+        if (own == IntPtr.Zero) return "none";
+        return ChromeNative.IsWindowVisible(own) ? "visible" : "hidden";
+    }
+}

@@ -1,0 +1,19 @@
+using System.CodeDom.Compiler;
+using Windows.Win32.Foundation;
+using Windows.Win32.Graphics.Gdi;
+
+namespace Windows.Win32.UI.WindowsAndMessaging;
+
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.360+505d80fc4e.RR")]
+public struct ICONINFO
+{
+    public BOOL fIcon;
+
+    public uint xHotspot;
+
+    public uint yHotspot;
+
+    public HBITMAP hbmMask;
+
+    public HBITMAP hbmColor;
+}

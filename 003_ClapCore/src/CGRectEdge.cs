@@ -1,0 +1,9 @@
+namespace Clap.Core;
+
+public enum CGRectEdge
+{
+    MinXEdge,
+    MinYEdge,
+    MaxXEdge,
+    MaxYEdge,
+}

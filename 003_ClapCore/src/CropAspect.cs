@@ -1,0 +1,11 @@
+namespace Clap.Core;
+
+public enum CropAspect
+{
+    Free,
+    Original,
+    Square,
+    Classic,
+    Wide,
+    Vertical,
+}

@@ -1,0 +1,9 @@
+namespace Clap.Core;
+
+public enum FirstCaptureResult
+{
+    Shown,
+    Captured,
+    Dismissed,
+    TimedOut,
+}

@@ -1,0 +1,8 @@
+namespace Clap.Core;
+
+public interface ISecretStore
+{
+    byte[]? Read();
+
+    bool Write(byte[] data);
+}

@@ -1,0 +1,3 @@
+namespace Clap.Core;
+
+public delegate void Mutation<T>(ref T value);

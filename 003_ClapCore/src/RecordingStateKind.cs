@@ -1,0 +1,8 @@
+namespace Clap.Core;
+
+public enum RecordingStateKind
+{
+    Idle,
+    Starting,
+    Recording,
+}

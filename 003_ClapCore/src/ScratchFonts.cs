@@ -1,0 +1,20 @@
+namespace Clap.Core;
+
+public interface IScratchFont
+{
+    double Size { get; }
+
+    IReadOnlyList<ScratchTypesetLine> Typeset(string text, double width);
+}
+
+public interface IScratchFonts
+{
+    IScratchFont Font(ScratchFont face, double size, ScratchFontWeight weight);
+}
+
+public interface IScratchImageCodec
+{
+    ScratchImageInfo? Probe(ReadOnlySpan<byte> data);
+
+    (byte[], int, int)? UprightPng(byte[] data, ScratchImageInfo info);
+}
