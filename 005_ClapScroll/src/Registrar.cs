@@ -1,8 +1,5 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using Clap.Image;
-using Clap.Image.Unsafe;
-using Clap.Numerics;
 
 namespace Clap.Scroll;
 

@@ -1,4 +1,3 @@
-using Clap.Image.Unsafe;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 
