@@ -20,39 +20,55 @@ public class RegistrarTests
         return pixels;
     }
 
-    static PixelFrame Frame(byte[] page, int top, int brighten = 0)
+    static PixelFrame Frame(byte[] page, int top, int brighten = 0, byte[]? sidebar = null)
     {
         var pixels = page.AsSpan(top * Width * 4, FrameHeight * Width * 4).ToArray();
         for (int i = 0; i < pixels.Length; i++)
             if (i % 4 != 3) pixels[i] = (byte)(pixels[i] + brighten);
+        // A fixed sidebar: the same left columns in every frame, whatever the scroll.
+        if (sidebar != null)
+            for (int y = 0; y < FrameHeight; y++)
+                sidebar.AsSpan(y * Width * 4, Sidebar * 4).CopyTo(pixels.AsSpan(y * Width * 4));
         return new PixelFrame(Width, FrameHeight, pixels);
     }
+
+    const int Sidebar = 40;
 
     static readonly TileLayout Layout = new(Width, 1);
 
     static Registration Register(PixelFrame p, PixelFrame n) =>
         Registrar.Register(new FrameFeatures(p, Layout), new FrameFeatures(n, Layout));
 
-    [Fact]
-    public void OverlappingFramesRegisterAndStitchIntoThePage()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void OverlappingFramesRegisterAndStitchIntoThePage(bool rowsOnDisk)
     {
         var page = Page(700, 1);
-        var frames = new[] { Frame(page, 0), Frame(page, 90), Frame(page, 180) };
+        var sidebar = Page(FrameHeight, 5);
+        var frames = new[] { Frame(page, 0, sidebar: sidebar), Frame(page, 90, sidebar: sidebar), Frame(page, 180, sidebar: sidebar) };
+        var scratch = rowsOnDisk ? Path.Combine(Path.GetTempPath(), $"clap-rows-{Guid.NewGuid():N}") : null;
 
-        using var compositor = new ScrollCompositor(frames[0], new FrameFeatures(frames[0], Layout));
-        for (int k = 1; k < frames.Length; k++)
+        using (var compositor = new ScrollCompositor(frames[0], new FrameFeatures(frames[0], Layout), scratch))
         {
-            var r = Register(frames[k - 1], frames[k]);
-            Assert.Equal(RegistrationOutcome.Matched, r.Outcome);
-            Assert.Equal(90, r.Offset);
-            Assert.False(r.Ambiguous);
-            compositor.Add(frames[k], new FrameFeatures(frames[k], Layout), r.Offset);
-        }
+            for (int k = 1; k < frames.Length; k++)
+            {
+                var r = Register(frames[k - 1], frames[k]);
+                Assert.Equal(RegistrationOutcome.Matched, r.Outcome);
+                Assert.Equal(90, r.Offset);
+                Assert.False(r.Ambiguous);
+                compositor.Add(frames[k], new FrameFeatures(frames[k], Layout), r.Offset);
+            }
 
-        using var image = compositor.Finish();
-        var stitched = image.ToPixelFrame();
-        Assert.Equal((Width, 480), (stitched.Width, stitched.Height));
-        Assert.True(page.AsSpan(0, 480 * Width * 4).SequenceEqual(stitched.Pixels));
+            // The still sidebar is cut off; the rest is the page, row for row.
+            using var image = compositor.Finish();
+            var stitched = image.ToPixelFrame();
+            Assert.Equal((Width - Sidebar, 480), (stitched.Width, stitched.Height));
+            for (int y = 0; y < 480; y++)
+                Assert.True(page.AsSpan((y * Width + Sidebar) * 4, (Width - Sidebar) * 4)
+                    .SequenceEqual(stitched.Pixels.AsSpan(y * stitched.BytesPerRow, stitched.BytesPerRow)), $"row {y}");
+        }
+        if (scratch != null) Assert.False(File.Exists(scratch));
     }
 
     [Fact]
