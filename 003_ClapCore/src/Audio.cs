@@ -16,5 +16,5 @@ public enum AudioSource
 
 public interface IPcmReader : IDisposable
 {
-    (int, float[])? Next();
+    (int Frame, float[] Data)? Next();
 }

@@ -1,9 +1,9 @@
 namespace Clap.Core;
 
-public readonly record struct CGPoint(double X, double Y)
+public record struct CGPoint(double X, double Y)
 {
     /// <summary>
-    /// Plain 2D value types modelled on CoreGraphics. They are immutable and compare by value.
+    /// Plain 2D value types modelled on CoreGraphics. Their fields can be set, as in Swift, and they compare by value.
     /// </summary>
     public static readonly CGPoint Zero = new(0, 0);
     public static CGPoint operator +(CGPoint a, CGPoint b) => new(a.X + b.X, a.Y + b.Y);
@@ -26,7 +26,7 @@ public readonly record struct CGPoint(double X, double Y)
     public override string ToString() => $"({X.ToString(System.Globalization.CultureInfo.InvariantCulture)}, {Y.ToString(System.Globalization.CultureInfo.InvariantCulture)})";
 }
 
-public readonly record struct CGSize(double Width, double Height)
+public record struct CGSize(double Width, double Height)
 {
     public static readonly CGSize Zero = new(0, 0);
     /// <summary>
@@ -41,7 +41,7 @@ public readonly record struct CGSize(double Width, double Height)
 
 public readonly record struct CGVector(double Dx, double Dy);
 
-public readonly record struct CGRect(CGPoint Origin, CGSize Size)
+public record struct CGRect(CGPoint Origin, CGSize Size)
 {
     public static readonly CGRect Zero = new(0, 0, 0, 0);
     /// <summary>

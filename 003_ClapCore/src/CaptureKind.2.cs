@@ -18,4 +18,7 @@ public enum CaptureKind
     [JsonStringEnumMemberName("scrollingVideo")] ScrollingVideo,
     [JsonStringEnumMemberName("recentCaptures")] RecentCaptures,
     [JsonStringEnumMemberName("scratchPad")] ScratchPad,
+    /// <summary>A capture started by a timer running out, short or long.</summary>
+    [JsonStringEnumMemberName("timer")] Timer,
+    [JsonStringEnumMemberName("longTimer")] LongTimer,
 }

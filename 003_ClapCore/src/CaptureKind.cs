@@ -3,25 +3,6 @@ using System.Collections.Generic;
 
 namespace Clap.Core;
 
-/// <summary>What one capture records: a still or a clip, of a window or a region, or a scrolling image.</summary>
-public enum CaptureKind
-{
-    /// <summary>
-    /// RawValue persists these cases, so renaming one changes the stored values.
-    /// </summary>
-    Screenshot,
-    Selection,
-    Window,
-    LongScreenshot,
-    /// <summary>Record a region.</summary>
-    Recording,
-    RecordingWindow,
-    RecordingWindowWhole,
-    /// <summary>Scroll one window and stitch it into a single image.</summary>
-    LongScreenshotWindow,
-    LongScreenshotAim,
-}
-
 public static class CaptureKindExtensions
 {
     /// <summary>All members in declaration order.</summary>
@@ -29,16 +10,15 @@ public static class CaptureKindExtensions
 
     /// <summary>The three that record video, where stop-and-share applies.</summary>
     public static bool IsRecording(this CaptureKind k) =>
-        k is CaptureKind.Recording or CaptureKind.RecordingWindow or CaptureKind.RecordingWindowWhole;
+        k is CaptureKind.RecordScreen or CaptureKind.RecordRegion or CaptureKind.RecordWindow;
 
-    /// <summary>The two scrolling-image captures, where scroll-to-share applies.</summary>
+    /// <summary>The two scrolling captures, where scroll-to-share applies.</summary>
     public static bool IsScrolling(this CaptureKind k) =>
-        k is CaptureKind.LongScreenshotWindow or CaptureKind.LongScreenshotAim;
+        k is CaptureKind.ScrollingArea or CaptureKind.ScrollingVideo;
 
     /// <summary>Whether the workflow enters selection mode rather than capturing at once.</summary>
     public static bool Selects(this CaptureKind k) =>
-        k is CaptureKind.Selection or CaptureKind.Window or CaptureKind.LongScreenshot
-        or CaptureKind.RecordingWindow or CaptureKind.RecordingWindowWhole || k.IsScrolling();
+        k is CaptureKind.Region or CaptureKind.Window or CaptureKind.RecordWindow || k.IsScrolling();
 
     /// <summary>The case’s raw value, as used for persisted values.</summary>
     public static string RawValue(this CaptureKind k) =>

@@ -6,9 +6,9 @@ public sealed partial class RecordingTimeline
     /// Closed set of pointer targets; the editor picks an editing action by matching on the
     /// concrete record type, so a new target needs a new case wherever hits are matched.
     /// </summary>
-    public abstract record Hit
+    public abstract partial record Hit
     {
-        public sealed record Playhead : Hit;
+        public sealed partial record Playhead : Hit;
         public sealed record Ruler : Hit;
         /// <summary>
         /// Left is true for the clip's start edge, false for its end edge.
@@ -26,6 +26,6 @@ public sealed partial class RecordingTimeline
         public sealed record WebcamKeyframe(double T) : Hit;
         public sealed record MarkEdge(Guid Id, bool Left) : Hit;
         public sealed record Mark(Guid Id) : Hit;
-        public sealed record EmptyMarksRow : Hit;
+        public sealed partial record EmptyMarksRow : Hit;
     }
 }

@@ -30,7 +30,7 @@ public sealed class HttpAccountTransport : IAccountTransport, IDisposable
         };
     }
 
-    public async Task<(byte[] body, int statusCode)> SendAsync(AccountRequest request)
+    public async Task<(byte[] Body, int Status)> SendAsync(AccountRequest request)
     {
         // A null Timeout falls back to 20 seconds; the client itself never times out, so this
         // token is the only deadline.

@@ -2,7 +2,7 @@ namespace Clap.Core;
 
 public interface IRecordingMedia
 {
-    (Guid, bool)? ReadLink(string path);
+    (Guid Project, bool IsExport)? ReadLink(string path);
 
     VideoInfo ReadVideo(string path);
 

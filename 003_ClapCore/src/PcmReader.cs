@@ -39,7 +39,7 @@ public sealed class PcmReader : IPcmReader
 		return mixed;
 	}
 
-	public (int Frame, float[] Samples)? Next()
+	public (int Frame, float[] Data)? Next()
 	{
 		if (_at >= _end)
 			return null;

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Clap.Core.Drawing;
 
 namespace Clap.Core;
 

@@ -1,4 +1,3 @@
-using CoreGraphics;
 
 namespace Clap.Core;
 

@@ -1,5 +1,4 @@
 using System;
-using CG;
 
 namespace Clap.Core;
 

@@ -25,7 +25,7 @@ public partial struct ScratchDocument : IEquatable<ScratchDocument>
         public NewerVersionException(string message, Exception inner) : base(message, inner) { }
 
         /// <summary>
-        /// Never assigned by any constructor shown, so it reads 0.
+        /// The version the newer file names; 0 when the exception was made without one.
         /// </summary>
         public int Version { get; }
     }

@@ -105,6 +105,10 @@ public enum ScratchPathElementType
     CloseSubpath = 4,
 }
 
+/// <summary>One element of a ScratchPath: a quad keeps its control in Point0 and its end in Point1,
+/// a cubic its controls in Point0 and Point1 and its end in Point2.</summary>
+public readonly record struct ScratchPathElement(ScratchPathElementType Type, CGPoint Point0, CGPoint Point1, CGPoint Point2);
+
 [JsonConverter(typeof(ScratchRawEnumConverter<ScratchSize>))]
 public enum ScratchSize
 {

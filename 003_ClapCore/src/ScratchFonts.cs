@@ -16,5 +16,5 @@ public interface IScratchImageCodec
 {
     ScratchImageInfo? Probe(ReadOnlySpan<byte> data);
 
-    (byte[], int, int)? UprightPng(byte[] data, ScratchImageInfo info);
+    (byte[] Data, int Width, int Height)? UprightPng(byte[] data, ScratchImageInfo info);
 }

@@ -12,7 +12,7 @@ public sealed class ScratchImageHeaders : IScratchImageCodec {
 
     public ScratchImageHeaders() { }
 
-    public (byte[] Bytes, int Pixel, int Point)? UprightPng(byte[] data, ScratchImageInfo info)
+    public (byte[] Data, int Width, int Height)? UprightPng(byte[] data, ScratchImageInfo info)
         => null;
 
     /// <summary>

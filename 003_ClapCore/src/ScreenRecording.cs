@@ -33,15 +33,6 @@ public enum ScrollVideoSpeed
     Normal = 2,
 }
 
-public enum SensitiveKind
-{
-    Email = 0,
-    Phone = 1,
-    Card = 2,
-    Secret = 3,
-    IpAddress = 4,
-}
-
 public enum TimelineCursor
 {
     Arrow = 0,
@@ -79,6 +70,9 @@ public enum ViewportRole
     WebArea = 2,
     Group = 3,
 }
+
+/// <summary>One accessibility node as the viewport rules see it: its role and its frame on screen.</summary>
+public readonly record struct ViewportNode(ViewportRole Role, CGRect Frame);
 
 public enum WebcamCorner
 {

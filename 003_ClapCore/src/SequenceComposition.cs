@@ -401,7 +401,7 @@ public static class SequenceComposition
     }
 }
 
-public readonly record struct CompositionSegment(
+public record struct CompositionSegment(
     long TargetStart, long TargetDuration, long SourceStart, long SourceDuration, bool IsEmpty)
 {
     public long TargetEnd => TargetStart + TargetDuration;

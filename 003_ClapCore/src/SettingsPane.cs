@@ -1,24 +1,5 @@
 namespace Clap.Core;
 
-/// <summary>
-/// A pane of the settings window.
-/// </summary>
-public enum SettingsPane
-{
-    General,
-    Captures,
-    Sharing,
-    SharedLinks,
-    Downloads,
-    StorageSync,
-    Backup,
-    Shortcuts,
-    Advanced,
-    License,
-    About,
-    Updates,
-}
-
 /// <summary>Display metadata for <see cref="SettingsPane"/>.</summary>
 public static class SettingsPaneExtensions
 {

@@ -1,5 +1,5 @@
 using System.Globalization;
-using Clap.Cloud;
+using static Clap.Core.Cloud;
 
 namespace Clap.Core;
 

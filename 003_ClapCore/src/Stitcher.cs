@@ -1,5 +1,4 @@
 using Clap.Core.Imaging;
-using CoreGraphics;
 
 namespace Clap.Core;
 

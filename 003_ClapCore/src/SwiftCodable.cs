@@ -12,6 +12,9 @@ namespace Clap.Core;
 /// </summary>
 internal sealed partial class SwiftCodableConverter<T> : JsonConverter<T> where T : ISwiftCodable<T>
 {
+    public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        => T.FromJson(JsonNode.Parse(ref reader) ?? throw new JsonException(typeof(T).Name + ": expected a value"));
+
     public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options)
         => value.ToJson().WriteTo(writer);
 }

@@ -4,7 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using CoreGraphics;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Clap.Core;
 
