@@ -99,4 +99,48 @@ public sealed partial class AnnotationCanvasModel // Decoration
     {
         UpdateCursor(v);
     }
+
+    /// <summary>
+    /// The cursor for the pointer at <paramref name="v"/> (null when it is not known): a hand while
+    /// panning or with space held; in crop mode the crop grip's cursor; over the selection's
+    /// handles an arrow, over a mark an open hand (closed while moving it); elsewhere the tool's
+    /// own, an I-beam for text and a crosshair for the rest.
+    /// </summary>
+    void UpdateCursor(CGPoint? v)
+    {
+        if (_panStart != null || _spaceDown)
+        {
+            SetCursor(_panStart != null ? EditorCursor.ClosedHand : EditorCursor.OpenHand);
+            return;
+        }
+
+        if (IsCropping)
+        {
+            if (CropBoxPixels is not { } box)
+            {
+                return;
+            }
+
+            var grip = _cropDrag is { } drag ? drag.Grip : v is { } at ? CropOverlay.GripAt(at, box, PixelToView) : null;
+            SetCursor(Enum.Parse<EditorCursor>(CropOverlay.Cursor(grip, box, PixelToView, _cropDrag != null).ToString()));
+            return;
+        }
+
+        if (_drag == DragKind.Move)
+        {
+            SetCursor(EditorCursor.ClosedHand);
+        }
+        else if (v is { } p && HandleHit(p) != null)
+        {
+            SetCursor(EditorCursor.Arrow);
+        }
+        else if (v is { } q && AnnotationHit(ToImage(q)) != null)
+        {
+            SetCursor(EditorCursor.OpenHand);
+        }
+        else
+        {
+            SetCursor(Tool == AnnotationTool.Text ? EditorCursor.IBeam : EditorCursor.Crosshair);
+        }
+    }
 }

@@ -35,6 +35,8 @@ public sealed partial class AnnotationCanvasModel // Model
     public AnnotationTool Tool { get; private set; }
     public CGRect? Crop { get; private set; }
     public CGRect? CropDraft { get; private set; }
+    /// <summary>True while the crop box is out, between BeginCrop and Apply/CancelCrop.</summary>
+    public bool IsCropping => CropDraft != null;
     public CropAspect CropAspect { get; private set; }
     public CGRect FullRect => new(CGPoint.Zero, ImageSize);
     /// <summary>

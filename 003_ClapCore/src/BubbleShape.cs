@@ -29,7 +29,7 @@ public static class BubbleShape
     {
         // Any shape other than oval takes the rounded outline, so a new shape needs a corner share
         // before it draws.
-        return shape == WebcamShape.Oval ? Ellipse(rect)
+        return shape == WebcamShape.Circle ? Ellipse(rect)
             : Continuous(rect, WebcamShapes.CornerShare(shape) * Math.Min(rect.Width, rect.Height));
     }
 

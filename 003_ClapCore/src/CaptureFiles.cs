@@ -11,6 +11,7 @@ public static class CaptureFiles
 {
     public sealed class Failure : IOException
     {
+        public Failure(string detail) : base(detail) => Detail = detail;
         public string Detail { get; }
     }
 

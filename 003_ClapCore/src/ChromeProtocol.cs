@@ -345,7 +345,7 @@ public sealed class ChromeProtocol(string folder)
                 var window = Rect(m["window"], ("left", "top", "width", "height"));
                 // When no cap is sent, 30000 is assumed. The offset stays 0 until begin sets it.
                 _shape[id] = (window, Number(m["maxHeight"]) ?? 30000, 0);
-                _kinds[id] = JsonBridging.String(m["kind"]) == "video" ? ScrollProgress.CaptureKind.Video : ScrollProgress.CaptureKind.Scroll;
+                _kinds[id] = JsonBridging.String(m["kind"]) == "video" ? ScrollProgress.CaptureKind.Video : ScrollProgress.CaptureKind.Screenshot;
                 Report(id, ScrollProgress.PhaseKind.Starting);
                 break;
             }

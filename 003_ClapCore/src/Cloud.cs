@@ -107,7 +107,7 @@ public sealed class Cloud
         // than throwing.
         if (type is null || bytes <= 0)
             return new Outcome.Unsupported();
-        LicenceFeature needs = type.StartsWith("video/", StringComparison.Ordinal) ? LicenceFeature.CloudVideo : LicenceFeature.CloudImage;
+        LicenceFeature needs = type.StartsWith("video/", StringComparison.Ordinal) ? LicenceFeature.CloudVideo : LicenceFeature.Cloud;
         if (this.account is null || !this.account.IsSignedIn || !this.allows(needs))
             return new Outcome.Locked(needs);
         string key = FullPath(file);
@@ -264,7 +264,7 @@ public sealed class Cloud
                 await Task.Delay(this.RetryDelays[attempt - 1]);
             try
             {
-                int code = (await this.account.CallAsync("PUT", $"api/uploads/{id}/parts/{n}", null, chunk)).status;
+                int code = (await this.account.CallAsync("PUT", $"api/uploads/{id}/parts/{n}", null, chunk)).Status;
                 if (code is 200)
                     return true;
                 // Any other status, or a thrown call, falls through and is tried again after the
@@ -326,7 +326,7 @@ public sealed class Cloud
         // The preview is kept before it is sent, so ThumbnailAsync can still show it even if the
         // PUT fails.
         this.KeepThumbnail(data, id); // kept even when sending it fails.
-        try { return (await this.account.CallAsync("PUT", $"api/uploads/{id}/thumb", null, data, "image/jpeg")).status == 204; }
+        try { return (await this.account.CallAsync("PUT", $"api/uploads/{id}/thumb", null, data, "image/jpeg")).Status == 204; }
         catch (Exception ex) when (ex is not OutOfMemoryException) { return false; }
     }
 
@@ -496,7 +496,7 @@ public sealed class Cloud
             return false; // nothing given, or no account: nothing to send.
         try
         {
-            if ((await this.account.CallAsync("PATCH", "api/uploads/" + file.Id, body, null, "application/octet-stream", true)).status != 204)
+            if ((await this.account.CallAsync("PATCH", "api/uploads/" + file.Id, body, null, "application/octet-stream", true)).Status != 204)
                 return false;
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
@@ -585,7 +585,7 @@ public sealed class Cloud
     {
         // The account is only non-null here because every caller checks it first. A thrown call
         // turns into status 0, which matches none of the success codes.
-        try { return (await this.account!.CallAsync(method, path, json, data, type, withLicence)).status; }
+        try { return (await this.account!.CallAsync(method, path, json, data, type, withLicence)).Status; }
         catch (Exception ex) when (ex is not OutOfMemoryException) { return 0; }
     }
 

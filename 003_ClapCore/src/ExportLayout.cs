@@ -65,7 +65,7 @@ public sealed record ExportLayout
             // Each edge is rounded on its own and the size is taken as the difference, so two
             // crops that share an edge also share its pixel. For example, at scale 2 a crop from
             // 10.3 to 20.6 points becomes 21 to 41, a 20-pixel width.
-            CGRect pixels = new(CGMath.Rounded(c.MinX * scale), CGMath.Rounded(c.MinY * scale),
+            CGRect pixels = new CGRect(CGMath.Rounded(c.MinX * scale), CGMath.Rounded(c.MinY * scale),
                                 CGMath.Rounded(c.MaxX * scale) - CGMath.Rounded(c.MinX * scale),
                                 CGMath.Rounded(c.MaxY * scale) - CGMath.Rounded(c.MinY * scale))
                 .Intersection(whole);
@@ -85,7 +85,7 @@ public sealed record ExportLayout
         double padding = frame.Enabled ? CGMath.Rounded(frame.Padding * scale) : 0;
         double paddingPoints = padding / scale;
         // A showcase needs both the frame toggle and an actual backdrop choice.
-        bool showcase = frame.Enabled && frame.Showcase != ShowcaseBackground.None;
+        bool showcase = frame.Enabled && frame.Showcase != FrameSettings.ShowcaseKind.None;
         (double top, double left, double bottom, double right) around = showcase
             ? new ShowcaseGeometry(frame.Showcase).Insets(kept.Size, 1)
             : (0, 0, 0, 0);

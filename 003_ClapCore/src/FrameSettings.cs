@@ -184,7 +184,7 @@ public record struct FrameSettings : ISwiftCodable<FrameSettings>, IEquatable<Fr
             Custom = RecordingJson.Present(o, "custom") is { } c
                 ? RecordingJson.DecodeArray(c, "custom", n => RecordingJson.AsDouble(n, "custom"))
                 : d.Custom,
-            Padding = (RecordingJson.DoubleIfPresent(o, "padding") ?? d.Padding).Rounded(),
+            Padding = CGMath.Rounded(RecordingJson.DoubleIfPresent(o, "padding") ?? d.Padding),
             Radius = RecordingJson.DoubleIfPresent(o, "radius") ?? d.Radius,
             ShadowOpacity = RecordingJson.DoubleIfPresent(o, "shadowOpacity") ?? d.ShadowOpacity,
             ShadowBlur = RecordingJson.DoubleIfPresent(o, "shadowBlur") ?? d.ShadowBlur,
@@ -212,7 +212,7 @@ public record struct FrameSettings : ISwiftCodable<FrameSettings>, IEquatable<Fr
         {
             ["enabled"] = Enabled,
             ["background"] = Background,
-            ["custom"] = Custom.ToArray(v => (JsonNode)JsonValue.Create(v)!),
+            ["custom"] = RecordingJson.ToArray(Custom, v => (JsonNode)JsonValue.Create(v)!),
             ["padding"] = Padding,
             ["radius"] = Radius,
             ["shadowOpacity"] = ShadowOpacity,

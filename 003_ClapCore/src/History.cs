@@ -6,6 +6,9 @@ namespace Clap.Core;
 public sealed class EditHistory<TState>
 {
     public int Limit { get; set; }
+
+    public EditHistory(int limit) => Limit = limit;
+
     private readonly List<TState> _undo = new(), _redo = new();
     public IReadOnlyList<TState> UndoStack => _undo;
     public IReadOnlyList<TState> RedoStack => _redo;

@@ -145,7 +145,7 @@ public sealed record Licence
         // Tokens without a tier claim get one inferred from the plan and the
         // pass's lifetime flag.
         var tier = SwiftRawValue.Parse<LicenceTier>(JsonRead.String(claims, "tier")) ??
-            (plan == LicencePlan.Free ? LicenceTier.Trial : lifetime ? LicenceTier.Lifetime : LicenceTier.Ultra);
+            (plan == LicencePlan.Free ? LicenceTier.Trial : lifetime ? LicenceTier.Lifetime : LicenceTier.AllAccess);
         // Email is null when the claim is missing. Ui8Linked defaults to true but Studio defaults
         // to false.
         return new Licence

@@ -8,5 +8,5 @@ public static class LicenceTierExtensions
     /// pass. Other grants are not Clap purchases.
     /// </summary>
     public static bool IsClapPurchase(this LicenceTier tier) =>
-        tier is LicenceTier.Monthly or LicenceTier.Pass;
+        tier is LicenceTier.Studio or LicenceTier.Lifetime;
 }

@@ -32,6 +32,20 @@ public sealed partial record PointerImage(
         return table;
     }
 
+    /// <summary>The PNG's size in pixels, or null when the file can't be read as a PNG.</summary>
+    private static CGSize? PngSize(string path)
+    {
+        try
+        {
+            var m = Imaging.Png.ReadMetadata(path);
+            return new CGSize(m.Width, m.Height);
+        }
+        catch (System.Exception e) when (e is System.IO.IOException or System.UnauthorizedAccessException or Imaging.PngException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>A cursor's image, with its hotspot scaled to the image's pixels.</summary>
     public static PointerImage For(PointerTrack.Cursor c, CGSize size, string? file = null)
     {

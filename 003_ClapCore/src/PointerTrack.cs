@@ -211,6 +211,8 @@ public sealed partial record PointerTrack : ISwiftCodable<PointerTrack>
     /// <summary>Thrown by <see cref="FromJson"/> for a track newer than this build.</summary>
     public sealed partial class Failure : Exception
     {
+        public Failure(int newerVersion) : base($"The pointer track was saved by a newer Clap (version {newerVersion}).")
+            => NewerVersion = newerVersion;
         public int NewerVersion { get; }
     }
 

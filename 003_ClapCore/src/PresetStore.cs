@@ -102,7 +102,7 @@ public sealed class PresetStore
 
     /// <summary>A preset's custom background if the image file still exists.</summary>
     public string? ImagePath(LookPreset preset) =>
-        preset.Frame.Background == StylePicker.Custom && preset.Frame.CustomImage is { } name
+        preset.Frame.Background == FrameSettings.CustomImageTag && preset.Frame.CustomImage is { } name
         && ImagePath(name) is { } path && Path.Exists(path) ? path : null;
 
     /// <summary>Where a saved background with this file name lives, whether or not the
@@ -254,7 +254,7 @@ public sealed class PresetStore
         FrameSettings kept = frame;
         // Only a custom background keeps an image name; any other background drops it so its file
         // can be deleted on the next save.
-        if (kept.Background != StylePicker.Custom)
+        if (kept.Background != FrameSettings.CustomImageTag)
         {
             kept.CustomImage = null;
             return kept;

@@ -17,10 +17,10 @@ public static class RecorderValueExtensions
     public static bool RecordsSystem(this AudioSource a)
         => a is AudioSource.System or AudioSource.Both;
 
-    public static string Label(this VideoQuality q)     => q == VideoQuality.Quality4K ? "4K" : "1080p (web)";
-    public static string ShortLabel(this VideoQuality q)=> q == VideoQuality.Quality4K ? "4K" : "1080p";
-    public static (int Width, int Height) MaxSize(this VideoQuality q) => q == VideoQuality.Quality4K ? (3840, 2160) : (1920, 1080);
-    public static int Bitrate(this VideoQuality q)       => q == VideoQuality.Quality4K ? 30_000_000 : 10_000_000;
+    public static string Label(this VideoQuality q)     => q == VideoQuality.K4 ? "4K" : "1080p (web)";
+    public static string ShortLabel(this VideoQuality q)=> q == VideoQuality.K4 ? "4K" : "1080p";
+    public static (int Width, int Height) MaxSize(this VideoQuality q) => q == VideoQuality.K4 ? (3840, 2160) : (1920, 1080);
+    public static int Bitrate(this VideoQuality q)       => q == VideoQuality.K4 ? 30_000_000 : 10_000_000;
 
     /// <summary>
     /// Above 60 fps the bitrate rises by half with integer math: 4K at 120 fps gives 30,000,000 * 3

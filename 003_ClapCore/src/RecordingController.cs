@@ -86,6 +86,7 @@ public sealed partial class RecordingController<TSession> where TSession : class
 
     /// <summary>When the current take was paused, or null while it is running.</summary>
     public DateTime? PausedSince { get; private set; }
+    public bool IsPaused => PausedSince is not null;
 
     /// <summary>How long a take may run before it is ended on its own, or none for no limit.</summary>
     public double? Limit { get; set; }

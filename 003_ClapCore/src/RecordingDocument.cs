@@ -269,15 +269,15 @@ public sealed record RecordingDocument(
             edited, project.Id, quality.Bitrate())
         {
             SlowMos = edit.SlowMos,
+            // A hidden webcam in the edit sends no webcam file to the exporter, even if one is
+            // present.
+            Webcam = edit.Webcam is { Visible: true } ? Webcam : null,
+            WebcamOffset = WebcamOffset,
+            Sounds = Sounds,
+            Levels = edit.Sound,
+            Beneath = BeneathForSource?.Item1,
+            PointerPatch = PointerPatchForSource,
         };
-        // A hidden webcam in the edit sends no webcam file to the exporter, even if one is
-        // present.
-        job.Webcam = edit.Webcam is { Visible: true } ? Webcam : null;
-        job.WebcamOffset = WebcamOffset;
-        job.Sounds = Sounds;
-        job.Levels = edit.Sound;
-        job.Beneath = BeneathForSource?.Item1;
-        job.PointerPatch = PointerPatchForSource;
         return job;
     }
 

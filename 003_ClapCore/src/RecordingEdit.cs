@@ -319,6 +319,8 @@ public record struct RecordingEdit : ISwiftCodable<RecordingEdit>, IEquatable<Re
     /// <summary>Thrown when an edit document is newer than this build can read.</summary>
     public sealed class Failure : Exception
     {
+        public Failure(int newerVersion) : base($"The edit was saved by a newer Clap (version {newerVersion}).")
+            => NewerVersion = newerVersion;
         /// <summary>The document's version.</summary>
         public int NewerVersion { get; }
     }

@@ -276,7 +276,7 @@ public sealed partial class RecordingEditor
         if (pause) Player.Rate = 0;
         // Rounded through MediaTime so the requested time and the one the player lands on agree;
         // otherwise the shown time could disagree with where the player stops.
-        double goal = MediaTime.FromSeconds(Math.Min(Math.Max(t, 0), Model.Edit.Length)).Seconds;
+        double goal = MediaTime.FromSeconds(Math.Min(Math.Max(t, 0), Model.Edit.Length), 600_000).Seconds;
         TimeChanged(goal);
         // Set after TimeChanged, so the playhead shows the goal until SeekFinished clears it.
         _requested = goal;
@@ -558,6 +558,8 @@ public sealed partial class RecordingEditor
 
     public CropAspect CropAspect { get; private set; }
     public CGRect? CropDraft { get; private set; }
+    /// True while the crop box is out.
+    public bool IsCropping => CropDraft != null;
 
     /// Opens crop mode with the whole picture selected, or applies the draft and closes it.
     public void ToggleCrop()
@@ -1187,9 +1189,7 @@ public sealed partial class RecordingEditor
             {
                 // A GIF uses the default video quality, its own size, and a copy of the job, so
                 // setting the GIF options doesn't touch the job that was made.
-                render = document.ExportJob(edit, default, cursors, Model.Paths.Camera, root, interpolates, RecordingExporter.GifSize(edit, edit.Picture(document.Size).Size, document.PixelsPerPoint)) with { };
-                render.Gif = Gif;
-                render.Name = document.Title;
+                render = document.ExportJob(edit, default, cursors, Model.Paths.Camera, root, interpolates, RecordingExporter.GifSize(edit, edit.Picture(document.Size).Size, document.PixelsPerPoint)) with { Gif = Gif, Name = document.Title };
             }
             job = render;
         }
@@ -1202,6 +1202,22 @@ public sealed partial class RecordingEditor
         SetSaving(true);
         return new SaveRun(document, edit, job, ExportQuality);
     }
+
+    /// What a saved recording reports: its kept length, the quality and what the edit used.
+    private static Dictionary<string, object> ExportFacts(RecordingEdit edit, VideoQuality quality, bool hasWebcam) => new()
+    {
+        ["kind"] = "recording",
+        ["format"] = "mp4",
+        ["seconds"] = Analytics.Seconds(edit.Length),
+        ["quality"] = SwiftRawValue.Of(quality),
+        ["clips"] = edit.Clips.Count,
+        ["zooms"] = edit.Zooms.Count,
+        ["slow_mos"] = edit.SlowMos.Count,
+        ["marks"] = edit.Marks.Count,
+        ["frame"] = edit.Frame.Enabled,
+        ["showcase"] = edit.Frame.Enabled ? FrameSettings.RawValue(edit.Frame.Showcase) : "none",
+        ["camera"] = hasWebcam && edit.Webcam is { Visible: true },
+    };
 
     /// Ends a save. With a written file the document keeps the edit and the export's facts are
     /// returned; without one the unsaved project is discarded.

@@ -254,8 +254,8 @@ public sealed class RecordingEditorModel
     /// <summary>Where the output picture sits at this recording's size.</summary>
     public CGRect Picture => Edit.Picture(Document.Size);
     /// <summary>The deepest zoom allowed (policy in <see cref="ZoomPlanner.MaxScale"/>).</summary>
-    public double MaxZoomScale => Math.Max(ZoomSegment.Scales.Low,
-        Math.Min(ZoomSegment.Scales.High, ZoomPlanner.MaxScale((int)Picture.Width)));
+    public double MaxZoomScale => Math.Max(ZoomSegment.Scales.Lowest,
+        Math.Min(ZoomSegment.Scales.Highest, ZoomPlanner.MaxScale((int)Picture.Width)));
 
 
     /// <summary>Drop selected ids whose objects no longer exist (undo, deletes),
@@ -409,7 +409,7 @@ public sealed class RecordingEditorModel
         var focus = Document.Track is null ? ZoomFocus.Point(Document.Size.Width / 2, Document.Size.Height / 2) : ZoomFocus.Auto;
         // A new zoom is capped at 2x. The floor of Scales.Low wins when MaxScale for a narrow
         // picture is lower.
-        var scale = Math.Min(2.0, Math.Max(ZoomSegment.Scales.Low, ZoomPlanner.MaxScale((int)Document.Size.Width)));
+        var scale = Math.Min(2.0, Math.Max(ZoomSegment.Scales.Lowest, ZoomPlanner.MaxScale((int)Document.Size.Width)));
         var segment = new ZoomSegment(start, end, scale, focus, Document.Track is not null);
         return new ZoomPlacement.New(segment);
     }
@@ -631,7 +631,7 @@ public sealed class RecordingEditorModel
             }
             // Camera unchanged: keep its path and rebuild only the pointer's.
             var heldCamera = sameCamera ? _cachedPaths?.Camera : null;
-            var paths = new RecordingPaths(Edit, Document.Track, Document.Size, Duration, Document.Source.Inset, heldCamera);
+            var paths = new RecordingPaths(Edit, Document.Track, Document.Size, Duration, Document.Source.IsMaster, heldCamera);
             _cachedPaths = paths;
             (_cameraKey, _pointerKey) = (pathsKey, pointer);
             return paths;

@@ -64,7 +64,7 @@ public static class RecordingFrame
     {
         // A phase is kept only when there is a next frame to blend into; an explicit phase
         // overrides the plan's own.
-        double? blendPhase = hasNext ? phase ?? plan.SmoothFrame(t)?.phase : null;
+        double? blendPhase = hasNext ? phase ?? plan.SmoothFrame(t)?.Blend : null;
         var picture = Moments(plan, t);
         // Ripples from before the clip this tick falls in are not drawn.
         double since = plan.Sequence.Index(t) is int frame ? plan.Sequence.ContinuousStart(frame) : 0;

@@ -42,7 +42,7 @@ public sealed partial class RecordingInspector
         var trackEdits = doc.Track is not null;
         // Max stays at least 0.01 above Start, so the slider never has zero range even when
         // MaxZoomScale is below Start.
-        Depth = new SliderRow("Depth", ZoomSegment.Scales.Start, Math.Max(ZoomSegment.Scales.Start + 0.01, model.MaxZoomScale), RecordingTimeline.DepthLabel);
+        Depth = new SliderRow("Depth", ZoomSegment.Scales.Lowest, Math.Max(ZoomSegment.Scales.Lowest + 0.01, model.MaxZoomScale), RecordingTimeline.DepthLabel);
         if (trackEdits) Follow = new Item("Follow the pointer");
         AreaNote = new Item("Drag the frame on the video to choose what the zoom shows; drag a corner to zoom closer or wider.");
         DeleteButton = new Item("Delete Zoom");
@@ -64,7 +64,7 @@ public sealed partial class RecordingInspector
             SystemLevel = new SliderRow("System sound", SoundLevels.Range.Min, SoundLevels.Range.Max, Level);
         }
         Hide = new Item("Hide cursor");
-        Size = new SliderRow("Size", PointerStyle.Sizes.Min, PointerStyle.Sizes.Max, v => $"{CFormat.G(v, 2)}×");
+        Size = new SliderRow("Size", PointerStyle.Sizes.Smallest, PointerStyle.Sizes.Largest, v => $"{CFormat.G(v, 2)}×");
         // Only 0 or less reads Off, so 0.001 shows 0%.
         Smoothing = new SliderRow("Smoothing", 0, 1, v => v <= 0 ? "Off" : Percent(v));
         Idle = new Item("Hide when still");
@@ -78,15 +78,15 @@ public sealed partial class RecordingInspector
         {
             WebcamShown = new Item("Show the camera");
             WebcamShape = new Segments(WebcamShapes.AllCases.Select(WebcamShapes.Label).ToList());
-            WebcamSize = new SliderRow("Size", WebcamOverlay.Sizes.Min, WebcamOverlay.Sizes.Max, Percent);
+            WebcamSize = new SliderRow("Size", WebcamOverlay.Sizes.min, WebcamOverlay.Sizes.max, Percent);
             WebcamRing = new Item("Ring");
             WebcamShadow = new Item("Shadow");
             WebcamMirror = new Item("Mirror");
             WebcamPopOut = new Item("Pop out");
-            WebcamRise = new SliderRow("Head above", Core.WebcamPopOut.Rises.Start, Core.WebcamPopOut.Rises.End, Percent);
-            WebcamZoom = new SliderRow("Zoom", Core.WebcamPopOut.Zooms.Start, Core.WebcamPopOut.Zooms.End, Percent);
+            WebcamRise = new SliderRow("Head above", Core.WebcamPopOut.Rises.Min, Core.WebcamPopOut.Rises.Max, Percent);
+            WebcamZoom = new SliderRow("Zoom", Core.WebcamPopOut.Zooms.Min, Core.WebcamPopOut.Zooms.Max, Percent);
             WebcamAnimate = new Item("Animate");
-            WebcamGlide = new SliderRow("Glide", WebcamOverlay.Glides.Start, WebcamOverlay.Glides.End, v => CFormat.Fixed(v, 1) + " s");
+            WebcamGlide = new SliderRow("Glide", WebcamOverlay.Glides.min, WebcamOverlay.Glides.max, v => CFormat.Fixed(v, 1) + " s");
             WebcamKeyframes = [];
         }
         // Runs last, once every control exists.

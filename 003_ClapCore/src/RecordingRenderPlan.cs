@@ -151,7 +151,7 @@ public sealed class RecordingRenderPlan
             : 0;
         // A showcase layout applies only when the frame is on; otherwise the picture is centred
         // inside the inset.
-        Content = edit.Frame.Enabled && edit.Frame.Showcase != Showcase.None
+        Content = edit.Frame.Enabled && edit.Frame.Showcase != FrameSettings.ShowcaseKind.None
             ? new ShowcaseGeometry(edit.Frame.Showcase).ContentRect(
                 outputSize, unframed, inset, Unit)
             : RecordingLayout.ContentRect(outputSize, unframed, inset);

@@ -143,9 +143,9 @@ public static class ScratchBindings
     {
         var path = item.Kind switch
         {
-            ScratchKind.Ellipse or ScratchKind.RoundRect or
+            ScratchKind.Ellipse or ScratchKind.Rectangle or
             ScratchKind.Diamond or ScratchKind.Triangle or
-            ScratchKind.Star or ScratchKind.Hexagon =>
+            ScratchKind.Star =>
                 ScratchPaths.Shape(item.Kind, item.Box, item.Style.Radius),
             _ => ScratchPath.Rect(item.Box)
         };

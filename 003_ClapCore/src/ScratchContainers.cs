@@ -22,7 +22,7 @@ public static class ScratchContainers
     /// <summary>The points that must stay inside a dropped item: the points of a scribble (thinned out), not just its corners.</summary>
     internal static List<CGPoint> Outline(ScratchItem item)
     {
-        if (item.Kind is ScratchKind.Pen or ScratchKind.Highlighter)
+        if (item.Kind is ScratchKind.Pen or ScratchKind.Marker)
         {
             var points = item.Points.Select(p => p.Cg).ToList();
             // Keeps about 96 samples at most, e.g. 500 points give a step of 5 and 100 samples, so
@@ -39,8 +39,8 @@ public static class ScratchContainers
         if (item.Kind.IsShape)
         {
             var point = item;
-            return ScratchPaths.Shape(item.Kind, item.Box, item.Style.Radius)
-                .Flatten(6).SelectMany(x => x).Select(point.World).ToList();
+            return ScratchPaths.Flatten(ScratchPaths.Shape(item.Kind, item.Box, item.Style.Radius), 6)
+                .SelectMany(x => x).Select(point.World).ToList();
         }
         return item.Corners.ToList();
     }

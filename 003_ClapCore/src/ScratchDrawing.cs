@@ -364,8 +364,8 @@ public sealed class ScratchDrawing
             var vector = toward - tip; var length = vector.Length;
             return length > q && q > 0 ? tip + vector * (q / length) : tip;
         }
-        var shaftStart = Pulled(start, tailFrom, startHead?.Pull ?? 0);
-        var shaftEnd = Pulled(end, headFrom, endHead?.Pull ?? 0);
+        var shaftStart = Pulled(start, tailFrom, startHead?.Length ?? 0);
+        var shaftEnd = Pulled(end, headFrom, endHead?.Length ?? 0);
         parts.Add(new Part(ScratchPaths.Curve(shaftStart, shaftEnd, control, curved), Stroke: color, LineWidth: lineWidth)
         {
             Dash = ScratchPaths.Dashes(style.Dash, lineWidth),

@@ -166,7 +166,7 @@ public readonly CGRect Bounds
             case ScratchKind.Line:
             {
                 // Room for the heads past the endpoints.
-                var headRadius = StrokeWidth * 2 + (Style.StartHead != ScratchHeadStyle.Plain || Style.EndHead != ScratchHeadStyle.Plain ? StrokeWidth * 3 + 6 : 0);
+                var headRadius = StrokeWidth * 2 + (Style.StartHead != ScratchHead.None || Style.EndHead != ScratchHead.None ? StrokeWidth * 3 + 6 : 0);
                 var curve = ScratchGeometry.Enclosing(LinePolyline()).InsetBy(-headRadius, -headRadius);
                 // The label sits at the curve's middle.
                 return string.IsNullOrEmpty(Text) ? curve : curve.Union(LineLabelBox);
@@ -175,7 +175,7 @@ public readonly CGRect Bounds
                 return ScratchGeometry.Enclosing(Corners).InsetBy(-2, -2);
             case ScratchKind.Measure:
             {
-                var (_, cap) = ScratchDrawing.MeasureMetrics(Style.Size, 1);
+                var (_, cap, _, _) = ScratchDrawing.MeasureMetrics(Style.Size, 1);
                 var bar = ScratchGeometry.Enclosing([LineStart, LineEnd]).InsetBy(-cap, -cap);
                 return bar.Union(MeasureLabelBox);
             }
@@ -266,7 +266,7 @@ public readonly bool Hit(CGPoint p, double tolerance, double markScale = 1)
             // A filled figure or one with text answers for its interior too; otherwise only its stroke.
             var l = Local(p);
             var outline = ScratchPaths.Shape(Kind, Box, Style.Radius);
-            if ((Style.Fill != ScratchItemFill.Clear || !string.IsNullOrEmpty(Text)) && outline.Contains(l)) return true;
+            if ((Style.Fill != ScratchFill.None || !string.IsNullOrEmpty(Text)) && outline.Contains(l)) return true;
             // width·2 is the full stroke width; the tolerance is doubled to match, assuming
             // StrokeContains takes a full line width.
             return outline.StrokeContains(l, width * 2 + tolerance * 2);
@@ -292,7 +292,7 @@ public readonly bool Touches(CGRect rect)
             if (ScratchGeometry.SegmentsCross(boxOutline[i], boxOutline[i + 1], tl[j], tl[(j + 1) % tl.Length]))
                 return true;
     // A filled box fully around the rectangle doesn't cross its edges.
-    return (Kind.HasBox && ScratchGeometry.PolygonContains(outline, rect.Center) && (Style.Fill != ScratchItemFill.Clear || Kind is ScratchKind.Blur or ScratchKind.Pixelate or ScratchKind.Spotlight)) || false;
+    return (Kind.HasBox && ScratchGeometry.PolygonContains(outline, rect.Center) && (Style.Fill != ScratchFill.None || Kind is ScratchKind.Blur or ScratchKind.Pixelate or ScratchKind.Spotlight)) || false;
 }
 
 public readonly bool Inside(IReadOnlyList<CGPoint> lasso)

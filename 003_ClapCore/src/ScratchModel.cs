@@ -204,7 +204,7 @@ public static class ScratchModelExtensions
     extension(ScratchKind kind)
     {
         /// <summary>Shapes, including polygons.</summary>
-        public bool IsShape => kind is >= ScratchKind.Rectangle and <= ScratchKind.Cylinder;
+        public bool IsShape => kind is >= ScratchKind.Rectangle and <= ScratchKind.Bubble;
 
         public bool IsStroke => kind is ScratchKind.Pen or ScratchKind.Marker;
 
@@ -224,7 +224,7 @@ public static class ScratchModelExtensions
 
         /// <summary>Kinds that can be turned.</summary>
         public bool Turns => !kind.NeedsPicture
-            && kind is not (ScratchKind.Ellipse or ScratchKind.Cloud);
+            && kind is not ScratchKind.Ellipse;
 
         public bool IsTwoPoint => kind is ScratchKind.Line or ScratchKind.Measure;
     }

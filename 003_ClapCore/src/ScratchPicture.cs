@@ -171,7 +171,7 @@ public static class ScratchPicture
         }
         // The hole uses the same rounded outline and radius as drawing, so a point in a rounded
         // corner counts as dimmed exactly where the dim shows.
-        return !holes.Any(h => ScratchPath.RoundedRect(h.Box, h.Radius, h.Radius).Contains(p, evenOddRule: false));
+        return !holes.Any(h => ScratchPath.RoundedRect(h.Box, h.Radius, h.Radius).Contains(p, evenOdd: false));
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ public sealed record ScratchTextLayout(CGSize Size, ScratchPath Path, IReadOnlyL
     public static double LineHeight(double size) => CGMath.Rounded(size * 1.24);
 
     /// <summary>Lays text out in the face; a newline always breaks and the typesetter wraps to a width.</summary>
-    public static ScratchTextLayout Make(string text, IScratchFont font, double? width, ScratchAlign align)
+    public static ScratchTextLayout Make(string text, IScratchFont font, double? width = null, ScratchAlign align = ScratchAlign.Left)
     {
         var line = LineHeight(font.Size);
         // An empty string typesets to no line; a space is the empty line every measure agrees on,

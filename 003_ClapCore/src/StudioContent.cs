@@ -38,14 +38,14 @@ public static class FramePanelLayout
     /// <summary>Which option rows the selected showcase shows: background, shadow, arrows.</summary>
     public static (bool Background, bool Shadow, bool Arrows) ShowcaseOptions(FrameSettings s) => (
         s.Showcase != FrameSettings.ShowcaseKind.None,
-        s.Showcase is FrameSettings.ShowcaseKind.Shots or FrameSettings.ShowcaseKind.ShotsCorners,
+        s.Showcase is FrameSettings.ShowcaseKind.Iphone or FrameSettings.ShowcaseKind.Android,
         s.Showcase == FrameSettings.ShowcaseKind.Browser);
 
     public static double OptionsHeight(FrameSettings s)
     {
         var (bg, shadow, arrows) = ShowcaseOptions(s);
-        // Each visible option row takes a control plus a row gap, so the Shots showcase with
-        // background and shadow adds 2 × 40 = 80.
+        // Each visible option row takes a control plus a row gap, so a phone showcase with
+        // both of its rows adds 2 × 40 = 80.
         return ((bg ? 1 : 0) + (shadow ? 1 : 0) + (arrows ? 1 : 0)) * (ControlHeight + RowGap);
     }
 

@@ -443,7 +443,7 @@ namespace Clap.Core
             // Sorted, because a hand-edited file's order is not the app's.
             var keyframes = (RecordingJson.TryValue<ValueArray<WebcamKeyframe>>(() => RecordingJson.Present(o, "keyframes") is {} list ?
                         RecordingJson.DecodeArray(list, "keyframes", WebcamKeyframe.FromJson) :
-                        null) ??
+                        (ValueArray<WebcamKeyframe>?)null) ??
                     ValueArray.Create<WebcamKeyframe>(ReadOnlySpan<WebcamKeyframe>.Empty))
                 .OrderBy(k => k.T)
                 .ToValueArray();

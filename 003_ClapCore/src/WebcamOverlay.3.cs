@@ -66,7 +66,7 @@ public record struct SoundLevels : ISwiftCodable<SoundLevels>
     /// <summary>
     /// Both levels are clamped to this range on read; a value of 1.7 loads as 1, and -0.2 as 0.
     /// </summary>
-    public static readonly (double, double) Range = (0, 1);
+    public static readonly (double Min, double Max) Range = (0, 1);
     public static SoundLevels FromJson(JsonNode? node)
     {
         var o = RecordingJson.Keyed(node, "SoundLevels");

@@ -46,7 +46,7 @@ public record struct WebcamPopOut : ISwiftCodable<WebcamPopOut>
 	/// The video's placement in the target rect: its scale, and the video frame's origin.
 	/// The scale is the largest of the width fit, the height fit and the head-based scale;
 	/// the origin centers the head horizontally while keeping the rect covered.
-	public readonly System.ValueTuple<double, CGPoint> Placement(CGSize frame, CGRect rect, bool mirrored)
+	public readonly (double scale, CGPoint origin) Placement(CGSize frame, CGRect rect, bool mirrored)
 	{
 		// A zero, negative or NaN frame size gives scale 1 at the rect's origin rather than
 		// dividing by it.

@@ -7,7 +7,7 @@ public sealed record PngWriteOptions
 {
     public bool HasAlpha { get; init; } = true;
 
-    public ColorSpace Color { get; init; } = ColorSpace.Srgb;
+    public ColorSpace Color { get; init; } = ColorSpace.SRGB;
 
     public double? Scale { get; init; }
 

@@ -5,6 +5,9 @@ namespace Clap.Core.Imaging;
 
 public abstract class RasterImage : IDisposable
 {
+    /// <summary>Dots per inch at one pixel per point; a picture at scale 2 is written as 144 dpi.</summary>
+    public const double DefaultDotsPerInchPerScale = 72;
+
     public abstract int Width { get; }
     public abstract int Height { get; }
 
