@@ -302,6 +302,35 @@ public record struct RecordingEdit : ISwiftCodable<RecordingEdit>, IEquatable<Re
         Clips = rest.Insert(Math.Min(Math.Max(index, 0), rest.Count), clip);
     }
 
+    /// <summary>Place the zoom at the source times <paramref name="start"/> to <paramref name="end"/>.</summary>
+    public void MoveZoom(Guid id, double start, double end)
+    {
+        for (int i = 0; i < Zooms.Count; i++)
+        {
+            if (Zooms[i].Id != id) continue;
+            var zoom = Zooms[i];
+            zoom.Start = start;
+            zoom.End = end;
+            Zooms = Zooms.SetItem(i, zoom);
+            return;
+        }
+    }
+
+    /// <summary>Move one edge of the zoom to <paramref name="to"/>, held at or inside
+    /// <paramref name="limit"/> (the room on that side); the other edge stays put.</summary>
+    public void ResizeZoom(Guid id, double to, double limit, bool left)
+    {
+        for (int i = 0; i < Zooms.Count; i++)
+        {
+            if (Zooms[i].Id != id) continue;
+            var zoom = Zooms[i];
+            if (left) zoom.Start = Math.Max(to, limit);
+            else zoom.End = Math.Min(to, limit);
+            Zooms = Zooms.SetItem(i, zoom);
+            return;
+        }
+    }
+
     /// <summary>Set one edge of the clip to the source time <paramref name="s"/>, leaving
     /// the other edge put and the duration at least the minimum length.</summary>
     public void SetClipEdge(Guid id, bool start, double s, double duration)

@@ -124,3 +124,70 @@ public sealed partial class RecordingInspector
         }
     }
 }
+
+public sealed partial class RecordingInspector
+{
+    /// <summary>
+    /// Shows the edit as it stands in every control: the selected zoom's depth and follow, the
+    /// selected slow-mo's speed, motion blur and sound levels, the pointer's style, the camera's
+    /// look and the frame. Controls for what isn't selected are hidden; the pointer's own controls
+    /// are usable only when Clap draws the pointer, and the camera's only while it is shown.
+    /// </summary>
+    public void Refresh()
+    {
+        var edit = _model.Edit;
+        FramePanelSettings = edit.Frame;
+
+        // Time: the zoom rows follow the selected zooms, the slow-mo rows the selected slow-mo,
+        // and the note on adding shows when neither is picked.
+        var zooms = _model.SelectedZooms;
+        var zoom = _model.LastSelectedZoom ?? (zooms.Count > 0 ? zooms[^1] : null);
+        var slow = _model.SelectedSlowMo;
+        Depth.IsHidden = AreaNote.IsHidden = DeleteButton.IsHidden = zoom is null;
+        if (zoom is { } z) Depth.Set(z.Scale);
+        if (Follow is { } follow)
+        {
+            follow.IsHidden = zoom is null;
+            follow.IsOn = zooms.Count > 0 && zooms.All(x => x.FollowsPointer);
+        }
+        SlowSpeed.IsHidden = SlowNote.IsHidden = SlowDelete.IsHidden = slow is null;
+        if (SlowLimitNote is { } limit) limit.IsHidden = slow is null;
+        SlowSpeed.SelectedSegment = slow is { } s ? _model.SlowMoSpeeds.FindIndex(v => Math.Abs(v - s.Speed) < 1e-9) : -1;
+        AddNote.IsHidden = zoom is not null || slow is not null;
+        Blur.Set(edit.MotionBlur);
+        VoiceLevel?.Set(edit.Sound?.Voice ?? 1);
+        SystemLevel?.Set(edit.Sound?.System ?? 1);
+
+        // Cursor: the ripple is drawn even over a pointer that is part of the picture.
+        var pointer = edit.Pointer;
+        Hide.IsOn = pointer.Hidden;
+        Size.Set(pointer.Size);
+        Smoothing.Set(pointer.Smoothing);
+        Idle.IsOn = pointer.HidesWhenIdle;
+        Effect.IsOn = pointer.ClickEffect;
+        Ripple.IsOn = pointer.ClickRipple;
+        Arrow.IsOn = pointer.AlwaysArrow;
+        var draws = _model.Document.CanDrawPointer;
+        Hide.IsEnabled = Size.IsEnabled = Smoothing.IsEnabled = Idle.IsEnabled = Effect.IsEnabled = Arrow.IsEnabled = draws;
+
+        // Camera: a recording without an overlay yet shows the default one.
+        if (WebcamShown is null) return;
+        var o = edit.Webcam ?? new WebcamOverlay();
+        WebcamShown.IsOn = o.Visible;
+        Control?[] look = [WebcamShape, WebcamSize, WebcamRing, WebcamShadow, WebcamMirror, WebcamPopOut, WebcamRise, WebcamZoom, WebcamAnimate, WebcamGlide];
+        foreach (var control in look) if (control is not null) control.IsEnabled = o.Visible;
+        WebcamShape!.SelectedSegment = WebcamShapes.AllCases.ToList().IndexOf(o.Shape);
+        WebcamSize!.Set(o.Size);
+        WebcamRing!.IsOn = o.Border;
+        WebcamShadow!.IsOn = o.Shadow;
+        WebcamMirror!.IsOn = o.Mirrored;
+        WebcamPopOut!.IsOn = o.PopOut is not null;
+        WebcamRise!.IsHidden = WebcamZoom!.IsHidden = o.PopOut is null;
+        if (o.PopOut is { } popped) { WebcamRise.Set(popped.Rise); WebcamZoom.Set(popped.Zoom); }
+        WebcamAnimate!.IsOn = o.Moves;
+        WebcamGlide!.IsHidden = !o.Moves;
+        WebcamGlide.Set(o.Glide);
+        if (o.Moves) MomentChanged();
+        else WebcamKeyframes = [];
+    }
+}

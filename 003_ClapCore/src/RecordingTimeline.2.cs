@@ -326,7 +326,7 @@ public sealed partial class RecordingTimeline {
         return item.Kind switch {
             ScratchKind.Text or ScratchKind.Sticky => item.Text.Length > 0 ? item.Text.Replace("\n", " ") : "Text",
             ScratchKind.Step => "Step " + item.Text,
-            ScratchKind.Line => item.Style.EndHead == ArrowheadType.None && item.Style.StartHead == ArrowheadType.None
+            ScratchKind.Line => item.Style.EndHead == ScratchHead.None && item.Style.StartHead == ScratchHead.None
                 ? "Line"
                 : "Arrow",
             ScratchKind.Pixelate => "Pixelate",

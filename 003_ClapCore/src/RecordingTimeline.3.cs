@@ -23,7 +23,7 @@ public sealed partial class RecordingTimeline
         // that line takes them.
         if (Math.Abs(p.Y - (FilmRow.MaxY + 1)) <= 7)
         {
-            var times = WebcamKeyframeMarks.Select(m => m.T).ToList();
+            var times = WebcamKeyframeMarks.Select(m => m.At).ToList();
             // Nearest keyframe by screen distance; on a tie the earlier one stays, and it must
             // still lie within 7 points.
             if (times.Count > 0
@@ -232,7 +232,7 @@ public sealed partial class RecordingTimeline
         _cancelledPress = false;
         // Any gesture and drag still open end before this press starts its own.
         _model.EndGesture();
-        EndDrag(keepSelection: false);
+        EndDrag();
         StopReveal();
         if (modifiers.HasFlag(Ctrl))
         {
@@ -401,7 +401,7 @@ public sealed partial class RecordingTimeline
         var previousBars = MarkBarPlaces();
         // The revert runs as one model change before the gesture ends, so it is not committed as
         // part of the drag.
-        _model.Change(_ => Reverted(spans), true);
+        _model.Change((ref edit) => edit = Reverted(edit, spans), true);
         EndDrag(true);
         _model.EndGesture();
         // Glide the bars the revert moved from where they stood.
@@ -410,6 +410,22 @@ public sealed partial class RecordingTimeline
         NeedsDisplay = true;
         return true;
     }
+
+    /// <summary>The edit with the marks in <paramref name="spans"/> put back at those spans.</summary>
+    private static RecordingEdit Reverted(RecordingEdit edit, IReadOnlyDictionary<Guid, (double Start, double End)> spans) =>
+        edit with { Marks = edit.Marks.Select(m => spans.TryGetValue(m.Id, out var s) ? m with { Start = s.Start, End = s.End } : m).ToValueArray() };
+
+    /// <summary>The edit with the moved marks shifted by <paramref name="delta"/> seconds from
+    /// where they were when pressed.</summary>
+    private static RecordingEdit Extend(RecordingEdit edit, Drag.MoveMark move, double delta) =>
+        edit with { Marks = edit.Marks.Select(m => move.Spans.TryGetValue(m.Id, out var s) ? m with { Start = s.Start + delta, End = s.End + delta } : m).ToValueArray() };
+
+    /// <summary>The edit with the pressed edge of each resized mark moved by <paramref name="delta"/>
+    /// seconds from where it was when pressed; a mark keeps at least 0.3 s and a start at or after 0.</summary>
+    private static RecordingEdit Resize(RecordingEdit edit, Drag.ResizeMark resize, double delta) =>
+        edit with { Marks = edit.Marks.Select(m => !resize.Spans.TryGetValue(m.Id, out var s) ? m
+            : resize.Left ? m with { Start = Math.Min(Math.Max(s.Start + delta, 0), s.End - 0.3) }
+            : m with { End = Math.Max(s.End + delta, s.Start + 0.3) }).ToValueArray() };
 
     private void Redrag()
     {

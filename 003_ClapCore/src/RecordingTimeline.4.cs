@@ -147,7 +147,7 @@ public sealed partial class RecordingTimeline
                     if (Math.Abs(free - (delta + s.Dx)) < 1e-9) { delta = free; SnapGuide = s.Time; }
                 }
             }
-            _model.Change(model => RecordingTimeline.Extend(model, move, delta), true);
+            _model.Change((ref model) => model = RecordingTimeline.Extend(model, move, delta), true);
             LiftMarks(p, move);
             NeedsDisplay = true;
             return;
@@ -175,7 +175,7 @@ public sealed partial class RecordingTimeline
                     { delta += s.Dx; SnapGuide = s.Time; }
                 }
             }
-            _model.Change(model => RecordingTimeline.Resize(model, rm, delta), true);
+            _model.Change((ref model) => model = RecordingTimeline.Resize(model, rm, delta), true);
             NeedsDisplay = true;
             return;
         }
@@ -318,7 +318,7 @@ public sealed partial class RecordingTimeline
         var elapsed = Math.Min(Math.Max(now - last, 0), 0.05);
         _autoScroll = now;
         var well = MarksWell;
-        var y = lastDrag.Point.Y;
+        var y = lastDrag.At.Y;
         var beyond = y > well.MaxY ? y - well.MaxY : y < well.MinY ? y - well.MinY : 0;
         if (beyond == 0)
         {

@@ -41,7 +41,7 @@ public sealed partial class RecordingTimeline {
 			for (int i = 0; i < _model.Edit.Clips.Count; i++) if (_model.Edit.Clips[i].Id == move.Id) { from = i; break; }
 			// The clip is committed only when its slot changed, so a click that leaves it in place
 			// adds no undo step.
-			if (index != from) _model.Change(edit => edit.MoveClip(move.Id, index), false);
+			if (index != from) _model.Change((ref edit) => edit.MoveClip(move.Id, index), false);
 		}
 		EndDrag();
 		_model.EndGesture();
@@ -203,7 +203,7 @@ public sealed partial class RecordingTimeline {
 		// A clamp that moved the zoom's start says the snap lost the room, and the line with it.
 		if (Math.Abs(next - start) > 1e-9) SnapGuide = null;
 		start = next;
-		_model.Change(edit => edit.MoveZoom(id, start, start + length), true);
+		_model.Change((ref edit) => edit.MoveZoom(id, start, start + length), true);
 		NeedsDisplay = true;
 	}
 
@@ -213,7 +213,7 @@ public sealed partial class RecordingTimeline {
 		double s = snaps ? SnappedSource(to, i) : to;
 		// The opposite edge stays at least the minimum length away; the room bound is passed to
 		// the edit as the limit for the moving edge.
-		_model.Change(edit => edit.ResizeZoom(id, left ? Math.Min(s, zoom.End - ZoomSegment.MinimumLength) : Math.Max(s, zoom.Start + ZoomSegment.MinimumLength), left ? lo : hi, true), true);
+		_model.Change((ref edit) => edit.ResizeZoom(id, left ? Math.Min(s, zoom.End - ZoomSegment.MinimumLength) : Math.Max(s, zoom.Start + ZoomSegment.MinimumLength), left ? lo : hi, left), true);
 		NeedsDisplay = true;
 	}
 
@@ -231,7 +231,7 @@ public sealed partial class RecordingTimeline {
 				[..Sequence.Placed.Take(index + 1).Select(c => c.Start), .. _clicks.Where(c => c <= placed.Clip.End).Select(c => reaching.OutputTime(c))]
 			) is { } guided) s = ClipEdgeFor(placed, false, guided - placed.End);
 		}
-		_model.Change(edit => edit.TrimClip(id, left, true, s), true);
+		_model.Change((ref edit) => edit.SetClipEdge(id, left, s, _model.Duration), true);
 		NeedsDisplay = true;
 		if (Sequence.Placed.FirstOrDefault(p => p.Clip.Id == id) is { } now)
 			OnTrimEdge?.Invoke(left ? now.Start : Math.Max(now.Start, now.End - 1.0 / 60));

@@ -45,17 +45,17 @@ public sealed partial class RecordingTimeline
             var dragEnd = SnappedSpotEdge(held + length, Sequence.Placed[i], pointsPerSecond, playheadMoment);
             // A tie in distance goes to the front edge. The end edge wins only when it alone
             // snapped or it is strictly nearer.
-            if (dragStart is { } a && (dragEnd is null || a.distance <= dragEnd.Value.distance))
+            if (dragStart is { } a && (dragEnd is null || a.Gap <= dragEnd.Value.Gap))
             {
-                held = a.moment;
-                guide = a.moment;
+                held = a.Value;
+                guide = a.Value;
             }
             else if (dragEnd is { } b)
             {
                 // The end edge snapped, so shift the start back by the length so the card keeps
                 // its size.
-                held = b.moment - length;
-                guide = b.moment;
+                held = b.Value - length;
+                guide = b.Value;
             }
         }
 
@@ -65,13 +65,12 @@ public sealed partial class RecordingTimeline
         // not on the spot edge, so the guide is dropped.
         if (Math.Abs(clamped - held) > 1e-9)
             guide = null;
-        _model.Change(new Mutation<RecordingEdit>(s =>
-            s with
+        _model.Change((ref RecordingEdit s) => s = s with
             {
                 SlowMos = s.SlowMos.ReplaceFirst(
                     sel => sel.Id == id,
                     sel => sel with { Start = clamped, End = clamped + length }),
-            }), coalesce: true);
+            }, continuing: true);
         ShowGuide(guide, i);
         NeedsDisplay = true;
     }
@@ -88,8 +87,8 @@ public sealed partial class RecordingTimeline
         double? guide = null;
         if (snaps && SnappedSpotEdge(held, Sequence.Placed[i], pointsPerSecond, playheadMoment) is { } sn)
         {
-            held = sn.moment;
-            guide = sn.moment;
+            held = sn.Value;
+            guide = sn.Value;
         }
 
         // Each edge stays at least 0.3 from the opposite edge. The left edge is also kept at or
@@ -98,15 +97,14 @@ public sealed partial class RecordingTimeline
             : Math.Max(Math.Min(held, hi), spot.Start + 0.3);
         if (Math.Abs(clamped - held) > 1e-9)
             guide = null;
-        _model.Change(new Mutation<RecordingEdit>(s =>
-            s with
+        _model.Change((ref RecordingEdit s) => s = s with
             {
                 SlowMos = s.SlowMos.ReplaceFirst(
                     sel => sel.Id == id,
                     sel => left
                         ? sel with { Start = clamped }
                         : sel with { End = clamped }),
-            }), coalesce: true);
+            }, continuing: true);
         ShowGuide(guide, i);
         NeedsDisplay = true;
     }
@@ -120,10 +118,10 @@ public sealed partial class RecordingTimeline
         var others = _model.Edit.SlowMos.Where(s => s.Id != spot.Id).ToList();
         double Of(double end)
         {
-            // The end is never taken shorter than SelectionInput.MinLength before routing, so
+            // The end is never taken shorter than SlowMo.MinimumLength before routing, so
             // Route always gets a nonempty span.
-            var held = Math.Max(end, spot.Start + SelectionInput.MinLength);
-            return placed.SourceTimeExtrapolating(SlowReach.Route(held, others, +1, spot.Start + SelectionInput.MinLength));
+            var held = Math.Max(end, spot.Start + SlowMo.MinimumLength);
+            return placed.SourceTimeExtrapolating(SlowReach.Route(held, others, +1, spot.Start + SlowMo.MinimumLength));
         }
         var lo = spot.Start + 0.3;
         var hi2 = Math.Max(lo, hi);

@@ -176,6 +176,9 @@ public sealed partial class RecordingTimeline
 
     /// <summary>Whether a landed bar is still gliding to its lane.</summary>
     public bool IsGlidingBars => _glides.Count > 0;
+    public bool IsRefitting => _refit is not null;
+    public bool IsRevealing => _reveal is not null;
+    public bool IsAutoScrollingMarks => _autoScroll is not null;
 
     /// <summary>
     /// Whether anything is still moving. Whoever ticks the display may stop
@@ -230,7 +233,7 @@ public sealed partial class RecordingTimeline
 
     private VideoMarkLanes.Occupancy _stillLanes = new();
     private double[] _markSnapTargets = [];
-    private readonly Dictionary<(Guid, int), (CGPoint, double)> _glides = [];
+    private readonly Dictionary<(Guid, int), (CGPoint Offset, double Started)> _glides = [];
 
     public IReadOnlyDictionary<Guid, CGPoint> LastLaneGlides { get; private set; } = new Dictionary<Guid, CGPoint>();
 

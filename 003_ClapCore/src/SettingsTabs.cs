@@ -55,12 +55,12 @@ public sealed class SettingsTabs(Settings settings, Shortcuts shortcuts, Gate ga
     private void General(SettingsForm f, SettingsContext c, Action reload) {
         var openAtLogin = new SettingsRow("general.openAtLogin", "Open Clap at login", null,
             new SettingsControl.Toggle("general.openAtLogin",
-                on: c.LoginItem is LoginItemState.Enabled or LoginItemState.NeedsApproval,
-                changed: on => { Actions.SetOpenAtLogin(on); reload(); },
-                enabled: c.LoginItem != LoginItemState.NotRegistered));
+                On: c.LoginItem is LoginItemState.On or LoginItemState.NeedsApproval,
+                Changed: on => { Actions.SetOpenAtLogin(on); reload(); },
+                Enabled: c.LoginItem != LoginItemState.Unavailable));
         if (c.LoginItem == LoginItemState.NeedsApproval)
             openAtLogin = openAtLogin with { Note = "Windows has it turned off: turn Clap on in Settings › Apps › Startup." };
-        if (c.LoginItem == LoginItemState.NotRegistered)
+        if (c.LoginItem == LoginItemState.Unavailable)
             openAtLogin = openAtLogin with { Note = "Only an installed Clap opens at login." };
 
         f.Group([openAtLogin, .. c.LoginItem == LoginItemState.NeedsApproval
@@ -148,7 +148,7 @@ public sealed class SettingsTabs(Settings settings, Shortcuts shortcuts, Gate ga
         }
 
         f.Aside(ShortcutsHint, new SettingsControl.Button("shortcuts.restore", "Restore Defaults",
-            shortcuts.RestoreDefaults, enabled: !shortcuts.AreDefaults));
+            shortcuts.RestoreDefaults, Enabled: !shortcuts.AreDefaults));
 
         f.Header("In Chrome");
         // Without Chrome, only the install row is shown and the extension shortcut rows are
@@ -273,7 +273,7 @@ public sealed class SettingsTabs(Settings settings, Shortcuts shortcuts, Gate ga
         f.Group(c.Presets.Select((p, i) => new SettingsRow($"presets.{i}", p.Name, PresetSummary(p),
             new SettingsControl.Several($"presets.{i}.actions", [
                 new SettingsControl.Button($"presets.{i}.rename", "Rename…", () => Actions.RenamePreset(p)),
-                new SettingsControl.Button($"presets.{i}.delete", "Delete…", () => Actions.DeletePreset(p), destructive: true),
+                new SettingsControl.Button($"presets.{i}.delete", "Delete…", () => Actions.DeletePreset(p), Destructive: true),
             ])))
             .ToArray<SettingsRow>());
         f.Note("A preset keeps the frame: background, padding, corners, shadow and showcase (Clap Studio). Saved from a video, its pointer, motion blur and shape too.");
@@ -326,7 +326,7 @@ public sealed class SettingsTabs(Settings settings, Shortcuts shortcuts, Gate ga
             f.Group([new("sharing.signIn", "Share captures as links",
                 "Sign in: images free (100 MB); videos and up to 1 TB with Studio.",
                 new SettingsControl.Button("sharing.signIn", c.Account?.Finishing == true ? "Signing In…" : "Sign In…",
-                    () => Actions.SignIn(), enabled: c.Account is { Finishing: false }))]);
+                    () => Actions.SignIn(), Enabled: c.Account is { Finishing: false }))]);
             return;
         }
 
@@ -337,12 +337,12 @@ public sealed class SettingsTabs(Settings settings, Shortcuts shortcuts, Gate ga
                     (double)c.CloudUsed / Math.Max(c.CloudQuota, 1), Usage(c.CloudUsed, c.CloudQuota))),
             new("sharing.links", "Shared links",
                 c.Links == 1 ? "1 link: its views, password and end date." : $"{c.Links} links: their views, passwords and end dates.",
-                new SettingsControl.Button("sharing.links", "Show All…", () => Actions.ShowSharedLinks?.Invoke(), enabled: Actions.ShowSharedLinks is not null)),
+                new SettingsControl.Button("sharing.links", "Show All…", () => Actions.ShowSharedLinks?.Invoke(), Enabled: Actions.ShowSharedLinks is not null)),
         ]);
         if (!account.Paid)
             f.Note("Free: images up to 25 MB, 50 a day, with “Shared with Clap” on the page. Studio: videos too, up to 1 TB, no badge.");
 
-        f.Header("Clap Studio", dim: !gate.Allows(LicenceFeature.Studio));
+        f.Header("Clap Studio", locked: !gate.Allows(LicenceFeature.Studio));
         f.Group([
             new("sharing.everyCapture", "Copy a link after every capture",
                 "Each capture is shared as it’s taken, and its link goes on the clipboard.",
@@ -355,7 +355,7 @@ public sealed class SettingsTabs(Settings settings, Shortcuts shortcuts, Gate ga
                         if (on) Actions.Notice("Every capture gets a link", "It’s on the clipboard a moment after the capture", 3);
                     })),
             new("sharing.branding", "Share page branding", "Your name, website, color and logo on your share pages.",
-                new SettingsControl.Button("sharing.branding", "Edit…", () => Actions.EditBranding?.Invoke(), enabled: Actions.EditBranding is not null)),
+                new SettingsControl.Button("sharing.branding", "Edit…", () => Actions.EditBranding?.Invoke(), Enabled: Actions.EditBranding is not null)),
         ]);
     }
 
@@ -395,7 +395,7 @@ public sealed class SettingsTabs(Settings settings, Shortcuts shortcuts, Gate ga
                 "With your email, or with QUAVITIX (All-Access members: Studio is included). Share captures as links." +
                     (account.TrialDays > 0 ? $" Try Studio free for {account.TrialDays} days." : ""),
                 new SettingsControl.Button("account.signIn", account.Finishing ? "Signing In…" : "Sign In…",
-                    () => Actions.SignIn(), enabled: !account.Finishing))]);
+                    () => Actions.SignIn(), Enabled: !account.Finishing))]);
             return;
         }
 
@@ -419,7 +419,7 @@ public sealed class SettingsTabs(Settings settings, Shortcuts shortcuts, Gate ga
             ? new SettingsRow("account.quavitix", "Your QUAVITIX account", null,
                 new SettingsControl.Button("account.quavitix", "Manage on QUAVITIX…", () => Actions.Open("https://store.example/account")))
             : new SettingsRow("account.quavitix", "QUAVITIX All-Access", "Already a member? Connect your QUAVITIX account: Studio comes with your pass.",
-                new SettingsControl.Button("account.quavitix", "Connect QUAVITIX…", () => Actions.ConnectQUAVITIX())));
+                new SettingsControl.Button("account.quavitix", "Connect QUAVITIX…", () => Actions.ConnectUI8())));
 
         if (account.Tier == LicenceTier.Trial && account.TrialDays > 0)
             plan.Add(new SettingsRow("account.trial", "Try Clap Studio free",
@@ -472,7 +472,7 @@ public sealed class SettingsTabs(Settings settings, Shortcuts shortcuts, Gate ga
                     new SettingsControl.Toggle("about.autoInstall", c.UpdatesInstallAutomatically, on => {
                         Actions.SetInstallsAutomatically(on);
                         reload();
-                    }, enabled: c.UpdatesAutomatically)),
+                    }, Enabled: c.UpdatesAutomatically)),
             ]);
         }
         else f.Group([new("about.updates", "Updates", "A development build: it doesn’t update itself.")]);

@@ -33,6 +33,13 @@ public readonly struct ValueArray<T> : IReadOnlyList<T>, IEquatable<ValueArray<T
     public ValueArray<T> Insert(int index, T item) { var list = new List<T>(this); list.Insert(index, item); return new([.. list]); }
     public ValueArray<T> RemoveAt(int index) { var list = new List<T>(this); list.RemoveAt(index); return new([.. list]); }
     public ValueArray<T> SetItem(int index, T item) { var copy = ToArray(); copy[index] = item; return new(copy); }
+    /// <summary>The first item that matches, changed; the array as it is when none matches.</summary>
+    public ValueArray<T> ReplaceFirst(Func<T, bool> match, Func<T, T> change)
+    {
+        for (var i = 0; i < Count; i++)
+            if (match(_items![i])) return SetItem(i, change(_items[i]));
+        return this;
+    }
 
     public static implicit operator ValueArray<T>(T[] items) => new((T[])items.Clone());
     public static implicit operator ValueArray<T>(List<T> items) => new([.. items]);
