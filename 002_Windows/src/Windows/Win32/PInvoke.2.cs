@@ -168,7 +168,7 @@ partial class PInvoke
 
     [SupportedOSPlatform("windows5.0")]
     [OverloadResolutionPriority(1)]
-    public static unsafe HWND CreateWindowEx(WINDOW_EX_STYLE dwExStyle, [Optional] string? lpClassName, [Optional] string? lpWindowName, WINDOW_STYLE dwStyle, int X, int Y, int nWidth, int nHeight, [Optional] HWND hWndParent, [Optional] SafeHandle? hMenu, [Optional] SafeHandle? hInstance, [Optional] void* lpParam)
+    public static unsafe HWND CreateWindowEx(UI.WindowsAndMessaging.WINDOW_EX_STYLE dwExStyle, [Optional] string? lpClassName, [Optional] string? lpWindowName, UI.WindowsAndMessaging.WINDOW_STYLE dwStyle, int X, int Y, int nWidth, int nHeight, [Optional] HWND hWndParent, [Optional] SafeHandle? hMenu, [Optional] SafeHandle? hInstance, [Optional] void* lpParam)
     {
         // Each handle has its own flag. If the second add-ref throws, only the first handle is
         // released.
@@ -180,15 +180,15 @@ partial class PInvoke
             {
                 fixed (char* lpClassName2 = lpClassName)
                 {
-                    HMENU hmenu2;
+                    UI.WindowsAndMessaging.HMENU hmenu2;
                     if (hMenu is not null)
                     {
                         hMenu.DangerousAddRef(ref hMenuAddRef);
-                        hmenu2 = (HMENU)hMenu.DangerousGetHandle();
+                        hmenu2 = (UI.WindowsAndMessaging.HMENU)hMenu.DangerousGetHandle();
                     }
                     else
                     {
-                        hmenu2 = (HMENU)(nint)0;
+                        hmenu2 = (UI.WindowsAndMessaging.HMENU)(nint)0;
                     }
 
                     HINSTANCE hinstance2;

@@ -11,7 +11,6 @@ namespace Windows.Win32 {
     using global::Windows.Win32.UI.Input.KeyboardAndMouse;
     using global::Windows.Win32.UI.WindowsAndMessaging;
 
-    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.360+505d80fc4e.RR")]
     public static partial class PInvoke
     {
         /// <inheritdoc cref="ToUnicodeEx(uint, uint, ReadOnlySpan{byte}, Span{char}, uint, HKL)"/>
