@@ -83,7 +83,7 @@ public static class ChromeWindows
             ChromeNative.GetWindowThreadProcessId(hwnd, out var winPid);
             if (pid != 0 && (int)winPid != pid) return true;
             // With no pid, each window's process image is checked instead of its pid.
-            if (pid == 0 && !ProcessFacts.WindowBelongsTo(hwnd, ExeName, out _)) return true;
+            if (pid == 0 && !ProcessFacts.WindowBelongsTo(hwnd, ExeName, out int _)) return true;
             var frame = Frame(hwnd);
             // Tiny windows such as popups and bubbles are left out.
             if (frame is not { Width: > 200, Height: > 150 }) return true;

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Clap.Core;
 
 namespace Clap.Platform.Chrome;
 

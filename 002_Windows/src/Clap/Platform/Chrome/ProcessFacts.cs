@@ -104,6 +104,40 @@ public static class ProcessFacts
     }
 
     /// <summary>
+    /// Starts a program with no console and outside this process's job, so it outlives the browser
+    /// that started us. The pid, or <c>null</c> when the job doesn't let a child leave it; any other
+    /// failure throws a Win32Exception. The working folder defaults to the program's own.
+    /// </summary>
+    public static unsafe int? StartDetached(string exe, IReadOnlyList<string> args, string? workingDirectory)
+    {
+        uint flags = ChromeNative.DetachedProcess | ChromeNative.CreateNewProcessGroup | ChromeNative.CreateUnicodeEnvironment;
+        var (assigned, limits) = Job();
+        // A silent-breakaway job lets every child out by itself; an ordinary one only when asked,
+        // and only if it allows breakaway at all.
+        if (assigned && (limits & ChromeNative.JobObjectLimitSilentBreakawayOk) == 0)
+        {
+            if ((limits & ChromeNative.JobObjectLimitBreakawayOk) == 0) return null;
+            flags |= ChromeNative.CreateBreakawayFromJob;
+        }
+
+        string commandLine = string.Join(" ", args.Prepend(exe).Select(Quote));
+        string folder = workingDirectory ?? Path.GetDirectoryName(exe) ?? Environment.CurrentDirectory;
+        var startup = new ChromeNative.STARTUPINFOW { cb = sizeof(ChromeNative.STARTUPINFOW) };
+        ChromeNative.PROCESS_INFORMATION info;
+        char[] line = (commandLine + "\0").ToCharArray();
+        fixed (char* application = exe)
+        fixed (char* command = line)
+        fixed (char* directory = folder)
+        {
+            if (!ChromeNative.CreateProcess(application, command, 0, 0, false, flags, 0, directory, &startup, &info))
+                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+        }
+        ChromeNative.CloseHandle(info.hThread);
+        ChromeNative.CloseHandle(info.hProcess);
+        return (int)info.dwProcessId;
+    }
+
+    /// <summary>
     /// An argv element, quoted so that CommandLineToArgvW splits it back out
     /// unchanged.
     /// </summary>
