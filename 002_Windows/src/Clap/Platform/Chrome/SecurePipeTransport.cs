@@ -85,3 +85,13 @@ public sealed class SecurePipeTransport : NamedPipeTransport
         => ChromeNative.GetNamedPipeServerProcessId(client.SafePipeHandle, out var pid) && pid > 0
             ? (int)pid : null;
 }
+
+/// <summary>
+/// The pipe-name prefix of the Chrome channels on this side: <c>CLAP_PIPE_PREFIX</c>, else the
+/// default, as <see cref="ChromeCommandSocket.Prefix"/> decides it.
+/// </summary>
+public static class ChromePipes
+{
+    public static string Prefix(IReadOnlyDictionary<string, string>? environment = null) =>
+        ChromeCommandSocket.Prefix(environment);
+}
