@@ -1,0 +1,120 @@
+using System.Buffers.Binary;
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json.Nodes;
+using Clap.Core;
+using Clap.Core.Imaging;
+
+namespace ClapHost.Tests;
+
+public class HostTests
+{
+    // Native messaging: a 4-byte little-endian length, then that many bytes of UTF-8 JSON.
+    static void Send(Stream stdin, JsonObject message)
+    {
+        var bytes = Encoding.UTF8.GetBytes(message.ToJsonString());
+        var header = new byte[4];
+        BinaryPrimitives.WriteInt32LittleEndian(header, bytes.Length);
+        stdin.Write(header);
+        stdin.Write(bytes);
+        stdin.Flush();
+    }
+
+    static JsonObject? Receive(Stream stdout)
+    {
+        var header = new byte[4];
+        if (stdout.ReadAtLeast(header, 4, throwOnEndOfStream: false) < 4) return null;
+        var bytes = new byte[BinaryPrimitives.ReadInt32LittleEndian(header)];
+        stdout.ReadExactly(bytes);
+        return (JsonObject)JsonNode.Parse(bytes)!;
+    }
+
+    // A 200×150 frame of a made-up page: opaque dark stripes whose shade follows the page row.
+    static string Frame(int pos)
+    {
+        using var image = new BgraImage(200, 150) { HasAlpha = false };
+        for (int y = 0; y < 150; y++)
+        {
+            var row = image.Row(y);
+            for (int x = 0; x < 200; x++)
+            {
+                row.Slice(x * 4, 3).Fill((byte)((pos + y) % 64));
+                row[x * 4 + 3] = 255;
+            }
+        }
+        return Convert.ToBase64String(Png.Encode(image));
+    }
+
+    [Fact]
+    public async Task HostAnswersHelloAndRefusesAScrollCaptureWithoutALicence()
+    {
+        // The host runs in a home of its own, so the captures folder it makes (Pictures/Clap) is thrown away.
+        var home = Directory.CreateTempSubdirectory("claphost-").FullName;
+        Directory.CreateDirectory(Path.Combine(home, "Pictures"));
+        try
+        {
+            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                WorkingDirectory = home,
+            };
+            // As Chrome starts it: the host, then the calling extension's origin.
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ClapHost.dll"));
+            start.ArgumentList.Add($"chrome-extension://{HostManifest.ExtensionIds[0]}/");
+            start.Environment["HOME"] = home;
+            start.Environment["LOCALAPPDATA"] = home;
+            foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_PICTURES_DIR" })
+                start.Environment.Remove(name);
+
+            using var host = Process.Start(start)!;
+            var errors = host.StandardError.ReadToEndAsync();
+            var stdin = host.StandardInput.BaseStream;
+            var stdout = host.StandardOutput.BaseStream;
+
+            Send(stdin, new JsonObject { ["type"] = "hello", ["protocol"] = ChromeProtocol.ProtocolVersion });
+            var hello = Receive(stdout)!;
+            Assert.Equal("hello", (string?)hello["type"]);
+            Assert.Equal(ChromeProtocol.ProtocolVersion, (int?)hello["protocol"]);
+            Assert.Null(hello["error"]);
+            Assert.NotNull(hello["settings"] as JsonObject);
+
+            // A two-frame scroll capture: begin, frames at scroll positions 0 and 100, end.
+            Send(stdin, new JsonObject
+            {
+                ["type"] = "begin", ["id"] = "scroll-1",
+                ["crop"] = new JsonObject { ["x"] = 0, ["y"] = 0, ["w"] = 200, ["h"] = 150 },
+                ["viewport"] = new JsonObject { ["w"] = 200, ["h"] = 150 },
+            });
+            foreach (var (pos, index) in new[] { (0, 0), (100, 1) })
+                Send(stdin, new JsonObject
+                {
+                    ["type"] = "frame", ["id"] = "scroll-1", ["pos"] = pos, ["index"] = index,
+                    ["scrollHeight"] = 250, ["png"] = Frame(pos),
+                });
+            Send(stdin, new JsonObject { ["type"] = "end", ["id"] = "scroll-1", ["ended"] = "end" });
+            stdin.Close();
+
+            // No key exists, so the licence check refuses the capture when it begins, and its
+            // frames and end get no answer at all.
+            var refusal = Receive(stdout)!;
+            Assert.Equal("error", (string?)refusal["type"]);
+            Assert.Equal("scroll-1", (string?)refusal["id"]);
+            Assert.Equal("all-access", (string?)refusal["code"]);
+            Assert.Equal(ChromeProtocol.AllAccessMessage, (string?)refusal["message"]);
+            Assert.Null(Receive(stdout));
+
+            Assert.True(host.WaitForExit(30_000), "the host did not end when its input closed");
+            Assert.Equal(0, host.ExitCode);
+            Assert.Contains("refused scroll-1", await errors);
+            Assert.True(Directory.Exists(Path.Combine(home, "Pictures", "Clap")));
+            Assert.Empty(Directory.GetFiles(home, "*", SearchOption.AllDirectories));
+        }
+        finally
+        {
+            Directory.Delete(home, recursive: true);
+        }
+    }
+}
