@@ -1,0 +1,20 @@
+// Plain stand-in for the NuGet package Vortice.DirectComposition (namespace Vortice.DirectComposition), which no
+// registry here serves. Only what Clap calls; methods do nothing and create methods return new empty objects.
+using SharpGen.Runtime;
+
+namespace Vortice.DirectComposition;
+
+public static class DComp
+{
+    public static T DCompositionCreateDevice<T>(ComObject? renderingDevice) where T : IDCompositionDevice
+        => (T)Activator.CreateInstance(typeof(T))!;
+}
+
+public partial class IDCompositionDevice : ComObject
+{
+    public Result CreateTargetForHwnd(IntPtr hwnd, bool topmost, out IDCompositionTarget target) { target = new(); return Result.Ok; }
+    public IDCompositionVisual CreateVisual() => new();
+    public Result Commit() => Result.Ok;
+}
+public partial class IDCompositionTarget : ComObject { public Result SetRoot(IDCompositionVisual visual) => Result.Ok; }
+public partial class IDCompositionVisual : ComObject { }
