@@ -71,7 +71,7 @@ public sealed class SyntheticCamera : ICameraSource, IDisposable
     public event Action<string>? Lost;
     public int FramesDelivered { get; private set; }
 
-    public Task<(int W, int H)> OpenAsync()
+    public Task<(int Width, int Height)> OpenAsync()
     {
         var o = _options;
         // A configured failure is handed back as a faulted task, so callers see it on await as

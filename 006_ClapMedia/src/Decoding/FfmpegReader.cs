@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using FFmpeg.AutoGen;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using ID3D11Texture2D = Vortice.Direct3D11.ID3D11Texture2D;
 
 namespace Clap.Media.Decoding;
 
@@ -211,6 +212,89 @@ public sealed partial class FfmpegReader : IVideoSource
 				}
 			}
 		}
+	}
+
+	/// <summary>Moves to the key frame at or before <paramref name="seconds"/>; the frames read
+	/// next start there.</summary>
+	public unsafe void Seek(double seconds)
+	{
+		long target = (long)(Math.Max(0, seconds) / _timeBase);
+		Check(ffmpeg.av_seek_frame(_format, _stream, target, ffmpeg.AVSEEK_FLAG_BACKWARD), "seek");
+		// Frames the decoder still holds belong to the old position.
+		ffmpeg.avcodec_flush_buffers(_codec);
+		_draining = false;
+		_last = 0;
+		_lastDuration = 0;
+	}
+
+	/// <summary>The decoded frame as BGRA, uploaded into the next texture of the ring.</summary>
+	unsafe DecodedFrame Convert()
+	{
+		AVFrame* frame = _frame;
+		_sws = ffmpeg.sws_getCachedContext(_sws, frame->width, frame->height, (AVPixelFormat)frame->format,
+			Width, Height, AVPixelFormat.AV_PIX_FMT_BGRA, (int)SwsFlags.SWS_BILINEAR, null, null, null);
+		if (_sws == null)
+			throw new InvalidDataException("FFmpeg convert: no converter for this pixel format");
+		fixed (byte* bgra = _bgra)
+		{
+			byte_ptrArray4 planes = default;
+			int_array4 strides = default;
+			planes[0] = bgra;
+			strides[0] = Width * 4;
+			ffmpeg.sws_scale(_sws, frame->data, frame->linesize, 0, frame->height, planes, strides);
+		}
+
+		// A frame without a time follows the one before it.
+		long pts = frame->best_effort_timestamp;
+		double time = pts != ffmpeg.AV_NOPTS_VALUE ? pts * _timeBase : _last + _lastDuration;
+		double duration = frame->duration > 0 ? frame->duration * _timeBase
+			: NominalFrameRate > 0 ? 1 / NominalFrameRate : _lastDuration;
+		_last = time;
+		_lastDuration = duration;
+		bool keyFrame = (frame->flags & ffmpeg.AV_FRAME_FLAG_KEY) != 0;
+
+		ID3D11Texture2D texture = _ring[_next];
+		_next = (_next + 1) % _ring.Length;
+		GraphicsDevice gpu = GraphicsDevice.Shared;
+		lock (gpu.ContextLock)
+			gpu.Context.UpdateSubresource(_bgra, texture, 0, (uint)(Width * 4));
+		ffmpeg.av_frame_unref(frame);
+		return new DecodedFrame(texture, 0, time, duration, keyFrame, Nothing.Instance);
+	}
+
+	/// <summary>The stream's duration read from its packets, for containers that don't say it;
+	/// kept per file so the scan runs once.</summary>
+	static unsafe double ScannedDuration(string path, int streamIndex)
+	{
+		FileInfo file = new(path);
+		(string, long, DateTime) key = (file.FullName, file.Length, file.LastWriteTimeUtc);
+		lock (Scanned)
+			if (Scanned.TryGetValue(key, out double known))
+				return known;
+
+		AVFormatContext* format = null;
+		Check(ffmpeg.avformat_open_input(&format, path, null, null), "open");
+		AVPacket* packet = ffmpeg.av_packet_alloc();
+		double end = 0;
+		try
+		{
+			Check(ffmpeg.avformat_find_stream_info(format, null), "stream info");
+			double timeBase = ffmpeg.av_q2d(format->streams[streamIndex]->time_base);
+			while (ffmpeg.av_read_frame(format, packet) >= 0)
+			{
+				if (packet->stream_index == streamIndex && packet->pts != ffmpeg.AV_NOPTS_VALUE)
+					end = Math.Max(end, (packet->pts + Math.Max(0, packet->duration)) * timeBase);
+				ffmpeg.av_packet_unref(packet);
+			}
+		}
+		finally
+		{
+			ffmpeg.av_packet_free(&packet);
+			ffmpeg.avformat_close_input(&format);
+		}
+		lock (Scanned)
+			Scanned[key] = end;
+		return end;
 	}
 
 	public unsafe void Dispose()

@@ -255,6 +255,14 @@ public sealed partial class VideoReader : IVideoSource
 		public void Dispose() { }
 	}
 
+	/// <summary>Moves the reader to the key frame at or before <paramref name="seconds"/>;
+	/// the frames read next start there.</summary>
+	public void Seek(double seconds)
+	{
+		// The source reader's position is in 100 ns units.
+		_reader.SetCurrentPosition((long)(Math.Max(0, seconds) * 1e7));
+	}
+
 	/// <summary>The source's picture at <paramref name="seconds"/>: the latest frame
 	/// starting at or before it, or the first frame after it when there is none.</summary>
 	public DecodedFrame? FrameAt(double seconds)

@@ -1,4 +1,4 @@
-using Clap.Core.RecordingProject.Info;
+using static Clap.Core.RecordingProject.Info;
 
 namespace Clap.Media.Recording;
 

@@ -98,7 +98,7 @@ public static class RecordingRules
 			       frameRate,
 			       webcamBitrate)
 		       + (writesFile
-			       ? BytesPerSecond(quality, AudioSource.Microphone, false, frameRate)
+			       ? BytesPerSecond(quality, AudioSource.Mic, false, frameRate)
 			       : 0);
 	}
 
@@ -129,7 +129,7 @@ public static class RecordingRules
 	{
 		var clip = audio switch
 		{
-			AudioSource.Microphone => " · mic",
+			AudioSource.Mic => " · mic",
 			AudioSource.Audio => " · audio",
 			AudioSource.Both => " · mic + audio",
 			_ => "",
@@ -146,7 +146,7 @@ public static class RecordingRules
 	public static IReadOnlyList<string> SoundTracks(AudioSource audio) => audio switch
 	{
 		AudioSource.Audio => ["system"],
-		AudioSource.Microphone => ["microphone"],
+		AudioSource.Mic => ["microphone"],
 		AudioSource.Both => ["system", "microphone"],
 		_ => [],
 	};

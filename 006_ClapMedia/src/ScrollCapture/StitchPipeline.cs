@@ -47,8 +47,8 @@ public sealed class StitchPipeline : IScrollStitch<PixelFrame>, IDisposable
         var result = Registrar.Register(_last, features, new RegistrationOptions(expected, null));
         return result.Outcome switch
         {
-            RegistrationOutcome.Registered => result.Offset,
-            RegistrationOutcome.Stuck => 0,
+            RegistrationOutcome.Matched => result.Offset,
+            RegistrationOutcome.NoMotion => 0,
             _ => null,
         };
     }
