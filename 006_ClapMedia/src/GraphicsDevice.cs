@@ -4,6 +4,7 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using Windows.Graphics.DirectX.Direct3D11;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace Clap.Media;
 

@@ -232,7 +232,7 @@ public sealed partial class FfmpegReader : IVideoSource
 	{
 		AVFrame* frame = _frame;
 		_sws = ffmpeg.sws_getCachedContext(_sws, frame->width, frame->height, (AVPixelFormat)frame->format,
-			Width, Height, AVPixelFormat.AV_PIX_FMT_BGRA, (int)SwsFlags.SWS_BILINEAR, null, null, null);
+			Width, Height, AVPixelFormat.AV_PIX_FMT_BGRA, ffmpeg.SWS_BILINEAR, null, null, null);
 		if (_sws == null)
 			throw new InvalidDataException("FFmpeg convert: no converter for this pixel format");
 		fixed (byte* bgra = _bgra)

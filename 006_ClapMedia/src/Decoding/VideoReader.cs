@@ -234,7 +234,7 @@ public sealed partial class VideoReader : IVideoSource
 			// or after a type change.
 			if (_converter is null)
 				_converter = new VideoScaler(Width, Height, 4, Format.B8G8R8A8_UNorm,
-					gamma2: true, sourceColorSpace: _colorSpace);
+					inputIsVideo: true, videoColorSpace: _colorSpace);
 			// The decoder's texture can be larger than the picture (coded sizes are padded),
 			// so only the visible part is converted.
 			ID3D11Texture2D converted = _converter.Process(texture, new RectI(0, 0,

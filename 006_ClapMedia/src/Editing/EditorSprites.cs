@@ -10,6 +10,7 @@ using Vortice.DXGI;
 using Vortice.Mathematics;
 using V2 = System.Numerics.Vector2;
 using V4 = System.Numerics.Vector4;
+using AlphaMode = Vortice.DCommon.AlphaMode;
 
 namespace Clap.Media.Editing;
 

@@ -88,7 +88,7 @@ public static class FrameBackgrounds
         {
             // A failed decode caches null for that path, so a bad file is not re-read each frame
             // until the process restarts.
-            try { return ImageCodec.Decode(f).Picture; }
+            try { return ImageCodec.Decode(f).Image; }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or COMException or InvalidDataException or ArgumentException)
             { // a user-picked file can be undecodable, or removed between the check and the read — never fatal mid-render
                 Log.Warn("editor", $"background {System.IO.Path.GetFileName(f)}: {ex.Message}");

@@ -329,7 +329,7 @@ public sealed class RecordingFrameRenderer : IDisposable
         }
         // The content area and its frame: a showcase hands its layer over, otherwise the frame's
         // fill, corner radius and shadow.
-        FrameBackgrounds? background = null;
+        BackgroundFill? background = null;
         ShadowSpec? contentShadow = null;
         FrameLayer? layer = null;
         double radius = 0;

@@ -230,6 +230,14 @@ public sealed partial class AudioTrackReader : Clap.Core.IPcmReader
         return resampled;
     }
 
+    // Moves the reader a little before the time, since a seek can land just after it; the range
+    // check in Next drops what comes before the start.
+    private void Seek(double seconds)
+    {
+        _reader.SetCurrentPosition((long)(Math.Max(0, seconds - 0.1) * 1e7));
+        _next = -1;
+    }
+
     public void Dispose() => _reader.Dispose();
 
     private static readonly System.Guid MF_MT_MAJOR_TYPE = new("48eba18e-f8c9-4687-bf11-0a74c9f96a8f");

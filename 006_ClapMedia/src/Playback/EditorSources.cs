@@ -44,7 +44,7 @@ public sealed class EditorSources : IDisposable
 		{
 			// The beneath-camera and pointer videos get 128 MiB each, against 256 MiB for the
 			// webcam and 1 GiB by default for the screen.
-			try { Beneath = new FrameStream(beneath.File, 1L << 27); }
+			try { Beneath = new FrameStream(beneath.Item1, 1L << 27); }
 			catch (Exception ex) when (ex is NotSupportedException or COMException or SharpGenException)
 			{
 				Log.Warn("editor", $"the screen beneath the camera can't be read: {ex.Message}");
@@ -79,7 +79,7 @@ public sealed class EditorSources : IDisposable
 		{
 			var built = RecordingSound.For(_soundFile, _soundNames, levels);
 			// A decoder that finds no channels counts as no sound.
-			return built.channels <= 0 ? null : built;
+			return built.Sources <= 0 ? null : built;
 		}
 		catch (Exception ex) when (ex is InvalidDataException or SharpGenException or COMException)
 		{

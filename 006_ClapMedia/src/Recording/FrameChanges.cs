@@ -7,6 +7,7 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using Buffer = Vortice.Direct3D11.ID3D11Buffer;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace Clap.Media.Recording;
 

@@ -266,6 +266,18 @@ public sealed class H264Writer : IDisposable
 		return codec.SetValue(in api, (nint)v);
 	}
 
+	/// <summary>Whether the encoder has room for another frame: with throttling off the sink
+	/// writer never blocks, so callers wait while more than the allowed number of frames it
+	/// received are not encoded yet.</summary>
+	public bool IsReadyForVideo
+	{
+		get
+		{
+			SinkWriterStatistics statistics = _writer.GetStatistics(_video);
+			return (long)(statistics.NumSamplesReceived - statistics.NumSamplesEncoded) < _maxInFlight;
+		}
+	}
+
 	/// <summary>Submit one NV12 frame on the host-clock timeline.</summary>
 	public void WriteVideo(ID3D11Texture2D nv12, long time100ns)
 	{

@@ -130,7 +130,7 @@ public static class RecordingRules
 		var clip = audio switch
 		{
 			AudioSource.Mic => " · mic",
-			AudioSource.Audio => " · audio",
+			AudioSource.System => " · audio",
 			AudioSource.Both => " · mic + audio",
 			_ => "",
 		};
@@ -145,7 +145,7 @@ public static class RecordingRules
 	/// The recording's sound tracks, by name.
 	public static IReadOnlyList<string> SoundTracks(AudioSource audio) => audio switch
 	{
-		AudioSource.Audio => ["system"],
+		AudioSource.System => ["system"],
 		AudioSource.Mic => ["microphone"],
 		AudioSource.Both => ["system", "microphone"],
 		_ => [],
