@@ -12,6 +12,11 @@ public static partial class Registrar
     const int BlockRows = 16;
 
     /// <summary>
+    /// The most blocks compared at each shift.
+    /// </summary>
+    const int MaxBlocks = 128;
+
+    /// <summary>
     /// Finds the shifts at which blocks of cell means of <paramref name="n"/> line up with
     /// <paramref name="p"/>. Unlike the vote, this compares means rather than exact hashes, so it
     /// still finds the shift when a slight change of brightness or rendering leaves no hash
@@ -33,14 +38,19 @@ public static partial class Registrar
         int[] meansN = scratch.MeansN(cells);
         bool[] usable = scratch.Usable(cells);
 
-        for (int i = 0; i < cells; i++)
+        // Column-major, one run of rows per tile, so a block reads its cells in a row. A static
+        // cell of the new frame has mean -1 and is left out of every comparison.
+        for (int y = 0; y < rows; y++)
         {
-            int t = i % tc;
-            meansP[i] = p.Mean(i, t);
-            meansN[i] = n.Mean(i, t);
-            // Static cells stayed where they were and flat ones fit anywhere; neither can place a
-            // block.
-            usable[i] = t < mt && !isStatic[i] && n.Substantial(i, t);
+            for (int t = 0; t < tc; t++)
+            {
+                int i = y * tc + t, j = t * rows + y;
+                meansP[j] = p.Mean(i, t);
+                meansN[j] = isStatic[i] ? -1 : n.Mean(i, t);
+                // Static cells stayed where they were and flat ones fit anywhere; neither can place
+                // a block.
+                usable[j] = t < mt && !isStatic[i] && n.Substantial(i, t);
+            }
         }
 
         // A block is kept when at least half of its cells are usable.
@@ -54,11 +64,20 @@ public static partial class Registrar
                 int good = 0;
                 for (int k = 0; k < BlockRows; k++)
                 {
-                    if (usable[(y0 + k) * tc + t]) good++;
+                    if (usable[t * rows + y0 + k]) good++;
                 }
 
                 if (good * 2 >= BlockRows) blocks.Add((y0, t));
             }
+        }
+
+        // Every shift is tried, so the blocks are thinned to at most MaxBlocks, taken evenly
+        // over the frame; the share that matches needs no more.
+        if (blocks.Count > MaxBlocks)
+        {
+            int kept = 0;
+            for (int b = 0; b < MaxBlocks; b++) blocks[kept++] = blocks[(int)((long)b * blocks.Count / MaxBlocks)];
+            blocks.RemoveRange(kept, blocks.Count - kept);
         }
 
         if (blocks.Count == 0)
@@ -92,11 +111,10 @@ public static partial class Registrar
                     compared++;
                     int sum = 0;
 
+                    int j = t * rows + y0;
                     for (int k = 0; k < BlockRows && sum < Tolerance; k++)
                     {
-                        int i = (y0 + k) * tc + t;
-                        if (isStatic[i]) continue;
-                        sum += Math.Abs(meansN[i] - meansP[i + d * tc]);
+                        if (meansN[j + k] >= 0) sum += Math.Abs(meansN[j + k] - meansP[j + k + d]);
                     }
 
                     // Tolerance is the block's summed difference: 48 over 16 rows is a mean
