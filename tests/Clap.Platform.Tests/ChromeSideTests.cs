@@ -1,0 +1,92 @@
+using Clap.Core;
+using Clap.Platform.Chrome;
+
+namespace Clap.Platform.Tests;
+
+public class ChromeSideTests
+{
+    [Theory]
+    [InlineData("plain", "plain")]
+    [InlineData("", "\"\"")]
+    [InlineData("two words", "\"two words\"")]
+    [InlineData(@"C:\Program Files\", "\"C:\\Program Files\\\\\"")]
+    [InlineData("say \"hi\"", "\"say \\\"hi\\\"\"")]
+    [InlineData(@"a\\""b", "\"a\\\\\\\\\\\"b\"")]
+    public void QuoteSurvivesCommandLineSplitting(string arg, string quoted) =>
+        Assert.Equal(quoted, ProcessFacts.Quote(arg));
+
+    [Fact]
+    public void KeyPresserLetsForeignModifiersUpThenNestsTheShortcut()
+    {
+        var shortcut = KeyShortcut.Parse("Ctrl+Shift+0")!;
+        // Alt is held and isn't part of the shortcut; Ctrl is held and is.
+        var held = new HashSet<int> { 0x12, 0x11 };
+
+        var sequence = KeyPresser.Sequence(shortcut, held.Contains);
+
+        Assert.Equal(
+            [(0x12, false), (0x11, true), (0x10, true), ('0', true), ('0', false), (0x10, false), (0x11, false)],
+            sequence);
+    }
+
+    [Fact]
+    public void KeyPresserCountsTheRightWinKeyAsTheShortcutsWin()
+    {
+        var shortcut = KeyShortcut.Parse("Command+Shift+K")!;
+        var sequence = KeyPresser.Sequence(shortcut, vk => vk == 0x5C);
+        Assert.DoesNotContain((0x5C, false), sequence);
+    }
+
+    [Fact]
+    public void FirstTokenReadsAQuotedOrBarePath()
+    {
+        Assert.Equal(@"C:\Apps\Clap\Clap.exe", ClapApp.FirstToken("\"C:\\Apps\\Clap\\Clap.exe\" \"%1\""));
+        Assert.Equal(@"C:\Clap.exe", ClapApp.FirstToken(@"C:\Clap.exe %1"));
+        Assert.Null(ClapApp.FirstToken("\"unclosed"));
+        Assert.Null(ClapApp.FirstToken("   "));
+    }
+
+    [Fact]
+    public void MonitorBoundsAreMappedToDips()
+    {
+        var m = new MonitorInfo(1, @"\\.\DISPLAY2", new CGRect(3000, 300, 1500, 900), new CGRect(3000, 300, 1500, 850), 1.5, 144, 60, false);
+        Assert.Equal(new CGRect(2000, 200, 1000, 600), DisplayProfile.DipBounds(m));
+    }
+
+    private sealed class Registry : INativeHostRegistry
+    {
+        public readonly Dictionary<(string, string), string> Values = new();
+        public string? Get(string key, string name) => Values.GetValueOrDefault((key, name));
+        public void Set(string key, string name, string manifestPath) => Values[(key, name)] = manifestPath;
+        public void Remove(string key, string name) => Values.Remove((key, name));
+    }
+
+    [Fact]
+    public void HostInstallCopiesOnlyChangedBytesAndUninstallUndoesIt()
+    {
+        using var app = new TempFolder();
+        using var data = new TempFolder();
+        File.WriteAllBytes(app.File(HostInstaller.HostFileName), [1, 2, 3]);
+        var registry = new Registry();
+
+        var first = HostInstaller.Install(app.Path, data.Path, registry);
+        var again = HostInstaller.Install(app.Path, data.Path, registry);
+
+        Assert.True(first.Copied);
+        Assert.False(again.Copied);
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(first.HostPath));
+        Assert.NotEmpty(registry.Values);
+
+        HostInstaller.Uninstall(data.Path, registry, TimeSpan.Zero);
+        Assert.Empty(registry.Values);
+        Assert.False(Directory.Exists(Path.GetDirectoryName(first.HostPath)));
+    }
+
+    [Fact]
+    public void HostInstallWithoutAHostInTheAppFolderFails()
+    {
+        using var app = new TempFolder();
+        using var data = new TempFolder();
+        Assert.Throws<FileNotFoundException>(() => HostInstaller.Install(app.Path, data.Path, new Registry()));
+    }
+}
