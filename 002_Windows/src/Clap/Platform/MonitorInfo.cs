@@ -14,5 +14,5 @@ public sealed record MonitorInfo(
     CGRect WorkArea,
     double Scale,
     int Dpi,
-    int Hz,
+    int RefreshHz,
     bool IsPrimary);
