@@ -89,4 +89,40 @@ public class ChromeSideTests
         using var data = new TempFolder();
         Assert.Throws<FileNotFoundException>(() => HostInstaller.Install(app.Path, data.Path, new Registry()));
     }
+
+    private static readonly Dictionary<string, string> NoneLearned = new();
+
+    [Fact]
+    public void ChromeStartPressesTheDefaultShortcutForAScrollingVideo()
+    {
+        var step = ChromeStart.Decide(CaptureKind.ScrollingVideo, NoneLearned, running: false, chromeInFront: true, []);
+        var press = Assert.IsType<ChromeStart.Step.Press>(step);
+        Assert.Equal(ChromeStart.DefaultVideoShortcut, press.Shortcut);
+        Assert.Equal(new KeyShortcut('0', KeyModifiers.Alt | KeyModifiers.Shift), press.Key);
+        Assert.False(press.StepAside);
+    }
+
+    [Fact]
+    public void ChromeStartDecisionsOtherThanPressing()
+    {
+        Assert.IsType<ChromeStart.Step.CancelRunning>(
+            ChromeStart.Decide(CaptureKind.ScrollingArea, NoneLearned, running: true, chromeInFront: false, []));
+        var away = Assert.IsType<ChromeStart.Step.Tell>(
+            ChromeStart.Decide(CaptureKind.ScrollingArea, NoneLearned, running: false, chromeInFront: false, []));
+        Assert.Equal("Scrolling captures happen in Google Chrome", away.Notice.Title);
+        var cleared = Assert.IsType<ChromeStart.Step.Tell>(ChromeStart.Decide(CaptureKind.ScrollingArea,
+            new Dictionary<string, string> { ["capture-page"] = "" }, false, true, []));
+        Assert.Contains("no shortcut", cleared.Notice.Title);
+        var unpressable = Assert.IsType<ChromeStart.Step.Tell>(ChromeStart.Decide(CaptureKind.ScrollingArea,
+            new Dictionary<string, string> { ["capture-page"] = "F5" }, false, true, []));
+        Assert.Equal("Start it in Chrome: press F5", unpressable.Notice.Title);
+    }
+
+    [Fact]
+    public void ChromeStartStepsAsideWhenClapOwnsTheSameKeys()
+    {
+        var step = ChromeStart.Decide(CaptureKind.ScrollingArea, NoneLearned, false, true,
+            [new KeyCombo('0', KeyModifiers.Control | KeyModifiers.Shift)]);
+        Assert.True(Assert.IsType<ChromeStart.Step.Press>(step).StepAside);
+    }
 }

@@ -25,7 +25,7 @@ public static class ChromeStart
     /// </summary>
     public static (string shortcut, string button, string thing) For(CaptureKind kind,
         IReadOnlyDictionary<string, string> learned) =>
-        kind == CaptureKind.Video
+        kind == CaptureKind.ScrollingVideo
             ? (learned.GetValueOrDefault("record-video") ?? DefaultVideoShortcut, "Video", "Scroll videos")
             : (learned.GetValueOrDefault("capture-page") ?? DefaultPageShortcut, "Screenshot", "Scrolling captures");
 
