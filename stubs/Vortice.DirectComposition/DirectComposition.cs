@@ -1,5 +1,5 @@
 // Plain stand-in for the NuGet package Vortice.DirectComposition (namespace Vortice.DirectComposition), which no
-// registry here serves. Only what Clap calls; methods do nothing and create methods return new empty objects.
+// registry here serves: Windows' compositor. Only what Clap calls; methods do nothing and create methods return new empty objects.
 using SharpGen.Runtime;
 
 namespace Vortice.DirectComposition;
@@ -17,4 +17,4 @@ public partial class IDCompositionDevice : ComObject
     public Result Commit() => Result.Ok;
 }
 public partial class IDCompositionTarget : ComObject { public Result SetRoot(IDCompositionVisual visual) => Result.Ok; }
-public partial class IDCompositionVisual : ComObject { }
+public partial class IDCompositionVisual : ComObject { public Result SetContent(IUnknown? content) => Result.Ok; }
