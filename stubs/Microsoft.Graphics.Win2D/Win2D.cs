@@ -185,6 +185,7 @@ namespace Microsoft.Graphics.Canvas.Geometry
     {
         public CanvasCapStyle StartCap { get; set; }
         public CanvasCapStyle EndCap { get; set; }
+        public CanvasCapStyle DashCap { get; set; }
         public CanvasLineJoin LineJoin { get; set; }
         public float[] CustomDashStyle { get; set; } = [];
         public void Dispose() { }

@@ -107,6 +107,7 @@ public partial class ID2D1Bitmap : ID2D1Image
     public Result CopyFromBitmap(ID2D1Bitmap bitmap) => Result.Ok;
     public Result CopyFromBitmap(System.Drawing.Point destinationPoint, ID2D1Bitmap bitmap, System.Drawing.Rectangle sourceRectangle) => Result.Ok;
     public Result CopyFromMemory(System.Drawing.Rectangle destinationRectangle, IntPtr sourceData, uint pitch) => Result.Ok;
+    public Result CopyFromMemory(System.Drawing.Rectangle destinationRectangle, byte[] sourceData, uint pitch) => Result.Ok;
 }
 public partial class ID2D1Bitmap1 : ID2D1Bitmap
 {

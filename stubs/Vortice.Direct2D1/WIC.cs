@@ -77,6 +77,7 @@ public partial class IWICBitmapSource : ComObject
     public Guid PixelFormat => Guid.Empty;
     public void GetResolution(out double dpiX, out double dpiY) { dpiX = 96; dpiY = 96; }
     public void CopyPixels(uint stride, byte[] output) { }
+    public void CopyPixels(RectI rectangle, uint stride, uint bufferSize, IntPtr buffer) { }
 }
 public partial class IWICBitmap : IWICBitmapSource { }
 public partial class IWICBitmapFrameDecode : IWICBitmapSource

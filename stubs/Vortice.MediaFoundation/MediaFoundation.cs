@@ -10,6 +10,8 @@ public enum SourceReaderIndex { FirstVideoStream = unchecked((int)0xFFFFFFFC), F
 [Flags] public enum SourceReaderControlFlag { None = 0, Drain = 1 }
 [Flags] public enum SourceReaderFlag { None = 0, Error = 1, EndOfStream = 2, NewStream = 4, NativeMediaTypeChanged = 16, CurrentMediaTypeChanged = 32, AllEffectsRemoved = 512, StreamTick = 256 }
 
+public struct SinkWriterStatistics { public ulong NumSamplesReceived, NumSamplesEncoded; }
+
 public static class MediaFactory
 {
     public static Result MFStartup(bool useLightVersion = false) => Result.Ok;
@@ -67,6 +69,7 @@ public partial class IMFSourceReader : ComObject
     public IMFMediaType GetCurrentMediaType(int streamIndex) => new();
     public IMFMediaType GetCurrentMediaType(SourceReaderIndex streamIndex) => new();
     public void SetCurrentMediaType(int streamIndex, IMFMediaType mediaType) { }
+    public void SetCurrentPosition(long position) { }
     public void SetCurrentMediaType(SourceReaderIndex streamIndex, IMFMediaType mediaType) { }
     public Variant GetPresentationAttribute(int streamIndex, Guid key) => default;
     public Variant GetPresentationAttribute(SourceReaderIndex streamIndex, Guid key) => default;
@@ -83,6 +86,7 @@ public partial class IMFSinkWriter : ComObject
     public void SetInputMediaType(int streamIndex, IMFMediaType inputMediaType, IMFAttributes? encodingParameters) { }
     public void BeginWriting() { }
     public void WriteSample(int streamIndex, IMFSample sample) { }
+    public SinkWriterStatistics GetStatistics(int streamIndex) => default;
     public IntPtr GetServiceForStream(int streamIndex, Guid guidService, Guid riid) => IntPtr.Zero;
 #pragma warning disable CS0465 // the real API names it Finalize
     public void Finalize() { }
