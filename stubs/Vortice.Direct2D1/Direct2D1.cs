@@ -101,9 +101,9 @@ public partial class ID2D1Device : ID2D1Resource { public ID2D1DeviceContext Cre
 public partial class ID2D1Image : ID2D1Resource { }
 public partial class ID2D1Bitmap : ID2D1Image
 {
-    public Size Size => default;
-    public SizeI PixelSize => default;
-    public Size Dpi => new(96, 96);
+    public Size Size { get; init; }
+    public SizeI PixelSize { get; init; }
+    public Size Dpi { get; init; } = new(96, 96);
     public Result CopyFromBitmap(ID2D1Bitmap bitmap) => Result.Ok;
     public Result CopyFromBitmap(System.Drawing.Point destinationPoint, ID2D1Bitmap bitmap, System.Drawing.Rectangle sourceRectangle) => Result.Ok;
     public Result CopyFromMemory(System.Drawing.Rectangle destinationRectangle, IntPtr sourceData, uint pitch) => Result.Ok;
@@ -213,7 +213,11 @@ public partial class ID2D1DeviceContext : ID2D1RenderTarget
 {
     public ID2D1Image? Target { get; set; }
     public UnitMode UnitMode { get; set; }
-    public ID2D1Bitmap1 CreateBitmap(SizeI size, IntPtr sourceData, uint pitch, BitmapProperties1 bitmapProperties) => new();
+    public ID2D1Bitmap1 CreateBitmap(SizeI size, IntPtr sourceData, uint pitch, BitmapProperties1 bitmapProperties)
+    {
+        float dpiX = bitmapProperties.DpiX > 0 ? bitmapProperties.DpiX : 96, dpiY = bitmapProperties.DpiY > 0 ? bitmapProperties.DpiY : 96;
+        return new() { PixelSize = size, Size = new(size.Width * 96 / dpiX, size.Height * 96 / dpiY), Dpi = new(dpiX, dpiY) };
+    }
     public ID2D1Bitmap1 CreateBitmapFromDxgiSurface(IDXGISurface surface, BitmapProperties1? bitmapProperties) => new();
     public ID2D1BitmapBrush1 CreateBitmapBrush(ID2D1Bitmap bitmap, BitmapBrushProperties1? bitmapBrushProperties = null, BrushProperties? brushProperties = null) => new();
     public ID2D1CommandList CreateCommandList() => new();
