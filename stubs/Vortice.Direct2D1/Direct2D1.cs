@@ -34,6 +34,7 @@ public enum TextAntialiasMode { Default, ClearType, Grayscale, Aliased }
 [Flags] public enum LayerOptions1 { None = 0, InitializeFromBackground = 1, IgnoreAlpha = 2 }
 public enum CompositeMode { SourceOver, DestinationOver, SourceIn, DestinationIn, SourceOut, DestinationOut, SourceAtop, DestinationAtop, Xor, Plus, SourceCopy, BoundedSourceCopy, MaskInvert }
 public enum UnitMode { Dips, Pixels }
+public enum StrokeTransformType { Normal, Fixed, Hairline }
 public enum ShadowOptimization { Speed, Balanced, Quality }
 public enum GaussianBlurOptimization { Speed, Balanced, Quality }
 public enum BorderMode { Soft, Hard }
@@ -49,6 +50,7 @@ public struct BitmapProperties1
 }
 public struct BitmapBrushProperties1 { public ExtendMode ExtendModeX, ExtendModeY; public InterpolationMode InterpolationMode; }
 public struct StrokeStyleProperties { public CapStyle StartCap, EndCap, DashCap; public LineJoin LineJoin; public float MiterLimit; public DashStyle DashStyle; public float DashOffset; }
+public struct StrokeStyleProperties1 { public CapStyle StartCap, EndCap, DashCap; public LineJoin LineJoin; public float MiterLimit; public DashStyle DashStyle; public float DashOffset; public StrokeTransformType TransformType; }
 public struct GradientStop { public float Position; public Color4 Color; public GradientStop(float position, Color4 color) { Position = position; Color = color; } }
 public struct LinearGradientBrushProperties { public Vector2 StartPoint, EndPoint; public LinearGradientBrushProperties(Vector2 startPoint, Vector2 endPoint) { StartPoint = startPoint; EndPoint = endPoint; } }
 public struct RadialGradientBrushProperties { public Vector2 Center, GradientOriginOffset; public float RadiusX, RadiusY; }
@@ -95,6 +97,7 @@ public partial class ID2D1Factory1 : ID2D1Factory
 {
     public ID2D1Device CreateDevice(IDXGIDevice dxgiDevice) => new();
     public ID2D1PathGeometry1 CreatePathGeometry() => new();
+    public ID2D1StrokeStyle1 CreateStrokeStyle(StrokeStyleProperties1 strokeStyleProperties, float[]? dashes = null) => new();
 }
 public partial class ID2D1Multithread : ComObject { public void Enter() { } public void Leave() { } }
 public partial class ID2D1Device : ID2D1Resource { public ID2D1DeviceContext CreateDeviceContext(DeviceContextOptions options = DeviceContextOptions.None) => new(); }
@@ -124,6 +127,7 @@ public partial class ID2D1BitmapBrush : ID2D1Brush { }
 public partial class ID2D1BitmapBrush1 : ID2D1BitmapBrush { }
 public partial class ID2D1GradientStopCollection : ID2D1Resource { }
 public partial class ID2D1StrokeStyle : ID2D1Resource { }
+public partial class ID2D1StrokeStyle1 : ID2D1StrokeStyle { }
 public partial class ID2D1Layer : ID2D1Resource { }
 public partial class ID2D1GeometryRealization : ID2D1Resource { }
 public partial class ID2D1Geometry : ID2D1Resource
