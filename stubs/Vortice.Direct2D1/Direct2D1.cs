@@ -1,6 +1,7 @@
 // Plain stand-in for the NuGet package Vortice.Direct2D1 (namespace Vortice.Direct2D1), which no registry here serves.
 // It holds only the types and members that Clap calls; methods do nothing and create methods return new empty objects.
 using System.Numerics;
+using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 using Vortice.DCommon;
 using Vortice.DirectWrite;
@@ -114,8 +115,15 @@ public partial class ID2D1Bitmap : ID2D1Image
 }
 public partial class ID2D1Bitmap1 : ID2D1Bitmap
 {
-    public MappedRect Map(MapOptions options) => default;
-    public void Unmap() { }
+    byte[]? _mapped;
+    // Mapping hands out a zeroed buffer of the bitmap's pixel size (at least one byte), kept until Unmap.
+    public MappedRect Map(MapOptions options)
+    {
+        uint pitch = (uint)Math.Max(PixelSize.Width, 0) * 4;
+        _mapped = GC.AllocateArray<byte>(Math.Max((int)pitch * Math.Max(PixelSize.Height, 0), 1), pinned: true);
+        return new() { Pitch = pitch, Bits = Marshal.UnsafeAddrOfPinnedArrayElement(_mapped, 0) };
+    }
+    public void Unmap() => _mapped = null;
 }
 public partial class ID2D1ColorContext : ID2D1Resource { }
 public partial class ID2D1CommandList : ID2D1Image { public void Close() { } }

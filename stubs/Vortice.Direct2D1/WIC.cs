@@ -1,5 +1,5 @@
-// Plain stand-in for the NuGet package Vortice.WIC (namespace Vortice.WIC: Windows Imaging Component), which no
-// registry here serves. Only what Clap calls; nothing is decoded or encoded, sizes are empty and create methods
+// Plain stand-in for the Windows Imaging Component part of the NuGet package Vortice.Direct2D1 (namespace Vortice.WIC),
+// which no registry here serves. Only what Clap calls; nothing is decoded or encoded, sizes are empty and create methods
 // return new empty objects. The format GUIDs are the Windows SDK's identifiers.
 using SharpGen.Runtime;
 using SharpGen.Runtime.Win32;

@@ -1,6 +1,7 @@
 // Plain stand-in for the NuGet package Vortice.MediaFoundation (namespace Vortice.MediaFoundation: Windows' media
 // codecs), which no registry here serves. Only what Clap calls; nothing is decoded or encoded, reads return no
 // sample and create methods return new empty objects.
+using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 using SharpGen.Runtime.Win32;
 
@@ -18,7 +19,7 @@ public static class MediaFactory
     public static IMFMediaType MFCreateMediaType() => new();
     public static IMFSample MFCreateSample() => new();
     public static IMFAttributes MFCreateAttributes(int initialSize) => new();
-    public static IMFMediaBuffer MFCreateMemoryBuffer(int maxLength) => new();
+    public static IMFMediaBuffer MFCreateMemoryBuffer(int maxLength) => new() { MaxLength = maxLength };
     public static IMFDXGIDeviceManager MFCreateDXGIDeviceManager() => new();
     public static IMFMediaBuffer MFCreateDXGISurfaceBuffer(Guid riid, IUnknown surface, uint subresourceIndex, bool bottomUpWhenLinear) => new();
     public static IMFSourceReader MFCreateSourceReaderFromURL(string url, IMFAttributes? attributes) => new();
@@ -49,8 +50,15 @@ public partial class IMFMediaBuffer : ComObject
 {
     public override T QueryInterface<T>() => (T)Activator.CreateInstance(typeof(T))!;
     public override T? QueryInterfaceOrNull<T>() where T : class => QueryInterface<T>();
+    byte[]? _data;
+    public int MaxLength { get; init; }
     public int CurrentLength { get; set; }
-    public void Lock(out IntPtr buffer, out int maxLength, out int currentLength) { buffer = IntPtr.Zero; maxLength = currentLength = 0; }
+    // Locking hands out a zeroed buffer of MaxLength bytes (at least one), kept as long as the buffer.
+    public void Lock(out IntPtr buffer, out int maxLength, out int currentLength)
+    {
+        _data ??= GC.AllocateArray<byte>(Math.Max(MaxLength, 1), pinned: true);
+        buffer = Marshal.UnsafeAddrOfPinnedArrayElement(_data, 0); maxLength = MaxLength; currentLength = CurrentLength;
+    }
     public void Unlock() { }
 }
 public partial class IMF2DBuffer : ComObject { public int ContiguousLength => 0; }
