@@ -6,7 +6,7 @@ namespace Vortice.DirectComposition;
 
 public static class DComp
 {
-    public static T DCompositionCreateDevice<T>(ComObject? renderingDevice) where T : IDCompositionDevice
+    public static T DCompositionCreateDevice<T>(Vortice.DXGI.IDXGIDevice dxgiDevice) where T : IDCompositionDevice
         => (T)Activator.CreateInstance(typeof(T))!;
 }
 
