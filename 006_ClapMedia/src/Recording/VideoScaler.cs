@@ -86,7 +86,7 @@ public sealed class VideoScaler : IDisposable
         };
         // The 60/1 frame rates only describe content to the driver; frames are still processed one
         // per call.
-        _videoDevice.CreateVideoProcessorEnumerator(in desc, out _enumerator).CheckError();
+        _videoDevice.CreateVideoProcessorEnumerator(desc, out _enumerator).CheckError();
         _videoDevice.CreateVideoProcessor(_enumerator, 0, out _processor).CheckError();
         for (int i = 0; i < _ring.Length; i++)
         {

@@ -92,6 +92,70 @@ public sealed partial class FrameSource : IScrollFrames<PixelFrame>, IDisposable
         }
     }
 
+    /// <summary>
+    /// Copies the source rectangle of a captured frame into the readback texture and keeps its
+    /// bytes as the latest frame; a frame whose small thumbnail differs from the last counts as
+    /// a change.
+    /// </summary>
+    private void OnFrame(CapturedFrame frame)
+    {
+        var gfx = GraphicsDevice.Shared;
+        // The rectangle is clipped to what the frame holds: the window may have shrunk.
+        int left = Math.Clamp(_source.Left, 0, frame.ContentSize.Width), top = Math.Clamp(_source.Top, 0, frame.ContentSize.Height);
+        int w = Math.Clamp(_source.Right, left, frame.ContentSize.Width) - left;
+        int h = Math.Clamp(_source.Bottom, top, frame.ContentSize.Height) - top;
+        if (w <= 0 || h <= 0) return;
+        lock (_lock)
+        {
+            if (_staging is null || _stagingW != w || _stagingH != h)
+            {
+                _staging?.Dispose();
+                _staging = gfx.Device.CreateTexture2D(new Texture2DDescription
+                {
+                    Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
+                    Format = Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0),
+                    Usage = ResourceUsage.Staging, CPUAccessFlags = CpuAccessFlags.Read,
+                });
+                (_stagingW, _stagingH) = (w, h);
+            }
+            byte[] back = _back is { } b && b.Length >= w * h * 4 ? b : new byte[w * h * 4];
+            using (gfx.ContextLock.EnterScope())
+            {
+                gfx.Context.CopySubresourceRegion(_staging, 0, 0, 0, 0, frame.Texture, 0, new Box(left, top, 0, left + w, top + h, 1));
+                var mapped = gfx.Context.Map(_staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
+                try
+                {
+                    for (int y = 0; y < h; y++)
+                        System.Runtime.InteropServices.Marshal.Copy(mapped.DataPointer + y * (nint)mapped.RowPitch, back, y * w * 4, w * 4);
+                }
+                finally { gfx.Context.Unmap(_staging, 0); }
+            }
+            byte[] thumb = Thumbnail(back, w, h);
+            _frames++;
+            if (_thumb is null || _w != w || _h != h || !_thumb.AsSpan().SequenceEqual(thumb))
+            {
+                _changes++;
+                _lastChange = Now;
+            }
+            _thumb = thumb;
+            // The buffers swap: the one handed out last becomes the next to fill.
+            _back = _latest;
+            _latest = back;
+            (_w, _h) = (w, h);
+        }
+    }
+
+    /// <summary>Every 8th pixel of every 8th row: enough to tell a scrolled or repainted frame
+    /// from a repeat.</summary>
+    private static byte[] Thumbnail(byte[] bgra, int w, int h)
+    {
+        var thumb = new List<byte>((w / 8 + 1) * (h / 8 + 1) * 4);
+        for (int y = 0; y < h; y += 8)
+            for (int x = 0; x < w; x += 8)
+                thumb.AddRange(bgra.AsSpan((y * w + x) * 4, 4));
+        return thumb.ToArray();
+    }
+
     private async Task<bool> WaitForFrameAsync(double timeout)
     {
         double end = Now + timeout;

@@ -98,6 +98,39 @@ public sealed partial class ScrollVideoRecording : IDisposable
     public int Unchanged => _changes?.Unchanged ?? 0;
 
     /// <summary>
+    /// Scales the source rectangle of each changed frame to the video's size and hands it to
+    /// the encoder at its time since the first frame; a frame the encoder has no room for is
+    /// dropped.
+    /// </summary>
+    private void OnFrame(CapturedFrame frame)
+    {
+        long now = Now;
+        lock (_lock)
+        {
+            if (_stopped || _writer is null || _scaler is null || _changes is null) return;
+            int left = Math.Clamp(_source.Left, 0, frame.ContentSize.Width), top = Math.Clamp(_source.Top, 0, frame.ContentSize.Height);
+            var crop = new RectI(left, top,
+                Math.Clamp(_source.Right, left, frame.ContentSize.Width) - left,
+                Math.Clamp(_source.Bottom, top, frame.ContentSize.Height) - top);
+            if (crop.Width <= 0 || crop.Height <= 0) return;
+            // The first frame is always written; after it only frames that changed.
+            if (_firstTime is not null && !_changes.HasChanged(frame.Texture, crop, frame.DirtyRegions)) return;
+            if (!_writer.IsReadyForVideo)
+            {
+                FramesDropped++;
+                _changes.Missed();
+                return;
+            }
+            _firstTime ??= now;
+            var nv12 = _scaler.Process(frame.Texture, crop, 0);
+            _writer.WriteVideo(nv12, now - _firstTime.Value);
+            _changes.Written(frame.Texture);
+            _lastFrame = nv12;
+            _lastTime = now;
+        }
+    }
+
+    /// <summary>
     /// Ends the recording and gives the file its final place: the last frame is held to the end
     /// time, the container gets its faststart layout and the link to the project that produced it,
     /// and only then is it placed under the recording's name. A step that throws (disk full,
