@@ -135,7 +135,7 @@ public static class Draw
 
     // An image as a D2D bitmap. Premultiplied alpha is what the compositor composites and what
     // anti-aliasing and blurs need, so the source's straight rows are multiplied out here.
-    public static unsafe ID2D1Bitmap1 Bitmap(ID2D1DeviceContext dc, BgraImage image)
+    public static unsafe ID2D1Bitmap1 Bitmap(ID2D1DeviceContext dc, BgraImage image, float dpi = 96)
     {
         // Rows are packed with no padding, so the stride passed to CreateBitmap is exactly width *
         // 4.
@@ -158,7 +158,7 @@ public static class Draw
             }
         }
         // At 96 DPI one bitmap pixel is one device-independent pixel.
-        var props = new BitmapProperties1(new Vortice.DCommon.PixelFormat(Vortice.DXGI.Format.B8G8R8A8_UNorm, Vortice.DCommon.AlphaMode.Premultiplied), 96, 96, BitmapOptions.None);
+        var props = new BitmapProperties1(new Vortice.DCommon.PixelFormat(Vortice.DXGI.Format.B8G8R8A8_UNorm, Vortice.DCommon.AlphaMode.Premultiplied), dpi, dpi, BitmapOptions.None);
         fixed (byte* p = pixels)
             return dc.CreateBitmap(new SizeI(image.Width, image.Height), (nint)p, (uint)(image.Width * 4), props);
     }

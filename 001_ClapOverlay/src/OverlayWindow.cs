@@ -14,6 +14,7 @@ using Clap.Media.Editing;
 using DW = Vortice.DirectWrite;
 using DXGI = Vortice.DXGI;
 using D2D = Vortice.Direct2D1;
+using WM = Windows.Win32.PInvoke;
 
 namespace Clap.Overlay;
 

@@ -71,11 +71,11 @@ public sealed class Card : AnimatedOverlay
             return;
         }
 
-        var labelFormat = Draw.Format(12f, FontWeight.Medium);
+        var labelFormat = Overlay.Draw.Format(12f, FontWeight.Medium);
         // The pill is sized to the widest of its possible labels so swapping "Copy" for "Copied"
         // never changes its width.
         var labelWidth = Enumerable.Max(["Edit", "Copy", "Copied"],
-            t => Draw.Measure(t, labelFormat).Width);
+            t => Overlay.Draw.Measure(t, labelFormat).Width);
         _pillWidth = CardLayout.PillWidth(labelWidth);
 
         // Edit comes first when present, so the pill order follows this array.
@@ -568,6 +568,65 @@ public sealed class Card : AnimatedOverlay
 
     // MARK: Drawing
 
+    /// <summary>
+    /// The card at this frame's time, faded with its window: the thumbnail inside the rounded
+    /// corners, zooming and blurring on hover; the dim; the tag; the saving ring or, as the
+    /// pointer comes over, the corner buttons and the pills; then the hairline edge.
+    /// </summary>
+    protected override void Draw(ID2D1DeviceContext dc)
+    {
+        var now = Now;
+        var alpha = (float)Math.Clamp(Alpha.Value(now), 0, 1);
+        if (alpha <= 0.001) return;
+        var rect = new CGRect(0, 0, CardLayout.Size.Width, CardLayout.Size.Height);
+        using var body = OverlayGraphics.Factory.CreateRoundedRectangleGeometry(
+            new RoundedRectangle(Overlay.Draw.RF(rect), (float)CardLayout.Radius, (float)CardLayout.Radius));
+        using var layer = dc.CreateLayer((Vortice.Mathematics.Size?)null);
+        // One layer clips to the corners and carries the fade, so nothing shows through anything else.
+        dc.PushLayer(new LayerParameters1
+        {
+            ContentBounds = Overlay.Draw.R(rect),
+            GeometricMask = body,
+            MaskAntialiasMode = AntialiasMode.PerPrimitive,
+            MaskTransform = Matrix3x2.Identity,
+            Opacity = alpha,
+        }, layer);
+        try
+        {
+            // A dim base shows while there is no picture, or where the picture leaves the card uncovered.
+            Overlay.Draw.Fill(dc, rect, 0, Overlay.Draw.Black(0.2f));
+            DrawThumbnail(dc, _zoom.Value(now), _blur.Value(now));
+            var dim = _dim.Value(now);
+            if (dim > 0.001) Overlay.Draw.Fill(dc, rect, 0, Overlay.Draw.Black((float)(0.6 * dim)));
+            if (Item.Badge is { Length: > 0 } badge) DrawTag(dc, badge, CardLayout.BadgeMaxWidth, CardLayout.BadgeFrame);
+            if (Item.Saving) DrawSaving(dc, now);
+            else
+            {
+                var shown = (float)Math.Clamp(_controls.Value(now), 0, 1);
+                if (shown > 0.002)
+                {
+                    foreach (var e in Corners) DrawCircleButton(dc, e, shown, now);
+                    foreach (var (e, frame) in _pills) DrawPill(dc, e, frame, shown, now);
+                }
+            }
+        }
+        finally { dc.PopLayer(); }
+        // The hairline stays outside the clip, which would cut it.
+        Overlay.Draw.Stroke(dc, rect.InsetBy(0.25, 0.25), CardLayout.Radius - 0.25, Overlay.Draw.White(0.25f * alpha), 0.5f);
+    }
+
+    /// <summary>The saving ring in the middle: a faint track, filled to the progress or, without
+    /// one, a quarter arc turning once per SpinPeriod.</summary>
+    private void DrawSaving(ID2D1DeviceContext dc, double now)
+    {
+        var centre = new CGPoint(CardLayout.Size.Width / 2, CardLayout.Size.Height / 2);
+        var radius = CardLayout.SavingRingSide / 2 - 1.5;
+        Overlay.Draw.Stroke(dc, new CGRect(centre.X - radius, centre.Y - radius, 2 * radius, 2 * radius), radius, Overlay.Draw.White(0.25f), 3);
+        if (_savingProgress is { } p) { Arc(dc, centre, radius, -90, 360 * p, 3, Overlay.Draw.White()); return; }
+        var turns = Motion.Reduced ? 0 : (now - _spinStart) / CardLayout.SpinPeriod;
+        Arc(dc, centre, radius, -90 + 360 * (turns - Math.Floor(turns)), 90, 3, Overlay.Draw.White());
+    }
+
     private void DrawThumbnail(ID2D1DeviceContext dc, double zoom, double blur)
     {
         if (_thumbImage is not { } source) return;
@@ -626,14 +685,14 @@ public sealed class Card : AnimatedOverlay
 
     private static void DrawTag(ID2D1DeviceContext dc, string text, double maxWidth, Func<CGSize, CGRect> place)
     {
-        var format = Draw.Format(10.5f, FontWeight.SemiBold);
+        var format = Overlay.Draw.Format(10.5f, FontWeight.SemiBold);
         var size = CardLayout.TagSize(CardGraphics.LabelSize(text, format), maxWidth);
         var frame = place(size);
-        Draw.Fill(dc, frame, frame.Height / 2, Draw.Black(0.55f));
+        Overlay.Draw.Fill(dc, frame, frame.Height / 2, Overlay.Draw.Black(0.55f));
         // The 16 points match the 8-point inset on each side; the width never falls below 1 for a
         // very narrow tag.
         using var layout = CardGraphics.Line(text, format, Math.Max(1, frame.Width - 16 + 0.5));
-        CardGraphics.DrawLayout(dc, layout, new CGPoint(frame.X + 8, frame.Y + 2), Draw.White());
+        CardGraphics.DrawLayout(dc, layout, new CGPoint(frame.X + 8, frame.Y + 2), Overlay.Draw.White());
     }
 
     private static void Scaled(ID2D1DeviceContext dc, CGRect frame, double scale, Action draw)
@@ -653,9 +712,9 @@ public sealed class Card : AnimatedOverlay
         Scaled(dc, frame, _scales[e].Value(now), () =>
         {
             var washAlpha = hovering ? 0.2f : 0.1f;
-            Draw.Circle(dc, frame.Center, frame.Width / 2, new Color4(washAlpha, washAlpha, washAlpha, alpha));
+            Overlay.Draw.Circle(dc, frame.Center, frame.Width / 2, new Color4(washAlpha, washAlpha, washAlpha, alpha));
             // A hairline edge.
-            Draw.Stroke(dc, frame.InsetBy(0.25, 0.25), frame.Width / 2 - 0.25, Draw.White(0.3f * alpha), 0.5f);
+            Overlay.Draw.Stroke(dc, frame.InsetBy(0.25, 0.25), frame.Width / 2 - 0.25, Overlay.Draw.White(0.3f * alpha), 0.5f);
 
             var icon = e switch
             {
@@ -664,11 +723,11 @@ public sealed class Card : AnimatedOverlay
                 Element.Trash => CardGraphics.Icon.Trash,
                 _ => _shareDone ? CardGraphics.Icon.Check : CardGraphics.Icon.Upload,
             };
-            CardGraphics.DrawIcon(dc, icon, frame.Center, Draw.White(alpha));
+            CardGraphics.DrawIcon(dc, icon, frame.Center, Overlay.Draw.White(alpha));
 
             // The share button fills like a download ring while the link is made.
             if (e == Element.Share && _shareProgress is { } p)
-                Arc(dc, frame.Center, frame.Width / 2 - 1.5, -90, 360 * p, 2, Draw.White(alpha));
+                Arc(dc, frame.Center, frame.Width / 2 - 1.5, -90, 360 * p, 2, Overlay.Draw.White(alpha));
         });
     }
 
@@ -680,10 +739,10 @@ public sealed class Card : AnimatedOverlay
             if (hovering)
                 CardGraphics.DrawShadow(dc, f, f.Height / 2, 6,
                     0.3 * alpha, new CGPoint(0, 2), Scale);
-            Draw.Fill(dc, f, f.Height / 2, Draw.White(alpha));
+            Overlay.Draw.Fill(dc, f, f.Height / 2, Overlay.Draw.White(alpha));
 
             var title = e == Element.Edit ? "Edit" : _copyTitle;
-            var format = Draw.Format(12f, FontWeight.Medium, alignment: TextAlignment.Center);
+            var format = Overlay.Draw.Format(12f, FontWeight.Medium, alignment: TextAlignment.Center);
             using var layout = OverlayGraphics.Write.CreateTextLayout(title, format, (float)f.Width, (float)f.Height);
             var h = layout.Metrics.Height;
             CardGraphics.DrawLayout(dc, layout, new CGPoint(f.X, f.Y + (f.Height - h) / 2), new Color4(0.08f, 0.08f, 0.08f, alpha));

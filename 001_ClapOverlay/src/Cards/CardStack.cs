@@ -112,6 +112,63 @@ public static class CardLayout
     /// The tag's footprint: the text, clamped to the width, plus padding.
     public static CGSize TagSize(CGSize textSize, double maxWidth) => new(Math.Min(textSize.Width, maxWidth - PillGap) + PillGap, textSize.Height + 4);
 
+    /// <summary>The top-left tag's corner, and the widest it may be: clear of the close button on the right.</summary>
+    public const double BadgeInset = 8;
+    public static double BadgeMaxWidth => Size.Width - BadgeInset - 2 * ButtonMiddle;
+
+    /// <summary>The top-left tag's frame for its footprint.</summary>
+    public static CGRect BadgeFrame(CGSize tag) => new(BadgeInset, BadgeInset, tag.Width, tag.Height);
+
+    /// <summary>
+    /// A corner circle's frame: Reveal top-left, Close top-right, Share bottom-left, Trash
+    /// bottom-right, each centred ButtonMiddle points in from both of its edges.
+    /// </summary>
+    public static CGRect ButtonFrame(CornerButton button)
+    {
+        bool right = button is CornerButton.Close or CornerButton.Trash;
+        bool bottom = button is CornerButton.Share or CornerButton.Trash;
+        double cx = right ? Size.Width - ButtonMiddle : ButtonMiddle;
+        double cy = bottom ? Size.Height - ButtonMiddle : ButtonMiddle;
+        return new CGRect(cx - Button / 2, cy - Button / 2, Button, Button);
+    }
+
+    /// <summary>A row of <paramref name="count"/> pills of one width, PillGap apart, centred on the card.</summary>
+    public static CGRect[] PillFrames(int count, double width)
+    {
+        var row = count * width + Math.Max(0, count - 1) * PillGap;
+        var x = (Size.Width - row) / 2;
+        var y = (Size.Height - PillHeight) / 2;
+        var frames = new CGRect[count];
+        for (var i = 0; i < count; i++) frames[i] = new CGRect(x + i * (width + PillGap), y, width, PillHeight);
+        return frames;
+    }
+
+    /// <summary>Slot <paramref name="index"/>'s top-left in the work area's points: slot 0 in the
+    /// bottom-right corner, each older one a card and a gap above it.</summary>
+    public static CGPoint Slot(int index, CGSize workArea)
+    {
+        var corner = Corner(Size, workArea);
+        return new CGPoint(corner.X, corner.Y - index * (Size.Height + Gap));
+    }
+
+    /// <summary>How many cards fit in a work area this tall, with the Clear-all pill above them:
+    /// at least one, at most MaxCount.</summary>
+    public static int Capacity(double workAreaHeight)
+    {
+        var room = workAreaHeight - 2 * Margin - ClearAllHeight - Gap;
+        // n cards take n heights and n - 1 gaps.
+        var fits = (int)Math.Floor((room + Gap) / (Size.Height + Gap));
+        return Math.Clamp(fits, 1, MaxCount);
+    }
+
+    /// <summary>The Clear-all pill's top-left in the work area's points: centred over the card
+    /// column, a gap above the topmost of <paramref name="count"/> cards.</summary>
+    public static CGPoint ClearAllOrigin(int count, CGSize workArea)
+    {
+        var top = Slot(Math.Max(0, count - 1), workArea);
+        return new CGPoint(top.X + (Size.Width - ClearAllWidth) / 2, top.Y - Gap - ClearAllHeight);
+    }
+
     /// The duration string for the card's top-left tag, rounded to the second: "m:ss" under an hour, "h:mm:ss" from then on.
     public static string Duration(double seconds)
     {

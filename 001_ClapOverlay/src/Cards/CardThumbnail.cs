@@ -34,6 +34,10 @@ public static class CardThumbnail
         return (scale, Math.Min(height, (int)Math.Ceiling(drawn / scale)));
     }
 
+    /// <summary>The card's size in pixels at a display scale: the box a thumbnail is resampled to.</summary>
+    public static (int Width, int Height) CardPixels(double scale) =>
+        ((int)Math.Ceiling(CardLayout.Size.Width * scale), (int)Math.Ceiling(CardLayout.Size.Height * scale));
+
     /// <summary>Resamples a capture already in memory to the card's box.</summary>
     public static unsafe BgraImage FromImage(BgraImage source, int boxWidth, int boxHeight)
     {

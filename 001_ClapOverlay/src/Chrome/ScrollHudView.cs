@@ -4,7 +4,7 @@ using Clap.Core;
 using Vortice.Direct2D1;
 using Vortice.DirectWrite;
 using Vortice.Mathematics;
-using static Clap.Overlay.Chrome.OverlayGraphics;
+using static Clap.Overlay.OverlayGraphics;
 
 namespace Clap.Overlay.Chrome;
 

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 
+using Clap.Media;
 using Clap.Overlay.Cards;
 using Clap.Platform;
 
@@ -36,6 +37,22 @@ public static class FileDragSource
         // OleInitialize fails on an MTA thread; the message says so and gives the HRESULT.
         if (hr.Failed) throw new InvalidOperationException($"OLE drag and drop needs an STA thread (OleInitialize: 0x{hr.Value:X8})");
         _oleReady = true;
+    }
+
+    /// <summary>Drags the files out with the shell's data object, shown with the picture held at
+    /// the hotspot, until they are dropped or the drag is cancelled. Those who take them copy them.</summary>
+    internal static void DoDrag(IReadOnlyList<string> files, BgraImage? picture, int hotspotX, int hotspotY)
+    {
+        EnsureOle();
+        var data = CreateDataObject(files);
+        try
+        {
+            if (picture is not null) SetDragImage(data, picture, hotspotX, hotspotY);
+            _dragging = true;
+            try { PInvoke.DoDragDrop((System.Runtime.InteropServices.ComTypes.IDataObject)data, new DropSource(), DROPEFFECT.DROPEFFECT_COPY, out _).ThrowOnFailure(); }
+            finally { _dragging = false; }
+        }
+        finally { Marshal.ReleaseComObject(data); }
     }
 
     /// <summary>The shell's data object for the files, bound from a shell item

@@ -83,8 +83,8 @@ public sealed partial class ScratchCanvas
             m.Separator();
             if (!Board.FixedViewport)
             {
-                m.Add("Zoom to Fit", ZoomToFit, "Ctrl+0");
-                m.Add("Zoom to 100%", ZoomTo100, "Ctrl+1");
+                m.Add("Zoom to Fit", FitAll, "Ctrl+0");
+                m.Add("Zoom to 100%", ActualSize, "Ctrl+1");
                 m.Separator();
             }
             if (Board.CopyAllTitle.Length > 0) m.Add(Board.CopyAllTitle, Board.CopyAll);
@@ -108,10 +108,10 @@ public sealed partial class ScratchCanvas
         m.Add("Duplicate", DuplicateSelection, "Ctrl+D");
         m.Add("Delete", DeleteSelection, "Delete");
         m.Separator();
-        m.Add("Bring to Front", () => ZOrder(ScratchZOrder.BringToFront), "Ctrl+Alt+]");
-        m.Add("Bring Forward", () => ZOrder(ScratchZOrder.BringForward), "Ctrl+]");
-        m.Add("Send Backward", () => ZOrder(ScratchZOrder.SendBackward), "Ctrl+[");
-        m.Add("Send to Back", () => ZOrder(ScratchZOrder.SendToBack), "Ctrl+Alt+[");
+        m.Add("Bring to Front", () => Reorder(ScratchArrange.Order.Front), "Ctrl+Alt+]");
+        m.Add("Bring Forward", () => Reorder(ScratchArrange.Order.Forward), "Ctrl+]");
+        m.Add("Send Backward", () => Reorder(ScratchArrange.Order.Backward), "Ctrl+[");
+        m.Add("Send to Back", () => Reorder(ScratchArrange.Order.Back), "Ctrl+Alt+[");
         m.Separator();
         if (Editor.Selection.Count > 1) m.Add("Group", GroupSelection, "Ctrl+G");
         if (selected.Any(i => i.GroupId is not null)) m.Add("Ungroup", UngroupSelection, "Ctrl+Shift+G");
@@ -119,26 +119,26 @@ public sealed partial class ScratchCanvas
         if (units > 1)
         {
             var align = new PadMenu();
-            align.Add("Left Edges", () => Align(new ScratchArrange.Left()));
-            align.Add("Centers", () => Align(new ScratchArrange.CenterX()));
-            align.Add("Right Edges", () => Align(new ScratchArrange.Right()));
+            align.Add("Left Edges", () => AlignLeft());
+            align.Add("Centers", () => AlignCenterX());
+            align.Add("Right Edges", () => AlignRight());
             align.Separator();
-            align.Add("Top Edges", () => Align(new ScratchArrange.Top()));
-            align.Add("Middles", () => Align(new ScratchArrange.CenterY()));
-            align.Add("Bottom Edges", () => Align(new ScratchArrange.Bottom()));
+            align.Add("Top Edges", () => AlignTop());
+            align.Add("Middles", () => AlignCenterY());
+            align.Add("Bottom Edges", () => AlignBottom());
             if (units > 2)
             {
                 align.Separator();
-                align.Add("Distribute Horizontally", () => Distribute(new ScratchArrange.Horizontal()));
-                align.Add("Distribute Vertically", () => Distribute(new ScratchArrange.Vertical()));
+                align.Add("Distribute Horizontally", () => DistributeHorizontally());
+                align.Add("Distribute Vertically", () => DistributeVertically());
             }
             m.Add("Align", align);
         }
-        m.Add("Flip Horizontal", () => Flip(false));
-        m.Add("Flip Vertical", () => Flip(true));
-        m.Add("Lock", ToggleLock, "Ctrl+Shift+L");
+        m.Add("Flip Horizontal", FlipHorizontally);
+        m.Add("Flip Vertical", FlipVertically);
+        m.Add("Lock", ToggleLockSelection, "Ctrl+Shift+L");
         m.Separator();
-        m.Add("Copy as Picture", CopySelectionAsPicture);
+        m.Add("Copy as Picture", CopyPicture);
         return m;
     }
 

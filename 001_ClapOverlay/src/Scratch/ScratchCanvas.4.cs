@@ -92,7 +92,7 @@ public sealed partial class ScratchCanvas
 						Recognized = null;
 						var first = d.Points[0];
 						var pts = d.Points.ToList();
-						Editor.Update(items => { items.RemoveAll(i => i.Id == d.Id); items.Add(new(ScratchKind.Ink, [first], default, default)); });
+						Editor.Update(items => { items.RemoveAll(i => i.Id == d.Id); items.Add(StrokeItem(d.Id, [first], first)); });
 					}
 					d.Points.Add(new(point, pressure ?? 0.5));
 					if (Recognized is null)
@@ -106,35 +106,7 @@ public sealed partial class ScratchCanvas
 
 			case CanvasGesture.Creating c:
 				_pressReach = Math.Max(_pressReach, c.View.DistanceTo(view));
-				if (c.Tool is ScratchTool.Arrow or ScratchTool.Shape)
-				{
-					// Arrows and shapes are not created until the pointer passes 4 pixels, so a
-					// click makes no item.
-					if (c.View.DistanceTo(view) <= 4) break;
-
-					var r = ScratchGeometry.FromCorners(c.Start, point);
-					if (Editor.Item(c.Id) is not { } existing)
-					{
-						// Begin opens an edit, so the first frame's item is part of one undoable action.
-						Editor.Begin();
-						Editor.Update(items => items.Add(new(
-							c.Tool is ScratchTool.Text ? ScratchKind.Shape : ScratchKind.Arrow,
-							Bounds: r,
-							Style: Board.Style(c.Tool),
-							Id: c.Id)
-							{ FixedWidth = c.Tool == ScratchTool.Text }));
-					}
-					else
-					{
-						Editor.Update(items =>
-						{ var i = items.IndexOf(existing);
-							items[i] = existing with { Bounds = r, Snap = ScratchSnap.None }; });
-					}
-				}
-				else
-				{
-					DragShape(c.Id, c.Tool, c.Start, point, m);
-				}
+				DragShape(c.Id, c.Tool, c.Start, point, m);
 				break;
 
 			case CanvasGesture.Moving mov:
@@ -216,7 +188,7 @@ public sealed partial class ScratchCanvas
 				// path short on slow drags.
 				if (Lasso.Count > 0 && Lasso[^1].DistanceTo(point) * Zoom > 2) Lasso.Add(point);
 				var inLasso = Candidates(ScratchGeometry.Enclosing([.. Lasso]))
-					.Where(EnclosedByLasso).Select(i => i.Id).ToHashSet();
+					.Where(VisibleItem).Select(i => i.Id).ToHashSet();
 				Editor.Selection = new(lasso.Base.Union(ScratchArrange.WithGroups(inLasso, Editor.Items)));
 				RefreshOverlay();
 				break;

@@ -348,10 +348,10 @@ public sealed partial class ScratchCanvas {
     void FitAll() => ZoomToFit(null);
     void ActualSize() => Board.ZoomToActualSize(LastPointer);
     void CopyScreenshot() => Board.CopyPicture(true, false);
-    void BringToFront() => Reorder(ScratchArrange.Order.BringToFront);
-    void BringForward() => Reorder(ScratchArrange.Order.BringForward);
-    void SendBackward() => Reorder(ScratchArrange.Order.SendBackward);
-    void SendToBack() => Reorder(ScratchArrange.Order.SendToBack);
+    void BringToFront() => Reorder(ScratchArrange.Order.Front);
+    void BringForward() => Reorder(ScratchArrange.Order.Forward);
+    void SendBackward() => Reorder(ScratchArrange.Order.Backward);
+    void SendToBack() => Reorder(ScratchArrange.Order.Back);
     void AlignLeft() => Align(ScratchArrange.Alignment.Left);
     void AlignCenterX() => Align(ScratchArrange.Alignment.CenterX);
     void AlignRight() => Align(ScratchArrange.Alignment.Right);

@@ -141,6 +141,24 @@ public sealed class PickerPanel : OverlayWindow
         _onButtonUp?.Invoke();
     }
 
+    /// <summary>The hovered window (or, in viewport mode, its scrolling area) washed in the accent
+    /// colour and edged with it, with its corners rounded as the window's are, and the label pill
+    /// over it. A blank panel draws nothing.</summary>
+    protected override void Draw(ID2D1DeviceContext dc)
+    {
+        if (_blank || _window is not { } window) return;
+        CGRect windowPoints = ToPoints(window.Frame);
+        CGRect marked = _viewport is { } viewport ? ToPoints(viewport) : windowPoints;
+        using (ID2D1PathGeometry outline = Outline(marked, _viewport is null ? null : windowPoints, _radius))
+        using (ID2D1SolidColorBrush wash = dc.CreateSolidColorBrush(new Color4(_accent.R, _accent.G, _accent.B, 0.25f)))
+        using (ID2D1SolidColorBrush edge = dc.CreateSolidColorBrush(_accent))
+        {
+            dc.FillGeometry(outline, wash);
+            dc.DrawGeometry(outline, edge, 2f);
+        }
+        if (_pill is { } pill) DrawPill(dc, pill, marked, SizeInPoints, Scale);
+    }
+
     /// <summary>A screen rectangle in pixels, as points relative to this panel.</summary>
     private CGRect ToPoints(CGRect px) =>
         new CGRect((px.X - Frame.X) / Scale, (px.Y - Frame.Y) / Scale, px.Width / Scale, px.Height / Scale);
@@ -204,11 +222,11 @@ public sealed class PickerPanel : OverlayWindow
         // An empty label draws no pill at all.
         if (text.Length == 0) return;
 
-        IDWriteTextFormat format = Draw.Format(12f, FontWeight.Normal, "Segoe UI Variable Text", TextAlignment.Leading);
+        IDWriteTextFormat format = Overlay.Draw.Format(12f, FontWeight.Normal, "Segoe UI Variable Text", TextAlignment.Leading);
         using IDWriteTextLayout layout = OverlayGraphics.Write.CreateTextLayout(text, format, 4096f, 1024f);
-        using ID2D1SolidColorBrush strong = dc.CreateSolidColorBrush(Draw.White(1f));
-        using ID2D1SolidColorBrush regular = dc.CreateSolidColorBrush(Draw.White(0.8f));
-        using ID2D1SolidColorBrush faint = dc.CreateSolidColorBrush(Draw.White(0.5f));
+        using ID2D1SolidColorBrush strong = dc.CreateSolidColorBrush(Overlay.Draw.White(1f));
+        using ID2D1SolidColorBrush regular = dc.CreateSolidColorBrush(Overlay.Draw.White(0.8f));
+        using ID2D1SolidColorBrush faint = dc.CreateSolidColorBrush(Overlay.Draw.White(0.5f));
 
         // Each part's range starts where the previous one ended, so the parts must add up to the
         // whole string in order.
@@ -250,7 +268,7 @@ public sealed class PickerPanel : OverlayWindow
         x = Math.Max(8, Math.Min(x, bounds.Width - width - 8));
         y = Math.Max(8, Math.Min(y, bounds.Height - 28 - 8));
         var box = new CGRect(x, y, width, 28);
-        Draw.Fill(dc, box, 8, Draw.Black(0.78f));
+        Overlay.Draw.Fill(dc, box, 8, Overlay.Draw.Black(0.78f));
 
         var lines = new LineMetrics[1];
         layout.GetLineMetrics(lines, out _);
