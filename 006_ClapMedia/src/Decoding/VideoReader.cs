@@ -234,7 +234,7 @@ public sealed partial class VideoReader : IVideoSource
 			// or after a type change.
 			if (_converter is null)
 				_converter = new VideoScaler(Width, Height, 4, Format.B8G8R8A8_UNorm,
-					gamma2: true, sourceColorSpace: _colorSpace);
+					inputIsVideo: true, videoColorSpace: _colorSpace);
 			// The decoder's texture can be larger than the picture (coded sizes are padded),
 			// so only the visible part is converted.
 			ID3D11Texture2D converted = _converter.Process(texture, new RectI(0, 0,
@@ -253,6 +253,14 @@ public sealed partial class VideoReader : IVideoSource
 	{
 		public static readonly NoOwner Instance = new();
 		public void Dispose() { }
+	}
+
+	/// <summary>Moves the reader to the key frame at or before <paramref name="seconds"/>;
+	/// the frames read next start there.</summary>
+	public void Seek(double seconds)
+	{
+		// The source reader's position is in 100 ns units.
+		_reader.SetCurrentPosition((long)(Math.Max(0, seconds) * 1e7));
 	}
 
 	/// <summary>The source's picture at <paramref name="seconds"/>: the latest frame

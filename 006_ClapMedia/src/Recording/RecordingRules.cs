@@ -98,7 +98,7 @@ public static class RecordingRules
 			       frameRate,
 			       webcamBitrate)
 		       + (writesFile
-			       ? BytesPerSecond(quality, AudioSource.Microphone, false, frameRate)
+			       ? BytesPerSecond(quality, AudioSource.Mic, false, frameRate)
 			       : 0);
 	}
 
@@ -129,8 +129,8 @@ public static class RecordingRules
 	{
 		var clip = audio switch
 		{
-			AudioSource.Microphone => " · mic",
-			AudioSource.Audio => " · audio",
+			AudioSource.Mic => " · mic",
+			AudioSource.System => " · audio",
 			AudioSource.Both => " · mic + audio",
 			_ => "",
 		};
@@ -145,8 +145,8 @@ public static class RecordingRules
 	/// The recording's sound tracks, by name.
 	public static IReadOnlyList<string> SoundTracks(AudioSource audio) => audio switch
 	{
-		AudioSource.Audio => ["system"],
-		AudioSource.Microphone => ["microphone"],
+		AudioSource.System => ["system"],
+		AudioSource.Mic => ["microphone"],
 		AudioSource.Both => ["system", "microphone"],
 		_ => [],
 	};
