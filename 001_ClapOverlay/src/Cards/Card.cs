@@ -742,7 +742,7 @@ public sealed class Card : AnimatedOverlay
             Overlay.Draw.Fill(dc, f, f.Height / 2, Overlay.Draw.White(alpha));
 
             var title = e == Element.Edit ? "Edit" : _copyTitle;
-            var format = Overlay.Draw.Format(12f, FontWeight.Medium, alignment: TextAlignment.Center);
+            var format = Overlay.Draw.Format(12f, FontWeight.Medium, align: TextAlignment.Center);
             using var layout = OverlayGraphics.Write.CreateTextLayout(title, format, (float)f.Width, (float)f.Height);
             var h = layout.Metrics.Height;
             CardGraphics.DrawLayout(dc, layout, new CGPoint(f.X, f.Y + (f.Height - h) / 2), new Color4(0.08f, 0.08f, 0.08f, alpha));

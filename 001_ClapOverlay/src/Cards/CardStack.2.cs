@@ -22,8 +22,8 @@ public static class CardStack
     public static Func<string, bool>? HasLink { get; set; }
 
     /// <summary>Window style for the stack's windows: excluded from screen capture whenever the privacy preference says so.</summary>
-    internal static OverlayStyle Style => OverlayStyle.SuspendTarget |
-        (ExcludeFromCapture ? OverlayStyle.ExcludeFromCapture : OverlayStyle.Normal);
+    internal static OverlayStyle Style => OverlayStyle.NoActivate |
+        (ExcludeFromCapture ? OverlayStyle.ExcludeFromCapture : OverlayStyle.None);
 
     /// <summary>
     /// Newest first: index 0 is the newest card and the last index the oldest, matching slot

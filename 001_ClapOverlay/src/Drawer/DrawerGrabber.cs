@@ -34,7 +34,7 @@ public sealed class DrawerGrabber : PadView
         var ink = g.Dark
             ? PadColors.White(Hovering ? 0.5 : 0.3)
             : PadColors.Black(Hovering ? 0.36 : 0.2);
-        Draw.Fill(g.Context, pill, pill.Height / 2, ink);
+        Overlay.Draw.Fill(g.Context, pill, pill.Height / 2, ink);
     }
 
     public override bool MouseDown(PadMouse m)

@@ -446,10 +446,10 @@ public sealed partial class DrawerWindow : DrawnOverlay, IPadHost
             if (_files.Count == 0 && !TilesPending)
             {
                 var e = CapturesDrawerMaths.Smoothstep(0.3, 1, Shown);
-                var fmt = Draw.Format(13, FontWeight.Medium, "Segoe UI Variable Text", TextAlignment.Leading);
-                var size = Draw.Measure("No captures yet", fmt, 10000);
+                var fmt = Overlay.Draw.Format(13, FontWeight.Medium, "Segoe UI Variable Text", TextAlignment.Leading);
+                var size = Overlay.Draw.Measure("No captures yet", fmt, 10000);
                 var colour = Dark ? PadColors.White(0.55) : PadColors.Black(0.5);
-                Draw.Text(dc, "No captures yet", fmt, new CGPoint(CGMath.Rounded((w - size.Width) / 2), CGMath.Rounded(10 + (140 - size.Height) / 2)),
+                Overlay.Draw.Text(dc, "No captures yet", fmt, new CGPoint(CGMath.Rounded((w - size.Width) / 2), CGMath.Rounded(10 + (140 - size.Height) / 2)),
                     colour, 10000, (float)e);
             }
             _root.Draw(new PadGraphics(dc, Dark, Scale, now));

@@ -28,7 +28,7 @@ public sealed class NoticeWindow : AnimatedOverlay
     public CGSize PillSize { get; }
     public double DetailHeight { get; }
 
-    static OverlayStyle NoticeStyle() => OverlayStyle.Toolwindow | (CardStack.ExcludeFromCapture ? OverlayStyle.ExcludeFromCapture : 0);
+    static OverlayStyle NoticeStyle() => OverlayStyle.NoActivate | (CardStack.ExcludeFromCapture ? OverlayStyle.ExcludeFromCapture : 0);
 
     static Vortice.DirectWrite.IDWriteTextFormat TitleFormat => Format(13, Vortice.DirectWrite.FontWeight.SemiBold, "Segoe UI Variable Text");
 

@@ -193,24 +193,24 @@ public sealed class ColorPicker : DrawnOverlay
     void DrawPicker(ID2D1DeviceContext dc)
     {
         var bg = new CGRect(0, 0, Width, Height);
-        Draw.Fill(dc, bg.InsetBy(.5, .5), Radius - .5, new(0.16f, 0.16f, 0.16f, 0.98f));
-        Draw.Stroke(dc, bg.InsetBy(.5, .5), Radius - .5, PadColors.White(0.12));
+        Overlay.Draw.Fill(dc, bg.InsetBy(.5, .5), Radius - .5, new(0.16f, 0.16f, 0.16f, 0.98f));
+        Overlay.Draw.Stroke(dc, bg.InsetBy(.5, .5), Radius - .5, PadColors.White(0.12));
 
         var field = FieldRect;
         double field_r = 6;
         using var field_path = OverlayGraphics.Factory.CreateRoundedRectangleGeometry(
-            new RoundedRectangle(Draw.RF(field), (float)field_r, (float)field_r));
+            new RoundedRectangle(Overlay.Draw.RF(field), (float)field_r, (float)field_r));
         using (var field_layer = dc.CreateLayer(null))
         {
             dc.PushLayer(new LayerParameters1
             {
-                ContentBounds = Draw.R(field),
+                ContentBounds = Overlay.Draw.R(field),
                 GeometricMask = field_path,
                 MaskAntialiasMode = AntialiasMode.PerPrimitive,
                 MaskTransform = Matrix3x2.Identity,
                 Opacity = 1,
             }, field_layer);
-            Draw.Fill(dc, field, 0, PadSwatch.Hsb(_hue, 1, 1));
+            Overlay.Draw.Fill(dc, field, 0, PadSwatch.Hsb(_hue, 1, 1));
             Gradient(dc, field, new(1, 1, 1, 1), new(1, 1, 1, 0), true);
             Gradient(dc, field, new(0, 0, 0, 0), new(0, 0, 0, 1), false);
             dc.PopLayer();
@@ -228,17 +228,17 @@ public sealed class ColorPicker : DrawnOverlay
         {
             StartPoint = new((float)hue.MinX, 0), EndPoint = new((float)hue.MaxX, 0),
         }, stops))
-            dc.FillRoundedRectangle(new(Draw.RF(hue), (float)hue.Height / 2, (float)hue.Height / 2), brush);
+            dc.FillRoundedRectangle(new(Overlay.Draw.RF(hue), (float)hue.Height / 2, (float)hue.Height / 2), brush);
         // The knob centre is inset by half the ramp height so it stays within the rounded ends.
         // With width 216 and height 14, x runs from MinX+7 to MinX+209.
         double hue_x = hue.MinX + hue.Height / 2 + _hue * (hue.Width - hue.Height);
         Ring(dc, new(hue_x, hue.MidY), 9, PadSwatch.Hsb(_hue, 1, 1));
 
-        Draw.Fill(dc, SwatchRect, 6, PadTheme.ToColor4(Color));
-        Draw.Stroke(dc, SwatchRect.InsetBy(.5, .5), 5.5, PadColors.White(0.15));
+        Overlay.Draw.Fill(dc, SwatchRect, 6, PadTheme.ToColor4(Color));
+        Overlay.Draw.Stroke(dc, SwatchRect.InsetBy(.5, .5), 5.5, PadColors.White(0.15));
 
-        Draw.Fill(dc, HexRect, 6, PadColors.White(_typing is null ? 0.07 : 0.12));
-        var format = Draw.Format(12.5f, FontWeight.Medium, "Cascadia Mono", TextAlignment.Center);
+        Overlay.Draw.Fill(dc, HexRect, 6, PadColors.White(_typing is null ? 0.07 : 0.12));
+        var format = Overlay.Draw.Format(12.5f, FontWeight.Medium, "Cascadia Mono", TextAlignment.Center);
         string shown = _typing ?? Hex(Color);
         using var layout = OverlayGraphics.Write.CreateTextLayout(shown, format, (float)HexRect.Width, (float)HexRect.Height);
         layout.ParagraphAlignment = ParagraphAlignment.Center;
@@ -254,8 +254,8 @@ public sealed class ColorPicker : DrawnOverlay
             AnimateUntil(Now + .6);     // self-feeding blink while a hex is being typed
         }
 
-        Draw.Fill(dc, DropperRect, 6, PadColors.White(_sampling ? 0.2 : 0.07));
-        Draw.Icon(dc, '\uef3c', 12, DropperRect.Center, PadColors.White(1));
+        Overlay.Draw.Fill(dc, DropperRect, 6, PadColors.White(_sampling ? 0.2 : 0.07));
+        Overlay.Draw.Icon(dc, '\uef3c', 12, DropperRect.Center, PadColors.White(1));
 
         string currentHex = Hex(Color);
         for (int i = 0; i < Palette.Length; i++)
@@ -267,9 +267,9 @@ public sealed class ColorPicker : DrawnOverlay
             bool current = Hex(swatch) == currentHex;
             var dot = current ? cell.InsetBy(3.5, 3.5)
                     : _hoverDot == i ? cell.InsetBy(0.5, 0.5) : cell.InsetBy(1.5, 1.5);
-            Draw.Circle(dc, dot.Center, dot.Width / 2, PadTheme.ToColor4(swatch));
-            Draw.Stroke(dc, dot, dot.Width / 2, PadColors.White(0.15));
-            if (current) Draw.Stroke(dc, cell.InsetBy(.75, .75), cell.Width / 2 - .75, PadColors.White(1), 1.5f);
+            Overlay.Draw.Circle(dc, dot.Center, dot.Width / 2, PadTheme.ToColor4(swatch));
+            Overlay.Draw.Stroke(dc, dot, dot.Width / 2, PadColors.White(0.15));
+            if (current) Overlay.Draw.Stroke(dc, cell.InsetBy(.75, .75), cell.Width / 2 - .75, PadColors.White(1), 1.5f);
         }
     }
 
@@ -283,17 +283,17 @@ public sealed class ColorPicker : DrawnOverlay
         var start = new Vector2((float)r.MinX, (float)r.MinY);
         var end = horizontal ? new Vector2((float)r.MaxX, (float)r.MinY) : new Vector2((float)r.MinX, (float)r.MaxY);
         using var brush = dc.CreateLinearGradientBrush(new LinearGradientBrushProperties { StartPoint = start, EndPoint = end }, stops);
-        dc.FillRectangle(Draw.R(r), brush);
+        dc.FillRectangle(Overlay.Draw.R(r), brush);
     }
 
     // The field's and the hue ramp's cursor: a filled dot with a white ring and
     // a faint dark outline, legible on any of the field's hues.
     static void Ring(ID2D1DeviceContext dc, CGPoint c, double r, Color4 fill)
     {
-        Draw.Circle(dc, c, r, fill);
+        Overlay.Draw.Circle(dc, c, r, fill);
         var outer = new CGRect(c.X - r, c.Y - r, 2 * r, 2 * r);
-        Draw.Stroke(dc, outer.InsetBy(1, 1), r - 1, PadColors.White(1), 2.5f);
-        Draw.Stroke(dc, outer.InsetBy(-.5, -.5), r + .5, PadColors.Black(0.25), 1);
+        Overlay.Draw.Stroke(dc, outer.InsetBy(1, 1), r - 1, PadColors.White(1), 2.5f);
+        Overlay.Draw.Stroke(dc, outer.InsetBy(-.5, -.5), r + .5, PadColors.Black(0.25), 1);
     }
 
     // ------------------------------------------------------------------ input

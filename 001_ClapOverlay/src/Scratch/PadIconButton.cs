@@ -44,7 +44,7 @@ public class PadIconButton : PadView
         Color4? fill =
             IsOn ? PadTheme.Accent(dark) :
             (Hovering && Enabled) ? (dark ? White(Pressed ? 0.16 : 0.10) : Black(Pressed ? 0.10 : 0.06)) : (Color4?)null;
-        if (fill is Color4 f) Draw.Fill(g.Context, b, b.Height / 2, f);
+        if (fill is Color4 f) Overlay.Draw.Fill(g.Context, b, b.Height / 2, f);
 
         Color4 ink = IsOn ? PadTheme.OnAccent(dark) : dark ? White(0.88) : Black(0.78);
         // Disabled ink keeps its color but drops to 30% of its alpha.
@@ -139,7 +139,7 @@ public sealed class PadSwatch : PadView
         bool dark = g.Dark;
         // The selection ring is inset 1.5 pt so the 2 pt stroke lies fully inside the 26 pt frame.
         if (IsSelected)
-            Draw.Stroke(ctx, b.InsetBy(1.5, 1.5), b.Width / 2 - 1.5, dark ? White(1) : Black(0.75), 2);
+            Overlay.Draw.Stroke(ctx, b.InsetBy(1.5, 1.5), b.Width / 2 - 1.5, dark ? White(1) : Black(0.75), 2);
         // The disc grows on hover (inset 4) and shrinks when selected (inset 6), leaving a gap
         // inside the ring.
         int inset = IsSelected ? 6 : Hovering ? 4 : 5;
@@ -173,8 +173,8 @@ public sealed class PadSwatch : PadView
                 ctx.FillGeometry(path, brush);
             }
         }
-        else Draw.Circle(ctx, disc.Center, disc.Width / 2, Color ?? Rgb(0.5, 0.5, 0.5));
-        Draw.Stroke(ctx, disc, disc.Width / 2, dark ? White(0.25) : Black(0.15), 0.5f);
+        else Overlay.Draw.Circle(ctx, disc.Center, disc.Width / 2, Color ?? Rgb(0.5, 0.5, 0.5));
+        Overlay.Draw.Stroke(ctx, disc, disc.Width / 2, dark ? White(0.25) : Black(0.15), 0.5f);
     }
 
     /// <summary>HSB → RGB.</summary>
@@ -215,7 +215,7 @@ public sealed class PadLabel : PadView
     public string Text { get => _text; set { if (_text == value) return; _text = value; Label = value; Invalidate(); } }
     public IDWriteTextFormat Format { get; set; }
 
-    public CGSize Measure() => Draw.Measure(Text, Format);
+    public CGSize Measure() => Overlay.Draw.Measure(Text, Format);
 
     protected override void DrawSelf(PadGraphics g)
     {
@@ -250,6 +250,6 @@ public sealed class PadTextButton : PadView
         _label.Frame = Bounds;
         if (!Hovering) return;
         bool dark = g.Dark;
-        Draw.Fill(g.Context, Bounds, Bounds.Height / 2, dark ? White(Pressed ? 0.16 : 0.10) : Black(Pressed ? 0.10 : 0.06));
+        Overlay.Draw.Fill(g.Context, Bounds, Bounds.Height / 2, dark ? White(Pressed ? 0.16 : 0.10) : Black(Pressed ? 0.10 : 0.06));
     }
 }

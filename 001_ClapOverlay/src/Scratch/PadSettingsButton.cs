@@ -53,19 +53,19 @@ public sealed class ShelfButton : PadView
             Color4 tint = PadColors.Blend(PadTheme.Accent(dark), dark ? White() : Black(), Pressed ? 0.2 : Hovering ? 0.10 : 0);
             // Alpha is forced to 1 because blending towards Black() or White() also blends alpha,
             // and the pill must stay opaque.
-            Draw.Fill(g.Context, b, b.Height / 2, new(tint.R, tint.G, tint.B, 1));
+            Overlay.Draw.Fill(g.Context, b, b.Height / 2, new(tint.R, tint.G, tint.B, 1));
         }
         else
         {
             double k = Pressed ? 0.24 : Hovering ? 0.18 : 0.11;
             // The light theme uses 70% of the wash strength of the dark theme.
-            Draw.Fill(g.Context, b, b.Height / 2, dark ? White(k) : Black(k * 0.7));
+            Overlay.Draw.Fill(g.Context, b, b.Height / 2, dark ? White(k) : Black(k * 0.7));
         }
 
         Color4 ink = Prominent ? PadTheme.OnAccent(dark) : dark ? White(0.92) : Black(0.82);
         if (Title is string title)
         {
-            IDWriteTextFormat face = Draw.Format(12.5f, FontWeight.SemiBold, "Segoe UI Variable Text", TextAlignment.Center);
+            IDWriteTextFormat face = Overlay.Draw.Format(12.5f, FontWeight.SemiBold, "Segoe UI Variable Text", TextAlignment.Center);
             using IDWriteTextLayout layout = OverlayGraphics.Write.CreateTextLayout(title, face, (float)b.Width, (float)b.Height);
             layout.ParagraphAlignment = ParagraphAlignment.Center;
             using var ch = g.Context.CreateSolidColorBrush(ink);
@@ -153,12 +153,12 @@ public sealed class PadTooltip : PadView
 
     private CGSize Size()
     {
-        IDWriteTextFormat name = Draw.Format(11.5f, FontWeight.Medium, "Segoe UI Variable Text");
-        double w = Draw.Measure(_text.Name, name).Width;
-        if (_text.Shortcut is { } s) w += Draw.Measure("   " + s, Draw.Format(10.5f, FontWeight.SemiBold, "Cascadia Mono")).Width;
+        IDWriteTextFormat name = Overlay.Draw.Format(11.5f, FontWeight.Medium, "Segoe UI Variable Text");
+        double w = Overlay.Draw.Measure(_text.Name, name).Width;
+        if (_text.Shortcut is { } s) w += Overlay.Draw.Measure("   " + s, Overlay.Draw.Format(10.5f, FontWeight.SemiBold, "Cascadia Mono")).Width;
         // Height is measured on "Ag" so the box height does not depend on whether the name has
         // ascenders or descenders.
-        double h = Draw.Measure("Ag", name).Height;
+        double h = Overlay.Draw.Measure("Ag", name).Height;
         // The box gets 9 pt of padding on each side and 4 pt above and below, matching the x = 9
         // text offset in DrawSelf.
         return new(Math.Ceiling(w) + 18, Math.Ceiling(h) + 8);
@@ -176,19 +176,19 @@ public sealed class PadTooltip : PadView
     protected override void DrawSelf(PadGraphics g)
     {
         CGRect b = Bounds;
-        Draw.Fill(g.Context, b, 7, Rgb(0.08, 0.08, 0.08, 0.94));
-        Draw.Stroke(g.Context, b.InsetBy(0.25, 0.25), 6.75, White(0.12), 0.5f);
-        IDWriteTextFormat name = Draw.Format(11.5f, FontWeight.Medium, "Segoe UI Variable Text");
-        CGSize ns = Draw.Measure(_text.Name, name);
+        Overlay.Draw.Fill(g.Context, b, 7, Rgb(0.08, 0.08, 0.08, 0.94));
+        Overlay.Draw.Stroke(g.Context, b.InsetBy(0.25, 0.25), 6.75, White(0.12), 0.5f);
+        IDWriteTextFormat name = Overlay.Draw.Format(11.5f, FontWeight.Medium, "Segoe UI Variable Text");
+        CGSize ns = Overlay.Draw.Measure(_text.Name, name);
         double y = (b.Height - ns.Height) / 2;
-        Draw.Text(g.Context, _text.Name, name, new(9, y), White(), 10000f, 1f);
+        Overlay.Draw.Text(g.Context, _text.Name, name, new(9, y), White(), 10000f, 1f);
         if (_text.Shortcut is { } s)
         {
-            IDWriteTextFormat mono = Draw.Format(10.5f, FontWeight.SemiBold, "Cascadia Mono");
-            CGSize ms = Draw.Measure("   " + s, mono);
+            IDWriteTextFormat mono = Overlay.Draw.Format(10.5f, FontWeight.SemiBold, "Cascadia Mono");
+            CGSize ms = Overlay.Draw.Measure("   " + s, mono);
             // The shortcut is centered vertically against the name line, plus 0.5 pt, since its
             // font is smaller.
-            Draw.Text(g.Context, "   " + s, mono, new(9 + ns.Width, y + (ns.Height - ms.Height) / 2 + 0.5),
+            Overlay.Draw.Text(g.Context, "   " + s, mono, new(9 + ns.Width, y + (ns.Height - ms.Height) / 2 + 0.5),
                 White(0.5), 10000f, 1f);
         }
     }
@@ -216,8 +216,8 @@ public sealed class PadToast : PadView
     {
         Text = text;
         Label = text;
-        IDWriteTextFormat face = Draw.Format(12.5f, FontWeight.SemiBold, "Segoe UI Variable Text");
-        double w = Math.Ceiling(Draw.Measure(text, face).Width) + 28;
+        IDWriteTextFormat face = Overlay.Draw.Format(12.5f, FontWeight.SemiBold, "Segoe UI Variable Text");
+        double w = Math.Ceiling(Overlay.Draw.Measure(text, face).Width) + 28;
         // Only x is rounded, and the 30 pt pill's bottom edge lands exactly on y.
         CGRect frame = new(CGMath.Rounded(x - w / 2), y - 30, w, 30);
         // A new Show cancels the previous fade-out, so back-to-back toasts restart the full hold
@@ -233,8 +233,8 @@ public sealed class PadToast : PadView
     {
         CGRect b = Bounds;
         // The toast uses inverted colors: light in the dark theme and dark in the light theme.
-        Draw.Fill(g.Context, b, b.Height / 2, g.Dark ? Rgb(0.96, 0.96, 0.96, 0.97) : Rgb(0.10, 0.10, 0.10, 0.94));
-        IDWriteTextFormat face = Draw.Format(12.5f, FontWeight.SemiBold, "Segoe UI Variable Text", TextAlignment.Center);
+        Overlay.Draw.Fill(g.Context, b, b.Height / 2, g.Dark ? Rgb(0.96, 0.96, 0.96, 0.97) : Rgb(0.10, 0.10, 0.10, 0.94));
+        IDWriteTextFormat face = Overlay.Draw.Format(12.5f, FontWeight.SemiBold, "Segoe UI Variable Text", TextAlignment.Center);
         using IDWriteTextLayout layout = OverlayGraphics.Write.CreateTextLayout(Text, face, (float)b.Width, (float)b.Height);
         layout.ParagraphAlignment = ParagraphAlignment.Center;
         using var tb = g.Context.CreateSolidColorBrush(g.Dark ? Rgb(0.08, 0.08, 0.08) : White());

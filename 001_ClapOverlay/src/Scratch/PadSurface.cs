@@ -33,10 +33,10 @@ public sealed class PadSurface : PadView
         // outside the panel shows.
         CardGraphics.DrawShadow(g.Context, b, Radius, ShadowBlur, dark ? ShadowOpacityDark : ShadowOpacityLight, new CGPoint(0, ShadowDrop), g.Scale);
 
-        Draw.Fill(g.Context, b, Radius, dark ? PanelColor : White());
+        Overlay.Draw.Fill(g.Context, b, Radius, dark ? PanelColor : White());
         // Inset by half the 1 pt stroke width so the line sits fully inside the fill, and the
         // radius shrinks by the same amount to stay concentric.
-        Draw.Stroke(g.Context, b.InsetBy(0.5, 0.5), Radius - 0.5, dark ? White(0.1) : Black(0.08), 1);
+        Overlay.Draw.Stroke(g.Context, b.InsetBy(0.5, 0.5), Radius - 0.5, dark ? White(0.1) : Black(0.08), 1);
     }
 
     /// <summary>
@@ -57,5 +57,5 @@ public sealed class PadDivider : PadView
     public PadDivider() : base(default(CGRect)) => PassesThrough = true;
 
     protected override void DrawSelf(PadGraphics g) =>
-        Draw.Fill(g.Context, Bounds, 0, g.Dark ? White(0.14) : Black(0.1));
+        Overlay.Draw.Fill(g.Context, Bounds, 0, g.Dark ? White(0.14) : Black(0.1));
 }

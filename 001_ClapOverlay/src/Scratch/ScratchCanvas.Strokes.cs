@@ -18,17 +18,4 @@ public sealed partial class ScratchCanvas
         Gesture = new CanvasGesture.Drawing(id, [first]);
         RestartHold(m.View);
     }
-
-    /// <summary>Moves the selection in the stacking order (<see cref="ScratchArrange.Reorder"/>).</summary>
-    public void Reorder(ScratchArrange.Order order)
-    {
-        var ids = Editor.Selection;
-        Editor.Perform(items =>
-        {
-            var ordered = ScratchArrange.Reorder(items, ids, order).ToList();
-            items.Clear();
-            items.AddRange(ordered);
-        });
-        Board.Changed();
-    }
 }

@@ -9,6 +9,7 @@ using SharpGen.Runtime;
 using SharpGen.Runtime.Win32;
 using Vortice.Mathematics;
 using Vortice.WIC;
+using BgraImage = Clap.Media.BgraImage;
 
 namespace Clap.Overlay.Scratch;
 

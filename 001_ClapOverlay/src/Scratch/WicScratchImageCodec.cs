@@ -31,7 +31,7 @@ public sealed class WicScratchImageCodec : IScratchImageCodec
         catch (Exception ex) when (Wic.IsUnreadable(ex)) { return null; }
     }
 
-    public (byte[] Png, int Width, int Height)? UprightPng(byte[] data, ScratchImageInfo info)
+    public (byte[] Data, int Width, int Height)? UprightPng(byte[] data, ScratchImageInfo info)
     {
         using Wic.Picture? picture = Wic.Open(data);
         if (picture == null) return null;
