@@ -305,17 +305,17 @@ public sealed class WebcamPreview : AnimatedOverlay
         {
             switch (element.Kind)
             {
-                case BubbleShape.ElementKind.Move:
+                case BubbleShape.ElementKind.MoveTo:
                     // A Move with no Close before it ends the figure in progress, so each figure
                     // stays closed.
                     if (open) sink.EndFigure(FigureEnd.Closed);
                     sink.BeginFigure(new Vector2((float)element.P1.X, (float)element.P1.Y), FigureBegin.Filled);
                     open = true;
                     break;
-                case BubbleShape.ElementKind.Line:
+                case BubbleShape.ElementKind.LineTo:
                     sink.AddLine(new Vector2((float)element.P1.X, (float)element.P1.Y));
                     break;
-                case BubbleShape.ElementKind.Curve:
+                case BubbleShape.ElementKind.CurveTo:
                     sink.AddBezier(new BezierSegment
                     {
                         Point1 = new Vector2((float)element.P1.X, (float)element.P1.Y),

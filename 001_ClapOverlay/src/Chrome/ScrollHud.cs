@@ -400,7 +400,7 @@ public sealed class ScrollHud
 
         protected override void OnMouseDown(OverlayMouse m)
         {
-            if (m.Button != MouseButton.Left) return;
+            if (m.Button != 0) return;
             var view = hud._view;
             if (view.StopRect.Contains(m.Point)) hud.Stop();
             else if (view.CancelRect.Contains(m.Point)) hud.Cancel();

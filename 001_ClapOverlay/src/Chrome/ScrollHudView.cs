@@ -270,6 +270,21 @@ public sealed partial class ScrollHudView
         return p;
     }
 
+    /// <summary>The ring at the left: a faint track under the progress arc (red while a recording
+    /// runs), a turning quarter arc while there is no fraction yet, and the outcome's badge once
+    /// the capture has ended.</summary>
+    void DrawIcon(ID2D1DeviceContext dc, CGPoint c)
+    {
+        if (State is HudState.Done or HudState.Cancelled or HudState.Failed) { DrawBadge(dc, c); return; }
+        const double r = 8.5;
+        using var track = dc.CreateSolidColorBrush(Draw.White(0.2f));
+        using var ink = dc.CreateSolidColorBrush(State is HudState.Recording ? Red : Draw.White(0.9f));
+        using var style = Factory.CreateStrokeStyle(new StrokeStyleProperties { StartCap = CapStyle.Round, EndCap = CapStyle.Round });
+        dc.DrawEllipse(new Ellipse(new Vector2((float)c.X, (float)c.Y), (float)r, (float)r), track, 2);
+        using var arc = Fraction is not null ? Arc(c, r, -90, 360 * Math.Clamp(_shown, 0, 1)) : Arc(c, r, _spin - 90, 90);
+        dc.DrawGeometry(arc, ink, 2, style);
+    }
+
     void DrawBadge(ID2D1DeviceContext dc, CGPoint c)
     {
         // Done is green and cancelled is grey; every other state, including failures, falls

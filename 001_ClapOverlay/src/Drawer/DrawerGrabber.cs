@@ -85,7 +85,7 @@ public sealed class DrawerGrabber : PadView
     {
         // Samples use screen points so the velocity stays steady even if the view moves with the
         // drawer mid-drag; without a converter the window point is used.
-        var inWindow = FrameIn();
+        var inWindow = FrameIn(null);
         var point = new CGPoint(inWindow.X + local.X, inWindow.Y + local.Y);
         return ToScreenPoints?.Invoke(point) ?? point;
     }

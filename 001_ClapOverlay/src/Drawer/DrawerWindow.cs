@@ -224,7 +224,7 @@ public sealed partial class DrawerWindow : DrawnOverlay, IPadHost
         _files.RemoveAt(i);
         var now = FrameClock.Now;
         var pos = CapturesDrawerMaths.Positions(SizeInPoints.Width, _tiles.Count);
-        for (var k = 0; k < _tiles.Count; k++) _tiles[k].MoveTo(pos[k], now);
+        for (var k = 0; k < _tiles.Count; k++) _tiles[k].MoveTo(pos[k], now, true);
         _leaving.Add(tile);
         // The tile fades over 0.32 seconds, or at once with reduced motion; it is disposed at
         // 0.37, a little after the fade ends.
@@ -256,7 +256,7 @@ public sealed partial class DrawerWindow : DrawnOverlay, IPadHost
         _tiles.Insert(0, tile);
         Load(tile);
         // Starts at 1, as the new tile at 0 was already placed at its position.
-        for (var k = 1; k < _tiles.Count; k++) _tiles[k].MoveTo(pos[k], now);
+        for (var k = 1; k < _tiles.Count; k++) _tiles[k].MoveTo(pos[k], now, true);
         AnimateUntil(now + 0.32);
         Invalidate();
     }
@@ -365,7 +365,7 @@ public sealed partial class DrawerWindow : DrawnOverlay, IPadHost
         var h = Math.Max(1, (int)Math.Ceiling(Frame.Height));
         using var dc = OverlayGraphics.D2DDevice.CreateDeviceContext(DeviceContextOptions.None);
         var dpi = (float)(96 * Scale);
-        var props = new BitmapProperties1(new PixelFormat(Format.B8G8R8A8_UNorm, AlphaMode.Premultiplied), dpi, dpi,
+        var props = new BitmapProperties1(new PixelFormat(Format.B8G8R8A8_UNorm, Vortice.DCommon.AlphaMode.Premultiplied), dpi, dpi,
             BitmapOptions.Target);
         using var target = dc.CreateBitmap(new SizeI(w, h), IntPtr.Zero, 0, props);
         dc.Target = target;
@@ -472,6 +472,43 @@ public sealed partial class DrawerWindow : DrawnOverlay, IPadHost
     ID2D1BitmapBrush1? _fadeBrush;
     (ScratchColor, double) _fadeFor;
     const int FadeTile = 256;
+
+    /// <summary>
+    /// The shelf's solid band down to the tiles' lower edge, and below it the shelf's soft edge
+    /// down to where the row meets the pane: the shelf colour fading out on the blurred curve, as
+    /// a brush one column wide that the fill repeats across. The brush is made again only when
+    /// the colour changes.
+    /// </summary>
+    unsafe (double Top, double Blue) Fade(ID2D1DeviceContext dc)
+    {
+        double blue = CapturesDrawerMaths.EdgeBelow, top = CapturesDrawerMaths.Edge - blue;
+        var colour = ShelfColour;
+        if (_fadeBrush is not null && _fadeFor == (colour, blue)) return (top, blue);
+        _fadeBrush?.Dispose();
+        _fade?.Dispose();
+        // Premultiplied BGRA, one pixel a row, from opaque at the top to clear at the bottom.
+        var pixels = new byte[FadeTile * 4];
+        for (var y = 0; y < FadeTile; y++)
+        {
+            var a = ColourFade.At((y + 0.5) / FadeTile) * colour.A;
+            pixels[y * 4 + 0] = (byte)Math.Round(255 * colour.B * a);
+            pixels[y * 4 + 1] = (byte)Math.Round(255 * colour.G * a);
+            pixels[y * 4 + 2] = (byte)Math.Round(255 * colour.R * a);
+            pixels[y * 4 + 3] = (byte)Math.Round(255 * a);
+        }
+        // The vertical DPI makes the tile exactly `blue` points tall.
+        var props = new BitmapProperties1(new PixelFormat(Format.B8G8R8A8_UNorm, Vortice.DCommon.AlphaMode.Premultiplied), 96, (float)(96 * FadeTile / blue), BitmapOptions.None);
+        fixed (byte* p = pixels)
+            _fade = dc.CreateBitmap(new SizeI(1, FadeTile), (nint)p, 4, props);
+        _fadeBrush = dc.CreateBitmapBrush(_fade, new BitmapBrushProperties1
+        {
+            ExtendModeX = ExtendMode.Wrap,
+            ExtendModeY = ExtendMode.Clamp,
+            InterpolationMode = InterpolationMode.Linear,
+        });
+        _fadeFor = (colour, blue);
+        return (top, blue);
+    }
 
     static ID2D1GradientStopCollection MakeStops(ID2D1DeviceContext dc, ScratchColor c) =>
         dc.CreateGradientStopCollection(ColourFade.Stops(48).Select(s =>

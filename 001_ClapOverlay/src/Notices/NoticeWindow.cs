@@ -55,6 +55,21 @@ public sealed class NoticeWindow : AnimatedOverlay
         return new CGRect(0, 0, size.Width + 2 * Pad, size.Height + 2 * Pad);
     }
 
+    /// <summary>A notice sized for its text at the monitor's scale; <see cref="Present"/> puts it
+    /// in the corner.</summary>
+    internal NoticeWindow(string title, string? detail, MonitorInfo monitor)
+        : this(title, detail, monitor, PillFor(title, detail)) { }
+
+    private NoticeWindow(string title, string? detail, MonitorInfo monitor, (CGSize size, double field, double height) pill)
+        : base(monitor.WorkArea.Origin, Measure(title, detail).Size, monitor.Scale, NoticeStyle(), "Clap notice")
+    {
+        Title = title;
+        Detail = detail;
+        PillSize = pill.size;
+        _detailField = pill.field;
+        DetailHeight = pill.height;
+    }
+
     public CGRect PillFrame => new CGRect(Frame.X + Pad * Scale, Frame.Y + Pad * Scale, PillSize.Width * Scale, PillSize.Height * Scale);
 
     internal void Present(MonitorInfo m)

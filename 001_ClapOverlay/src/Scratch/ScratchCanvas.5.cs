@@ -1,8 +1,8 @@
 using Clap.Core;
 using Clap.Overlay.Drawer;
-using static Clap.Core.Mark;
+//TMP using static Clap.Core.Mark;
 using Vortice.Mathematics;
-using static Clap.Core.Tr9n;
+//TMP using static Clap.Core.Tr9n;
 
 namespace Clap.Overlay.Scratch;
 public sealed partial class ScratchCanvas {

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Linq;
 using Clap.Core;
 using static Clap.Core.ScratchModelExtensions;
-using static Clap.Core.ScratchShortcuts;
+//TMP using static Clap.Core.ScratchShortcuts;
 using EditHistory = Clap.Core.RecordingEditorModel.EditHistory<Clap.Overlay.Scratch.ScratchEditor.Snapshot>;
 
 namespace Clap.Overlay.Scratch;

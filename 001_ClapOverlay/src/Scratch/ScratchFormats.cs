@@ -1,5 +1,5 @@
 using Clap.Media;
-using Clap.Media.Drag;
+//TMP using Clap.Media.Drag;
 using Windows.Win32;
 
 namespace Clap.Overlay.Scratch;

@@ -237,11 +237,11 @@ public sealed class PickerPanel : OverlayWindow
             start += (uint)part.Text.Length;
             switch (part.Style)
             {
-                case PickerPill.Style.Strong:
+                case PickerPill.Style.Name:
                     layout.SetFontWeight(FontWeight.SemiBold, range);
                     layout.SetDrawingEffect(strong, range);
                     break;
-                case PickerPill.Style.Regular:
+                case PickerPill.Style.Size:
                     layout.SetDrawingEffect(regular, range);
                     break;
                 default:

@@ -58,6 +58,25 @@ public static class SelectionGeometry
     public static CGPoint SizeLabelAnchor(CGRect selection, CGPoint? hover) => hover ?? new CGPoint(selection.MaxX, selection.MaxY);
 
     /// <summary>
+    /// Where a readout of <paramref name="text"/>'s size goes, in points: padded, LabelOffset below
+    /// and right of its anchor, or on the anchor's other side where it would pass the panel's
+    /// right or bottom margin, and kept LabelMargin inside the panel (the left and top margins
+    /// win on a panel too small for it).
+    /// </summary>
+    public static CGRect LabelFrame(CGPoint anchor, CGSize text, CGSize bounds)
+    {
+        double w = text.Width + 2 * RegionLook.LabelPad.Width, h = text.Height + 2 * RegionLook.LabelPad.Height;
+        double margin = RegionLook.LabelMargin, offset = RegionLook.LabelOffset;
+        var x = anchor.X + offset;
+        var y = anchor.Y + offset;
+        if (x + w > bounds.Width - margin) x = anchor.X - offset - w;
+        if (y + h > bounds.Height - margin) y = anchor.Y - offset - h;
+        x = Max(margin, Min(x, bounds.Width - margin - w));
+        y = Max(margin, Min(y, bounds.Height - margin - h));
+        return new CGRect(x, y, w, h);
+    }
+
+    /// <summary>
     /// Which of the frames holds a screen position – first as the frames themselves hold it, then counting their right and
     /// bottom edges too, so a point exactly on an outer edge still finds its monitor. Null when none holds it.
     /// </summary>

@@ -210,6 +210,21 @@ public static partial class WindowList
     return name;
   }
 
+  /// <summary>
+  /// A process's image name without its extension, and the name to show for it: the file
+  /// description its executable carries, else the image name. Both are empty when the process
+  /// can't be read.
+  /// </summary>
+  static (string Image, string Name) ProcessName(int pid)
+  {
+    if (ImagePath(pid) is not { } path) return ("", "");
+    var image = Path.GetFileNameWithoutExtension(path);
+    string? described = null;
+    try { described = System.Diagnostics.FileVersionInfo.GetVersionInfo(path).FileDescription; }
+    catch (FileNotFoundException) { }
+    return (image, string.IsNullOrWhiteSpace(described) ? image : described.Trim());
+  }
+
   static string? ImagePath(int pid)
   {
     using var proc = PInvoke.OpenProcess_SafeHandle(

@@ -130,5 +130,19 @@ internal static class SelectionInk
         }
     }
 
+    /// <summary>A readout in its rounded box by <paramref name="anchor"/> (points), placed by
+    /// <see cref="SelectionGeometry.LabelFrame"/> and snapped to the pixel grid.</summary>
+    public static void Label(ID2D1DeviceContext dc, RegionInk ink, string text, CGPoint anchor, CGSize bounds, double scale)
+    {
+        var (layout, size) = ink.LabelLayout(text);
+        var frame = Snap(SelectionGeometry.LabelFrame(anchor, size, bounds), scale);
+        // Rounded corners need antialiasing, unlike the pixel fills around them.
+        dc.AntialiasMode = AntialiasMode.PerPrimitive;
+        var box = new RoundedRectangle(Draw.RF(frame), (float)RegionLook.LabelRadius, (float)RegionLook.LabelRadius);
+        dc.FillRoundedRectangle(box, ink.LabelFill);
+        dc.DrawRoundedRectangle(box, ink.LabelStroke, 1);
+        dc.DrawTextLayout(new Vector2((float)(frame.X + RegionLook.LabelPad.Width), (float)(frame.Y + RegionLook.LabelPad.Height)), layout, ink.White);
+    }
+
     public static Color4 Colour(System.Drawing.Color c, float alpha = 1) => new(c.R / 255f, c.G / 255f, c.B / 255f, alpha);
 }

@@ -203,11 +203,11 @@ public sealed class ViewportFinder : IViewportFinder
                 // falls to the control type.
                 if (element.GetCachedPropertyValue(UIA_PROPERTY_ID.UIA_IsScrollPatternAvailablePropertyId) is true
                     && element.GetCachedPropertyValue(UIA_PROPERTY_ID.UIA_ScrollVerticallyScrollablePropertyId) is true)
-                    return ViewportRole.Scrollable;
+                    return ViewportRole.ScrollArea;
                 return element.CachedControlType switch
                 {
-                    UIA_CONTROLTYPE_ID.UIA_EditControlTypeId or UIA_CONTROLTYPE_ID.UIA_DocumentControlTypeId => ViewportRole.Document,
-                    UIA_CONTROLTYPE_ID.UIA_CustomControlTypeId or UIA_CONTROLTYPE_ID.UIA_GroupControlTypeId or UIA_CONTROLTYPE_ID.UIA_PaneControlTypeId => ViewportRole.Container,
+                    UIA_CONTROLTYPE_ID.UIA_EditControlTypeId or UIA_CONTROLTYPE_ID.UIA_DocumentControlTypeId => ViewportRole.WebArea,
+                    UIA_CONTROLTYPE_ID.UIA_CustomControlTypeId or UIA_CONTROLTYPE_ID.UIA_GroupControlTypeId or UIA_CONTROLTYPE_ID.UIA_PaneControlTypeId => ViewportRole.Group,
                     _ => ViewportRole.Other,
                 };
             }

@@ -30,7 +30,7 @@ public static class ViewportSearch
         var current = window;
         for (var depth = 0; depth < MaxDepth; depth++)
         {
-            (IViewportElement, ViewportNode)? best = null;
+            (IViewportElement Element, ViewportNode Node)? best = null;
             // The last matching child wins, taken as the topmost of overlapping siblings.
             foreach (var child in current.Children())
             {
@@ -73,7 +73,7 @@ public static class ViewportSearch
             // Elements outside the frame are kept but not opened, and nothing below depth 12 is
             // opened.
             if (depth >= MaxSearchDepth || !node.Frame.Intersects(frame)
-                || node.Role is ViewportRole.Scrollable or ViewportRole.Document) continue;
+                || node.Role is ViewportRole.ScrollArea or ViewportRole.WebArea) continue;
             foreach (var child in element.Children())
                 queue.Enqueue((child, node, depth + 1));
         }
