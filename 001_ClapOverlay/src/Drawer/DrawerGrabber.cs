@@ -34,7 +34,7 @@ public sealed class DrawerGrabber : PadView
         var ink = g.Dark
             ? PadColors.White(Hovering ? 0.5 : 0.3)
             : PadColors.Black(Hovering ? 0.36 : 0.2);
-        Draw.Fill(g.Context, pill, pill.Height / 2, ink);
+        Overlay.Draw.Fill(g.Context, pill, pill.Height / 2, ink);
     }
 
     public override bool MouseDown(PadMouse m)
@@ -85,7 +85,7 @@ public sealed class DrawerGrabber : PadView
     {
         // Samples use screen points so the velocity stays steady even if the view moves with the
         // drawer mid-drag; without a converter the window point is used.
-        var inWindow = FrameIn();
+        var inWindow = FrameIn(null);
         var point = new CGPoint(inWindow.X + local.X, inWindow.Y + local.Y);
         return ToScreenPoints?.Invoke(point) ?? point;
     }
