@@ -327,15 +327,14 @@ public sealed class AppController
         var recording = Coordinator.IsRecordingOrStarting;
         var items = new List<MenuKind>
         {
-                Item(CaptureKind.Ocr),
+                Item(CaptureKind.Text),
                 Item(CaptureKind.ScratchPad),
                 new FlyoutSeparator(),
                 new FlyoutHeader("Screenshots"),
                 Item(CaptureKind.Window),
-                Item(CaptureKind.Fullscreen),
-                Item(CaptureKind.Area),
-                Item(CaptureKind.LongScreenshot),
-                Item(CaptureKind.ChromeScreenshot),
+                Item(CaptureKind.Screen),
+                Item(CaptureKind.Region),
+                Item(CaptureKind.ScrollingArea),
                 new MenuItem("editImage", "Edit an Image…", EditImage),
                 SharpnessEntry(),
                 new FlyoutSeparator(),
@@ -344,16 +343,16 @@ public sealed class AppController
         if (recording)
         {
             // locks is false so stopping or cancelling is never shown locked behind a licence.
-            items.Add(Item(CaptureKind.Recording, Coordinator.IsStartingRecording ? "Cancel Recording" : "Stop Recording", locks: false));
+            items.Add(Item(CaptureKind.RecordScreen, Coordinator.IsStartingRecording ? "Cancel Recording" : "Stop Recording", locks: false));
             items.Add(new MenuItem("pauseRecording", Coordinator.IsPaused ? "Resume Recording" : "Pause Recording", Coordinator.TogglePause));
             items.Add(new MenuItem("discardRecording", "Discard Recording", Coordinator.DiscardRecording));
         }
         else
         {
-            items.Add(Item(CaptureKind.Recording));
-            items.Add(Item(CaptureKind.Gif));
-            items.Add(Item(CaptureKind.QuietVideo));
-            items.Add(Item(CaptureKind.RecordTestimonial));
+            items.Add(Item(CaptureKind.RecordScreen));
+            items.Add(Item(CaptureKind.RecordRegion));
+            items.Add(Item(CaptureKind.RecordWindow));
+            items.Add(Item(CaptureKind.ScrollingVideo));
             // Toggling re-checks the licence gate, so a locked user's click changes nothing. The
             // last argument rereads the setting so the check mark follows it.
             items.Add(new FlyoutCheck("recordCamera", "Record Camera", Services.Settings.RecordsCamera,

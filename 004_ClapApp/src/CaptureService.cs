@@ -34,7 +34,7 @@ public static class CaptureService
     {
         await Task.Delay(Settle);
         var sharp = ChromeSharpWindows.ForScreen(monitor);
-        var grab = await ScreenCapture.GrabAsync(ScreenCapture.ForMonitor(monitor.Handle), scaleToLogical: false);
+        var grab = await ScreenCapture.GrabAsync(ScreenCapture.ForMonitor(monitor.Handle));
         await SaveAndPresentAsync(grab, monitor.Scale, monitor.Bounds, "screen", sharp: sharp);
     }
 
@@ -50,7 +50,7 @@ public static class CaptureService
         // is not clipped here.
         var monitor = Monitors.At((int)rect.MidX, (int)rect.MidY);
         var crop = new RectI((int)(rect.X - monitor.Bounds.X), (int)(rect.Y - monitor.Bounds.Y), (int)rect.Width, (int)rect.Height);
-        var grab = await ScreenCapture.GrabAsync(ScreenCapture.ForMonitor(monitor.Handle), scaleToLogical: false, crop);
+        var grab = await ScreenCapture.GrabAsync(ScreenCapture.ForMonitor(monitor.Handle), crop: crop);
         await SaveAndPresentAsync(grab, monitor.Scale, rect, "region", sharp: sharp);
     }
 
@@ -66,7 +66,7 @@ public static class CaptureService
         }
         else
         {
-            image = await ScreenCapture.GrabAsync(ScreenCapture.ForWindow(window.Hwnd), scaleToLogical: false);
+            image = await ScreenCapture.GrabAsync(ScreenCapture.ForWindow(window.Hwnd));
             // Picked windows can carry alpha from the capture API; the fallback path flattens it
             // here, since the save below passes opaque: false and won't do it again.
             image.MakeOpaque();

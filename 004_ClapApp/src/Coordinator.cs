@@ -108,7 +108,7 @@ public static class Coordinator
 
         switch (kind)
         {
-            case CaptureKind.Actions:
+            case CaptureKind.RecentCaptures:
                 Run(ToggleDrawer, kind);
                 break;
 
@@ -125,8 +125,8 @@ public static class Coordinator
                 break;
 
             case CaptureKind.Region:
-            case CaptureKind.ScreenText:
-            case CaptureKind.RegionRecord:
+            case CaptureKind.Text:
+            case CaptureKind.RecordRegion:
                 DismissDrawer?.Invoke();
                 if (BeginRegion is not { } beginRegion) { NotYet(kind); break; }
                 // Mark the selection before opening the overlay, so a second intent during
@@ -144,7 +144,7 @@ public static class Coordinator
                             Grab(() => CaptureService.TakeRegionAsync(rect));
                             break;
 
-                        case CaptureKind.ScreenText:
+                        case CaptureKind.Text:
                             // Grabbing stays true until the text callback runs, keeping IsBusy
                             // true for the whole read.
                             _state = _state with { Grabbing = true };
@@ -163,7 +163,7 @@ public static class Coordinator
                 break;
 
             case CaptureKind.Window:
-            case CaptureKind.WindowRecord:
+            case CaptureKind.RecordWindow:
                 DismissDrawer?.Invoke();
                 if (BeginWindowPick is not { } beginPick) { NotYet(kind); break; }
                 Select(kind);
@@ -184,14 +184,14 @@ public static class Coordinator
                 });
                 break;
 
-            case CaptureKind.ScreenRecord:
+            case CaptureKind.RecordScreen:
                 DismissDrawer?.Invoke();
                 if (Recorder is null) { NotYet(kind); break; }
                 Recorder.StartScreen(Monitors.UnderPointer());
                 break;
 
-            case CaptureKind.ScrollingScreenshot:
-            case CaptureKind.ScrollingScreenText:
+            case CaptureKind.ScrollingArea:
+            case CaptureKind.ScrollingVideo:
                 DismissDrawer?.Invoke();
                 if (StartScrolling is { } scroll) { scroll(kind); }
                 else NotYet(kind);

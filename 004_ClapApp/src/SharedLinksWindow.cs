@@ -11,7 +11,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Graphics;
 using Windows.UI;
 using Clap.App.Editor;
-using Clap.App.Services;
+using static Clap.App.Services;
 using Clap.App.SettingsUI;
 using Clap.Platform;
 using Clap.Core;

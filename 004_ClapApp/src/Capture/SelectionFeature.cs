@@ -40,7 +40,7 @@ public static class SelectionFeature
         {
             var options = new PickerOptions
             {
-                Shadow = kind == CaptureKind.Screenshot
+                Shadow = kind == CaptureKind.Window
                     ? new ShadowChoice.Screenshot(Services.Settings.WindowShadow)
                     : new ShadowChoice.Recording(),
                 Viewports = Viewports(),

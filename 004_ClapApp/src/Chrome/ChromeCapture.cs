@@ -146,7 +146,7 @@ public static partial class ChromeCapture
         TestControl.Register("chrome.start", a =>
         {
             // Anything but an explicit "video": true starts a scrolling image.
-            var kind = (bool?)a["video"] == true ? Clap.Core.CaptureKind.ScrollingVideo : Clap.Core.CaptureKind.ScrollingImage;
+            var kind = (bool?)a["video"] == true ? Clap.Core.CaptureKind.ScrollingVideo : Clap.Core.CaptureKind.ScrollingArea;
             // Goes through the wrapped StartScrolling so the test takes the same route as a flyout
             // action.
             Coordinator.StartScrolling?.Invoke(kind);

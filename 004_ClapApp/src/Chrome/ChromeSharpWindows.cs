@@ -1,5 +1,5 @@
 using Clap.Core;
-using Clap.Core.SharpCrop;
+using static Clap.Core.SharpCrop;
 using Clap.Media;
 using Clap.Overlay.Selection;
 using Clap.Platform;

@@ -714,7 +714,7 @@ public sealed class Recorder : IRecorderControl
         // Paused is checked first, since a paused recording still counts as recording.
         var t = RecordingRules.Format(Controller.Elapsed);
         if (Controller.IsRecording && Controller.IsPaused) return (TrayIcons.Kind.Paused, $"Clap · Recording paused · {t}");
-        if (Controller.IsRecording) return (Controller.IsNearLimit ? TrayIcons.Kind.Near : TrayIcons.Kind.Recording, $"Clap · Stop recording · {t}");
+        if (Controller.IsRecording) return (Controller.IsNearLimit ? TrayIcons.Kind.RecordingNearLimit : TrayIcons.Kind.Recording, $"Clap · Stop recording · {t}");
         if (Controller.IsSaving) return (TrayIcons.Kind.Idle, "Clap · Saving…");
         return (TrayIcons.Kind.Idle, "Clap");
     }

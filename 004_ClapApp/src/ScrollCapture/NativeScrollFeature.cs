@@ -189,7 +189,7 @@ public static class NativeScrollFeature
         ScrollTargets.RegisterTestCommands();
         TestControl.Register("scroll.pick", a =>
         {
-            Pick(a["video"]?.GetValue<bool>() == true ? CaptureKind.ScrollingVideo : CaptureKind.Scrolling);
+            Pick(a["video"]?.GetValue<bool>() == true ? CaptureKind.ScrollingVideo : CaptureKind.ScrollingArea);
             return true;
         });
 

@@ -112,7 +112,7 @@ public static class Onboarding
 	public static void TakeScreenshot( )
 	{
 		// With no free shortcut, falls back to a plain screenshot; the empty name is never read.
-		var (kind, _) = Shortcut( ) ?? (CaptureKind.Screenshot, "");
+		var (kind, _) = Shortcut( ) ?? (CaptureKind.Screen, "");
 		Coordinator.Perform(kind);
 	}
 

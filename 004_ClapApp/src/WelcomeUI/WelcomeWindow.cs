@@ -9,7 +9,7 @@ using WinRT.Interop;
 using System.Threading.Tasks;
 using Windows.Foundation;
 using Clap.Core;
-using Clap.Core.SettingsContext;
+using static Clap.Core.SettingsContext;
 using static Clap.Core.WelcomeContent;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
@@ -65,12 +65,12 @@ public sealed class WelcomeWindow : Window
 		// Under test control the window appears only when CLAP_TEST_WELCOME is set to 1.
 		if (TestControl.Enabled && Environment.GetEnvironmentVariable("CLAP_TEST_WELCOME") != "1") return;
 		Log.Info("welcome", "first run: showing Welcome");
-		Show(Onboarding.FirstLaunch ? WelcomeReason.FirstLaunch : WelcomeReason.UpdateArrival);
+		Show(Onboarding.FirstLaunch ? WelcomeReason.FirstLaunch : WelcomeReason.Relaunch);
 		TrayCalloutWindow.Show();
 	}
 
 	/// <summary>Shows the window, or presents the one already open.</summary>
-	public static WelcomeWindow Show(WelcomeReason reason = WelcomeReason.Requested)
+	public static WelcomeWindow Show(WelcomeReason reason = WelcomeReason.Settings)
 	{
 		// Only one Welcome window exists at a time; a second request brings the open one forward
 		// instead of building another.
