@@ -1,5 +1,4 @@
 using Clap.App.Feedback;
-using Clap.App.Models;
 using Clap.App.SettingsUI;
 using Clap.Core;
 using Clap.Media;

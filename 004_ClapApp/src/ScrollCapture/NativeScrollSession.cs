@@ -8,7 +8,7 @@ using Clap.Overlay.Chrome;
 using Clap.Platform;
 using Clap.Scroll;
 using Microsoft.UI.Dispatching;
-using Services;
+using static Clap.App.Services;
 using static Clap.Core.NativeScrollLoop;
 
 namespace Clap.App.ScrollCapture;

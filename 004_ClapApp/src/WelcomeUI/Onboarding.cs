@@ -1,7 +1,6 @@
 using Microsoft.UI.Dispatching;
 using System.Text.Json.Nodes;
 using Clap.App.SettingsUI;
-using Clap.CaptureToolCli.Commands;
 using Clap.Core;
 using Clap.Platform;
 
