@@ -203,6 +203,9 @@ public static partial class SoundPlayer
                 await Task.Delay(10).ConfigureAwait(false);
         }
 
+        /// <summary>The device has played the whole buffer and handed the header back.</summary>
+        private unsafe bool IsDone() => _hdr != 0 && (((WaveHdr*)_hdr)->dwFlags & WhdrDone) != 0;
+
         public void Stop()
         {
             _stopped = true;
