@@ -27,7 +27,7 @@ namespace Clap.App.RecordingEditorUI;
 /// out `Present` by `Present` into a <see cref="SwapChainPanel"/>, straight from GPU
 /// memory; an overlay canvas draws the editors on top.
 /// </summary>
-sealed class PreviewView : Grid, global::Clap.Media.Playback.IFramePresenter
+sealed partial class PreviewView : Grid, global::Clap.Media.Playback.IFramePresenter
 {
     private readonly SwapChainPanel _panel;
     private readonly CanvasControl _overlay;

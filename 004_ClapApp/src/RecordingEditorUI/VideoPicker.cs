@@ -36,6 +36,13 @@ static partial class VideoPicker
             Clap.Platform.Log.Info("editor", $"(test) Edit a Video… answered with {answer.Count} file(s)");
             return answer;
         }
+        return Open("Choose a video to edit. Clap saves an edited copy next to it and never changes it.",
+            "Videos", Clap.Core.RecordingEditor.MovieExtensions, owner);
+    }
+
+    /// <summary>The dialogue itself: files of the given extensions (or any), several at once.</summary>
+    internal static IReadOnlyList<string> Open(string title, string kind, IEnumerable<string> extensions, nint owner = 0)
+    {
         // The class is only ever used through this interface; the cast is a QueryInterface on the
         // COM object.
         var dialog = (IFileOpenDialog)new FileOpenDialogClass();
@@ -43,14 +50,14 @@ static partial class VideoPicker
         {
             // Sorted so the filter text is stable, e.g. mp4 and mov give "*.mov;*.mp4"; an empty
             // extension set gives an empty filter.
-            var extensions = string.Join(";", Clap.Core.RecordingEditor.MovieExtensions.Order().Select(e => "*." + e));
+            var spec = string.Join(";", extensions.Order().Select(e => "*." + e));
             // The count must match the array's length, since the dialogue reads that many entries
             // from the native array.
             dialog.SetFileTypes(2, [
-                new FilterSpec { Name = "Videos", Spec = extensions },
+                new FilterSpec { Name = kind, Spec = spec },
                 new FilterSpec { Name = "All files", Spec = "*.*" }]);
             dialog.SetOptions(FosAllowMultiSelect | FosFileMustExist | FosForceFileSystem);
-            dialog.SetTitle("Choose a video to edit. Clap saves an edited copy next to it and never changes it.");
+            dialog.SetTitle(title);
             dialog.SetOkButtonLabel("Edit");
             // Show returns an HRESULT rather than throwing, so a cancelled dialogue is an ordinary
             // non-zero result here.
