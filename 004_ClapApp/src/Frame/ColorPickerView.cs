@@ -268,7 +268,7 @@ public sealed class ColorPickerView : UserControl
 
     /// Shows a picker in a Flyout at the anchor. The Flyout's own chrome is made transparent and
     /// unpadded, so the plate alone gives it its look.
-    public static Flyout Show(FrameworkElement anchor, SrgbColor color, Action<SrgbColor, bool> changed, Action? closed = null)
+    public static Microsoft.UI.Xaml.Controls.Flyout Show(FrameworkElement anchor, SrgbColor color, Action<SrgbColor, bool> changed, Action? closed = null)
     {
         var view = new ColorPickerView(color);
         view.Changed += changed;
@@ -281,7 +281,7 @@ public sealed class ColorPickerView : UserControl
         present.Setters.Add(new Setter(FrameworkElement.MinWidthProperty, 0d));
         present.Setters.Add(new Setter(FrameworkElement.MaxWidthProperty, 1000d));
         present.Setters.Add(new Setter(Control.CornerRadiusProperty, new CornerRadius(18)));
-        var flyout = new Flyout { Content = view, Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft, FlyoutPresenterStyle = present };
+        var flyout = new Microsoft.UI.Xaml.Controls.Flyout { Content = view, Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft, FlyoutPresenterStyle = present };
         view.Done += flyout.Hide;
         // While the eyedropper is out, a close request is refused. Otherwise pressing and
         // releasing over the screen would dismiss the picker mid-pick.

@@ -80,7 +80,7 @@ public sealed class FramePanel : UserControl
     bool _draggedYet;
 
     /// <summary>The open colour picker, held so Release can close it</summary>
-    Flyout _picker;
+    Microsoft.UI.Xaml.Controls.Flyout _picker;
 
     /// <summary>Each change: the settings, and whether it continues a drag</summary>
     public event Action<FrameSettings, bool> Changed;

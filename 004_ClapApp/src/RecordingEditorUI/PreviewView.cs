@@ -1,7 +1,6 @@
 using System.Numerics;
 using System.Runtime.InteropServices;
 using Clap.Core;
-using Clap.Core.Zooms;
 using Clap.Media;
 using Clap.Media.Editing;
 using Microsoft.Graphics.Canvas;

@@ -1,6 +1,4 @@
 using System.Runtime.InteropServices;
-using Clap.App.Render;
-using Clap.App.Theme;
 using Clap.Core;
 using Clap.Platform;
 using Microsoft.UI.Input;

@@ -1,6 +1,4 @@
 using System.Text.Json.Nodes;
-using Clap.App.Models;
-using Clap.App.Services;
 using Clap.Core;
 using Clap.Platform;
 

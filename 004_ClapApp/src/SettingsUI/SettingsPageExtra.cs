@@ -1,5 +1,3 @@
-using Clap.App.Render;
-using Clap.App.Theme;
 using Clap.Core;
 using Clap.Platform;
 using Microsoft.UI.Xaml;
