@@ -11,7 +11,6 @@ using Windows.Win32; using Windows.Win32.Foundation;
 using Clap.App.Frame;
 using Clap.Core;
 using Clap.Overlay.Scratch;
-using Clap.Overlay.Scratch.WinUI;
 
 static class EditorTestControl
 {

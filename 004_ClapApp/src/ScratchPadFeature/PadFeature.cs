@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 using Clap.App.Flyout;
 using Clap.App.Frame;
 using Clap.Core;
-using Clap.Core.Cloud;
+using static Clap.Core.Cloud;
 using Clap.Media;
 using Clap.Overlay;
 using Clap.Overlay.Cards;
