@@ -130,7 +130,7 @@ public static class CaptureService
                 var temp = CaptureFiles.TemporaryPath(folder, "png");
                 File.WriteAllBytes(temp, bytes);
                 CaptureFiles.MarkHidden(temp);
-                return (CaptureFiles.Place(temp, folder, "Snap", "png", at: null), bytes);
+                return (CaptureFiles.Place(temp, folder, "Snap", "png", date: null), bytes);
             });
         }
         catch (Exception ex)

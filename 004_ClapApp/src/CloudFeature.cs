@@ -69,7 +69,7 @@ public static class CloudFeature
     public static bool ShouldAutoShare() =>
         AutoShare.ShouldShare(
             Services.Settings.ShareEveryCapture,
-            Services.Gate.Allows(LicenceFeature.CloudSync));
+            Services.Gate.Allows(LicenceFeature.Cloud));
 
     public static AutoShare AutoShare { get; } = new()
     {
@@ -103,8 +103,8 @@ public static class CloudFeature
     {
         var account = AccountFeature.Account?.Licence;
         switch (CloudFeedback.For(
-            outcome, account?.Plan == LicencePlan.Trial,
-            Services.Gate.Allows(LicenceFeature.UnlimitedBackup)))
+            outcome, account?.Plan == LicencePlan.AllAccess,
+            Services.Gate.Allows(LicenceFeature.CloudVideo)))
         {
             case L.Copied p:
                 // Stamped synchronously: the card's Link button reads it the instant
@@ -117,7 +117,7 @@ public static class CloudFeature
                 Say.Notice(p.Title, p.Detail, p.Seconds);
                 break;
             case L.Prompt p:
-                Analytics.Upgrade.Shown(p.Feature, "cloudLimit");
+                AnalyticsFeature.Capture("upgrade shown", new Dictionary<string, object?> { ["feature"] = SwiftRawValue.Of(p.Feature), ["moment"] = "cloudLimit" });
                 AllAccessPromptOverlay.Show(p.Content, p.Feature);
                 break;
             case L.Locked p: AllAccessPromptOverlay.Show(p.Feature); break;

@@ -27,7 +27,7 @@ internal sealed class TestableTransport(IAccountTransport inner) : IAccountTrans
     public IReadOnlyDictionary<string, int> Sent
     { get { using var _ = gate.EnterScope(); return new Dictionary<string, int>(sent); } }
 
-    public async Task<(byte[] Bytes, int StatusCode)> SendAsync(AccountRequest request)
+    public async Task<(byte[] Body, int Status)> SendAsync(AccountRequest request)
     {
         var parts = request.Path;
         using (gate.EnterScope())
