@@ -45,7 +45,7 @@ public static class FrameServices
         // Chains onto any handler already set instead of replacing it, so earlier listeners still
         // run before the reload.
         SettingsLive.PresetsChanged = () => { before?.Invoke(); presets.Reload(); };
-        presets.Changed += () => SettingsWindow.Refresh(SettingsPane.Patterns);
+        presets.Changed += () => SettingsWindow.Refresh(SettingsPane.Presets);
         presets.Failed = (title, detail) =>
         {
             Log.Warn("presets", title + ": " + detail);

@@ -13,10 +13,10 @@ public static class SettingsFeature
         app.SettingsWindow = tab => SettingsWindow.Show(ParsePane(tab));
 
         // Shortcut changes can arrive off the UI thread, so the refresh is queued onto it; only
-        // the ClapAi pane is refreshed.
-        Shortcuts.Changed += () => app.UI.TryEnqueue(() => SettingsWindow.Refresh(SettingsPane.ClapAi));
+        // the Shortcuts pane is refreshed.
+        Services.Shortcuts.Changed += () => app.UI.TryEnqueue(() => SettingsWindow.Refresh(SettingsPane.Shortcuts));
         // Store changes only notify a window that is already open; nothing is created here.
-        Store.Changed += (_) => SettingsWindow.Opened?.SettingChangedElsewhere();
+        Services.Store.Changed += (_) => SettingsWindow.Opened?.SettingChangedElsewhere();
 
         CaptureDevices.RefreshAsync();
         RegisterTestCommands();
