@@ -28,7 +28,7 @@ public sealed class NoticeWindow : AnimatedOverlay
     public CGSize PillSize { get; }
     public double DetailHeight { get; }
 
-    static OverlayStyle NoticeStyle() => OverlayStyle.Toolwindow | (CardStack.ExcludeFromCapture ? OverlayStyle.ExcludeFromCapture : 0);
+    static OverlayStyle NoticeStyle() => OverlayStyle.NoActivate | (CardStack.ExcludeFromCapture ? OverlayStyle.ExcludeFromCapture : 0);
 
     static Vortice.DirectWrite.IDWriteTextFormat TitleFormat => Format(13, Vortice.DirectWrite.FontWeight.SemiBold, "Segoe UI Variable Text");
 
@@ -53,6 +53,21 @@ public sealed class NoticeWindow : AnimatedOverlay
         // Window size is the card plus Pad on both sides, e.g. a 200x40 card gives a 258x98
         // window.
         return new CGRect(0, 0, size.Width + 2 * Pad, size.Height + 2 * Pad);
+    }
+
+    /// <summary>A notice sized for its text at the monitor's scale; <see cref="Present"/> puts it
+    /// in the corner.</summary>
+    internal NoticeWindow(string title, string? detail, MonitorInfo monitor)
+        : this(title, detail, monitor, PillFor(title, detail)) { }
+
+    private NoticeWindow(string title, string? detail, MonitorInfo monitor, (CGSize size, double field, double height) pill)
+        : base(monitor.WorkArea.Origin, Measure(title, detail).Size, monitor.Scale, NoticeStyle(), "Clap notice")
+    {
+        Title = title;
+        Detail = detail;
+        PillSize = pill.size;
+        _detailField = pill.field;
+        DetailHeight = pill.height;
     }
 
     public CGRect PillFrame => new CGRect(Frame.X + Pad * Scale, Frame.Y + Pad * Scale, PillSize.Width * Scale, PillSize.Height * Scale);
