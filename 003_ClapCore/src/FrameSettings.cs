@@ -97,6 +97,16 @@ public record struct FrameSettings : ISwiftCodable<FrameSettings>, IEquatable<Fr
         CustomImage = null;
     }
 
+    /// Look is left out of the printed members: it is a FrameSettings itself, so printing it would
+    /// never end.
+    private readonly bool PrintMembers(System.Text.StringBuilder builder)
+    {
+        builder.Append($"Enabled = {Enabled}, Background = {Background}, Custom = {Custom}, Padding = {Padding}, Radius = {Radius}, ");
+        builder.Append($"Shadow = ({ShadowOpacity}, {ShadowBlur}, {ShadowSpread}, {ShadowDistance}, {ShadowAngle}), ");
+        builder.Append($"Showcase = {Showcase}, ShowcaseDark = {ShowcaseDark}, ShowcaseCamera = {ShowcaseCamera}, Address = {Address}, CustomImage = {CustomImage}");
+        return true;
+    }
+
     /// Every knob that shapes the image; settings that draw nothing are reset to their defaults.
     /// Compare these instead of the structs for "still this preset?".
     public readonly FrameSettings Look
