@@ -410,7 +410,7 @@ public static class PictureColour
     }
 
     /// <summary>A profile context's raw ICC bytes, or null where the context does not carry profile bytes.</summary>
-    private static byte[]? Profile(IWICColorContext c)
+    private static unsafe byte[]? Profile(IWICColorContext c)
     {
         try
         {

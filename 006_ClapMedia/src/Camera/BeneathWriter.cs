@@ -50,7 +50,7 @@ public sealed class BeneathWriter
         Path = path;
         _width = width; _height = height;
         // das gleiche Soll wie im Film darüber (siehe dort): nichts davon hier verrechnen
-        _writer = new(new(path, partialPath, width, height, bitrate, frameRate, Opaque: true, Hardware: true), false);
+        _writer = new(new(path, partialPath, width, height, bitrate, frameRate), false);
     }
 
     /// <summary>

@@ -110,8 +110,7 @@ public readonly record struct WebcamFormat(int Width, int Height, bool HighQuali
     /// source to switch to.</summary>
     public static AudioSource? WithMicrophone(AudioSource sound) => sound switch
     {
-        AudioSource.System => AudioSource.SystemAndMicrophone,
-        AudioSource.SystemExcluding => AudioSource.SystemExcludingAndMicrophone,
+        AudioSource.System => AudioSource.Both,
         _ => null
     };
 }

@@ -103,7 +103,7 @@ public sealed class RecordingFrameRenderer : IDisposable
         if ((int)plan.OutputSize.Width != Width || (int)plan.OutputSize.Height != Height)
             throw new ArgumentException("the plan's size differs from the renderer's");
         var recipe = RecordingFrame.Render(plan, t,
-            hasIncoming: sources.Next != null || sources.Between != null, sources.Phase,
+            hasNext: sources.Next != null || sources.Between != null, sources.Phase,
             sources.Webcam != null);
         // The frame that is shown: cleaned of its pointer patch, and blended with the next frame
         // when the recipe asks for it.

@@ -13,6 +13,8 @@ using static Vortice.DXGI.DXGI;
 using DxFormat = Vortice.DXGI.Format;
 using Matrix5x4 = Vortice.Mathematics.Matrix5x4;
 using PixelFormat = Vortice.DCommon.PixelFormat;
+using InterpolationMode = Vortice.Direct2D1.InterpolationMode;
+using FillMode = Vortice.Direct2D1.FillMode;
 
 namespace Clap.Media.Editing;
 
@@ -650,8 +652,7 @@ public sealed class VideoCompositor : IDisposable
         if (b.Shadow is { } s)
         {
             // This is a copy, so scaling its opacity leaves the bubble's own spec unchanged.
-            var spec = s with { };
-            spec.Opacity *= b.Opacity;
+            var spec = s with { Opacity = s.Opacity * b.Opacity };
             DrawShadow(b.Rect, b.CornerRadius, spec, b.Circle,
                 b.Shape != null ? shape : null, b.ShadowOutsideOnly);
         }

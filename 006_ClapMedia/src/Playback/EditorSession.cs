@@ -99,7 +99,7 @@ public sealed class EditorSession : IDisposable
 		Engine.Stopped += () => _post(() => { if (_disposed) return; PlanChanged(); Changed?.Invoke(); });
 		RenderSize = Editor.RenderSize(PreviewPixels);
 		// Loading first gives the engine its clips before the first seek asks for a frame at zero.
-		Load(); Editor.TimeChanged(0); Editor.Seek(0, settle: true);
+		Load(); Editor.TimeChanged(0); Editor.Seek(0, pause: true);
 	}
 	public event Action? Changed;
 	/// A frame at this time has been shown.
@@ -173,7 +173,7 @@ public sealed class EditorSession : IDisposable
 		// While the circle is being dragged, its picture is drawn at the draft.
 		if (DraggingWebcam && WebcamDraft is { } webcamDraft) edit.Webcam = webcamDraft;
 		Engine.SetPlan(Plan(RenderSize, Mode, edit, marks: Editor.IsDrawing
-			? RecordingRenderPlan.MarkDrawing.Live : RecordingRenderPlan.MarkDrawing.Off));
+			? RecordingRenderPlan.MarkDrawing.RedactionsOnly : RecordingRenderPlan.MarkDrawing.All));
 		// Sound levels are pushed only when the object changes, since the engine rebuilds its
 		// sound on each set.
 		if (_loadedLevels != Model.Edit.Sound)
@@ -217,9 +217,8 @@ public sealed class EditorSession : IDisposable
 			camera, paths.Pointer, Cursors, Document.Size, size,
 			Document.PixelsPerPoint, highQuality, highQuality ? 8 : 4,
 			Document.Track?.VisibleClicks ?? [], Document.Orientation, Engine.Sources.Frames,
-			skipsChromaKey: false,
-			needsWorkWebcam: Document.Webcam != null && mode == StillMode.Edit,
-			webcamSpan: Document.WebcamSpan, beneathFrame: Document.BeneathForSource?.Item2,
+			webcam: Document.Webcam != null && mode == StillMode.Edit,
+			webcamSpan: Document.WebcamSpan, beneath: Document.BeneathForSource?.Item2,
 			marks: marks,
 			pointerPixelsPerPoint: Document.PointerPixelsPerPoint);
 	}
@@ -274,7 +273,7 @@ public sealed class EditorSession : IDisposable
 	{
 		// Only one save runs at a time; a second call returns false without calling done.
 		if (_export != null) return false;
-		var run = Editor.BeginSave(Cursors, root, hasInterpolate: ExportInterpolate is not null, out var prepFailure);
+		var run = Editor.BeginSave(Cursors, root, interpolates: ExportInterpolate is not null, out var prepFailure);
 		if (run is null)
 		{
 			// A save that couldn't start reports through done only when there is a reason;

@@ -27,7 +27,7 @@ public static class RecordingRules
 	{
 		// The frame count limits 120 fps to 1920 × 1080 pixels or fewer; a 2560 × 1080 picture
 		// stays at 60.
-		if (setting != RecordingFrameRate.Maximum || displayHz < 120 ||
+		if (setting != RecordingFrameRate.Fps120 || displayHz < 120 ||
 		    width * height > 1920 * 1080)
 			return 60;
 		return 120;

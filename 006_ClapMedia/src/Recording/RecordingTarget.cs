@@ -56,7 +56,7 @@ public abstract record RecordingTarget
             quality.MaxSize());
 
     /// <summary>The refresh rate of the target's display.</summary>
-    public int DisplayRate => Screen.RefreshHz;
+    public int DisplayRate => Screen.Hz;
 
     /// <summary>
     /// Constructs geometry. <paramref name="videoWidth"/> and <paramref name="videoHeight"/>
@@ -67,7 +67,7 @@ public abstract record RecordingTarget
     {
         Display d => new RecordingGeometry
         {
-            Kind = RecordingGeometry.GeometryKind.Screen,
+            Kind = RecordingGeometry.GeometryKind.Display,
             Area = d.Region ?? d.Monitor.Bounds,
             VideoWidth  = videoWidth,
             VideoHeight = videoHeight,

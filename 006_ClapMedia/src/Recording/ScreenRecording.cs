@@ -803,7 +803,7 @@ public sealed partial class ScreenRecording : IRecordingSession
         if (writer == null)
         {
             Project?.Remove();
-            completion(RecordingResult.Failure(new RecordingError(RecordingError.Kinds.NotStarted)));
+            completion(RecordingResult.Failure(new RecordingError(RecordingError.Kinds.NothingRecorded)));
             return;
         }
 

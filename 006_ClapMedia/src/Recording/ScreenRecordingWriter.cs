@@ -466,11 +466,11 @@ public sealed class ScreenRecordingWriter
 		{
 			// A second Finish or a Finish after Cancel reports NoFrames, because the files are
 			// already gone.
-			if (_finished) { completion(RecordingResult.Failure(new RecordingError(RecordingError.Kinds.NoFrames))); return; }   // Cancel already tore them down
+			if (_finished) { completion(RecordingResult.Failure(new RecordingError(RecordingError.Kinds.NothingRecorded))); return; }   // Cancel already tore them down
 			if (_failure is not null) { CancelLocked(); completion(RecordingResult.Failure(_failure)); return; }
 			// With no frame ever written there is nothing to save, so the partial files are
 			// discarded.
-			if (_last is not { } last || _sessionStart is not { } session) { CancelLocked(); completion(RecordingResult.Failure(new RecordingError(RecordingError.Kinds.NoFrames))); return; }
+			if (_last is not { } last || _sessionStart is not { } session) { CancelLocked(); completion(RecordingResult.Failure(new RecordingError(RecordingError.Kinds.NothingRecorded))); return; }
 			// By default the recording ends one frame period after the last frame's time. Example:
 			// at 60 fps the period is 166,666 ticks.
 			stop = _lastTime + _frame;

@@ -165,7 +165,7 @@ public sealed class UnfinishedRecordings
         using var finished = new ManualResetEventSlim();
         PlacedRecording.Make(original, project, camera, sounds, pointer, duration,
             new CGSize(left.Width, left.Height), left.FrameRate, left.Bitrate, making,
-            left.KeepsCapture, inUse: null, _ => finished.Set());
+            left.KeepsCapture, progress: null, _ => finished.Set());
         // Blocks this thread until the making reports back, so no two recordings are made at once.
         finished.Wait();
     }
