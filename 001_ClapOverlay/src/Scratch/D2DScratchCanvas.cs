@@ -395,13 +395,13 @@ public sealed class D2DScratchCanvas : IScratchCanvas<ID2D1Bitmap>
         var elements = path.Elements;
         // Only the exact five-element shape counts; any other path takes the layer route, which is
         // always correct, just costlier.
-        if (elements.Count != 5 || elements[0].Type != ScratchPathElementType.MoveTo ||
+        if (elements.Count != 5 || elements[0].Type != ScratchPathElementType.MoveToPoint ||
             elements[4].Type != ScratchPathElementType.CloseSubpath) return false;
         // Corners must lie on bounding-box edges, and each side must run along one axis.
         var bounds = path.BoundingBox;
         for (int i = 0; i < 4; i++)
         {
-            if (i > 0 && elements[i].Type != ScratchPathElementType.LineTo) return false;
+            if (i > 0 && elements[i].Type != ScratchPathElementType.AddLineToPoint) return false;
             var point = elements[i].Point0;
             if ((point.X != bounds.MinX && point.X != bounds.MaxX) ||
                 (point.Y != bounds.MinY && point.Y != bounds.MaxY)) return false;

@@ -92,7 +92,7 @@ public sealed partial class DWriteScratchFonts : IScratchFonts
         {
             ScratchFont.Rounded => RoundedFace.Value == null ? SansFamily(20) : RoundedFamily,
             ScratchFont.Serif => SerifFamily,
-            ScratchFont.Monospace => MonoFamily.Value,
+            ScratchFont.Mono => MonoFamily.Value,
             _ => SansFamily(size)
         };
     }
@@ -116,7 +116,7 @@ public sealed partial class DWriteScratchFonts : IScratchFonts
     internal static Vortice.DirectWrite.FontWeight Weight(ScratchFontWeight weight) => weight switch
     {
         ScratchFontWeight.Medium => FontWeight.Medium,
-        ScratchFontWeight.SemiBold => FontWeight.SemiBold,
+        ScratchFontWeight.Semibold => FontWeight.SemiBold,
         ScratchFontWeight.Bold => FontWeight.Bold,
         _ => FontWeight.Regular
     };
@@ -163,7 +163,7 @@ public sealed partial class DWriteScratchFonts : IScratchFonts
     private static float WeightValue(ScratchFontWeight weight) => weight switch
     {
         ScratchFontWeight.Medium => 500,
-        ScratchFontWeight.SemiBold => 600,
+        ScratchFontWeight.Semibold => 600,
         ScratchFontWeight.Bold => 700,
         _ => 400
     };

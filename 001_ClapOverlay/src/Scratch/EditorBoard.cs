@@ -91,8 +91,8 @@ public abstract class EditorBoard : ScratchBoard
         SaveStyles();
     }
 
-    private (ScratchColor Color, ScratchSize Size) _ink = (new(0xFF453A), ScratchSize.Medium);
-    private (ScratchColor Color, ScratchSize Size) _highlightInk = (new(0xFFD60A), ScratchSize.Medium);
+    private (ScratchColor Color, ScratchSize Size) _ink = (new(0xFF453A), ScratchSize.M);
+    private (ScratchColor Color, ScratchSize Size) _highlightInk = (new(0xFFD60A), ScratchSize.M);
 
     // A tool with no style of its own still gets picked up by the shared ink.
     public override ScratchStyle? StoredStyle(string? key)

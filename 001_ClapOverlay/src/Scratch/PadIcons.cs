@@ -140,7 +140,7 @@ public static class PadIcons
     {
         // Dashed strokes use flat caps, so each segment is exactly 2 × width long. Solid and
         // dotted strokes use round caps.
-        var cap = d == ScratchDash.Dash ? CapStyle.Flat : CapStyle.Round;
+        var cap = d == ScratchDash.Dashed ? CapStyle.Flat : CapStyle.Round;
         // A new stroke style is created on every draw and disposed by the using once the line is
         // drawn.
         using var strokeStyle = d switch
@@ -149,7 +149,7 @@ public static class PadIcons
             {
                 StartCap = cap, EndCap = cap,
             }),
-            ScratchDash.Dash => OverlayGraphics.Factory.CreateStrokeStyle(new()
+            ScratchDash.Dashed => OverlayGraphics.Factory.CreateStrokeStyle(new()
             {
                 StartCap = cap, EndCap = cap, DashCap = cap, DashStyle = Vortice.Direct2D1.DashStyle.Custom,
             }, [2, 1.3f]),
@@ -166,7 +166,7 @@ public static class PadIcons
     {
         var rect = new RoundedRectangle(new(-6, -6, 12, 12), 3, 3);
         var c = b.Color;
-        if (f == ScratchFill.Translucent)
+        if (f == ScratchFill.Tint)
         {
             // The alpha is scaled rather than replaced, so a brush that is already translucent
             // stays proportionally faint. The original colour is put back straight away because
@@ -219,7 +219,7 @@ public static class PadIcons
                 dc.DrawLine(new(-7, 0), new(h == ScratchHead.Arrow ? 7 : 3, 0), b, 1.6f, Round);
                 switch (h)
                 {
-                    case ScratchHead.Chevron:
+                    case ScratchHead.Arrow:
                         using (var g = Path(s => Poly(s, false, new(2, -4.5f), new(7, 0), new(2, 4.5f))))
                         {
                             dc.DrawGeometry(g, b, 1.6f, Round);
@@ -231,7 +231,7 @@ public static class PadIcons
                             dc.FillGeometry(g, b);
                         }
                         break;
-                    case ScratchHead.Diamond:
+                    case ScratchHead.Dot:
                         dc.FillEllipse(new(new(5.5f, 0), 3.5f, 3.5f), b);
                         break;
                     case ScratchHead.Bar:
@@ -255,7 +255,7 @@ public static class PadIcons
         => new PadIcon.Drawn($"textLook-{look}", (dc, b) =>
         {
             var font = DWriteScratchFonts.Shared.Font(
-                ScratchFont.System, look == ScratchTextLook.Chip ? 11 : 13.5,
+                ScratchFont.Sans, look == ScratchTextLook.Pill ? 11 : 13.5,
                 ScratchFontWeight.Bold);
             var layout = ScratchTextLayout.Make("A", font);
             var path = ScratchGeometries.Cached(
@@ -275,7 +275,7 @@ public static class PadIcons
                         dc.FillGeometry(path, b);
                     }
                     break;
-                case ScratchTextLook.Chip:
+                case ScratchTextLook.Pill:
                     // dark letters on a light chip, light on a dark one
                     dc.FillRoundedRectangle(new(new(-8, -5.5f, 16, 11), 5.5f, 5.5f), b);
                     // This is Rec. 709 relative luminance taken on the raw channel values. A brush

@@ -604,9 +604,9 @@ public sealed class ScratchChrome
 
 	public static string Title(ScratchExportBackground b) => b switch
 	{
-		ScratchExportBackground.Pad => "The Pad’s Colour",
+		ScratchExportBackground.Shown => "The Pad’s Colour",
 		ScratchExportBackground.Transparent => "Transparent",
-		ScratchExportBackground.White => "White",
+		ScratchExportBackground.Light => "White",
 		_ => "Black",
 	};
 	public static string Title(double s) => s == 1 ? "1× (Standard)" : s == 3 ? "3× (Extra Sharp)" : "2× (High Resolution)";
@@ -682,12 +682,12 @@ public sealed class ScratchChrome
 					break;
 				case StyleGroup.StartHead:
 					// Ball is never offered as a start or end head here.
-					foreach (var h in Enum.GetValues<ScratchHead>().Where(h => h != ScratchHead.Ball))
+					foreach (var h in Enum.GetValues<ScratchHead>())
 						Add(PadIcons.Head(h, start: true), h == ScratchHead.None ? "No Start" : "Start: " + Capitalized(h),
 							() => Shown().StartHead == h, () => _board.Restyle((ref ScratchStyle s) => s.StartHead = h));
 					break;
 				case StyleGroup.EndHead:
-					foreach (var h in Enum.GetValues<ScratchHead>().Where(h => h != ScratchHead.Ball))
+					foreach (var h in Enum.GetValues<ScratchHead>())
 						Add(PadIcons.Head(h, start: false), h == ScratchHead.None ? "No End" : "End: " + Capitalized(h),
 							() => Shown().EndHead == h, () => _board.Restyle((ref ScratchStyle s) => s.EndHead = h));
 					break;

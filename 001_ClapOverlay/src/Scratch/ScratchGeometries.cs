@@ -96,29 +96,29 @@ public static class ScratchGeometries
         {
             switch (element.Type)
             {
-                case ScratchPathElementType.Move:
+                case ScratchPathElementType.MoveToPoint:
                     // A move ends any figure in progress as open.
                     End(FigureEnd.Open);
                     start = V(element.Point0);
                     break;
-                case ScratchPathElementType.Line:
+                case ScratchPathElementType.AddLineToPoint:
                     Begin();
                     // Switching from cubics to lines flushes first so segments keep their order.
                     if (cubics.Count > 0) Flush();
                     lines.Add(V(element.Point0));
                     break;
-                case ScratchPathElementType.Quad:
+                case ScratchPathElementType.AddQuadCurveToPoint:
                     Begin();
                     // Quadratics are not batched, so everything pending goes out before one.
                     Flush();
                     sink.AddQuadraticBezier(new QuadraticBezierSegment { Point1 = V(element.Point0), Point2 = V(element.Point1) });
                     break;
-                case ScratchPathElementType.Cubic:
+                case ScratchPathElementType.AddCurveToPoint:
                     Begin();
                     if (lines.Count > 0) Flush();
                     cubics.Add(new BezierSegment { Point1 = V(element.Point0), Point2 = V(element.Point1), Point3 = V(element.Point2) });
                     break;
-                case ScratchPathElementType.Close:
+                case ScratchPathElementType.CloseSubpath:
                     End(FigureEnd.Closed);
                     break;
             }

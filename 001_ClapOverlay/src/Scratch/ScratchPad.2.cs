@@ -67,10 +67,10 @@ public sealed class ScratchPad : ScratchBoard
         var (document, kind) = loaded;
         _document = document;
         _saved = document;
-        if (kind.Kind == ScratchLoadedKind.FromNewerVersion)
+        if (kind.Kind == ScratchLoadedKind.Newer)
             Error("pad", $"scratch pad: pad.json is from a newer Clap (format {kind.Version}); " +
                          "kept aside, starting afresh");
-        if (kind.Kind == ScratchLoadedKind.Corrupt)
+        if (kind.Kind == ScratchLoadedKind.Unreadable)
             Error("pad", "scratch pad: pad.json couldn't be read; kept aside");
         // The asset sweep is given the loaded document's assets, the ones it still refers to.
         store.SweepAssets(document.Assets);
@@ -486,7 +486,7 @@ public sealed class ScratchPad : ScratchBoard
         ScratchColor? background;
         switch (export.Background)
         {
-            case ScratchExportBackground.Board:
+            case ScratchExportBackground.Shown:
                 dark = Canvas.Dark;
                 // A board colour with any opacity is made fully opaque; a fully clear one falls
                 // back to the palette's background for the theme.
@@ -717,7 +717,7 @@ public sealed class ScratchPad : ScratchBoard
         export.Background = b;
         _document.Export = export;
         ScheduleSave();
-        Chrome.ShowToast(b == ScratchExportBackground.Board
+        Chrome.ShowToast(b == ScratchExportBackground.Shown
             ? "Copies and saves: on the pad’s colour"
             : "Copies and saves: " + ScratchChrome.Title(b).ToLowerInvariant() + " background", 2.4);
     }

@@ -411,7 +411,7 @@ public sealed partial class ScratchTextEditing(ScratchBoard board)
     ScratchColor Ink(ScratchItem item)
     {
         var dark = board.Canvas.Dark;
-        if (Look(item) == ScratchTextLook.Invert) return ScratchDrawing.Contrast(Shown(item));
+        if (Look(item) == ScratchTextLook.Pill) return ScratchDrawing.Contrast(Shown(item));
         if (board.Canvas.ExactInk) return item.Style.Color;
         if (item.Kind == ScratchKind.Sticky) return new ScratchColor(0x1d1d1f, 0.92);
         if (item.Kind.IsShape && item.Style.Fill == ScratchFill.Solid)
@@ -421,7 +421,7 @@ public sealed partial class ScratchTextEditing(ScratchBoard board)
         }
         return item.Style.Color.Shown(dark);
     }
-    static ScratchTextLook Look(ScratchItem item) => item.Kind == ScratchKind.Text ? item.Style.TextLook : ScratchTextLook.None;
+    static ScratchTextLook Look(ScratchItem item) => item.Kind == ScratchKind.Text ? item.Style.TextLook : ScratchTextLook.Plain;
 
     // Where the text sits over the item, whether its width is fixed, and how it is aligned.
     (CGRect Box, bool Fixed, ScratchAlign Align) Place(ScratchItem item)

@@ -152,10 +152,10 @@ public static class ScratchTools
                         style.Color = ScratchPalette.Colors[3].Item2;
                         // Sticky and Text start at the large size, while every other tool keeps
                         // the default size.
-                        style.Size = ScratchSize.Large;
+                        style.Size = ScratchSize.L;
                         break;
                     case ScratchTool.Text:
-                        style.Size = ScratchSize.Large;
+                        style.Size = ScratchSize.L;
                         break;
                     case ScratchTool.Step:
                         style.Color = ScratchPalette.Colors[1].Item2;
