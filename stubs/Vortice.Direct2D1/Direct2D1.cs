@@ -1,6 +1,7 @@
 // Plain stand-in for the NuGet package Vortice.Direct2D1 (namespace Vortice.Direct2D1), which no registry here serves.
 // It holds only the types and members that Clap calls; methods do nothing and create methods return new empty objects.
 using System.Numerics;
+using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 using Vortice.DCommon;
 using Vortice.DirectWrite;
@@ -34,6 +35,7 @@ public enum TextAntialiasMode { Default, ClearType, Grayscale, Aliased }
 [Flags] public enum LayerOptions1 { None = 0, InitializeFromBackground = 1, IgnoreAlpha = 2 }
 public enum CompositeMode { SourceOver, DestinationOver, SourceIn, DestinationIn, SourceOut, DestinationOut, SourceAtop, DestinationAtop, Xor, Plus, SourceCopy, BoundedSourceCopy, MaskInvert }
 public enum UnitMode { Dips, Pixels }
+public enum StrokeTransformType { Normal, Fixed, Hairline }
 public enum ShadowOptimization { Speed, Balanced, Quality }
 public enum GaussianBlurOptimization { Speed, Balanced, Quality }
 public enum BorderMode { Soft, Hard }
@@ -49,6 +51,7 @@ public struct BitmapProperties1
 }
 public struct BitmapBrushProperties1 { public ExtendMode ExtendModeX, ExtendModeY; public InterpolationMode InterpolationMode; }
 public struct StrokeStyleProperties { public CapStyle StartCap, EndCap, DashCap; public LineJoin LineJoin; public float MiterLimit; public DashStyle DashStyle; public float DashOffset; }
+public struct StrokeStyleProperties1 { public CapStyle StartCap, EndCap, DashCap; public LineJoin LineJoin; public float MiterLimit; public DashStyle DashStyle; public float DashOffset; public StrokeTransformType TransformType; }
 public struct GradientStop { public float Position; public Color4 Color; public GradientStop(float position, Color4 color) { Position = position; Color = color; } }
 public struct LinearGradientBrushProperties { public Vector2 StartPoint, EndPoint; public LinearGradientBrushProperties(Vector2 startPoint, Vector2 endPoint) { StartPoint = startPoint; EndPoint = endPoint; } }
 public struct RadialGradientBrushProperties { public Vector2 Center, GradientOriginOffset; public float RadiusX, RadiusY; }
@@ -95,15 +98,16 @@ public partial class ID2D1Factory1 : ID2D1Factory
 {
     public ID2D1Device CreateDevice(IDXGIDevice dxgiDevice) => new();
     public ID2D1PathGeometry1 CreatePathGeometry() => new();
+    public ID2D1StrokeStyle1 CreateStrokeStyle(StrokeStyleProperties1 strokeStyleProperties, float[]? dashes = null) => new();
 }
 public partial class ID2D1Multithread : ComObject { public void Enter() { } public void Leave() { } }
 public partial class ID2D1Device : ID2D1Resource { public ID2D1DeviceContext CreateDeviceContext(DeviceContextOptions options = DeviceContextOptions.None) => new(); }
 public partial class ID2D1Image : ID2D1Resource { }
 public partial class ID2D1Bitmap : ID2D1Image
 {
-    public Size Size => default;
-    public SizeI PixelSize => default;
-    public Size Dpi => new(96, 96);
+    public Size Size { get; init; }
+    public SizeI PixelSize { get; init; }
+    public Size Dpi { get; init; } = new(96, 96);
     public Result CopyFromBitmap(ID2D1Bitmap bitmap) => Result.Ok;
     public Result CopyFromBitmap(System.Drawing.Point destinationPoint, ID2D1Bitmap bitmap, System.Drawing.Rectangle sourceRectangle) => Result.Ok;
     public Result CopyFromMemory(System.Drawing.Rectangle destinationRectangle, IntPtr sourceData, uint pitch) => Result.Ok;
@@ -111,8 +115,15 @@ public partial class ID2D1Bitmap : ID2D1Image
 }
 public partial class ID2D1Bitmap1 : ID2D1Bitmap
 {
-    public MappedRect Map(MapOptions options) => default;
-    public void Unmap() { }
+    byte[]? _mapped;
+    // Mapping hands out a zeroed buffer of the bitmap's pixel size (at least one byte), kept until Unmap.
+    public MappedRect Map(MapOptions options)
+    {
+        uint pitch = (uint)Math.Max(PixelSize.Width, 0) * 4;
+        _mapped = GC.AllocateArray<byte>(Math.Max((int)pitch * Math.Max(PixelSize.Height, 0), 1), pinned: true);
+        return new() { Pitch = pitch, Bits = Marshal.UnsafeAddrOfPinnedArrayElement(_mapped, 0) };
+    }
+    public void Unmap() => _mapped = null;
 }
 public partial class ID2D1ColorContext : ID2D1Resource { }
 public partial class ID2D1CommandList : ID2D1Image { public void Close() { } }
@@ -124,6 +135,7 @@ public partial class ID2D1BitmapBrush : ID2D1Brush { }
 public partial class ID2D1BitmapBrush1 : ID2D1BitmapBrush { }
 public partial class ID2D1GradientStopCollection : ID2D1Resource { }
 public partial class ID2D1StrokeStyle : ID2D1Resource { }
+public partial class ID2D1StrokeStyle1 : ID2D1StrokeStyle { }
 public partial class ID2D1Layer : ID2D1Resource { }
 public partial class ID2D1GeometryRealization : ID2D1Resource { }
 public partial class ID2D1Geometry : ID2D1Resource
@@ -213,7 +225,11 @@ public partial class ID2D1DeviceContext : ID2D1RenderTarget
 {
     public ID2D1Image? Target { get; set; }
     public UnitMode UnitMode { get; set; }
-    public ID2D1Bitmap1 CreateBitmap(SizeI size, IntPtr sourceData, uint pitch, BitmapProperties1 bitmapProperties) => new();
+    public ID2D1Bitmap1 CreateBitmap(SizeI size, IntPtr sourceData, uint pitch, BitmapProperties1 bitmapProperties)
+    {
+        float dpiX = bitmapProperties.DpiX > 0 ? bitmapProperties.DpiX : 96, dpiY = bitmapProperties.DpiY > 0 ? bitmapProperties.DpiY : 96;
+        return new() { PixelSize = size, Size = new(size.Width * 96 / dpiX, size.Height * 96 / dpiY), Dpi = new(dpiX, dpiY) };
+    }
     public ID2D1Bitmap1 CreateBitmapFromDxgiSurface(IDXGISurface surface, BitmapProperties1? bitmapProperties) => new();
     public ID2D1BitmapBrush1 CreateBitmapBrush(ID2D1Bitmap bitmap, BitmapBrushProperties1? bitmapBrushProperties = null, BrushProperties? brushProperties = null) => new();
     public ID2D1CommandList CreateCommandList() => new();
