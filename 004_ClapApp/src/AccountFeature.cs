@@ -242,7 +242,7 @@ public static class AccountFeature
         // appears.
         if (AllAccessPrompt.TrialStartSays(result) is not (var title, var line, var actions)) return;
         if (actions.Count == 0) Say.Notice(title, line, 6);
-        else AllAccessPromptOverlay.Show(new AllAccessPrompt.Content(title, line, actions), LicenceFeature.AllAccess);
+        else AllAccessPromptOverlay.Show(new AllAccessPrompt.Content(title, line, actions), LicenceFeature.Studio);
     }
 
     /// The trial-ending or trial-ended prompt, shown once for each trial.
@@ -259,10 +259,10 @@ public static class AccountFeature
         Log.Info("account", $"trial: {content.Title}");
         AnalyticsFeature.Capture("upgrade shown", new Dictionary<string, object?>
         {
-            ["feature"] = SwiftRawValue.Of(LicenceFeature.AllAccess),
+            ["feature"] = SwiftRawValue.Of(LicenceFeature.Studio),
             ["moment"] = moment == AllAccessPrompt.TrialMoment.Ending ? "trialEnding" : "trialEnded",
         });
-        AllAccessPromptOverlay.Show(content, LicenceFeature.AllAccess);
+        AllAccessPromptOverlay.Show(content, LicenceFeature.Studio);
     }
 
     /// A sign-out: the licence goes and the app says what happened.
@@ -343,7 +343,7 @@ public static class AccountFeature
         // Test runs can set this variable to "1" to stop the flyout from popping up.
         if (Environment.GetEnvironmentVariable("CLAP_TEST_NO_FLYOUT") == "1") return;
         System.Drawing.Point cursor = default;
-        PInvoke.GetCursorPos(ref cursor);
+        PInvoke.GetCursorPos(out cursor);
         AppController.Shared.ShowFlyout(new System.Drawing.Point(cursor.X, cursor.Y));
     }
 
@@ -412,21 +412,21 @@ public static class AccountFeature
         // started a second time.
         if (!account.IsSignedIn)
             return new FlyoutItem("signIn", account.IsFinishing ? "Signing In…" : "Sign In…",
-                SignInInBrowser, enabled: !account.IsFinishing);
+                SignInInBrowser, Enabled: !account.IsFinishing);
 
         // Building the menu can trigger a cloud refresh, which is throttled to one per minute.
         RefreshCloudIfStale();
         var children = new List<FlyoutEntry>
         {
-            new FlyoutItem("planSummary", account.PlanSummary(), () => { }, enabled: false),
-            new FlyoutItem("thisPC", $"This PC: {account.DeviceName}", () => { }, enabled: false),
+            new FlyoutItem("planSummary", account.PlanSummary(), () => { }, Enabled: false),
+            new FlyoutItem("thisPC", $"This PC: {account.DeviceName}", () => { }, Enabled: false),
         };
         // Cloud usage is shown if the plan allows the cloud, or if files are still stored after
         // losing it, so those files stay reachable.
         if (CloudFeature.Cloud is { } usageCloud && (Services.Gate.Allows(LicenceFeature.Cloud) || usageCloud.Files.Count > 0))
         {
             children.Add(new FlyoutSeparator());
-            children.Add(new FlyoutItem("cloudUsage", $"Cloud: {Clap.Core.Cloud.Usage(usageCloud.Used, usageCloud.Quota)}", () => { }, enabled: false));
+            children.Add(new FlyoutItem("cloudUsage", $"Cloud: {Clap.Core.Cloud.Usage(usageCloud.Used, usageCloud.Quota)}", () => { }, Enabled: false));
             children.Add(new FlyoutItem("sharedLinks", "Show All Shared Links…", SharedLinksWindow.ShowWindow));
         }
         children.Add(new FlyoutSeparator());
@@ -437,7 +437,7 @@ public static class AccountFeature
         if (licence is not null && licence.Tier.IsClapPurchase())
             children.Add(new FlyoutItem("manageSubscription", "Manage Subscription…", () => _ = ManageSubscription()));
         // A billed All-Access trial is managed like any paid subscription.
-        if (licence is { Tier: LicenceTier.AllAccess, TrialVariant: TrialVariant.Billed })
+        if (licence is { Tier: LicenceTier.AllAccess, TrialVariant: TrialVariant.Card })
             children.Add(new FlyoutItem("manageSubscription", "Manage or Cancel Trial…", () => _ = ManageSubscription()));
         // A licence that isn't known yet (null) counts as not explicitly unlinked, so the menu
         // shows the UI8 management link.

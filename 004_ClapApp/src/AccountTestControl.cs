@@ -209,7 +209,7 @@ internal static class AccountTestControl
         TestControl.Register("prompt.trialEnding", a =>
         {
             var now = DateTime.UtcNow;
-            var x = SwiftRawValue.Parse<TrialVariant>(a["variant"]?.GetValue<string>()) ?? TrialVariant.Studio;
+            var x = SwiftRawValue.Parse<TrialVariant>(a["variant"]?.GetValue<string>()) ?? TrialVariant.NoCard;
             // The extra minute means that, by the time the prompt reads the end date, at least
             // "left" whole days still remain. Without it, the time spent getting there would drop
             // the count by one. The default is 1 day.
@@ -218,12 +218,12 @@ internal static class AccountTestControl
             // should see.
             var moment = Clap.Core.AllAccessPrompt.TrialMomentNow(new Licence
             {
-                Token = "", UserID = "stand-in", Email = "dash@clap.example", Plan = LicencePlan.None,
+                Token = "", UserID = "stand-in", Email = "dash@clap.example", Plan = LicencePlan.Free,
                 Tier = LicenceTier.Trial, Ui8Linked = false, Features = new HashSet<LicenceFeature>(),
                 CloudQuota = 0, Studio = true, PassLifetime = false,
                 Issued = now, Expires = now.AddSeconds(3600), Until = until,
                 Trial = new TrialOffer(7, false, until, x,
-                    FreeFeatures: x == TrialVariant.Studio)
+                    FreeFeatures: x == TrialVariant.NoCard)
             }, now);
             // A null moment means the licence gives no trial prompt for this variant and end date,
             // so nothing is shown.
@@ -239,7 +239,7 @@ internal static class AccountTestControl
             // The offer a signed-in free account is in.
             var licence = new Licence
             {
-                Token = "", UserID = "stand-in", Email = a["email"]?.GetValue<string>(), Plan = LicencePlan.None,
+                Token = "", UserID = "stand-in", Email = a["email"]?.GetValue<string>(), Plan = LicencePlan.Free,
                 Tier = LicenceTier.Free, Ui8Linked = false, Features = new HashSet<LicenceFeature>(),
                 CloudQuota = 0, Studio = false, PassLifetime = false,
                 Issued = now, Expires = now.AddSeconds(3600)

@@ -87,7 +87,7 @@ public sealed class AllAccessPromptOverlay : OverlayWindow
         if (account?.TrialDaysOnOffer > 0) properties["trial_variant"] = SwiftRawValue.Of(account.TrialVariantOnOffer);
         AnalyticsFeature.Capture("upgrade shown", properties);
         Show(Content.Make(feature, account?.IsSignedIn == true, account?.Email, account?.Licence,
-            null, account?.TrialDaysOnOffer ?? 0, name, account?.TrialVariantOnOffer ?? TrialVariant.Named), feature);
+            null, account?.TrialDaysOnOffer ?? 0, name, account?.TrialVariantOnOffer ?? TrialVariant.NoCard), feature);
     }
 
     public static void Show(Content content, LicenceFeature feature) =>

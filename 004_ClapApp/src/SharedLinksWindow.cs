@@ -434,7 +434,7 @@ public sealed class SharedLinksWindow : Window
             menu.Opening += (_, _) =>
             {
                 menu.Items.Clear();
-                foreach (var item in LinkActions.Menu(File, Gate.Allows(LicenceFeature.ShareLinks)))
+                foreach (var item in LinkActions.Menu(File, Gate.Allows(LicenceFeature.Cloud)))
                 {
                     if (item.Kind == LinkActions.Kind.Separator)
                     {
@@ -532,7 +532,7 @@ public sealed class SharedLinksWindow : Window
                 BrowserLinks.Open(f.Url);
                 break;
             case LinkActions.Kind.SetPassword:
-                if (!Gate.Check(LicenceFeature.ShareLinks)) break;
+                if (!Gate.Check(LicenceFeature.Cloud)) break;
                 // A password passed in skips the dialog, letting the caller drive this without any
                 // UI.
                 password ??= await AskPassword(f);
@@ -547,18 +547,18 @@ public sealed class SharedLinksWindow : Window
                 Tell(LinkActions.PasswordSet(await cloud.UpdateAsync(f, new Some<string>(password), null)));
                 break;
             case LinkActions.Kind.RemovePassword:
-                if (!Gate.Check(LicenceFeature.ShareLinks)) break;
+                if (!Gate.Check(LicenceFeature.Cloud)) break;
                 // An explicit Some holding null marks the password to be cleared, while a plain
                 // null argument leaves that field unchanged.
                 Tell(LinkActions.PasswordRemoved(await cloud.UpdateAsync(f, new Some<string?>(null), null)));
                 break;
             case LinkActions.Kind.AutoExpire:
-                if (!Gate.Check(LicenceFeature.ShareLinks)) break;
+                if (!Gate.Check(LicenceFeature.Cloud)) break;
                 var when = LinkActions.ExpiryDate(item.Days, DateTime.UtcNow);
                 Tell(LinkActions.ExpirySet(await cloud.UpdateAsync(f, null, new Some<DateTime?>(when)), when));
                 break;
             case LinkActions.Kind.AllowDownload:
-                if (!Gate.Check(LicenceFeature.ShareLinks)) break;
+                if (!Gate.Check(LicenceFeature.Cloud)) break;
                 // The new value is the opposite of the link's current setting; only a failure is
                 // reported.
                 if (!await cloud.UpdateAsync(f, null, null, !f.AllowDownload)) Tell(LinkActions.DownloadFailed);

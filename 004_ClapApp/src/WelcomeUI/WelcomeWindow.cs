@@ -164,13 +164,13 @@ public sealed class WelcomeWindow : Window
 			CaptureDevices.Known && CaptureDevices.Microphones.Count > 0 ? PrivacyAccess.Allowed("microphone") : null,
 			account?.TrialDays ?? 0,
 			account?.TrialUntil,
-			account?.TrialVariant ?? TrialVariant.Full,
+			account?.TrialVariant ?? TrialVariant.NoCard,
 			TrayPin.CanPromote,
 			Onboarding.TryState());
 	}
 
 	/// <summary>What the settings sidebar labels this subscription.</summary>
-	static string? PlanName(AccountInfo account) => account.Tier == LicenceTier.None && account.PlanSummary.Length == 0 ? null : Account.PlanNameOf(account.Tier);
+	static string? PlanName(AccountInfo account) => account.Tier == LicenceTier.Free && account.PlanSummary.Length == 0 ? null : Account.PlanNameOf(account.Tier);
 
 	void Update()
 	{
