@@ -189,6 +189,9 @@ public static partial class ChromeCapture
         }
     }
 
+    /// <summary>Whether a Chrome window (or a dialog inside one) is the foreground window.</summary>
+    public static bool IsChromeInFront => ChromeWindows.Foreground() is not null;
+
     /// <summary>Starts a scrolling capture in the Chrome window in front: cancels a running
     /// one, tells the user why it can't start, or presses the tool's shortcut in Chrome.</summary>
     public static void Start(CaptureKind kind)

@@ -69,7 +69,7 @@ public static class ChromeSharpWindows
             int? slots = ChromeWindows.IsChromeWindow(hit.Hwnd, out var s) ? s : null;
             // No region: the crop is the whole window
             return ChromeSharp.PlanFor(hwnd, slots, hit.Frame,
-                ChromeWindows.Bounds(hit.Hwnd), ChromeWindows.Scale(hit.Hwnd), null, level, dock: true);
+                ChromeWindows.Bounds(hit.Hwnd), ChromeWindows.Scale(hit.Hwnd), null, level, fillsScreen: true);
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {

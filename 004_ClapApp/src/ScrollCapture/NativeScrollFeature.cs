@@ -448,10 +448,10 @@ public static class NativeScrollFeature
                     new RegistrationOptions(app, null));
                 // A step counts as exact only when the registrar reports a shift within one pixel
                 // of what the app says it scrolled.
-                if (app is { } expected && registration.Outcome == RegistrationOutcome.Shifted
+                if (app is { } expected && registration.Outcome == RegistrationOutcome.Matched
                     && Math.Abs(expected - registration.Offset) <= 1)
                     exact++;
-                Log.Info("scroll", $"probe: step {i}: {Registration.RawValue(registration.Outcome)} {registration.Offset} (app {app})");
+                Log.Info("scroll", $"probe: step {i}: {Clap.Scroll.Registration.RawValue(registration.Outcome)} {registration.Offset} (app {app})");
                 steps_.Add(new JsonObject
                 {
                     ["setMs"] = setMs,
@@ -460,8 +460,8 @@ public static class NativeScrollFeature
                     ["restsMs"] = moved ? (double?)((rests - asked) * 1000) : null,
                     ["changes"] = changes,
                     ["app"] = app,
-                    ["pixels"] = registration.Outcome == RegistrationOutcome.Shifted ? (int?)registration.Offset : null,
-                    ["outcome"] = Registration.RawValue(registration.Outcome),
+                    ["pixels"] = registration.Outcome == RegistrationOutcome.Matched ? (int?)registration.Offset : null,
+                    ["outcome"] = Clap.Scroll.Registration.RawValue(registration.Outcome),
                 });
                 // Each step is registered against the frame settled after the previous step, not
                 // against the top.

@@ -105,6 +105,47 @@ internal static class ScrollInspect
         };
     }
 
+    /// <summary>
+    /// Asks a window to switch its accessibility tree on, the way a screen reader would, so
+    /// Chromium and Electron windows expose their scrollers to UIA:
+    ///   "msaa" = an IAccessible for its client area (AccessibleObjectFromWindow),
+    ///   "getobject" = WM_GETOBJECT sent straight to it (2 s at most, not to a hung window),
+    ///   "listen" = a focus listener registered for the rest of the run, so UIA clients count as listening.
+    /// Output: kind, mode, hr (msaa, getobject), listening = UiaClientsAreListening() afterwards.
+    /// </summary>
+    public static unsafe JsonObject Wake(nint hwnd, string mode)
+    {
+        const uint OBJID_CLIENT = 0xFFFFFFFC, WM_GETOBJECT = 0x003D, SMTO_ABORTIFHUNG = 0x2;
+        var result = new JsonObject { ["kind"] = "wake", ["mode"] = mode };
+        switch (mode)
+        {
+            case "msaa":
+                var iidAccessible = new Guid("618736E0-3C3D-11CF-810C-00AA00389B71");
+                result["hr"] = AccessibleObjectFromWindow(hwnd, OBJID_CLIENT, in iidAccessible, out var accessible);
+                if (accessible != 0) Marshal.Release(accessible);
+                break;
+            case "getobject":
+                nuint answer = 0;
+                result["hr"] = (long)SendMessageTimeout(hwnd, WM_GETOBJECT, 0, unchecked((int)OBJID_CLIENT), SMTO_ABORTIFHUNG, 2000, &answer);
+                break;
+            case "listen":
+                if (_listening is null)
+                {
+                    var automation = (IUIAutomation2)new CUIAutomation8();
+                    automation.AddFocusChangedEventHandler(null!, new Listener());
+                    _listening = automation;
+                }
+                break;
+            default:
+                throw new ArgumentException("unknown wake mode " + mode);
+        }
+        result["listening"] = UiaClientsAreListening();
+        return result;
+    }
+
+    /// <summary>The automation object the "listen" wake registered on; kept so its listener stays registered.</summary>
+    private static IUIAutomation2? _listening;
+
     // 读单个 UIA 属性;提供者抛出的常见 COM/转换异常一律视为缺值。
     private static T? Read<T>(Func<T?> read)
     {
