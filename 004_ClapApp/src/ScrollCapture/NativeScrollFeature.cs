@@ -91,7 +91,7 @@ public static class NativeScrollFeature
             // Named where the shutter speaks: a toast says what went wrong and
             // how to make it work, and the scrolling HUD's progress frame
             // wears the same sentence when it falls back to the window.
-            NoScrollAreaMessage = ScrollTargetProblem.NoArea.Message(),
+            NoScrollAreaMessage = ScrollTargetProblem.NoScrollArea.Message(),
         }, choice =>
         {
             // The hold is released and the external selection ended on every outcome, including a

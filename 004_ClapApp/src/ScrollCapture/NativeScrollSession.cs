@@ -234,7 +234,7 @@ public sealed class NativeScrollSession
             var moved = target.Set(value);
             // Throwing here ends the loop mid-step; RunAsync catches SessionError and shows its
             // message unchanged rather than through Describe.
-            if (target.Stuck) throw new SessionError(ScrollTargetProblem.Stuck.Message());
+            if (target.Stuck) throw new SessionError(ScrollTargetProblem.CantScroll.Message());
             return moved;
         }
     }

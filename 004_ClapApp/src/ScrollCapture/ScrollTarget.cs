@@ -67,20 +67,20 @@ public sealed class ScrollTarget : IScrollArea
         IViewportFinder? finder = null, Action? woke = null)
     {
         // The overlay never takes a scroller from its own process.
-        if (window.Pid == Environment.ProcessId) return Problem(ScrollTargetProblem.OwnWindow);
+        if (window.Pid == Environment.ProcessId) return Problem(ScrollTargetProblem.ClapsOwn);
         // The overlay never takes a scroller from its own process.
-        if (element is not IUIAutomationElement e) return Problem(ScrollTargetProblem.NoContent);
+        if (element is not IUIAutomationElement e) return Problem(ScrollTargetProblem.NoScrollArea);
         try
         {
             // From the grab's own element first, then from the whole window's tree.
             var found = Scroller(e, rect) ?? InWindow(window.Hwnd, rect, woke);
             if (found is not (var scroller, var pattern))
-                return Problem(ScrollTargetProblem.NoContent);
+                return Problem(ScrollTargetProblem.NoScrollArea);
 
             // A negative or NaN percent means the scroller has no usable vertical position, so the
             // target is refused rather than kept.
             if (ReadValue(() => pattern.CurrentVerticalScrollPercent) is not { } percent || percent < 0 || double.IsNaN(percent))
-                return Problem(ScrollTargetProblem.NoPosition);
+                return Problem(ScrollTargetProblem.CantScroll);
 
             // The element's frame, or the grab where it can't be read, kept inside the
             // window's client area and frame; the grab stands where nothing is left.
@@ -95,7 +95,7 @@ public sealed class ScrollTarget : IScrollArea
         catch (Exception exception) when (Unanswered(exception))
         {
             Log.Warn("scroll", $"scroll target: {exception.Message}");
-            return Problem(ScrollTargetProblem.NoContent);
+            return Problem(ScrollTargetProblem.NoScrollArea);
         }
     }
 

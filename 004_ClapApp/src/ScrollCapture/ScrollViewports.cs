@@ -63,7 +63,7 @@ namespace Clap.App.ScrollCapture
                 ViewportLookup lookup = _finder.Find(point, window);
                 if (lookup is ViewportLookup.Found found
                      && found.Scroll is ViewportScroll.Problem problem
-                     && problem.Message == ScrollTargetProblemExtensions.Message(ScrollTargetProblem.Waking))
+                     && problem.Message == ScrollTargetProblemExtensions.Message(ScrollTargetProblem.NoScrollArea))
                     // Waking takes some seconds.
                     lock (Woken)
                     {
