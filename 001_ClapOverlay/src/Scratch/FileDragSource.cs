@@ -227,6 +227,15 @@ public static class FileDragSource
         public HRESULT GiveFeedback(DROPEFFECT dwEffect) => DragDropS.UseDefaultCursors;
     }
 
+    /// <summary>The drag source's answers to OLE (DRAGDROP_S_*, and S_OK to go on).</summary>
+    static class DragDropS
+    {
+        public static readonly HRESULT Ok = new(0);
+        public static readonly HRESULT Drop = new(0x00040100);
+        public static readonly HRESULT Cancel = new(0x00040101);
+        public static readonly HRESULT UseDefaultCursors = new(0x00040102);
+    }
+
     // Declared by hand, against the slim IShellItemArray below.
     [DllImport("shell32.dll")]
     static extern int SHCreateShellItemArrayFromIDLists(

@@ -21,9 +21,9 @@ public sealed class ScratchCrop(Guid id, ScratchItem original, CGRect full, CGRe
     /// <summary>The whole area (canvas units) when it was created.</summary>
     public CGRect Full { get; } = full;
     /// <summary>The resize box (canvas units), applied on release.</summary>
-    public CGRect Draft { get; set; }
+    public CGRect Draft { get; set; } = draft;
     /// <summary>The drag in flight — the band, the pointer at the down, the draft at the down.</summary>
-    public (ScratchHandle Band, CGPoint Pointer, CGRect At)? Drag { get; set; }
+    public (ScratchHandle? Handle, CGPoint Point, CGRect Start)? Drag { get; set; }
 }
 
 /// <summary>The Windows virtual-key codes the host key table reads.</summary>

@@ -25,6 +25,8 @@ public sealed class PadSurface : PadView
 
     public double Radius { get; set; }
 
+    public PadSurface(double radius) => Radius = radius;
+
     protected override void DrawSelf(PadGraphics g)
     {
         CGRect b = Bounds;

@@ -237,7 +237,7 @@ public sealed class PadWindow : DrawnOverlay, IPadHost, IScratchDropHandler
 
     private void DrawLive(ID2D1DeviceContext dc, double now)
     {
-        ScratchCanvasRenderer.Draw(dc, _pad.Canvas, Scale, now, withPalette: true);
+        ScratchCanvasRenderer.Draw(dc, _pad.Canvas, Scale, now, grid: true);
         _pad.Text.Draw(dc, now);
         _pad.Chrome.Overlay.Draw(new PadGraphics(dc, Dark, Scale, now));
     }
@@ -344,8 +344,7 @@ public sealed class PadWindow : DrawnOverlay, IPadHost, IScratchDropHandler
                     // to the canvas before the current point.
                     foreach (var (sx, sy) in PadNative.MovesBetween(last, screenX, screenY, time))
                     {
-                        var seg = m;
-                        seg.Point = FromScreen(new((double)sx, (double)sy));
+                        var seg = m with { Point = FromScreen(new((double)sx, (double)sy)) };
                         _pad.Canvas.MouseDragged(CanvasMouseFrom(seg));
                     }
                     // The next supersampled span starts from here.

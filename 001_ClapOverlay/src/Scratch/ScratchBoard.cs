@@ -90,7 +90,7 @@ public abstract class ScratchBoard
     public void Beep() => PadServices.Beep.Invoke();
 
     /// <summary>One anonymous usage event; an empty set where no properties are given.</summary>
-    public void Analytics(string name, IReadOnlyDictionary<string, object>? props = null) =>
+    public void Analytics(string name, Dictionary<string, object>? props = null) =>
         PadServices.Analytics.Invoke(name, props ?? new Dictionary<string, object>());
 
     public virtual bool HoldsCanvas => false;
@@ -639,7 +639,7 @@ public abstract class ScratchBoard
     }
 
     /// <summary>Show a menu under the anchor, or over it.</summary>
-    public void ShowMenu(PadMenu menu, PadView anchor, bool below)
+    public void ShowMenu(PadMenu menu, PadView anchor, bool below = false)
     {
         Chrome.Tooltip.HideNow();
         // The anchor's own window is preferred, since the anchor may live in another window than

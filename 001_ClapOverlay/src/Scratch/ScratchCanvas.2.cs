@@ -62,7 +62,7 @@ public sealed partial class ScratchCanvas
         if (ItemAt(w, locked: true) is { Locked: true } lockedHit && ItemAt(w) is null)
         {
             var group = ScratchArrange.WithGroups(new HashSet<Guid> { lockedHit.Id }, Editor.Items);
-            m.Add("Unlock", () => { Editor.SetLocked(group, false); Board.Commit(); }, "Ctrl+Shift+L");
+            m.Add("Unlock", () => { Editor.SetLocked(group, false); Board.Changed(); }, "Ctrl+Shift+L");
             return m;
         }
         if (ItemAt(w) is { } hit)
@@ -87,7 +87,7 @@ public sealed partial class ScratchCanvas
                 m.Add("Zoom to 100%", ActualSize, "Ctrl+1");
                 m.Separator();
             }
-            if (Board.CopyAllTitle.Length > 0) m.Add(Board.CopyAllTitle, Board.CopyAll);
+            if (Board.CopyAllTitle.Length > 0) m.Add(Board.CopyAllTitle, () => Board.CopyPicture());
             Board.AddPictureMenuItems(m);
             m.Add("Clear All", Board.ClearAll, enabled: Editor.Items.Count > 0);
             return m;
@@ -114,7 +114,7 @@ public sealed partial class ScratchCanvas
         m.Add("Send to Back", () => Reorder(ScratchArrange.Order.Back), "Ctrl+Alt+[");
         m.Separator();
         if (Editor.Selection.Count > 1) m.Add("Group", GroupSelection, "Ctrl+G");
-        if (selected.Any(i => i.GroupId is not null)) m.Add("Ungroup", UngroupSelection, "Ctrl+Shift+G");
+        if (selected.Any(i => i.Group is not null)) m.Add("Ungroup", UngroupSelection, "Ctrl+Shift+G");
         var units = ScratchArrange.Units(Editor.Items, Editor.Selection).Count;
         if (units > 1)
         {

@@ -79,7 +79,7 @@ public sealed partial class ScratchCanvas {
             if (original.Kind == ScratchKind.Text) {
                 if (corner) {
                     var s = original.Box.Width > 0 ? nextBounds.Width / original.Box.Width : 1;
-                    final.Style.FontSize = ((original.Style.FontSize ?? original.Style.Size!.Text)! * s).Clamp(6, 400);
+                    final.Style.FontSize = CGMath.Clamp((original.Style.FontSize ?? original.Style.Size!.Text)! * s, 6, 400);
                 } else final.FixedWidth = true;
             }
             // The new box is built in local space, so only its centre goes to world space and the

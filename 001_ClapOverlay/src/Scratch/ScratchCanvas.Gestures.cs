@@ -21,7 +21,7 @@ public sealed partial class ScratchCanvas //.Gestures
 
         HoldTimer?.Invalidate();
         _lastHoldPoint = v;
-        HoldTimer = new PadTimer(0.5, Held, looping: false);
+        HoldTimer = new PadTimer(0.5, Held, repeats: false);
     }
 
     // replace the stroke with its recognized form
@@ -81,14 +81,14 @@ public sealed partial class ScratchCanvas //.Gestures
 
     void StartShape(CGPoint w, CGPoint v, CanvasMouse m)
     {
-        if (ScratchTools.Kind(Tool) is not { } kind) return;
+        if (Tool.Kind is not { } kind) return;
         var id = Guid.NewGuid();
         Editor.Begin();
         var start = w;
         // Lines, arrows and measures start at the raw point so the start can bind to an item
         // instead of snapping to a guide.
         if (!m.NoSnapping && Tool is not (ScratchTool.Line or ScratchTool.Arrow or ScratchTool.Measure))
-            start = ScratchSnapping.SnapPoint(w, SnapTargets(new HashSet<Guid>()), SnapReach).Point;
+            start = ScratchSnapping.SnapPoint(w, SnapTargets(new HashSet<Guid>()), SnapReach).Position;
         ScratchItem item;
         if (kind == ScratchKind.Pointer)
         {
@@ -134,7 +134,7 @@ public sealed partial class ScratchCanvas //.Gestures
             return;
         }
 
-        if (ScratchTools.Kind(tool) is { } held &&
+        if (tool.Kind is { } held &&
             (held.NeedsPicture || held == ScratchKind.Spotlight))
             cursor = Board.Clamp(cursor, held);
 
@@ -266,7 +266,7 @@ public sealed partial class ScratchCanvas //.Gestures
                 Board.Text.Begin(id, fresh: true);
                 return;
         }
-        if (ScratchTools.Kind(t) is { } kind &&
+        if (t.Kind is { } kind &&
             (kind.NeedsPicture || kind == ScratchKind.Spotlight))
         {
             // Size is judged on screen by multiplying by Zoom, so a 3-pixel minimum holds at any
@@ -278,7 +278,7 @@ public sealed partial class ScratchCanvas //.Gestures
             if (!dragged || tooSmall) { Editor.Cancel(); return; }
         }
         // Lines shorter than 4 screen pixels, or not dragged, are discarded.
-        if (ScratchTools.Kind(t) == ScratchKind.Line &&
+        if (t.Kind == ScratchKind.Line &&
             !(dragged && Editor.Item(id) is { } line &&
               line.LineStart.DistanceTo(line.LineEnd) * Zoom >= 4))
         {

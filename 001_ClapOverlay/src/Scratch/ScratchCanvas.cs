@@ -445,7 +445,7 @@ public sealed partial class ScratchCanvas
             {
                 // Fonts are fetched only when a text item actually needs rebuilding.
                 fonts ??= this.Editor.Fonts;
-                v.Update(v.Item, this.Dark, fonts, this.Background, scale: scale);
+                v.Update(v.Item, this.Dark, fonts, this.Background, markScale: scale);
                 // Bounds depend on the scale, so they are refreshed with it. Otherwise culling
                 // would use the old size.
                 v.CachedBounds = v.Item.BoundsAt(scale);
@@ -523,7 +523,7 @@ public sealed partial class ScratchCanvas
             }
             if (force || v.Dark != this.Dark || v.Item != item)
             {
-                v.Update(item, this.Dark, fonts, this.Background, force, scale: MarkScale);
+                v.Update(item, this.Dark, fonts, this.Background, force, markScale: MarkScale);
                 changed.Add(v);
             }
             next.Add(v);
@@ -581,7 +581,7 @@ public sealed partial class ScratchCanvas
         foreach (var id in ids)
             if (this.Visuals.TryGetValue(id, out var v) && this.Editor.Item(id) is { } item)
             {
-                v.Update(item, this.Dark, fonts, this.Background, false, scale: MarkScale);
+                v.Update(item, this.Dark, fonts, this.Background, false, markScale: MarkScale);
                 v.CachedBounds = item.BoundsAt(MarkScale);
                 v.Faint = Erasing.Contains(id) ? ScratchCanvas.EraserFaint : 1.0;
                 Cull(v, area);

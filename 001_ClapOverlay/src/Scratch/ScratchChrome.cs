@@ -298,7 +298,7 @@ public sealed class ScratchChrome
 		History.Frame = new(0, 0, 74, PillHeight);
 
 		// The zoom level reads on the left of the pill; Back to the Sketch sits on the right.
-		ZoomLabel = new("100%", Draw.Format(12, weight: FontWeight.Medium, font: "Cascadia Mono"), "Zoom") { Frame = new(10, 4, 52, 32) };
+		ZoomLabel = new("100%", Draw.Format(12, weight: FontWeight.Medium, family: "Cascadia Mono"), "Zoom") { Frame = new(10, 4, 52, 32) };
 		ZoomLabel.OnClick = ShowZoomMenu;   // the zoom menu, opened from the level it measures
 		ZoomPill.Add(ZoomLabel);
 
@@ -568,7 +568,7 @@ public sealed class ScratchChrome
 			.Add("Zoom to Fit", () => canvas.ZoomToFit(null), "Ctrl+0")
 			.Add("Zoom to 100%", () => canvas.GlideZoom(1, canvas.LastPointer), "Ctrl+1");
 	}
-	private void ShowZoomMenu() => _board.ShowMenu(ZoomMenu(), ZoomLabel, fromBottom: false);
+	private void ShowZoomMenu() => _board.ShowMenu(ZoomMenu(), ZoomLabel, below: false);
 
 	private void ShowMoreMenu() => _board.ShowMenu(MoreMenu(), MoreButton);
 
@@ -753,6 +753,6 @@ public sealed class ScratchChrome
 		// Found by its label, so renaming the Opacity button breaks this lookup; with no match the
 		// menu does not open.
 		var button = _styleControls.LastOrDefault(c => c.Button.Label == "Opacity").Button;
-		if (button != null) _board.ShowMenu(OpacityMenu(), button, fromBottom: false);
+		if (button != null) _board.ShowMenu(OpacityMenu(), button, below: false);
 	}
 }

@@ -107,7 +107,7 @@ public sealed class ScratchEditor
     {
       // The count and the first member are what the UI asks of a selection --
       // nothing a just-removed id could change on its own.
-      var clean = new HashSet<Guid>(value.Where(ro));
+      var clean = new HashSet<Guid>(value.Where(id => IndexOf(id) is not null));
       // An equal set is still swapped in so the stored copy is the filtered one, but no
       // OnSelection fires when membership did not change.
       if (clean.SetEquals(_selection)) { _selection = clean; return; }
@@ -454,7 +454,7 @@ public sealed class ScratchEditor
     ScratchStyle style = changed.Style;
     // A shape's box follows its size preset, kept centred on where it was; for example a box at
     // 10,10 size 20×20 has centre 20,20, and the new box is built round 20,20.
-    if (changed.Kind == ScratchKind.Shape && style.Size != item.Style.Size)
+    if (changed.Kind == ScratchKind.Step && style.Size != item.Style.Size)
       changed.Box = ScratchSteps.Box(new CGPoint(item.Box.MidX, item.Box.MidY), style.Size);
     return Fitted(changed);
   }
@@ -482,7 +482,7 @@ public sealed class ScratchEditor
         break;
       case ScratchKind.Text:
         ScratchStyle style = item.Style;
-        var font = Fonts.Font(style.Font, style.FontSize ?? style.Size.Text);
+        var font = Fonts.Font(style.Font, style.FontSize ?? style.Size.Text, ScratchFontWeight.Semibold);
         var layout = ScratchTextLayout.Make(item.Text, font,
           item.FixedWidth ? item.Box.Width : null, style.Align);
         // An auto-width text is at least 2 wide, so an empty label still has a box to hit and a

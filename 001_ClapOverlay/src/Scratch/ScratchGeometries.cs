@@ -45,6 +45,21 @@ public static class ScratchGeometries
         return geometry;
     }
 
+    /// <summary>
+    /// The path's geometry for this fill rule, built once and shared for as long as the path
+    /// lives; callers must not dispose it.
+    /// </summary>
+    public static ID2D1PathGeometry Cached(ScratchPath path, bool evenOdd = false)
+    {
+        var entry = Table.GetValue(path, _ => new Entry());
+        lock (entry)
+        {
+            return evenOdd
+                ? entry.EvenOdd ??= Create(path, evenOdd: true)
+                : entry.Winding ??= Create(path);
+        }
+    }
+
     private static Vector2 V(CGPoint p) => new((float)p.X, (float)p.Y);
 
     /// <summary>

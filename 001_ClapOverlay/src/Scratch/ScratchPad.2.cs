@@ -88,7 +88,7 @@ public sealed class ScratchPad : ScratchBoard
         Canvas.SetSize(Window.SizeInPoints);
         Chrome.Layout(Canvas.Bounds, Canvas.TopInset);
         Match(PadTheme.IsDark);
-        Canvas.Sync(animated: false);
+        Canvas.Sync();
         Canvas.SetViewport(document.Viewport.Center, document.Viewport.Zoom);
         // Setting the viewport during construction counts as a move; this marks the loaded
         // viewport as already saved so opening alone doesn't cause a write.
@@ -524,7 +524,7 @@ public sealed class ScratchPad : ScratchBoard
                 var bitmap = ScratchPictureRenderer.CreateBitmap(pixels);
                 made.Add(bitmap);
                 return bitmap;
-            }, asSheet: false);
+            });
         }
         catch (Exception error) when (error is COMException or SharpGen.Runtime.SharpGenException
                                           or OutOfMemoryException or InvalidOperationException)

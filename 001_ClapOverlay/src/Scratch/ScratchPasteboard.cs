@@ -20,7 +20,7 @@ public static class ScratchPasteboard
 
     /// <summary>The items as the matcher types them.</summary>
     public static string ItemsJson(IReadOnlyList<ScratchItem> items) =>
-        SwiftJson.Serialize(items.ToList());
+        SwiftJson.Serialize(items.ToList(), SwiftJsonFormatting.None);
 
     /// <summary>The pasteboard's items; null when there are no valid ones.</summary>
     public static List<ScratchItem>? Items(string json)

@@ -31,6 +31,9 @@ public sealed partial class ScratchTextEditing(ScratchBoard board)
     /// The item being written into, null when none is.
     public Guid? EditingId => id;
 
+    /// Whether an item is being written into.
+    public bool IsEditing => id is not null;
+
     /// The text being written, before it is saved.
     public string Text => text;
 
@@ -623,6 +626,9 @@ public sealed partial class ScratchTextEditing(ScratchBoard board)
         board.Invalidate();
         return true;
     }
+    /// The press is over: a later move no longer extends the selection.
+    public void MouseUp() => press = null;
+
     public void MouseDragged(CGPoint v)
     {
         if (press is not { } held) return;

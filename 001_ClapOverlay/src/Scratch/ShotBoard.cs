@@ -121,7 +121,7 @@ public sealed class ShotBoard : EditorBoard
         // view point, so a resync set off by the canvas's own change doesn't set the same viewport
         // again.
         if (Math.Abs(Canvas.Zoom - zoom) < 1e-9 && Canvas.Origin.DistanceTo(origin) * zoom < 0.001) return;
-        Canvas.SetViewport(origin, zoom, updateRule: true);
+        Canvas.SetViewport(origin, zoom, byOrigin: true);
     }
 
     /// <summary>There's no plain pointer tool on this surface: the grab is a pick, the first tool picked.</summary>
