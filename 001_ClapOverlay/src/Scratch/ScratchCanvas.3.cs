@@ -72,9 +72,9 @@ public sealed partial class ScratchCanvas
                 // so a drag moves all of it.
                 var already = Editor.Selection.IsSupersetOf(add);
                 // Shift adds to the selection instead of replacing it.
-                if (m.Shift) Editor.Selection = [.. Editor.Selection, .. add];
+                if (m.Shift) Editor.Selection = Editor.Selection.Union(add).ToHashSet();
                 else if (m.Ctrl || !already) Editor.Selection = add;
-                Gesture = new CanvasGesture.Pending(view, world, pickItem.Id, m.Shift, m.Alt, Grouped: false, already, m.Ctrl);
+                Gesture = new CanvasGesture.Pending(view, world, pickItem.Id, m.Shift, m.Alt, IsLasso: false, already, m.Ctrl);
                 RefreshOverlay();
                 return;
             }
@@ -101,7 +101,7 @@ public sealed partial class ScratchCanvas
                     Board.BeginCrop(im0.Id);
                     return;
                 }
-                if (m.Clicks == 2 && ItemAt(world) is null) { StartText(world); return; }
+                if (m.Clicks == 2 && ItemAt(world) is null) { StartText(world, null); return; }
                 if (HandleAt(view) is { } hh)
                 {
                     BeginHandleDrag(hh, world);
@@ -111,7 +111,7 @@ public sealed partial class ScratchCanvas
                 {
                     HashSet<Guid> add = m.Ctrl ? [hit.Id] : ScratchArrange.WithGroups(new HashSet<Guid> { hit.Id }, Editor.Items);
                     var already = Editor.Selection.IsSupersetOf(add);
-                    if (m.Shift) Editor.Selection = [.. Editor.Selection, .. add];
+                    if (m.Shift) Editor.Selection = Editor.Selection.Union(add).ToHashSet();
                     else if (m.Ctrl || !already) Editor.Selection = add;
                     Gesture = new CanvasGesture.Pending(view, world, hit.Id, m.Shift, m.Alt, false, already, m.Ctrl);
                 }
@@ -120,7 +120,7 @@ public sealed partial class ScratchCanvas
                     // Without Shift, a press on empty canvas clears the selection. With Shift, the
                     // existing selection is kept.
                     if (!m.Shift) Editor.SelectNone();
-                    Gesture = new CanvasGesture.Pending(view, world, null, m.Shift);
+                    Gesture = new CanvasGesture.Pending(view, world, null, m.Shift, false, m.Alt, false, false);
                 }
                 RefreshOverlay();
                 break;
@@ -171,7 +171,7 @@ public sealed partial class ScratchCanvas
         Editor.Update(items => items.Add(item));
         Editor.SelectNone();
         // The move starts only if the editor actually kept the added item.
-        if (Editor.Item(item.Id) is { } kept) Gesture = new CanvasGesture.Moving(w, [kept], played: true);
-        FadeIn(item.Id);
+        if (Editor.Item(item.Id) is { } kept) Gesture = new CanvasGesture.Moving(w, [kept], Alone: true);
+        FadeIn([item.Id]);
     }
 }

@@ -46,7 +46,7 @@ public sealed partial class ScratchCanvas
 						var copies = Editor.Duplicating(new HashSet<Guid>(selection.Union(carried)), CGPoint.Zero);
 						// The selection moves to the copies and the originals stay put. Carried
 						// items whose copies are missing from the map are dropped.
-						Editor.Selection = new(selection.Where(copies.ContainsKey).Select(i => copies[i]));
+						Editor.Selection = new HashSet<Guid>(selection.Where(copies.ContainsKey).Select(i => copies[i]));
 						var carry = new HashSet<Guid>();
 						foreach (var id in carried.Where(copies.ContainsKey).Select(i => copies[i]))
 							carry.Add(id);
@@ -121,7 +121,7 @@ public sealed partial class ScratchCanvas
 				{
 					// The union is seeded with CGRect.Null so the first item's rectangle is taken
 					// as is.
-					var origin = mov.Originals.Select(o => o.Snapped)
+					var origin = mov.Originals.Select(o => o.Bounds)
 						.Aggregate(CGRect.Null, (r, b) => r == CGRect.Null ? b : r.Union(b));
 					var moved = origin.OffsetBy(delta.X, delta.Y);
 					var (offset, guides, snappedX, snappedY) = ScratchSnapping.Snap(moved,
@@ -137,7 +137,7 @@ public sealed partial class ScratchCanvas
 				var byId = mov.Originals.ToDictionary(o => o.Id);
 				// Every frame rebuilds from the original bounds plus the total delta, so rounding
 				// and snapping never accumulate.
-				Editor.Update(byId.Keys.ToHashSet(), i => byId.TryGetValue(i.Id, out var o) ? o with { Bounds = o.Snapped.OffsetBy(delta.X, delta.Y) } : i);
+				Editor.Update(byId.Keys.ToHashSet(), i => byId.TryGetValue(i.Id, out var o) ? o.Moved(delta) : i);
 
 				// The container the items would drop into, recomputed every frame.
 				var Selected = Editor.Selected; var grabbed = Selected.Aggregate(CGRect.Null, (r, i) => r.Union(i.Bounds));
@@ -178,8 +178,8 @@ public sealed partial class ScratchCanvas
 			case CanvasGesture.Marquee sel:
 				var rect = ScratchGeometry.FromCorners(sel.Start, point);
 				Marquee = rect;
-				var hits = Candidates(rect).Where(i => ScratchGeometry.RectIntersectsItem(i, rect)).Select(i => i.Id).ToHashSet();
-				Editor.Selection = new(sel.Base.Union(ScratchArrange.WithGroups(hits, Editor.Items)));
+				var hits = Candidates(rect).Where(i => i.Touches(rect)).Select(i => i.Id).ToHashSet();
+				Editor.Selection = new HashSet<Guid>(sel.Base.Union(ScratchArrange.WithGroups(hits, Editor.Items)));
 				RefreshOverlay();
 				break;
 
@@ -189,7 +189,7 @@ public sealed partial class ScratchCanvas
 				if (Lasso.Count > 0 && Lasso[^1].DistanceTo(point) * Zoom > 2) Lasso.Add(point);
 				var inLasso = Candidates(ScratchGeometry.Enclosing([.. Lasso]))
 					.Where(VisibleItem).Select(i => i.Id).ToHashSet();
-				Editor.Selection = new(lasso.Base.Union(ScratchArrange.WithGroups(inLasso, Editor.Items)));
+				Editor.Selection = new HashSet<Guid>(lasso.Base.Union(ScratchArrange.WithGroups(inLasso, Editor.Items)));
 				RefreshOverlay();
 				break;
 
@@ -245,7 +245,7 @@ public sealed partial class ScratchCanvas
 
 				case CanvasGesture.Pending p:
 					if (p.Hit is Guid plain && p.Additive && p.WasSelected)
-						Editor.Selection = new(Editor.Selection.Except(ScratchArrange.WithGroups(new HashSet<Guid> { plain }, Editor.Items)));
+						Editor.Selection = new HashSet<Guid>(Editor.Selection.Except(ScratchArrange.WithGroups(new HashSet<Guid> { plain }, Editor.Items)));
 					break;
 
 				case CanvasGesture.Drawing d:
@@ -257,7 +257,7 @@ public sealed partial class ScratchCanvas
 					{
 						Recognized = null;
 						var pts = d.Points.ToList();
-						Editor.Update(items => { items.RemoveAll(i => i.Id == d.Id); items.Add(shape); });
+						Editor.Update(items => { items.RemoveAll(i => i.Id == d.Id); items.Add(RecognizedItem(shape, d.Id, pts)); });
 						Board.Analytics(Board.EventNoun + " shape recognized");
 					}
 					Editor.End();
@@ -274,7 +274,14 @@ public sealed partial class ScratchCanvas
 					if (target is { } destination)
 					{
 						var ids = mov.Originals.Select(i => i.Id).ToHashSet();
-						Editor.Update(items => { Editor.Contain(destination, ids, items); Editor.Arrange(items); });
+						Editor.Update(items =>
+						{
+							// Dropped into a container, the items come up to just above it; the
+							// update then normalises the pile.
+							var raised = ScratchContainers.Raise(ids, destination, items).ToList();
+							items.Clear();
+							items.AddRange(raised);
+						});
 					}
 					Editor.End();
 					Board.Changed();

@@ -1,8 +1,6 @@
 using Clap.Core;
 using Clap.Overlay.Drawer;
-//TMP using static Clap.Core.Mark;
 using Vortice.Mathematics;
-//TMP using static Clap.Core.Tr9n;
 
 namespace Clap.Overlay.Scratch;
 public sealed partial class ScratchCanvas {
@@ -97,7 +95,7 @@ public sealed partial class ScratchCanvas {
                     final = f;
                 }
             }
-            Editor.Update(original.Id, new(_ => final));
+            Editor.Update(original.Id, _ => final);
             return;
         }
         var box0 = box;
@@ -137,7 +135,7 @@ public sealed partial class ScratchCanvas {
         var byId = originals.ToDictionary(o => o.Id);
         Editor.Update(items => {
             for (var k = 0; k < items.Count; k++)
-                if (byId.TryGetValue(items[k].Id, out var o)) items[k] = ScratchGeometry.Remapped(o, box, box0);
+                if (byId.TryGetValue(items[k].Id, out var o)) items[k] = o.Scaled(box, box0);
         });
     }
 
@@ -182,7 +180,7 @@ public sealed partial class ScratchCanvas {
             default: return;
         }
         var final = original;
-        Editor.Update(id, new(_ => final));
+        Editor.Update(id, _ => final);
     }
 
     List<CGRect> SnapTargets(IReadOnlySet<Guid> excluding) {
@@ -222,7 +220,7 @@ public sealed partial class ScratchCanvas {
                     // without shifting the indices still to be visited.
                     for (var k = items.Count - 1; k >= 0; k--) {
                         if (!strokes.Contains(items[k].Id)) continue;
-                        var pieces = items[k].ErasedPieces(path, r);
+                        var pieces = ScratchErase.Split(items[k], path, r);
                         items.RemoveAt(k);
                         items.InsertRange(k, pieces);
                     }

@@ -129,7 +129,7 @@ public sealed partial class ScratchCanvas //.Gestures
             // snapping and shift squaring.
             var end = Board.Clamp(
                 ScratchPicture.Straightened(w, start), ScratchKind.Pointer);
-            Editor.Update(id, items => items.Box = new(start, end));
+            Editor.Update(id, (ref ScratchItem items) => items.Points = [new(start, .5), new(end, .5)]);
             RefreshOverlay();
             return;
         }
@@ -146,15 +146,15 @@ public sealed partial class ScratchCanvas //.Gestures
             cursor = Confined(cursor, start, straight: m.Shift);
             var target = Bindable(cursor, new HashSet<Guid> { id }, m);
             BindTarget = target?.Id;
-            Editor.Update(id, items =>
+            Editor.Update(id, (ref ScratchItem items) =>
             {
                 if (items.Kind == ScratchKind.Line)
                 {
-                    items.LineEnd = cursor;
+                    items.Points = items.Points.SetItem(items.Points.Length - 1, new(cursor, .5));
                     items.EndBinding = target is { } bound
                         ? ScratchBindings.Binding(cursor, bound) : null;
                 }
-                else items.LineEnd = cursor;
+                else items.Points = items.Points.SetItem(items.Points.Length - 1, new(cursor, .5));
             });
             RefreshOverlay();
             return;
@@ -182,7 +182,7 @@ public sealed partial class ScratchCanvas //.Gestures
         if (m.Alt) corner = new(2 * start.X - cursor.X, 2 * start.Y - cursor.Y);
 
         var r = ScratchGeometry.FromCorners(corner, cursor);
-        Editor.Update(id, items => items.Box = r);
+        Editor.Update(id, (ref ScratchItem items) => items.Box = r);
         RefreshOverlay();
     }
 
@@ -288,7 +288,7 @@ public sealed partial class ScratchCanvas //.Gestures
         // by 100 item at the click.
         if (!dragged && Board.ToolsStayAfterUse) { Editor.Cancel(); return; }
         if (!dragged)
-            Editor.Update(id, i => i.Box = new(start.X, start.Y, 100, 100));
+            Editor.Update(id, (ref ScratchItem i) => i.Box = new(start.X, start.Y, 100, 100));
         Editor.End();
         Editor.Select([id]);
         Board.Changed();

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using Clap.Core;
 using static Clap.Core.ScratchModelExtensions;
-//TMP using static Clap.Core.ScratchShortcuts;
 using EditHistory = Clap.Core.RecordingEditorModel.EditHistory<Clap.Overlay.Scratch.ScratchEditor.Snapshot>;
 
 namespace Clap.Overlay.Scratch;
@@ -218,6 +217,13 @@ public sealed class ScratchEditor
 
   public void Update(Guid id, Mutation<ScratchItem> change)
     => Update(new HashSet<Guid> { id }, change);
+
+  /// <summary>The same, with each item's replacement given back rather than changed in place.</summary>
+  public void Update(Guid id, Func<ScratchItem, ScratchItem> change)
+    => Update(id, (ref ScratchItem item) => item = change(item));
+
+  public void Update(IReadOnlySet<Guid> ids, Func<ScratchItem, ScratchItem> change)
+    => Update(ids, (ref ScratchItem item) => item = change(item));
 
   /// <summary>
   /// Rewrite the given items in place, each through <see cref="NormalizeItem"/>.

@@ -1,5 +1,4 @@
 using Clap.Media;
-//TMP using Clap.Media.Drag;
 using Windows.Win32;
 
 namespace Clap.Overlay.Scratch;

@@ -3,7 +3,6 @@ using Clap.Core;
 using Clap.Media;
 using Clap.Overlay.Cards;
 using Clap.Overlay.Drawer;
-//TMP using Clap.Overlay.Preferences;
 using Clap.Platform;
 using Vortice.Direct2D1;
 using Windows.Win32;

@@ -434,8 +434,8 @@ public sealed class ShotBoard : EditorBoard
         var made = new List<ID2D1Bitmap1>();
         try
         {
-            return ScratchPictureRenderer.Render(items, area, scale, fonts: Editor.Fonts,
-                redaction: item =>
+            return ScratchPictureRenderer.Render(items, area, scale, background: null, dark: Canvas.Dark, fonts: Editor.Fonts,
+                picture: item =>
                 {
                     // A redaction draws the picture under it. Any other item with an asset loads
                     // that asset, capped at 4096. Everything else gets no bitmap.
@@ -444,8 +444,7 @@ public sealed class ShotBoard : EditorBoard
                     var bitmap = ScratchPictureRenderer.CreateBitmap(picture);
                     made.Add(bitmap);
                     return bitmap;
-                },
-                padToView: true);
+                });
         }
         catch (Exception x) when (x is COMException or SharpGenException or OutOfMemoryException or InvalidOperationException)
         {
