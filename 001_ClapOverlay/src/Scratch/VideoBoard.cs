@@ -257,7 +257,7 @@ public sealed class VideoBoard : EditorBoard
         if (Math.Abs(Canvas.Zoom - scale) < 0.000000001
             && Canvas.Origin.DistanceTo(origin) * scale < 0.001)
             return;
-        Canvas.SetViewport(origin, scale, emitsChanged: true);
+        Canvas.SetViewport(origin, scale, byOrigin: true);
     }
 
     /// Deletes the board's store folder once the editor is gone for good.
@@ -327,8 +327,8 @@ public sealed class VideoBoard : EditorBoard
         try
         {
             image = ScratchPictureRenderer.Render(
-                items, target, scale: 2, background: null, numbersFromLayer: false,
-                fonts: Editor.Fonts, resolveBitmap: _ => null, true);
+                items, target, scale: 2, background: null, dark: Canvas.Dark,
+                fonts: Editor.Fonts, picture: _ => null, exactInk: true);
         }
         catch (Exception e) when (e is System.Runtime.InteropServices.COMException
                                   or SharpGenException or OutOfMemoryException
@@ -354,7 +354,7 @@ public sealed class VideoBoard : EditorBoard
                 if (span is { } v) spans[i.Id] = v;
             }
             ScratchPasteboard.Board.WriteItems(ScratchPasteboard.ItemsJson(items), png, image,
-                spans: spans.Count > 0 ? SpansJson(spans) : null);
+                spansJson: spans.Count > 0 ? SpansJson(spans) : null);
         }
         Chrome.ShowToast("Copied what’s picked", 1.6);
     }
