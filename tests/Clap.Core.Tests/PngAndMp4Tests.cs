@@ -16,6 +16,9 @@ public class PngAndMp4Tests
         Assert.Equal(pixels, back.Pixels);
         Assert.Equal(144, metadata.DpiX);
         Assert.Throws<PngException>(() => Png.Decode(png.AsSpan(0, 20)));
+        // A filtered byte of 0x80 is the most negative signed byte: the filter choice must still count it.
+        byte[] grey = [128, 128, 128, 255];
+        Assert.Equal(grey, Png.Decode(Png.Encode(new BgraImage(1, 1, grey), new PngWriteOptions()), out _).Pixels);
     }
 
     [Fact]

@@ -232,11 +232,11 @@ public sealed class PngWriter : IDisposable
             a[i + 1] = fa; b[i + 1] = fb; c[i + 1] = fc; p[i + 1] = fp; q[i + 1] = fq;
             // Each filtered byte is read as signed, so 255 counts as 1 and not 255. This is the
             // minimum-sum-of-absolute-differences heuristic.
-            sa += Math.Abs((sbyte)fa);
-            sb += Math.Abs((sbyte)fb);
-            sc += Math.Abs((sbyte)fc);
-            sp += Math.Abs((sbyte)fp);
-            sq += Math.Abs((sbyte)fq);
+            sa += Math.Abs((int)(sbyte)fa);
+            sb += Math.Abs((int)(sbyte)fb);
+            sc += Math.Abs((int)(sbyte)fc);
+            sp += Math.Abs((int)(sbyte)fp);
+            sq += Math.Abs((int)(sbyte)fq);
         }
         // Strict < keeps the first minimum, so ties go to the earlier filter.
         int best = 0;
