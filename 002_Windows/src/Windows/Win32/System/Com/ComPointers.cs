@@ -183,18 +183,3 @@ namespace Windows.Win32.System.Com.StructuredStorage
         public uint Release() => ((delegate* unmanaged[Stdcall]<IStorage_unmanaged*, uint>)lpVtbl[2])((IStorage_unmanaged*)Unsafe.AsPointer(ref this));
     }
 }
-
-namespace Windows.Win32.System.Com
-{
-    /// <summary>
-    /// Marks an object as agile: callable from any apartment without marshalling. It has no
-    /// methods; implementing it is the whole contract.
-    /// </summary>
-    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.360+505d80fc4e.RR")]
-    [ComImport]
-    [Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90")]
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    public interface IAgileObject
-    {
-    }
-}
