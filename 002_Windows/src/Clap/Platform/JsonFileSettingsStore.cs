@@ -75,7 +75,8 @@ public sealed class JsonFileSettingsStore : ISettingsStore, IDisposable
     private void Write()
     {
         var json = new JsonObject(_values.Select(kv => KeyValuePair.Create(kv.Key, (JsonNode?)kv.Value.DeepClone())));
-        string temp = _path + ".tmp";
+        // One temporary name per process, so the app and the host never write the same one.
+        string temp = $"{_path}.{Environment.ProcessId}.tmp";
         try
         {
             if (Path.GetDirectoryName(_path) is { Length: > 0 } folder) Directory.CreateDirectory(folder);
@@ -90,10 +91,11 @@ public sealed class JsonFileSettingsStore : ISettingsStore, IDisposable
 
     private void Reload()
     {
-        var fresh = Load(_path);
         List<string> changed;
         lock (_gate)
         {
+            // Read under the lock, so a reload never overtakes one of this store's own writes.
+            var fresh = Load(_path);
             // Keys added, removed or given another value; our own writes read back unchanged.
             changed = fresh.Keys.Union(_values.Keys)
                 .Where(k => !JsonNode.DeepEquals(fresh.GetValueOrDefault(k), _values.GetValueOrDefault(k)))
@@ -111,7 +113,9 @@ public sealed class JsonFileSettingsStore : ISettingsStore, IDisposable
             try
             {
                 if (!File.Exists(path)) return new();
-                var node = JsonNode.Parse(File.ReadAllText(path));
+                // Shared for writing and deleting, so a reader never blocks the other process's replace.
+                using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                var node = JsonNode.Parse(stream);
                 if (node is not JsonObject obj) return new();
                 return obj.Where(kv => kv.Value is not null)
                     .ToDictionary(kv => kv.Key, kv => kv.Value!.DeepClone());

@@ -70,7 +70,6 @@ public sealed class InputHook
             throw new TimeoutException("the input hook thread didn't start");
         }
         if (failure is not null) throw new InvalidOperationException(failure);
-        Interlocked.Increment(ref _active);
         return hook;
     }
 
@@ -100,9 +99,12 @@ public sealed class InputHook
             installed.Set();
             return;
         }
+        Interlocked.Increment(ref _active);
         installed.Set();
 
+        // End may have come before the thread id was known (a start that timed out).
         bool broken = false;
+        if (Volatile.Read(ref _ended) != 0) { Unhook(); Interlocked.Decrement(ref _active); return; }
         while (true)
         {
             var got = PInvoke.GetMessage(out MSG msg, HWND.Null, 0, 0);
