@@ -1,7 +1,6 @@
 using Microsoft.UI.Dispatching;
 using System.Text.Json.Nodes;
 using Clap.App.SettingsUI;
-using Clap.CaptureToolCli.Commands;
 using Clap.Core;
 using Clap.Platform;
 
@@ -112,7 +111,7 @@ public static class Onboarding
 	public static void TakeScreenshot( )
 	{
 		// With no free shortcut, falls back to a plain screenshot; the empty name is never read.
-		var (kind, _) = Shortcut( ) ?? (CaptureKind.Screenshot, "");
+		var (kind, _) = Shortcut( ) ?? (CaptureKind.Screen, "");
 		Coordinator.Perform(kind);
 	}
 
