@@ -56,7 +56,7 @@ public abstract record RecordingTarget
             quality.MaxSize());
 
     /// <summary>The refresh rate of the target's display.</summary>
-    public int DisplayRate => Screen.Hz;
+    public int DisplayRate => Screen.RefreshHz;
 
     /// <summary>
     /// Constructs geometry. <paramref name="videoWidth"/> and <paramref name="videoHeight"/>
