@@ -65,7 +65,7 @@ public partial class EditorCanvas
         else if (framed)
         {
             // The frame draws around the content.
-            FrameDrawing.Draw(ds, _backgrounds, m.FrameSettings, r, zoom, zoom, view, fillForeground: !translucentEdges, drawForeground: DrawContent);
+            FrameDrawing.Draw(ds, _backgrounds, m.FrameSettings, r, zoom, zoom, view, shapeShadow: !translucentEdges, content: DrawContent);
         }
         else
         {
@@ -146,6 +146,6 @@ public partial class EditorCanvas
         ds.FillRoundedRectangle(view.R(g), (float)(g.Height / 2), (float)(g.Height / 2), Ink.C(SrgbColor.Black, 0.65));
         // Places the text baseline so the text sits centred in the pill, rounded to a whole pixel
         // so it stays sharp; it starts 8 in from the pill's left edge.
-        ds.DrawTextLayout(layout, view.P(g.MinX + 8, (g.MidY + bounds.Height / 2).Rounded()), Ink.Gray(1, 1));
+        ds.DrawTextLayout(layout, view.P(g.MinX + 8, CGMath.Rounded(g.MidY + bounds.Height / 2)), Ink.Gray(1, 1));
     }
 }

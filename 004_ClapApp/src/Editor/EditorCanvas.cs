@@ -161,7 +161,7 @@ public sealed partial class EditorCanvas : UserControl
         if (k.HasFlag(VirtualKeyModifiers.Shift)) { m |= CanvasModifiers.Shift; }
         // Xaml calls Alt "Menu"; Control becomes the platform-neutral Primary modifier.
         if (k.HasFlag(VirtualKeyModifiers.Menu)) { m |= CanvasModifiers.Alt; }
-        if (k.HasFlag(VirtualKeyModifiers.Control)) { m |= CanvasModifiers.Primary; }
+        if (k.HasFlag(VirtualKeyModifiers.Control)) { m |= CanvasModifiers.Ctrl; }
         return m;
     }
 

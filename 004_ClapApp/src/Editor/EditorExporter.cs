@@ -134,7 +134,7 @@ public static class EditorExporter
                 // edge and the card rides inside, with the board's rounded mask and
                 // settings-sheet preview proportions (FrameDrawing.DrawShowcase).
                 FrameDrawing.DrawShowcase(ds, backgrounds,
-                    settings, layout.Whole, whole, displayScale: 1, rasterScale: k, mapping);
+                    settings, layout.Whole, whole, unit: 1, shadowScale: k, mapping);
                 using CanvasGeometry clip = FrameDrawing.ScreenClip(ds, settings, whole, 1, mapping)!;
                 // In showcase the screen clip rounds the card; the body is drawn inside it and the
                 // plain frame path is skipped.
@@ -150,8 +150,8 @@ public static class EditorExporter
                 // The frame is drawn with the layout's padding over a copy of the settings;
                 // edit.Frame itself stays unchanged.
                 s.Padding = layout.Padding;
-                FrameDrawing.Draw(ds, backgrounds, s, whole, displayScale: 1, rasterScale: k, mapping,
-                    paintShadow: !edit.TransparentEdges, null, body);
+                FrameDrawing.Draw(ds, backgrounds, s, whole, unit: 1, shadowScale: k, mapping,
+                    shapeShadow: !edit.TransparentEdges, null, body);
             }
             else
                 body(ds);

@@ -161,8 +161,8 @@ static class EditorTestControl
                 _ => VirtualKey.None,
             };
             var mods = Mods(a);
-            bool handled = e.PressKeyForTests(vk, mods.HasFlag(CanvasModifiers.Command),
-                mods.HasFlag(CanvasModifiers.Shift), mods.HasFlag(CanvasModifiers.Option),
+            bool handled = e.PressKeyForTests(vk, mods.HasFlag(CanvasModifiers.Ctrl),
+                mods.HasFlag(CanvasModifiers.Shift), mods.HasFlag(CanvasModifiers.Alt),
                 a["repeat"]?.GetValue<bool>() ?? false);
             return new JsonObject { ["handled"] = handled, ["state"] = State(e) };
         });
@@ -178,8 +178,8 @@ static class EditorTestControl
                 : Enum.Parse<VirtualKey>(name, ignoreCase: true);
             var mods = Mods(a);
             bool handled = e.PressKeyForTests(vk,
-                mods.HasFlag(CanvasModifiers.Command), mods.HasFlag(CanvasModifiers.Shift),
-                mods.HasFlag(CanvasModifiers.Option), a["repeat"]?.GetValue<bool>() ?? false);
+                mods.HasFlag(CanvasModifiers.Ctrl), mods.HasFlag(CanvasModifiers.Shift),
+                mods.HasFlag(CanvasModifiers.Alt), a["repeat"]?.GetValue<bool>() ?? false);
             return new JsonObject
             {
                 ["handled"] = handled,
@@ -443,8 +443,8 @@ static class EditorTestControl
         var keys = VirtualKeyModifiers.None;
         if (m.HasFlag(CanvasModifiers.Shift)) { keys |= VirtualKeyModifiers.Shift; }
         // The feed's "ctrl" becomes Control, and "alt" becomes Menu, the Alt key.
-        if (m.HasFlag(CanvasModifiers.Command)) { keys |= VirtualKeyModifiers.Control; }
-        if (m.HasFlag(CanvasModifiers.Option)) { keys |= VirtualKeyModifiers.Menu; }
+        if (m.HasFlag(CanvasModifiers.Ctrl)) { keys |= VirtualKeyModifiers.Control; }
+        if (m.HasFlag(CanvasModifiers.Alt)) { keys |= VirtualKeyModifiers.Menu; }
         return keys;
     }
 
@@ -481,8 +481,8 @@ static class EditorTestControl
                 m |= n!.GetValue<string>() switch
                 {
                     "shift" => CanvasModifiers.Shift,
-                    "alt" => CanvasModifiers.Option,
-                    "ctrl" => CanvasModifiers.Command,
+                    "alt" => CanvasModifiers.Alt,
+                    "ctrl" => CanvasModifiers.Ctrl,
                     _ => CanvasModifiers.None,
                 };
             }

@@ -46,7 +46,7 @@ public static class MarkRenderer
         }
 
         // Redactions paint first, so the dim and every other mark land on top of them.
-        foreach (Annotation a in all.Where(a => a.Tool is AnnotationTool.Pixelate or AnnotationTool.Redact))
+        foreach (Annotation a in all.Where(a => a.Tool is AnnotationTool.Pixelate or AnnotationTool.Blur))
         {
             Draw(ds, a, ctx);
         }
@@ -61,7 +61,7 @@ public static class MarkRenderer
 
         // Spotlights are excluded because they exist only as dim cutouts, and redactions because
         // they were already drawn.
-        foreach (Annotation a in all.Where(a => a.Tool is not (AnnotationTool.Spotlight or AnnotationTool.Pixelate or AnnotationTool.Redact)))
+        foreach (Annotation a in all.Where(a => a.Tool is not (AnnotationTool.Spotlight or AnnotationTool.Pixelate or AnnotationTool.Blur)))
         {
             Draw(ds, a, ctx);
         }
@@ -116,7 +116,7 @@ public static class MarkRenderer
         Windows.UI.Color c = Ink.C(a.Color);
         switch (a.Tool)
         {
-            case AnnotationTool.Rectangle:
+            case AnnotationTool.Box:
                 // The corner radius equals the stroke width, so thicker outlines get rounder
                 // corners.
                 ds.DrawRoundedRectangle(m.R(a.Box), m.L(a.LineWidth), m.L(a.LineWidth), c, m.L(a.LineWidth));
@@ -126,7 +126,7 @@ public static class MarkRenderer
                 // whatever LineWidth is.
                 ds.FillRoundedRectangle(m.R(a.Box), m.L(2), m.L(2), Ink.C(a.Color, 0.38));
                 break;
-            case AnnotationTool.Redact:
+            case AnnotationTool.Blur:
             case AnnotationTool.Pixelate:
                 // Nearest-neighbour keeps the effect's pixel grid crisp; a gray block stands in when no effect is available.
                 (CanvasBitmap Effect, CGRect Px)? red = ctx.Redactions?.Effect(ds, a.Tool, a.Box);
@@ -192,7 +192,7 @@ public static class MarkRenderer
                 }
 
                 break;
-            case AnnotationTool.Freehand:
+            case AnnotationTool.Pen:
                 if (a.Points.Count == 0)
                 {
                     break;

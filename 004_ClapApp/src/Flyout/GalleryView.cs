@@ -47,7 +47,7 @@ public sealed class GalleryView : UserControl
     /// next click.
     /// </summary>
     public static Destination DestinationFor(string path) =>
-        DestinationFor(path, Services.Gate.Allows(LicenceFeature.CustomChrome));
+        DestinationFor(path, Services.Gate.Allows(LicenceFeature.VideoEditor));
 
     /// <summary>Clicking a recent file edits it, or opens it where it
     /// cannot be edited.</summary>

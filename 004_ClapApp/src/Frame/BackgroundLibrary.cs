@@ -1,5 +1,6 @@
 using Clap.Core;
 using Clap.Media;
+using Clap.Platform;
 using Microsoft.Graphics.Canvas;
 
 namespace Clap.App.Frame;

@@ -113,7 +113,7 @@ internal static class EyedropperTestControl
             ["frozen"] = new JsonArray((JsonNode)o.FrozenWidth, o.FrozenHeight),
             ["topmost"] = (PInvoke.GetWindowLong(o.Handle, GWL_EXSTYLE) & (int)WINDOW_EX_STYLE.WS_EX_TOPMOST) != 0,
             ["activates"] = (PInvoke.GetWindowLong(o.Handle, GWL_EXSTYLE) & (int)WINDOW_EX_STYLE.WS_EX_NOACTIVATE) == 0,
-            ["excluded"] = o.Style.HasFlag(OverlayStyle.ExcludeFromCap),
+            ["excluded"] = o.Style.HasFlag(OverlayStyle.ExcludeFromCapture),
             ["foreground"] = o.Handle == front,
             ["active"] = ReferenceEquals(tool.Active, o)
         }).ToArray());

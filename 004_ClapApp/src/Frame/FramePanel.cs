@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using Microsoft.Windows.Storage.Pickers;
 using System;
 using System.Collections.Generic;
@@ -636,7 +637,7 @@ public sealed class FramePanel : UserControl
             item.Click += (_, _) =>
             {
                 // The mockups are paid for; when the gate says no, the controls are put back to the settings
-                if (picked != FrameSettings.ShowcaseKind.None && !_gate.Check(LicenceFeature.ClapStudio))
+                if (picked != FrameSettings.ShowcaseKind.None && !_gate.Check(LicenceFeature.Studio))
                 {
                     Refresh();
                     return;

@@ -18,6 +18,8 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Windows.UI.Core;
 using WinRT;
+using ArcSegment = Microsoft.UI.Xaml.Media.ArcSegment;
+using SweepDirection = Microsoft.UI.Xaml.Media.SweepDirection;
 
 namespace Clap.App.RecordingEditorUI;
 
@@ -540,7 +542,7 @@ sealed partial class PreviewView : Grid, global::Clap.Media.Playback.IFramePrese
         var stroke = Windows.UI.Color.FromArgb(0xE6, 0xFF, 0xFF, 0xFF);
         if (area.IsDragging)
         {
-            if (area.Guides.X.Count > 0 || area.Guides.Y.Count > 0)
+            if (area.Guides.Item1.Count > 0 || area.Guides.Item2.Count > 0)
             {
                 var canvas = PictureRect(PictureSize);
                 // A dashed stroke style is a device resource, so it is disposed once this draw is
@@ -548,7 +550,7 @@ sealed partial class PreviewView : Grid, global::Clap.Media.Playback.IFramePrese
                 using var dash = new CanvasStrokeStyle { CustomDashStyle = [4f, 3f] };
                 var style = dash;
                 var to = CanvasToView;
-                foreach (var x in area.Guides.X)
+                foreach (var x in area.Guides.Item1)
                 {
                     // Only x matters for a vertical guide, so y is 0 and the line runs the full
                     // height of the picture's rect.
@@ -557,7 +559,7 @@ sealed partial class PreviewView : Grid, global::Clap.Media.Playback.IFramePrese
                     ds.DrawLine(hx, (float)canvas.Top, hx, (float)canvas.Bottom,
                         Windows.UI.Color.FromArgb(0xB2, 0xFF, 0xFF, 0xFF), 1, style);
                 }
-                foreach (var y in area.Guides.Y)
+                foreach (var y in area.Guides.Item2)
                 {
                     var p = new CGPoint(0, y).Applying(to);
                     var vy = (float)p.Y;
@@ -595,17 +597,17 @@ sealed partial class PreviewView : Grid, global::Clap.Media.Playback.IFramePrese
         foreach (var element in path.Elements)
             switch (element.Kind)
             {
-                case BubbleShape.ElementKind.Move:
+                case BubbleShape.ElementKind.MoveTo:
                     // Move starts a new figure, so any open one is closed first. Every figure is
                     // closed even if the path omits a Close element.
                     if (started) builder.EndFigure(CanvasFigureLoop.Closed);
                     builder.BeginFigure(FromUp(element.P1));
                     started = true;
                     break;
-                case BubbleShape.ElementKind.Line:
+                case BubbleShape.ElementKind.LineTo:
                     builder.AddLine(FromUp(element.P1));
                     break;
-                case BubbleShape.ElementKind.Curve:
+                case BubbleShape.ElementKind.CurveTo:
                     builder.AddCubicBezier(
                         FromUp(element.P1), FromUp(element.P2), FromUp(element.P3));
                     break;
@@ -631,7 +633,7 @@ sealed partial class PreviewView : Grid, global::Clap.Media.Playback.IFramePrese
     {
         var result = EditorModifiers.None;
         // Control maps to Command, so the editors' modifier checks work the same across platforms.
-        if (Down(Windows.System.VirtualKey.Control)) result |= EditorModifiers.Command;
+        if (Down(Windows.System.VirtualKey.Control)) result |= EditorModifiers.Ctrl;
         if (Down(Windows.System.VirtualKey.Shift)) result |= EditorModifiers.Shift;
         if (Down(Windows.System.VirtualKey.Menu)) result |= EditorModifiers.Alt;
         return result;

@@ -302,9 +302,9 @@ public static class RecordingEditorFeature
 			if (Front is not { } w) return JsonValue.Create(false);
 			var key = Enum.Parse<Windows.System.VirtualKey>(a!["key"]!.GetValue<string>(), true);
 			var modifiers = EditorModifiers.None;
-			if (a["ctrl"]?.GetValue<bool>() ?? false) modifiers |= EditorModifiers.Command;
+			if (a["ctrl"]?.GetValue<bool>() ?? false) modifiers |= EditorModifiers.Ctrl;
 			if (a["shift"]?.GetValue<bool>() ?? false) modifiers |= EditorModifiers.Shift;
-			if (a["alt"]?.GetValue<bool>() ?? false) modifiers |= EditorModifiers.Option;
+			if (a["alt"]?.GetValue<bool>() ?? false) modifiers |= EditorModifiers.Alt;
 			return (JsonNode)(a["window"]?.GetValue<bool>() ?? false
 				? w.WindowKey(key, modifiers) : w.Key(key, modifiers));
 		});
@@ -324,8 +324,8 @@ public static class RecordingEditorFeature
 			var timeline = editor.Timeline;
 			var point = new CGPoint(a!["x"]!.GetValue<double>(), a["y"]!.GetValue<double>());
 			var modifiers = EditorModifiers.None;
-			if (a["ctrl"]?.GetValue<bool>() ?? false) modifiers |= EditorModifiers.Command;
-			if (a["alt"]?.GetValue<bool>() ?? false) modifiers |= EditorModifiers.Option;
+			if (a["ctrl"]?.GetValue<bool>() ?? false) modifiers |= EditorModifiers.Ctrl;
+			if (a["alt"]?.GetValue<bool>() ?? false) modifiers |= EditorModifiers.Alt;
 			switch (a["action"]!.GetValue<string>())
 			{
 				case "down":

@@ -15,6 +15,8 @@ internal sealed class TimelineAutomationPeer : FrameworkElementAutomationPeer
 {
     internal TimelineView View { get; }
 
+    internal TimelineAutomationPeer(TimelineView view) : base(view) => View = view;
+
     protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Group;
     protected override string GetClassNameCore() => nameof(TimelineView);
 

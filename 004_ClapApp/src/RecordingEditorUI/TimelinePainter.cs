@@ -382,7 +382,7 @@ internal sealed class TimelinePainter : IDisposable
         // 0.8, or not at all.
         var (fit, offset, _, available) = RecordingTimeline.FitMarkLabel(r.Width, width, symbolSize.Width, symbolSize.Width * 0.8, 4);
         if (fit == RecordingTimeline.MarkLabelFit.None) return;
-        double shrink = fit == RecordingTimeline.MarkLabelFit.Step ? 0.8 : 1;
+        double shrink = fit == RecordingTimeline.MarkLabelFit.SmallSymbol ? 0.8 : 1;
         double x = r.MinX + offset;
         string words = available > 0 ? Fitted(fullText, Font.Label, available) : "";
         double symbolWidth = symbolSize.Width * shrink;

@@ -382,10 +382,10 @@ public sealed class TimelineView : UserControl
     static readonly Dictionary<TimelineCursor, InputSystemCursorShape> Shapes = new()
     {
         [TimelineCursor.Arrow] = InputSystemCursorShape.Arrow,
-        [TimelineCursor.HorizontalResize] = InputSystemCursorShape.SizeWestEast,
-        [TimelineCursor.Hand] = InputSystemCursorShape.Hand,
-        [TimelineCursor.VerticalResize] = InputSystemCursorShape.SizeNorthSouth,
-        [TimelineCursor.Move] = InputSystemCursorShape.SizeAll,
+        [TimelineCursor.ResizeLeftRight] = InputSystemCursorShape.SizeWestEast,
+        [TimelineCursor.OpenHand] = InputSystemCursorShape.Hand,
+        [TimelineCursor.ResizeUpDown] = InputSystemCursorShape.SizeNorthSouth,
+        [TimelineCursor.ClosedHand] = InputSystemCursorShape.SizeAll,
     };
     static Style? s_menuStyle;
 
@@ -618,7 +618,7 @@ public sealed class TimelineView : UserControl
             }
             // Only a checked item becomes a toggle; an unchecked one is a plain entry with no
             // check box.
-            MenuFlyoutItem entry = item.State == EditorMenuItem.Mark.Checked
+            MenuFlyoutItem entry = item.State == EditorMenuItem.Mark.On
                 ? new ToggleMenuFlyoutItem { IsChecked = true }
                 : new MenuFlyoutItem();
             entry.Text = item.Title;
@@ -906,9 +906,9 @@ public sealed class TimelineView : UserControl
     /// Control maps to the model's command key and the menu key to option.
     /// </summary>
     static EditorModifiers Modifiers(Windows.System.VirtualKeyModifiers keys) =>
-        (keys.HasFlag(Windows.System.VirtualKeyModifiers.Control) ? EditorModifiers.Command : 0)
+        (keys.HasFlag(Windows.System.VirtualKeyModifiers.Control) ? EditorModifiers.Ctrl : 0)
         | (keys.HasFlag(Windows.System.VirtualKeyModifiers.Shift) ? EditorModifiers.Shift : 0)
-        | (keys.HasFlag(Windows.System.VirtualKeyModifiers.Menu) ? EditorModifiers.Option : 0);
+        | (keys.HasFlag(Windows.System.VirtualKeyModifiers.Menu) ? EditorModifiers.Alt : 0);
 
     /// <summary>Registers the timeline's test commands: rendering scenes to PNG files, and a
     /// smoke run of the control, its automation tree and its menu.</summary>
@@ -1021,7 +1021,7 @@ public sealed class TimelineView : UserControl
         var track = new PointerTrack(geometry, duration, clickArray, [new PointerTrack.Sample(0, 900, 500, 0)]);
         string master = Path.Combine(Path.GetTempPath(), "Recording.mp4");
         return new RecordingDocument(master, master, null, track, Path.Combine(Path.GetTempPath(), "master.mp4"),
-            duration, new CGSize(1920, 1080));
+            duration, new CGSize(1920, 1080), null, false);
     }
 
     /// <summary>An edit of the test recording: three clips, three zooms, one slow-motion span
@@ -1033,7 +1033,7 @@ public sealed class TimelineView : UserControl
         var sm = Guid.NewGuid();
         var edit = new RecordingEdit(30, null, null, 0.5)
         {
-            Clips = [new Clip(0, 8, 1, id: clips[0]), new Clip(8, 14, 2, audioIn: true, id: clips[1]), new Clip(16, 30, 1, id: clips[2])],
+            Clips = [new Clip(0, 8, 1, id: clips[0]), new Clip(8, 14, 2, muted: false, id: clips[1]), new Clip(16, 30, 1, id: clips[2])],
             Zooms =
             [
                 new ZoomSegment(2, 5, 2, id: ids[0]),
@@ -1154,8 +1154,8 @@ public sealed class TimelineView : UserControl
         {
             var (model, _, _, _) = TestEdit();
             var timeline = new RecordingTimeline(width, model) { Playhead = 12 };
-            timeline.MouseDown(new CGPoint(timeline.Scale.X(1), timeline.ZoomRow.MinY + 2), EditorModifiers.Command);
-            timeline.MouseDragged(new CGPoint(timeline.Scale.X(10), timeline.FilmRow.MidY), EditorModifiers.Command);
+            timeline.MouseDown(new CGPoint(timeline.Scale.X(1), timeline.ZoomRow.MinY + 2), EditorModifiers.Ctrl);
+            timeline.MouseDragged(new CGPoint(timeline.Scale.X(10), timeline.FilmRow.MidY), EditorModifiers.Ctrl);
             RenderToPng(timeline, model, path, width, scale, TestPicture, pressed: true);
         }),
         ("snap", (path, width, scale) =>

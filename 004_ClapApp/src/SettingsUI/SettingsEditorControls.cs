@@ -84,11 +84,11 @@ sealed partial class ShortcutRecorder : Button
     {
         var m = (KeyModifiers)0;
         if ( IsDown( VirtualKey.Control ) ) { m |= KeyModifiers.Control; }
-        if ( IsDown( VirtualKey.Menu ) ) { m |= KeyModifiers.Option; }
+        if ( IsDown( VirtualKey.Menu ) ) { m |= KeyModifiers.Alt; }
         if ( IsDown( VirtualKey.Shift ) ) { m |= KeyModifiers.Shift; }
         // Either Windows key counts, since the generic key state is checked only through left and
         // right.
-        if ( IsDown( VirtualKey.LeftWindows ) || IsDown( VirtualKey.RightWindows ) ) { m |= KeyModifiers.Command; }
+        if ( IsDown( VirtualKey.LeftWindows ) || IsDown( VirtualKey.RightWindows ) ) { m |= KeyModifiers.Win; }
         return m;
     }
 
@@ -194,7 +194,7 @@ static class LoginItemSwitch
             catch ( Exception e ) when ( e is IOException or UnauthorizedAccessException or System.Security.SecurityException )
             {
                 Log.Warn( "settings", "login item: " + e.Message );
-                return LoginItemState.Declared;
+                return LoginItemState.Unavailable;
             }
         }
     }

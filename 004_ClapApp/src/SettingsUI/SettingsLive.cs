@@ -40,7 +40,7 @@ static class SettingsLive
         var mics = CaptureDevices.Microphones;
         return new SettingsContext
         {
-            Can120 = Monitors.All().Select(m => m.RefreshHz).CanRecord120(),
+            Can120 = SettingsValueExtensions.CanRecord120(Monitors.All().Select(m => m.Hz)),
             Account = SettingsHooks.Account?.Invoke(),
             Cameras = cams,
             Microphones = mics,
@@ -111,7 +111,7 @@ static class SettingsLive
         },
         SetChecksAutomatically = on => SettingsHooks.SetChecksAutomatically?.Invoke(on),
         SetInstallsAutomatically = on => SettingsHooks.SetInstallsAutomatically?.Invoke(on),
-        ShowWelcome = () => WelcomeUI.WelcomeWindow.Show(WelcomeReason.Help)
+        ShowWelcome = () => WelcomeUI.WelcomeWindow.Show(WelcomeReason.Settings)
     };
 
     /// <summary>

@@ -122,8 +122,7 @@ static class CameraSwitch
     /// <summary>Camera with no sound is a silent video; camera-only choices say so themselves.</summary>
     public static AudioSource? WithMicrophone( AudioSource sound ) => sound switch
     {
-        AudioSource.SystemOnly => AudioSource.SystemAndMicrophone,
-        AudioSource.MicrophoneOnly => AudioSource.MicrophoneAndCamera,
+        AudioSource.System => AudioSource.Both,
         _ => null,
     };
 
