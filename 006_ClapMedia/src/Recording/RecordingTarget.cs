@@ -67,7 +67,7 @@ public abstract record RecordingTarget
     {
         Display d => new RecordingGeometry
         {
-            Kind = RecordingGeometry.GeometryKind.Screen,
+            Kind = RecordingGeometry.GeometryKind.Display,
             Area = d.Region ?? d.Monitor.Bounds,
             VideoWidth  = videoWidth,
             VideoHeight = videoHeight,
