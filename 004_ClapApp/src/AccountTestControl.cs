@@ -170,8 +170,8 @@ internal static class AccountTestControl
                 ["feature"] = SwiftRawValue.Of(p.Feature),
                 ["buttons"] = new JsonArray(p.Buttons.Select(b => (JsonNode)new JsonObject
                 {
-                    ["label"] = b.label, ["primary"] = b.primary,
-                    ["x"] = b.rect.X, ["y"] = b.rect.Y, ["w"] = b.rect.Width, ["h"] = b.rect.Height
+                    ["label"] = b.Label, ["primary"] = b.Primary,
+                    ["x"] = b.Frame.X, ["y"] = b.Frame.Y, ["w"] = b.Frame.Width, ["h"] = b.Frame.Height
                 }).ToArray()),
                 ["hwnd"] = (long)(nint)p.Handle,
                 ["frame"] = Rect(p.PillFrame),
@@ -184,11 +184,11 @@ internal static class AccountTestControl
             var p = AllAccessPromptOverlay.Current;
             if (p == null) return false;
             var label = a["label"].GetValue<string>();
-            var button = p.Buttons.FirstOrDefault(b => b.label == label);
+            var button = p.Buttons.FirstOrDefault(b => b.Label == label);
             // The buttons are tuples, so FirstOrDefault returns a default tuple whose label is
             // null when no button has the wanted label.
-            if (button.label == null) return false;
-            p.Press(button.action);
+            if (button.Label == null) return false;
+            p.Press(button.Action);
             return true;
         });
         TestControl.Register("prompt.dismiss", _ => { AllAccessPromptOverlay.Dismiss(); return true; });
@@ -223,8 +223,8 @@ internal static class AccountTestControl
                 CloudQuota = 0, Studio = true, PassLifetime = false,
                 Issued = now, Expires = now.AddSeconds(3600), Until = until,
                 Trial = new TrialOffer(7, false, until, x,
-                    FreeFeatures: x == TrialVariant.NoCard)
-            }, now);
+                    Renews: x == TrialVariant.Card)
+            }, now, null, null);
             // A null moment means the licence gives no trial prompt for this variant and end date,
             // so nothing is shown.
             if (moment == null) return false;
@@ -270,8 +270,8 @@ internal static class AccountTestControl
             var days = a["days"]?.GetValue<int>() ?? 0;
             var file = w.Files.FirstOrDefault(f => f.Id == id);
             if (file == null) return false;
-            var item = LinkActions.Menu(file, hasKey: true)
-                .First(i => i.Kind == kind && (kind != LinkActions.Kind.ExtendTime || i.Days == days));
+            var item = LinkActions.Menu(file, studio: true)
+                .First(i => i.Kind == kind && (kind != LinkActions.Kind.Expiry || i.Days == days));
             w.Perform(file, item, a["password"]?.GetValue<string>(), a["ask"]?.GetValue<bool>() ?? false);
             return true;
         });
@@ -406,7 +406,7 @@ internal static class AccountTestControl
             ["summary"] = summary, ["meter"] = meter, ["empty"] = empty, ["columns"] = columns,
             ["hwnd"] = (long)WinRT.Interop.WindowNative.GetWindowHandle(w),
             ["cards"] = new JsonArray(cards.Select(c => (JsonNode)new JsonObject
-                { ["id"] = c.id, ["title"] = c.title, ["meta"] = c.meta, ["picture"] = c.picture })
+                { ["id"] = c.Key, ["title"] = c.Title, ["meta"] = c.Meta, ["picture"] = c.Picture })
                 .ToArray())
         };
     }

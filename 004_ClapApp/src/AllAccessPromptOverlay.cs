@@ -1,6 +1,7 @@
 using Clap.Core;
 using Clap.Overlay;
 using Clap.Overlay.Notices;
+using Clap.Overlay.Cards;
 using Clap.Platform;
 using Vortice.DirectWrite;
 using Microsoft.UI.Dispatching;
@@ -24,11 +25,11 @@ public sealed class AllAccessPromptOverlay : OverlayWindow
     public CGSize PillSize => _pill;
 
     private static IDWriteTextFormat TitleFormat =>
-        Draw.Format(13f, FontWeight.SemiBold, "Segoe UI Variable Text", TextAlignment.Leading);
+        Overlay.Draw.Format(13f, FontWeight.SemiBold, "Segoe UI Variable Text", TextAlignment.Leading);
     private static IDWriteTextFormat DetailFormat =>
-        Draw.Format(11f, FontWeight.Normal, "Segoe UI Variable Text", TextAlignment.Leading);
+        Overlay.Draw.Format(11f, FontWeight.Normal, "Segoe UI Variable Text", TextAlignment.Leading);
     private static IDWriteTextFormat ButtonFormat =>
-        Draw.Format(12f, FontWeight.SemiBold, "Segoe UI Variable Text", TextAlignment.Center);
+        Overlay.Draw.Format(12f, FontWeight.SemiBold, "Segoe UI Variable Text", TextAlignment.Center);
 
     private readonly List<(Action Action, CGRect Frame, string Label, bool Primary)> _buttons = [];
     private readonly CGSize _pill;
@@ -49,20 +50,20 @@ public sealed class AllAccessPromptOverlay : OverlayWindow
     /// </summary>
     private AllAccessPromptOverlay(Content content, LicenceFeature feature)
         : base(new CGRect(-32000, -32000, 10, 10),
-              OverlayStyle.FloatingPanel | (ExcludeFromCapture ? OverlayStyle.ExcludedFromCapture : 0),
+              OverlayStyle.NoActivate | (ExcludeFromCapture ? OverlayStyle.ExcludeFromCapture : 0),
               "Clap Studio")
     {
         Content = content;
         Feature = feature;
-        var title = Draw.Measure(content.Title, TitleFormat).Width;
+        var title = Overlay.Draw.Measure(content.Title, TitleFormat).Width;
         var wrapped = NoticeLayout.DetailField(content.Detail, DetailFormat, 400, title);
         // A second line counts as wrapping only when it adds more than 16 to the height; otherwise
         // the detail stays on one line and the height stays at Height.
         _wrapped = wrapped.Item2 > 16 ? wrapped : null;
         // The text column takes the wider of title and detail, capped at 400; when wrapped, 4 is
         // taken off the measured width.
-        _textWidth = Math.Min(400, Math.Max(title, _wrapped?.Width - 4 ?? Draw.Measure(content.Detail, DetailFormat).Width));
-        var widths = content.Actions.Select(a => Math.Ceiling(Draw.Measure(Clap.Core.AllAccessPrompt.Label(a), ButtonFormat).Width) + ButtonHeight).ToList();
+        _textWidth = Math.Min(400, Math.Max(title, _wrapped?.Width - 4 ?? Overlay.Draw.Measure(content.Detail, DetailFormat).Width));
+        var widths = content.Actions.Select(a => Math.Ceiling(Overlay.Draw.Measure(Clap.Core.AllAccessPrompt.Label(a), ButtonFormat).Width) + ButtonHeight).ToList();
         var gap = widths.Sum() + Math.Max(0, widths.Count - 1) * 8;
         // Left to right: 14 inset, icon, 12, text, 20, buttons with their gaps, 16 at the right.
         // For example, a 200-wide text and two 80-wide buttons give 14+32+12+200+20+168+16 = 462.
@@ -185,13 +186,13 @@ public sealed class AllAccessPromptOverlay : OverlayWindow
         AnalyticsFeature.Capture("upgrade clicked", properties);
         switch (action)
         {
-            // Upgrade and Subscribe both need a billing period from Billing; a null there throws.
-            case Action.Upgrade or Action.Subscribe: AccountFeature.GetStudio(billing!.Value); break;
+            // Both ways to buy need a billing period from Billing; a null there throws.
+            case Action.GetMonthly or Action.GetYearly: AccountFeature.GetStudio(billing!.Value); break;
             case Action.SignIn: AccountFeature.SignInInBrowser(); break;
             // The task is not awaited: a refresh failure never reaches the click handler.
             case Action.CheckAgain: CheckAgain(feature); break;
             case Action.StartTrial: AccountFeature.StartTrial("prompt"); break;
-            case Action.Settings: AccountFeature.ManageSubscription(); break;
+            case Action.Manage: AccountFeature.ManageSubscription(); break;
         }
     }
 
@@ -209,11 +210,11 @@ public sealed class AllAccessPromptOverlay : OverlayWindow
 
     private string Clip(string text, Vortice.DirectWrite.IDWriteTextFormat format)
     {
-        if (Draw.Measure(text, format).Width <= _textWidth + 0.5) return text;
+        if (Overlay.Draw.Measure(text, format).Width <= _textWidth + 0.5) return text;
         // Characters are dropped from the end until the trimmed text plus the ellipsis fits; if
         // nothing fits, only the ellipsis remains.
         for (var n = text.Length - 1; n > 0; n--)
-        { var cut = text[..n].TrimEnd() + "…"; if (Draw.Measure(cut, format).Width <= _textWidth) return cut; }
+        { var cut = text[..n].TrimEnd() + "…"; if (Overlay.Draw.Measure(cut, format).Width <= _textWidth) return cut; }
         return "…";
     }
 
@@ -253,5 +254,77 @@ public sealed class AllAccessPromptOverlay : OverlayWindow
         _pressed = false;
         var i = ButtonAt(m.Point);
         if (i >= 0) Press(_buttons[i].Action);
+    }
+
+    /// <summary>The card inside the window, in points; the margin around it is the shadow's.</summary>
+    public CGRect PillFrame => new(Margin, Margin, _pill.Width, _pill.Height);
+
+    /// <summary>
+    /// Puts the card at <see cref="PlaceAt"/>, or in the top right corner of the work area under
+    /// the pointer, slides it in and leaves it up for <see cref="Clap.Core.AllAccessPrompt.Seconds"/>.
+    /// </summary>
+    private void Present()
+    {
+        var monitor = Monitors.UnderPointer();
+        var scale = monitor.Scale;
+        var size = new CGSize(Math.Ceiling((_pill.Width + 2 * Margin) * scale), Math.Ceiling((_pill.Height + 2 * Margin) * scale));
+        var work = monitor.WorkArea;
+        _target = PlaceAt ?? new CGPoint(work.X + work.Width - size.Width, work.Y);
+        _opacity = 0;
+        SetFrame(new CGRect(Math.Round(_target.X + 24 * scale), Math.Round(_target.Y), size.Width, size.Height));
+        Show();
+        Animate(leaving: false);
+        StartIdle(Clap.Core.AllAccessPrompt.Seconds);
+    }
+
+    /// <summary>
+    /// The card: its shadow, a dark rounded panel, the Studio icon, the title over the detail
+    /// (clipped to the text column, or wrapped when it was measured as wrapping) and the buttons,
+    /// the primary one in the accent colour. Everything fades together with the card.
+    /// </summary>
+    protected override void Draw(Vortice.Direct2D1.ID2D1DeviceContext dc)
+    {
+        if (_opacity <= 0.001f) return;
+        var pill = PillFrame;
+        var corner = Math.Min(14, pill.Height / 2);
+        var layer = dc.CreateLayer(default(Vortice.Mathematics.Size?));
+        try
+        {
+            dc.PushLayer(new Vortice.Direct2D1.LayerParameters1
+            {
+                ContentBounds = new Vortice.Mathematics.Rect(0f, 0f, (float)SizeInPoints.Width, (float)SizeInPoints.Height),
+                MaskAntialiasMode = Vortice.Direct2D1.AntialiasMode.PerPrimitive,
+                MaskTransform = System.Numerics.Matrix3x2.Identity, Opacity = _opacity,
+            }, layer);
+            CardGraphics.DrawShadow(dc, pill, corner, Shadow, 0.35, new CGPoint(0, 4), Scale);
+            Overlay.Draw.Fill(dc, pill, corner, new Vortice.Mathematics.Color4(0.1f, 0.1f, 0.1f, 0.96f));
+            Overlay.Draw.Stroke(dc, pill.InsetBy(0.25, 0.25), corner - 0.25, Overlay.Draw.White(0.15f), 0.5f);
+
+            var iconCentre = new CGPoint(pill.X + 14 + Icon / 2, pill.Y + pill.Height / 2);
+            Overlay.Draw.Circle(dc, iconCentre, Icon / 2, Overlay.Draw.Rgba(0x3b, 0x82, 0xf6));
+            Overlay.Draw.Icon(dc, '\uE734', 16, iconCentre, Overlay.Draw.White());
+
+            var textX = pill.X + 14 + Icon + 12;
+            var titleHeight = Overlay.Draw.Measure(Content.Title, TitleFormat).Height;
+            var detailHeight = _wrapped?.Height ?? Overlay.Draw.Measure(Content.Detail, DetailFormat).Height;
+            var top = pill.Y + (pill.Height - titleHeight - detailHeight) / 2;
+            Overlay.Draw.Text(dc, Clip(Content.Title, TitleFormat), TitleFormat, new CGPoint(textX, top), Overlay.Draw.White());
+            if (_wrapped is { } wrapped && NoticeLayout.Wrapped(Content.Detail, DetailFormat, wrapped.Width) is { } layout)
+                using (layout) CardGraphics.DrawLayout(dc, layout, new CGPoint(textX, top + titleHeight), Overlay.Draw.White(0.65f));
+            else
+                Overlay.Draw.Text(dc, Clip(Content.Detail, DetailFormat), DetailFormat, new CGPoint(textX, top + titleHeight), Overlay.Draw.White(0.65f));
+
+            for (var i = 0; i < _buttons.Count; i++)
+            {
+                var (_, frame, label, primary) = _buttons[i];
+                var box = frame.OffsetBy(pill.X, pill.Y);
+                var fill = primary ? Overlay.Draw.Rgba(0x3b, 0x82, 0xf6, i == _hover ? 0.85f : 1f) : Overlay.Draw.White(i == _hover ? 0.2f : 0.12f);
+                Overlay.Draw.Fill(dc, box, ButtonHeight / 2, fill);
+                var labelHeight = Overlay.Draw.Measure(label, ButtonFormat).Height;
+                Overlay.Draw.Text(dc, label, ButtonFormat, new CGPoint(box.X, box.Y + (box.Height - labelHeight) / 2), Overlay.Draw.White(), (float)box.Width);
+            }
+            dc.PopLayer();
+        }
+        finally { layer?.Dispose(); }
     }
 }

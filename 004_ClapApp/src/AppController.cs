@@ -270,11 +270,11 @@ public sealed class AppController
     // A bare file path opens through this; without it the shell opens the file.
     public Action<string>? OpenFileCommand { get; set; }
 
-    private void OpenFile(string path) => (OpenFileCommand ?? ShellOps.Open).Invoke(path);
+    private void OpenFile(string path) => (OpenFileCommand ?? (p => ShellOps.Open(p))).Invoke(path);
 
     // The Gallery's double-click and the library's: the Editor or the Studio, injected by its feature.
     public Action<string>? OpenCaptureCommand { get; set; }
-    public void OpenCapture(string path) => (OpenCaptureCommand ?? ShellOps.Open).Invoke(path);
+    public void OpenCapture(string path) => (OpenCaptureCommand ?? (p => ShellOps.Open(p))).Invoke(path);
 
     // A PNG goes to the clipboard as pixels; everything else goes as a file, where it can be pasted anywhere.
     public static void CopyCapture(string path)

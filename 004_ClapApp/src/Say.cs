@@ -100,8 +100,8 @@ internal static class AccountSettings
     }
 
     /// <summary>
-    /// Refresh redraws both the Account and Privacy panes.
+    /// Refresh redraws both the Account and Sharing panes.
     /// </summary>
     public static void Refresh() =>
-        SettingsUI.SettingsWindow.Refresh(Core.SettingsPane.Account, Core.SettingsPane.Privacy);
+        SettingsUI.SettingsWindow.Refresh(Core.SettingsPane.Account, Core.SettingsPane.Sharing);
 }

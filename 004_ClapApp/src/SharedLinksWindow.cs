@@ -11,7 +11,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Graphics;
 using Windows.UI;
 using Clap.App.Editor;
-using static Clap.App.Services;
 using Clap.App.SettingsUI;
 using Clap.Platform;
 using Clap.Core;
@@ -434,7 +433,7 @@ public sealed class SharedLinksWindow : Window
             menu.Opening += (_, _) =>
             {
                 menu.Items.Clear();
-                foreach (var item in LinkActions.Menu(File, Gate.Allows(LicenceFeature.Cloud)))
+                foreach (var item in LinkActions.Menu(File, Services.Gate.Allows(LicenceFeature.Cloud)))
                 {
                     if (item.Kind == LinkActions.Kind.Separator)
                     {
@@ -443,14 +442,14 @@ public sealed class SharedLinksWindow : Window
                     }
                     var entry = item.Kind switch
                     {
-                        LinkActions.Kind.AllowDownload or LinkActions.Kind.AutoExpire =>
+                        LinkActions.Kind.ToggleDownload or LinkActions.Kind.Expiry =>
                             new ToggleMenuFlyoutItem { Text = item.Title, IsChecked = item.Checked },
                         _ => new MenuFlyoutItem { Text = item.Title }
                     };
                     if (item.Destructive) entry.Foreground = new SolidColorBrush(Color.FromArgb(255, 255, 107, 107));
                     // Expiry entries differ only by their day count, so the days are appended in
                     // invariant culture to give each a distinct, locale-independent automation id.
-                    AutomationProperties.SetAutomationId(entry, $"link.{File.Id}.{item.Kind}{(item.Kind == LinkActions.Kind.AutoExpire ? item.Days.ToString(System.Globalization.CultureInfo.InvariantCulture) : "")}");
+                    AutomationProperties.SetAutomationId(entry, $"link.{File.Id}.{item.Kind}{(item.Kind == LinkActions.Kind.Expiry ? item.Days.ToString(System.Globalization.CultureInfo.InvariantCulture) : "")}");
                     // The item is captured in a local so each click handler keeps its own entry.
                     var chosen = item;
                     entry.Click += (_, _) => _window.Perform(File, chosen);
@@ -532,7 +531,7 @@ public sealed class SharedLinksWindow : Window
                 BrowserLinks.Open(f.Url);
                 break;
             case LinkActions.Kind.SetPassword:
-                if (!Gate.Check(LicenceFeature.Cloud)) break;
+                if (!Services.Gate.Check(LicenceFeature.Cloud)) break;
                 // A password passed in skips the dialog, letting the caller drive this without any
                 // UI.
                 password ??= await AskPassword(f);
@@ -547,18 +546,18 @@ public sealed class SharedLinksWindow : Window
                 Tell(LinkActions.PasswordSet(await cloud.UpdateAsync(f, new Some<string>(password), null)));
                 break;
             case LinkActions.Kind.RemovePassword:
-                if (!Gate.Check(LicenceFeature.Cloud)) break;
+                if (!Services.Gate.Check(LicenceFeature.Cloud)) break;
                 // An explicit Some holding null marks the password to be cleared, while a plain
                 // null argument leaves that field unchanged.
                 Tell(LinkActions.PasswordRemoved(await cloud.UpdateAsync(f, new Some<string?>(null), null)));
                 break;
-            case LinkActions.Kind.AutoExpire:
-                if (!Gate.Check(LicenceFeature.Cloud)) break;
+            case LinkActions.Kind.Expiry:
+                if (!Services.Gate.Check(LicenceFeature.Cloud)) break;
                 var when = LinkActions.ExpiryDate(item.Days, DateTime.UtcNow);
                 Tell(LinkActions.ExpirySet(await cloud.UpdateAsync(f, null, new Some<DateTime?>(when)), when));
                 break;
-            case LinkActions.Kind.AllowDownload:
-                if (!Gate.Check(LicenceFeature.Cloud)) break;
+            case LinkActions.Kind.ToggleDownload:
+                if (!Services.Gate.Check(LicenceFeature.Cloud)) break;
                 // The new value is the opposite of the link's current setting; only a failure is
                 // reported.
                 if (!await cloud.UpdateAsync(f, null, null, !f.AllowDownload)) Tell(LinkActions.DownloadFailed);

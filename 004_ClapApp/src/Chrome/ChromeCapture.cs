@@ -334,7 +334,7 @@ public static partial class ChromeCapture
             // At or under 25 MP the whole image is decoded and goes through the normal capture
             // presentation.
             var image = ImageCodec.Decode(png).Item1;
-            ui.TryEnqueue(() => CaptureService.Present(path, png, image, "Scrolling capture", note));
+            ui.TryEnqueue(() => CaptureService.Present(path, png, image, "Scrolling capture", note, null));
             return;
         }
 

@@ -246,7 +246,7 @@ public static class AfterCapture
                 ["hwnd"] = Hwnd(n), ["title"] = n.Title, ["detail"] = n.Detail,
                 ["frame"] = Rect(n.Frame), ["pill"] = Rect(n.PillFrame), ["alpha"] = n.Alpha.Value(FrameClock.Now),
                 ["visible"] = n.IsVisible, ["scale"] = n.Scale,
-                ["clickThrough"] = n.Style.HasFlag(OverlayStyle.IgnoresMouse),
+                ["clickThrough"] = n.Style.HasFlag(OverlayStyle.ClickThrough),
             }
             : null);
 
@@ -302,8 +302,8 @@ public static class AfterCapture
                 {
                     ["hwnd"] = Hwnd(f), ["frame"] = Rect(f.Frame), ["visible"] = f.IsVisible,
                     ["opacity"] = f.Opacity,
-                    ["clickThrough"] = f.Style.HasFlag(OverlayStyle.IgnoresMouse),
-                    ["excluded"] = f.Style.HasFlag(OverlayStyle.ExcludedFromCapture),
+                    ["clickThrough"] = f.Style.HasFlag(OverlayStyle.ClickThrough),
+                    ["excluded"] = f.Style.HasFlag(OverlayStyle.ExcludeFromCapture),
                 })]),
             };
         });
@@ -365,7 +365,7 @@ public static class AfterCapture
                 ["shareProgress"] = card.ShareProgress,
                 ["buttons"] = new JsonArray([.. card.Buttons.Select(b => (JsonNode)new JsonObject
                 {
-                    ["name"] = b.element.ToString(), ["frame"] = Rect(b.rect),
+                    ["name"] = b.Element.ToString(), ["frame"] = Rect(b.Frame),
                 })]),
             });
         // The clear-all pill and the shadow window can be absent, so each is reported as null in

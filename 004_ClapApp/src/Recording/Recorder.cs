@@ -329,7 +329,7 @@ public sealed class Recorder : IRecorderControl
                 ["shadowPad"] = WebcamPreview.ShadowPad,
                 ["scale"] = p.Scale,
                 ["visible"] = p.IsVisible,
-                ["excluded"] = p.Style.HasFlag(OverlayStyle.ExcludedFromCapture),
+                ["excluded"] = p.Style.HasFlag(OverlayStyle.ExcludeFromCapture),
                 ["showsClose"] = p.ShowsClose,
                 ["pictures"] = p.Pictures,
                 ["shape"] = p.Look.Shape.RawValue(),
@@ -441,7 +441,7 @@ public sealed class Recorder : IRecorderControl
     {
         try
         {
-            var removed = RecordingProject.Sweep(AppPaths.Projects, keepFor, inUse: inUse);
+            var removed = RecordingProject.Sweep(AppPaths.Projects, keepFor, keep: inUse);
             if (removed.Count > 0) Log.Info("recorder", $"removed {removed.Count} editing project(s) past their time");
         }
         catch (Exception error) { Log.Warn("recorder", $"project sweep: {error.Message}"); }
@@ -781,9 +781,9 @@ public sealed class Recorder : IRecorderControl
     {
         LastError = error.Message;
         Log.Error("recorder", $"recording failed: {error.Message}");
-        if (error is RecordingError { Kind: RecordingError.Kinds.OutOfDiskSpace })
+        if (error is RecordingError { Kind: RecordingError.Kinds.NotEnoughSpace })
             Notice.Show("Not enough disk space to record", "Free up a few GB, then try again", 4);
-        else if (error is RecordingError { Kind: RecordingError.Kinds.NoFrames })
+        else if (error is RecordingError { Kind: RecordingError.Kinds.NothingRecorded })
             Notice.Show("Nothing was recorded", null, 2.2);
         else Notice.Show("Couldn’t record", error.Message, 5);
     }
@@ -1035,7 +1035,7 @@ public sealed class Recorder : IRecorderControl
                 ["pauseLabel"] = h.PauseLabel,
                 ["scale"] = h.Scale,
                 ["dot"] = h.Paused ? "yellow" : (h.NearLimit ? "orange" : "red"),
-                ["excluded"] = h.Style.HasFlag(OverlayStyle.ExcludedFromCapture),
+                ["excluded"] = h.Style.HasFlag(OverlayStyle.ExcludeFromCapture),
                 ["stop"] = Rect(h.Layout.Stop.OffsetBy(RecordingHud.ShadowPad, RecordingHud.ShadowPad)),
                 ["pause"] = Rect(h.Layout.Pause.OffsetBy(RecordingHud.ShadowPad, RecordingHud.ShadowPad)),
             } : null,
@@ -1044,7 +1044,7 @@ public sealed class Recorder : IRecorderControl
                 ["hwnd"] = (long)f.Handle.Value,
                 ["frame"] = Rect(f.Frame),
                 ["visible"] = f.IsVisible,
-                ["excluded"] = f.Style.HasFlag(OverlayStyle.ExcludedFromCapture),
+                ["excluded"] = f.Style.HasFlag(OverlayStyle.ExcludeFromCapture),
             } : null,
             ["session"] = session == null ? null : new JsonObject
             {
@@ -1061,7 +1061,7 @@ public sealed class Recorder : IRecorderControl
                 ["compared"] = idle?.Compared,
                 ["masterUnchanged"] = idle?.MasterUnchanged,
                 ["masterCompared"] = idle?.MasterCompared,
-                ["late"] = idle?.LateFrames,
+                ["late"] = idle?.Late,
                 ["encoder"] = session.EncoderName,
                 ["audio"] = SwiftRawValue.Of(session.Audio),
             },

@@ -105,7 +105,7 @@ public static class NativeScrollFeature
                 case ViewportScroll.Ready { Target: ScrollTarget target }:
                     NativeScrollSession.Start(target, video
                         ? NativeScrollSession.Kind.Video
-                        : NativeScrollSession.Kind.Image);
+                        : NativeScrollSession.Kind.Screenshot);
                     break;
                 case ViewportScroll.Chrome:
                     Chrome.ChromeCapture.StartIn(choice.Hwnd, kind);
@@ -252,7 +252,7 @@ public static class NativeScrollFeature
             var t = Targets[a["target"]!.GetValue<int>()];
             var output = a["output"]?.GetValue<string>();
             var kind = a["video"]?.GetValue<bool>() == true
-                ? NativeScrollSession.Kind.Video : NativeScrollSession.Kind.Image;
+                ? NativeScrollSession.Kind.Video : NativeScrollSession.Kind.Screenshot;
             NativeScrollSession.Options? opts = null;
             // Options are built only when output or restore is given. Restore then defaults to
             // true, and Done is a no-op so the driven session hands nothing further on.

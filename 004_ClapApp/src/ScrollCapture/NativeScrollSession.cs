@@ -113,7 +113,7 @@ public sealed class NativeScrollSession
     {
         var clock = Stopwatch.StartNew();
         Log.Info("scroll", $"{(What == Kind.Video ? "scroll video" : "scrolling capture")} of {Target}");
-        Report(ScrollProgress.PhaseKind.Measure);
+        Report(ScrollProgress.PhaseKind.Starting);
         // Raises the system timer resolution to 1 ms for the run so the driver's short sleeps land
         // close to their target; it is paired with timeEndPeriod in the finally below, which must
         // stay.
@@ -123,7 +123,7 @@ public sealed class NativeScrollSession
         var saved = Target.Value;
         var src = new FrameSource(Target.Hwnd, Target.RectInWindow);
         string? file = null, note = null, failure = null;
-        var ending = ScrollProgress.PhaseKind.Finished;
+        var ending = ScrollProgress.PhaseKind.Done;
         try
         {
             try
@@ -139,7 +139,7 @@ public sealed class NativeScrollSession
                         if (_options.Restore) Restore(saved);
                         if (r is not null && !_cancelRequested)
                         {
-                            Report(ScrollProgress.PhaseKind.Stitch);
+                            Report(ScrollProgress.PhaseKind.Saving);
                             note = extra;
                             file = Save(r, note);
                         }
@@ -176,7 +176,7 @@ public sealed class NativeScrollSession
         try { Target.Finder?.RestoreApps(); }
         catch (Exception e) when (e is not OutOfMemoryException) { Log.Warn("scroll", "restore apps: " + e.Message); }
         var outcome = new Outcome(file, note, failure, _cancelRequested, clock.Elapsed.TotalSeconds, Steps,
-            _loop?.Trust.ToString() ?? AppOffsets.Scale.ToString(),
+            _loop?.Trust.ToString() ?? AppOffsets.Unverified.ToString(),
             _imageHeight, PeakWorkingSet(),
             _framesWritten, _framesDropped);
         Log.Info("scroll", (What == Kind.Video ? "scroll video" : "scrolling capture")
@@ -357,7 +357,7 @@ public sealed class NativeScrollSession
                 return pipeline;
             },
             Cancelled = () => _cancelRequested, Stopped = () => _stopRequested,
-            Progress = f => Report(ScrollProgress.PhaseKind.Capture, fraction: f),
+            Progress = f => Report(ScrollProgress.PhaseKind.Capturing, fraction: f),
             Log = line => Log.Info("scroll", line),
             Trace = line => Log.Info("scroll", line),
             PreferPixels = true
@@ -372,7 +372,7 @@ public sealed class NativeScrollSession
                 pipeline?.Dispose();
                 return (null, null);
             }
-            Report(ScrollProgress.PhaseKind.Stitch);
+            Report(ScrollProgress.PhaseKind.Saving);
             var raster = pipeline.Finish();
             pipeline.Dispose();
             _imageHeight = raster?.Height ?? 0;
@@ -473,7 +473,7 @@ public sealed class NativeScrollSession
         {
             var layout = new TileLayout(last.Width, scale);
             var o = Registrar.Register(new FrameFeatures(last, layout), new FrameFeatures(frame, layout));
-            return o.Outcome == RegistrationOutcome.Success ? o.Offset : null;
+            return o.Outcome == RegistrationOutcome.Matched ? o.Offset : null;
         }, scale, null, Target.OffsetsLag, Target.ViewHeight).ConfigureAwait(false);
         if (_cancelRequested) return (null, null);
         var plan = NativeScrollLoop.VideoPlan.For(distance, Services.Settings.ScrollVideoSpeed.PointsPerSecond());
@@ -494,14 +494,14 @@ public sealed class NativeScrollSession
             while (!_cancelRequested && !_stopRequested && Clock.Elapsed.TotalSeconds - t0 < plan.Timeline.Duration)
             {
                 var t = Clock.Elapsed.TotalSeconds - t0;
-                Report(ScrollProgress.PhaseKind.Capture, fraction: t / plan.Timeline.Duration, elapsed: t, total: plan.Timeline.Duration, kind: ScrollProgress.CaptureKind.Video);
+                Report(ScrollProgress.PhaseKind.Capturing, fraction: t / plan.Timeline.Duration, elapsed: t, total: plan.Timeline.Duration, kind: ScrollProgress.CaptureKind.Video);
                 await Task.Delay(100).ConfigureAwait(false);
             }
         }
         finally { driver.Stop(); }
         // A cancel discards the partial recording; a stop keeps it and finishes the file.
         if (_cancelRequested) { rec.Discard(); return (null, null); }
-        Report(ScrollProgress.PhaseKind.Stitch, kind: ScrollProgress.CaptureKind.Video);
+        Report(ScrollProgress.PhaseKind.Saving, kind: ScrollProgress.CaptureKind.Video);
         var path = rec.Finish();
         _framesWritten = rec.FramesWritten; _framesDropped = rec.FramesDropped;
         Log.Info("scroll", $"scroll video: {rec.FramesWritten} frames ({rec.FramesDropped} dropped), driver {driver.Moves} moves in {driver.Seconds:0.00} s");

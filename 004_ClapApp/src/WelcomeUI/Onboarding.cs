@@ -79,9 +79,9 @@ public static class Onboarding
 
 		var look = prompt.Current switch
 		{
-			FirstCapturePrompt.Phase.Waiting => (WelcomeContent.TryLook?) WelcomeContent.TryLook.Go,
-			FirstCapturePrompt.Phase.Nudged => WelcomeContent.TryLook.Nudge,
-			FirstCapturePrompt.Phase.Captured => WelcomeContent.TryLook.Done,
+			FirstCapturePrompt.Phase.Waiting => (WelcomeContent.TryLook?) WelcomeContent.TryLook.Waiting,
+			FirstCapturePrompt.Phase.Nudged => WelcomeContent.TryLook.Nudged,
+			FirstCapturePrompt.Phase.Captured => WelcomeContent.TryLook.Captured,
 			_ => null
 		};
 
@@ -98,7 +98,7 @@ public static class Onboarding
 	/// <summary> Pins the tray. While the tray would only hide the pin, asks to drag the icon out instead. </summary>
 	public static void KeepTrayVisible( )
 	{
-		Clicked(WelcomeContent.StepKind.Tray);
+		Clicked(WelcomeContent.StepKind.PinTray);
 
 		// Promote returns false when pinning can't surface the icon, so the user is told how to
 		// drag it out by hand.

@@ -58,7 +58,7 @@ public sealed class TrayCalloutWindow : Window
         SystemBackdrop = new DesktopAcrylicBackdrop();
         _appWindow = AppWindow;
         _appWindow.IsShownInSwitchers = false;
-        _appWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "Clap.ico"));
+        _appWindow.SetIcon(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "Clap.ico"));
         if (_appWindow.Presenter is OverlappedPresenter p)
         {
             // No title bar but a border is kept, so the bubble has a frame without a caption.
@@ -251,7 +251,7 @@ public sealed class TrayCalloutWindow : Window
         double height = Math.Ceiling(_root.DesiredSize.Height * scale);
 
         var place = TrayCallout.Place(a, tray, work, edge,
-            new CGSize(width, height), margin: 8 * scale, inset: 12 * scale, minArrowClearance: 20 * scale);
+            new CGSize(width, height), margin: 8 * scale, gap: 12 * scale, arrowInset: 20 * scale);
         _placement = place;
         // ArrowAt is in physical pixels from the frame's left; dividing by scale and subtracting
         // half the arrow width centres the tip there, e.g. 200 px at 2.0 gives 100 − 9 = 91 DIPs.

@@ -94,12 +94,12 @@ public sealed class WelcomeWindow : Window
 		if (_appWindow.Presenter is OverlappedPresenter presenter) { presenter.IsResizable = false; presenter.IsMaximizable = false; presenter.IsMinimizable = false; }
 		_actions = new Actions
 		{
-			ShowTaskbarSettings = () => { Onboarding.Clicked(StepKind.KeepVisible); ShellOps.Open("ms-settings:taskbar"); },
+			ShowTaskbarSettings = () => { Onboarding.Clicked(StepKind.PinTray); ShellOps.Open("ms-settings:taskbar"); },
 			KeepTrayVisible = Onboarding.KeepTrayVisible,
 			TakeScreenshot = Onboarding.TakeScreenshot,
-			SignIn = () => { Onboarding.Clicked(StepKind.Account); (SettingsHooks.SignIn ?? AccountFeature.SignInInBrowser)(); },
+			SignIn = () => { Onboarding.Clicked(StepKind.SignIn); (SettingsHooks.SignIn ?? AccountFeature.SignInInBrowser)(); },
 			StartTrial = () => { Onboarding.Clicked(StepKind.Trial); (SettingsHooks.StartTrial ?? AccountFeature.StartTrial)("welcome"); },
-			AddToChrome = () => { Onboarding.Clicked(StepKind.Extension); ShellOps.Open(ChromeStoreUrl); },
+			AddToChrome = () => { Onboarding.Clicked(StepKind.Chrome); ShellOps.Open(ChromeStoreUrl); },
 			ShowPrivacySettings = kind => ShellOps.Open(WelcomeContent.PrivacyPage(kind)),
 			Done = () => { Log.Info("welcome", "get started"); Onboarding.Finish(); Close(); }
 		};
