@@ -27,11 +27,15 @@ public sealed class PlaybackEngine : IEditorPlayer, IDisposable
 	RecordingRenderPlan? _plan;
 	SequenceComposition.Plan? _composition;
 	SoundLevels? _levels;
+	EditSequence? _sequence;
+	SoundOutput? _output;
+	int _soundGeneration;
 	double _rate;
 	// While playing, the time is _anchor plus the time since _anchorStamp at the rate.
 	double _anchor;
 	long _anchorStamp;
 	double? _seek;
+	double _lastTime;
 	bool _dirty;
 	bool _disposed;
 
@@ -102,6 +106,7 @@ public sealed class PlaybackEngine : IEditorPlayer, IDisposable
 				_dirty = true;
 			}
 			_wake.Set();
+			Resound();
 		}
 	}
 
@@ -127,19 +132,23 @@ public sealed class PlaybackEngine : IEditorPlayer, IDisposable
 			_dirty = true;
 		}
 		_wake.Set();
+		Resound();
 	}
 
 	/// The edit's clips: what the player plays, and where the camera's own file starts.
 	public void SetClips(IReadOnlyList<Clip> clips, IReadOnlyList<SlowMo> slowMos, double webcamOffset)
 	{
-		var composition = Sources.Composition(new EditSequence(clips, slowMos), webcamOffset);
+		var sequence = new EditSequence(clips, slowMos);
+		var composition = Sources.Composition(sequence, webcamOffset);
 		lock (_gate)
 		{
+			_sequence = sequence;
 			_composition = composition;
 			_anchor = Math.Clamp(_anchor, 0, composition.Duration);
 			_dirty = true;
 		}
 		_wake.Set();
+		Resound();
 	}
 
 	/// What each frame shows.
@@ -153,6 +162,58 @@ public sealed class PlaybackEngine : IEditorPlayer, IDisposable
 	public void SetSoundLevels(SoundLevels? levels)
 	{
 		lock (_gate) _levels = levels;
+		Resound();
+	}
+
+	/// Starts the sound again from the clock's time when playing at normal speed, and stops
+	/// it otherwise. The sound is made on a worker, read from the start of the edit up to the
+	/// time, and a newer call drops what an older one was making.
+	void Resound()
+	{
+		SoundOutput? old;
+		int generation;
+		bool wanted;
+		EditSequence? sequence;
+		SoundLevels? levels;
+		lock (_gate)
+		{
+			old = _output;
+			_output = null;
+			generation = ++_soundGeneration;
+			wanted = _sound && _rate == 1 && _sequence is not null && !_disposed;
+			sequence = _sequence;
+			levels = _levels;
+		}
+		old?.Dispose();
+		if (!wanted) return;
+		Task.Run(() =>
+		{
+			bool Stale() => Volatile.Read(ref _soundGeneration) != generation;
+			if (Sources.SoundAt(levels) is not { read: { } read } built) return;
+			var edited = EditedSound.Make(sequence!, read, built.channels, built.shifted, Stale);
+			if (edited is null) return;
+			// Everything before the clock's time is passed over, read up to the time it is by then.
+			float[]? first = null;
+			while (!Stale() && edited.Next() is { } chunk)
+			{
+				int at = EditedSound.Sample(CurrentTime);
+				if (chunk.Start + chunk.Frames <= at) continue;
+				int skip = Math.Max(0, at - chunk.Start);
+				first = chunk.Samples[(skip * EditedSound.Channels)..];
+				break;
+			}
+			if (first is null || Stale()) return;
+			var output = SoundOutput.Start(() =>
+			{
+				if (first is { } pending) { first = null; return pending; }
+				return Stale() ? null : edited.Next()?.Samples;
+			});
+			lock (_gate)
+			{
+				if (generation == _soundGeneration) { _output = output; output = null; }
+			}
+			output?.Dispose();
+		});
 	}
 
 	void Run()
@@ -173,6 +234,7 @@ public sealed class PlaybackEngine : IEditorPlayer, IDisposable
 
 			double t;
 			double? seek;
+			bool wrapped = false;
 			bool stopped = false;
 			RecordingRenderPlan? plan;
 			SequenceComposition.Plan? composition;
@@ -183,6 +245,9 @@ public sealed class PlaybackEngine : IEditorPlayer, IDisposable
 				if (!playing && !_dirty) continue;
 				_dirty = false;
 				t = Now();
+				// A loop back to the start plays the sound from there again.
+				wrapped = playing && _rate > 0 && t < _lastTime - 0.5;
+				_lastTime = t;
 				// Playing forward into the end without looping, or back into the start, stops.
 				if (playing && !Looping && ((_rate > 0 && t >= Duration) || (_rate < 0 && t <= 0)))
 				{
@@ -195,6 +260,7 @@ public sealed class PlaybackEngine : IEditorPlayer, IDisposable
 				plan = _plan;
 				composition = _composition;
 			}
+			if (wrapped || stopped) Resound();
 			if (plan is null || composition is null) continue;
 			bool drawn;
 			try { drawn = Draw(plan, composition, t, wait: !playing || seek is not null, presenter); }
@@ -321,6 +387,7 @@ public sealed class PlaybackEngine : IEditorPlayer, IDisposable
 		}
 		_wake.Set();
 		_thread.Join();
+		Resound();
 		_renderer?.Dispose();
 		_pace.Dispose();
 		_wake.Dispose();
