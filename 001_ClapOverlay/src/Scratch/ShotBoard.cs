@@ -121,7 +121,7 @@ public sealed class ShotBoard : EditorBoard
         // view point, so a resync set off by the canvas's own change doesn't set the same viewport
         // again.
         if (Math.Abs(Canvas.Zoom - zoom) < 1e-9 && Canvas.Origin.DistanceTo(origin) * zoom < 0.001) return;
-        Canvas.SetViewport(origin, zoom, updateRule: true);
+        Canvas.SetViewport(origin, zoom, byOrigin: true);
     }
 
     /// <summary>There's no plain pointer tool on this surface: the grab is a pick, the first tool picked.</summary>
@@ -434,8 +434,8 @@ public sealed class ShotBoard : EditorBoard
         var made = new List<ID2D1Bitmap1>();
         try
         {
-            return ScratchPictureRenderer.Render(items, area, scale, fonts: Editor.Fonts,
-                redaction: item =>
+            return ScratchPictureRenderer.Render(items, area, scale, background: null, dark: Canvas.Dark, fonts: Editor.Fonts,
+                picture: item =>
                 {
                     // A redaction draws the picture under it. Any other item with an asset loads
                     // that asset, capped at 4096. Everything else gets no bitmap.
@@ -444,8 +444,7 @@ public sealed class ShotBoard : EditorBoard
                     var bitmap = ScratchPictureRenderer.CreateBitmap(picture);
                     made.Add(bitmap);
                     return bitmap;
-                },
-                padToView: true);
+                });
         }
         catch (Exception x) when (x is COMException or SharpGenException or OutOfMemoryException or InvalidOperationException)
         {
