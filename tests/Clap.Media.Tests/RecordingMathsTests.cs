@@ -1,6 +1,7 @@
 using Clap.Core;
 using Clap.Media.Camera;
 using Clap.Media.Decoding;
+using Clap.Media.Playback;
 using Clap.Media.Recording;
 using Vortice.DXGI;
 using Vortice.Mathematics;
@@ -98,5 +99,14 @@ public class RecordingMathsTests
         Assert.Equal(" · mic + audio · camera", RecordingRules.AudioTag(AudioSource.Both, true));
         Assert.Equal(AudioSource.Both, WebcamFormat.WithMicrophone(AudioSource.System));
         Assert.Null(WebcamFormat.WithMicrophone(AudioSource.Mic));
+    }
+
+    [Fact]
+    public void CodecsAreNamedAsPeopleCallThem()
+    {
+        Assert.Equal("H.264", EditorMedia.CodecName(" avc1 "));
+        Assert.Equal("HEVC", EditorMedia.CodecName("hvc1"));
+        Assert.Equal("ProRes", EditorMedia.CodecName("apch"));
+        Assert.Equal("AV1", EditorMedia.CodecName("av01"));
     }
 }
