@@ -464,7 +464,7 @@ public sealed class ScreenRecordingWriter
 		long stop;
 		using (_gate.EnterScope())
 		{
-			// A second Finish or a Finish after Cancel reports NoFrames, because the files are
+			// A second Finish or a Finish after Cancel reports NothingRecorded, because the files are
 			// already gone.
 			if (_finished) { completion(RecordingResult.Failure(new RecordingError(RecordingError.Kinds.NothingRecorded))); return; }   // Cancel already tore them down
 			if (_failure is not null) { CancelLocked(); completion(RecordingResult.Failure(_failure)); return; }
