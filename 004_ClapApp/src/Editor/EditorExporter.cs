@@ -93,7 +93,7 @@ public static class EditorExporter
         // The PNG's DPI scale follows the source, with 96 as 1.0, so a 192-DPI capture is tagged
         // at 2x.
         byte[] png = ImageCodec.EncodePng(pixels, source.Dpi / 96.0,
-            software: tag, background: null, stripMeta: true);
+            software: tag);
         return new Output(pixels, png);
 
         void DrawAll(CanvasDrawingSession ds, CanvasDevice device, SourceImage source,

@@ -84,7 +84,7 @@ public sealed class BackgroundLibrary
         }
         BgraImage? image = null;
         // Exceptions outside the filtered types still propagate and are not cached.
-        try { image = ImageCodec.Decode(file).Rgba; }
+        try { image = ImageCodec.Decode(file).Image; }
         // A damaged file degrades to no background, with the reason logged.
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException or SharpGen.Runtime.SharpGenException)
         {
@@ -157,7 +157,7 @@ public sealed class BackgroundLibrary
                 opaque = decoded.Pixels[i] == 255;
             }
             // Quality 0.92 is on WIC's 0 to 1 scale.
-            File.WriteAllBytes(temp, opaque ? EncodeJpeg(decoded, 0.92f) : ImageCodec.EncodePng(decoded, saveAlpha: true));
+            File.WriteAllBytes(temp, opaque ? EncodeJpeg(decoded, 0.92f) : ImageCodec.EncodePng(decoded, withAlpha: true));
             return Images.Keep(temp);
         }
         // Imagery unreadable — the operator's own work, not a fault.
@@ -169,7 +169,7 @@ public sealed class BackgroundLibrary
     }
 
     /// <summary>Decodes at its whole size or within the largest-side cap.</summary>
-    static BgraImage DecodeScaled(string path, int maxSide) => ImageCodec.Decode(path, maxSide).Rgba;
+    static BgraImage DecodeScaled(string path, int maxSide) => ImageCodec.Decode(path, maxSide).Image;
 
     /// <summary>
     /// One WIC factory is created on first use and shared by every encode.

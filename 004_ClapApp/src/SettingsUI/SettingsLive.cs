@@ -40,7 +40,7 @@ static class SettingsLive
         var mics = CaptureDevices.Microphones;
         return new SettingsContext
         {
-            Can120 = SettingsValueExtensions.CanRecord120(Monitors.All().Select(m => m.Hz)),
+            Can120 = SettingsValueExtensions.CanRecord120(Monitors.All().Select(m => m.RefreshHz)),
             Account = SettingsHooks.Account?.Invoke(),
             Cameras = cams,
             Microphones = mics,
