@@ -97,6 +97,32 @@ public static class CaptureFiles
         catch (IOException) { return DateTime.MinValue; }
     }
 
+    /// Whether a capture is there to be kept once its recording is placed again.
+    public static bool Keeps(string capture) => File.Exists(capture);
+
+    /// Where the earlier version of a file is kept while a new one takes its name: hidden
+    /// beside it, so the sweep takes it once it has been left behind. Null when there is no
+    /// file to keep.
+    public static string? BackupPath(string file) => File.Exists(file) ? Backup(file) : null;
+
+    private static string Backup(string file) => Path.Combine(Path.GetDirectoryName(file) ?? ".",
+        ScratchPrefix + Path.GetFileNameWithoutExtension(file) + ".backup" + Path.GetExtension(file));
+
+    /// Puts a capture where it is kept, replacing what is there: the capture itself, or, once
+    /// it has been moved aside, the copy kept at its backup path. Nothing happens when neither
+    /// is there, or when it has nowhere to go.
+    public static void Take(string capture, string? into)
+    {
+        if (string.IsNullOrEmpty(into)) return;
+        var from = File.Exists(capture) ? capture : Backup(capture);
+        if (!File.Exists(from) || string.Equals(Path.GetFullPath(from), Path.GetFullPath(into), StringComparison.OrdinalIgnoreCase)) return;
+        File.Move(from, into, true);
+        Unhide(into);
+    }
+
+    /// Throws away the copy kept of a capture that is not wanted any more.
+    public static void Discard(string capture) => TryDelete(Backup(capture));
+
     /// The recorder's path: a finished file becomes `folder/prefix date.ext`.
     public static string Place(string file, string folder, string prefix, string ext, DateTime? date = null) =>
         MoveIntoPlace(file, Path.Combine(folder, BaseName(prefix, date ?? DateTime.Now) + "." + ext));

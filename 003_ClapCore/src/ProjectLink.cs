@@ -10,10 +10,13 @@ namespace Clap.Core;
 public static class ProjectLink
 {
     /// <summary>The <c>software</c> string for a project — the per-project tag (see class doc).</summary>
-    public static string Software(Guid id, bool edited) =>
+    public static string Software(Guid id, bool edited = false) =>
         edited
             ? $"Snappy (edited, project {id.ToString("D").ToUpperInvariant()})"
             : $"Snappy (project {id.ToString("D").ToUpperInvariant()})";
+
+    /// <summary>The project as messages name it: <c>project &lt;UUID&gt;</c>, the way its tag spells it.</summary>
+    public static string Fullname(Guid id) => $"project {id.ToString("D").ToUpperInvariant()}";
 
     /// <summary>
     ///   Project UUID + edited flag from a <c>software</c> value, if it carries one of this shape. Anything else —

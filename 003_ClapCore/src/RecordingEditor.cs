@@ -190,6 +190,10 @@ public sealed partial class RecordingEditor
     }
 
     public bool IsPlaying => Player.Rate != 0;
+
+    /// <summary>Whether a zoom's area is being edited on the preview: one zoom is selected
+    /// (the one <see cref="AreaChanged"/> changes) and nothing plays.</summary>
+    public bool EditsZoomArea => Model.SelectedZoom is not null && !IsPlaying;
     public bool IsLooping { get; private set; }
     public void SetLooping(bool on)
     {

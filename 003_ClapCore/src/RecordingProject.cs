@@ -39,6 +39,36 @@ public sealed record RecordingProject
     public static RecordingProject? Existing(Guid id, string? root = null)
     { var project = new RecordingProject(id, root); return Path.Exists(project.Folder) ? project : null; }
 
+    /// The project of `id` as it is on disk, or made afresh when its folder is gone, for a
+    /// recording now `duration` seconds long: a saved edit is clamped to that, so it never runs
+    /// past the end. Its metadata is given `version`; a negative one keeps the version it has.
+    public static RecordingProject OpenOrCreate(Guid id, double duration, int version, string? root = null)
+    {
+        var project = Existing(id, root) ?? Create(id, root);
+        if (project.ReadEdit() is { } edit) project.Write(edit.Clamped(duration));
+        if (version >= 0 && project.ReadInfo() is { } info && info.Version != version)
+        {
+            info.Version = version;
+            project.Write(info);
+        }
+        return project;
+    }
+
+    /// The recording the project stands for, where it was placed: the file its metadata
+    /// names. Null when there is none.
+    public string? OutputPath => ReadInfo()?.Original;
+
+    /// The recording's name, as a person knows it: its file's, or the folder's before it has one.
+    public string Name => Path.GetFileNameWithoutExtension(OutputPath ?? Folder);
+
+    /// Whether the recording is still where the metadata says; throws when it isn't.
+    public void CheckName()
+    {
+        var output = OutputPath;
+        if (output is null || !File.Exists(output))
+            throw new FileNotFoundException("The recording isn't where its project says it is.", output);
+    }
+
     /// What finishing produces: the folder joined as one editable movie. It only exists
     /// once the take is finished.
     public string MasterPath => Path.Combine(Folder, "master.mp4");

@@ -65,6 +65,10 @@ public sealed class RecordingRenderPlan
     /// <summary>The webcam overlay, where its position moves.</summary>
     public WebcamOverlay? MovingWebcam { get; }
 
+    /// <summary>Whether the plan's camera bubble pops the person out of it, so the camera
+    /// frames need the person's matte.</summary>
+    public bool WantsPerson => Webcam?.PopOut is not null || MovingWebcam?.PopOut is not null;
+
     /// <summary>When the camera was captured, in source seconds; none where that isn't known.</summary>
     public (double From, double To)? WebcamSpan { get; }
     /// <summary>What's drawn beneath the picture, in bottom-up pixels; none if there's nothing.</summary>

@@ -69,6 +69,9 @@ public sealed class RecordingExport
 
 		var clock = Stopwatch.StartNew();
 		var job = _job;
+		// An edited export reads the project's recording for as long as it runs; a recording's
+		// own placing is not one.
+		using var exporting = MediaExporting.Begin(job.IsRecording ? null : job.ProjectID);
 		var sequence = job.Sequence;
 		var plan = job.Plan;
 		FrameStream? main = null;

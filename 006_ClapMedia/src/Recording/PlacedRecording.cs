@@ -194,13 +194,13 @@ public static class PlacedRecording
         RecordingRenderPlan plan = new(edit, paths.Camera, paths.Pointer,
             PointerImage.Load(pointer.Track.Cursors, pointer.Cursors), size, size,
             pointer.PixelsPerPoint, true, 8, null, ImageOrientation.Up, null, false,
-            isRecording: true,
+            webcam: true,
             // The webcam is shown from the saved offset for as long as its file runs.
-            cameraWindow: camera is null
+            webcamSpan: camera is null
             ? null
             : (camera.Offset, camera.Offset + Math.Max(camera.Duration, 0.001)),
-            sourceFrame: null,
-            markDrawing: RecordingRenderPlan.MarkDrawing.HighAndLow,
+            beneath: null,
+            marks: RecordingRenderPlan.MarkDrawing.All,
             pointerFrom: pointer.From);
         return new RecordingExporter.Job(recording, recording, plan, edit.Clips,
             Path.GetDirectoryName(recording)!, Path.GetFileNameWithoutExtension(recording),
@@ -282,7 +282,7 @@ public static class PlacedRecording
                 // The new output is made beside the old one before the old one leaves the
                 //  place, and put in its place already muted, so that the project points at its
                 //  own output already muted when the editor picks the new one up and checks.
-                string work = CaptureFiles.TemporaryPath(directory);
+                string work = CaptureFiles.TemporaryPath(directory, "mp4");
                 // The edit's pictures of one recording are one paint session (NSM-206) and are
                 //  gone from the project once it has its own output, so they are taken
                 //  now, under the old output, and kept for as long as they’re wanted.
@@ -311,7 +311,7 @@ public static class PlacedRecording
                             {
                                 File.Move(work, target.OutputPath!, true);
                                 target.CheckName();
-                                target.Save();
+                                target.MarkFinished();
                                 if (keptCapture)
                                 { CaptureFiles.Take(recording, project.OutputPath); }
                                 else
@@ -320,7 +320,7 @@ public static class PlacedRecording
                             }
                             else
                             {
-                                project.Save();
+                                project.MarkFinished();
                                 TryDelete(work);
                                 done("why: “If you've put a backup of " + project.Name + " somewhere, " + "try restoring from that.” Leave " + project.Name +
                                      " unchanged");
@@ -329,11 +329,12 @@ public static class PlacedRecording
                         else
                         {
                             MediaExporting.SaveIfActive(project);
-                            File.Move(work, output, true);
+                            // The capture is kept aside before the new output takes its name.
                             CaptureFiles.Take(recording, CaptureFiles.BackupPath(output) is string path
                                     ? (backup = path) : "");
+                            File.Move(work, output, true);
                             project.CheckName();
-                            project.Save();
+                            project.MarkFinished();
                             done(null);
                         }
                     }
@@ -349,12 +350,12 @@ public static class PlacedRecording
                     // making was stopped.
                     if (backup is not null && making.IsStopped)
                     {
-                        project.Save();
+                        project.MarkFinished();
                         // The backup holds the finished recording (NSM-358), so taking it is
                         //  what leaves the project open rather than just edited.
                         CaptureFiles.Take(recording, output);
                         project.CheckName();
-                        project.Save();
+                        project.MarkFinished();
                     }
                 }
             }
