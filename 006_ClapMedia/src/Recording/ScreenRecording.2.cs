@@ -89,10 +89,10 @@ public sealed partial class ScreenRecording
                 return;
             }
         }
-        catch (Exception projectError) when (projectError is IOException or UnauthorizedAccessException
-            or Mp4Exception or PointerTrack.Failure or InvalidOperationException)
+        catch (Exception projectError) when (projectError is not OutOfMemoryException)
         {
-            // The movie itself is saved; only what the project knows of it is lost.
+            // The movie itself is saved; only what the project knows of it is lost. Whatever
+            // went wrong, the card still comes, or the recording would stay saving for good.
             Log.Error("recorder", "the project of the recording couldn't be written", projectError);
             placed(file);
             return;
