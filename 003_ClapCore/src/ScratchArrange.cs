@@ -129,6 +129,30 @@ public static class ScratchArrange
         return ScratchBindings.Resolve(items.Select(i => moves.TryGetValue(i.Id, out var d) ? i.Moved(d) : i).ToArray());
     }
 
+    /// <summary>Mirror the selected items across a line: <paramref name="axis"/> is twice the line's
+    /// place (the sum of the selection box's two edges), across x when horizontally, else across y.
+    /// Boxes keep their size and mirror their centre and turn; points mirror one by one; a line's
+    /// bend swaps sides. Bound lines follow like any other mutation.</summary>
+    public static IReadOnlyList<ScratchItem> Flip(IReadOnlyList<ScratchItem> items,
+                                                  IReadOnlySet<Guid> ids, double axis, bool horizontally)
+    {
+        CGPoint Mirror(CGPoint p) => horizontally ? new CGPoint(axis - p.X, p.Y) : new CGPoint(p.X, axis - p.Y);
+        ScratchItem Mirrored(ScratchItem item)
+        {
+            var n = item;
+            n.Points = [.. item.Points.Select(p => { var q = Mirror(p.Cg); return new ScratchPoint(q.X, q.Y, p.P); })];
+            if (item.Kind.HasBox)
+            {
+                var c = Mirror(item.Box.Center);
+                n.Box = new CGRect(c.X - item.Box.Width / 2, c.Y - item.Box.Height / 2, item.Box.Width, item.Box.Height);
+                n.Rotation = ScratchItem.NormalizedAngle(-item.Rotation);
+            }
+            if (item.Kind == ScratchKind.Line) n.Bend = -item.Bend;
+            return n;
+        }
+        return ScratchBindings.Resolve(items.Select(i => ids.Contains(i.Id) ? Mirrored(i) : i).ToArray());
+    }
+
     /// <summary>Change the stacking order of the selected items. Front and back move the whole
     /// selection to the end or start of the list; forward and backward step each selected item
     /// past the next unselected item it overlaps, or past its neighbour when none does.</summary>

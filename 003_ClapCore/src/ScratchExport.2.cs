@@ -69,6 +69,12 @@ public enum ScratchKind
     Pixelate = 15,
     Blur = 16,
     Measure = 17,
+    Curve = 18,
+    Frame = 19,
+    Glass = 20,
+    Freehand = 21,
+    Icon = 22,
+    QrCode = 23,
 }
 
 public enum ScratchLineCap

@@ -53,9 +53,25 @@ public partial class IDWriteFactory : ComObject
     public IDWriteTextFormat CreateTextFormat(string fontFamilyName, IDWriteFontCollection? fontCollection, FontWeight fontWeight, FontStyle fontStyle, FontStretch fontStretch, float fontSize, string localeName = "") => new() { FontSize = fontSize };
     public IDWriteTextLayout CreateTextLayout(string text, IDWriteTextFormat textFormat, float maxWidth, float maxHeight) => new() { FontSize = textFormat.FontSize, MaxWidth = maxWidth, MaxHeight = maxHeight };
     public IDWriteInlineObject CreateEllipsisTrimmingSign(IDWriteTextFormat textFormat) => new();
+    public void RegisterFontFileLoader(IDWriteFontFileLoader fontFileLoader) { }
+}
+public partial class IDWriteFactory5 : IDWriteFactory
+{
+    public IDWriteInMemoryFontFileLoader CreateInMemoryFontFileLoader() => new();
+    public IDWriteFontSetBuilder1 CreateFontSetBuilder() => new();
+    public IDWriteFontCollection1 CreateFontCollectionFromFontSet(IDWriteFontSet fontSet) => new();
 }
 public partial class IDWriteInlineObject : ComObject { }
-public partial class IDWriteInMemoryFontFileLoader : ComObject { }
+public partial class IDWriteFontFileLoader : ComObject { }
+public partial class IDWriteInMemoryFontFileLoader : IDWriteFontFileLoader
+{
+    public IDWriteFontFile CreateInMemoryFontFileReference(IDWriteFactory factory, IntPtr fontData, uint fontDataSize, IUnknown? ownerObject) => new();
+}
+public partial class IDWriteFontFile : ComObject { }
+public partial class IDWriteFontSet : ComObject { }
+public partial class IDWriteFontSetBuilder : ComObject { public IDWriteFontSet CreateFontSet() => new(); }
+public partial class IDWriteFontSetBuilder1 : IDWriteFontSetBuilder { public void AddFontFile(IDWriteFontFile fontFile) { } }
+public partial class IDWriteFontCollection1 : IDWriteFontCollection { }
 public partial class IDWriteFontCollection : ComObject
 {
     public bool FindFamilyName(string familyName, out uint index) { index = 0; return false; }

@@ -352,7 +352,7 @@ public abstract class ScratchBoard
     /// <summary>Whether the size group applies: with no selection it does, otherwise when any
     /// selected item is not a picture.</summary>
     public bool SizeApplies =>
-        Editor.Selected is not { Count: > 0 } items || items.Any(i => i.Kind != ScratchKind.Picture);
+        Editor.Selected is not { Count: > 0 } items || items.Any(i => i.Kind != ScratchKind.Image);
 
     /// <summary>Which bar groups the current state calls for — per kind of what is edited,
     /// selected or about to be drawn.</summary>
@@ -387,7 +387,7 @@ public abstract class ScratchBoard
             else if (Tool.Kind is { } k) Groups(k, ref groups);
             // Groups always come out in the fixed bar order, whichever kinds added them.
             return new([.. order.Where(groups.Contains)],
-                items is [{ Kind: ScratchKind.Picture }]);
+                items is [{ Kind: ScratchKind.Image }]);
 
             static void Groups(ScratchKind kind, ref HashSet<ScratchChrome.StyleGroup> groups)
             {
@@ -407,8 +407,6 @@ public abstract class ScratchBoard
                         break;
                     case ScratchKind.Image:
                         groups.UnionWith([ScratchChrome.StyleGroup.Font, ScratchChrome.StyleGroup.Align]);
-                        break;
-                    case ScratchKind.Picture:
                         groups.UnionWith([ScratchChrome.StyleGroup.Corners, ScratchChrome.StyleGroup.Shadow, ScratchChrome.StyleGroup.Opacity]);
                         break;
                 }
@@ -621,7 +619,7 @@ public abstract class ScratchBoard
     public void BeginCrop(Guid id)
     {
         // Only unlocked pictures can be cropped; any other id is ignored.
-        if (Editor.Item(id) is not { Kind: ScratchKind.Picture, Locked: false } item) return;
+        if (Editor.Item(id) is not { Kind: ScratchKind.Image, Locked: false } item) return;
         Text.Commit();
         Cropping = id;
         Canvas.BeginCrop(item);

@@ -99,8 +99,8 @@ public sealed partial class ScratchCanvas
             if (sel.Kind.HoldsText)
                 m.Add(string.IsNullOrEmpty(sel.Text) ? (sel.Kind == ScratchKind.Line ? "Add Label" : "Add Text") : "Edit Text",
                       EditText, "Enter");
-            if (sel.Kind == ScratchKind.Picture) m.Add("Crop", CropImage);
-            if (sel.Kind.HoldsText || sel.Kind == ScratchKind.Picture) m.Separator();
+            if (sel.Kind == ScratchKind.Image) m.Add("Crop", CropImage);
+            if (sel.Kind.HoldsText || sel.Kind == ScratchKind.Image) m.Separator();
         }
         m.Add("Copy", Copy, "Ctrl+C");
         m.Add("Cut", Cut, "Ctrl+X");

@@ -155,11 +155,11 @@ public sealed partial class ScratchCanvas {
                 original.Bend = t;
                 break;
             case ScratchHandle.LineStart or ScratchHandle.LineEnd:
-                /* a straight pen's end angle-snaps against the opposite end and never binds */
-                if (original.Kind == ScratchKind.StraightPen) {
+                /* a measure's end angle-snaps against the opposite end and never binds */
+                if (original.Kind == ScratchKind.Measure) {
                     var isStart = handle is ScratchHandle.LineStart;
                     var anchorEnd = isStart ? original.LineEnd : original.LineStart;
-                    w = Board.Clamp(ScratchPicture.Straightened(w, anchorEnd), ScratchKind.StraightPen);
+                    w = Board.Clamp(ScratchPicture.Straightened(w, anchorEnd), ScratchKind.Measure);
                     original.Points = original.Points.SetItem(isStart ? 0 : original.Points.Length - 1, new ScratchPoint(w, 0.5));
                     break;
                 }
@@ -189,7 +189,7 @@ public sealed partial class ScratchCanvas {
         var view = VisibleWorld.InsetBy(-100 / Zoom, -100 / Zoom); // culled to the view
         List<CGRect> boxes = [];
         foreach (var i in Editor.Items) {
-            if (excluding.Contains(i.Id) || i.Kind is ScratchKind.Pen or ScratchKind.Highlighter) continue;
+            if (excluding.Contains(i.Id) || i.Kind is ScratchKind.Pen or ScratchKind.Marker) continue;
             // Unrotated boxed items snap to their plain box, lines to a box around their sampled
             // curve, and the rest to their full bounds.
             var bounds = i.Kind.HasBox && i.Rotation == 0 ? i.Box : i.Kind.IsTwoPoint ? ScratchGeometry.Enclosing(i.LinePolyline(24)) : i.Bounds;
@@ -213,7 +213,7 @@ public sealed partial class ScratchCanvas {
         foreach (var i in Candidates(span)) if (!i.Locked && !Erasing.Contains(i.Id) && i.ErasedBy(path, r)) newly.Add(i.Id);
         if (e.Partial) {
             /* hit strokes are cut along the path instead of going whole */
-            var strokes = Editor.Items.Where(i => newly.Contains(i.Id) && i.Kind is ScratchKind.Pen or ScratchKind.Highlighter).Select(i => i.Id).ToHashSet();
+            var strokes = Editor.Items.Where(i => newly.Contains(i.Id) && i.Kind is ScratchKind.Pen or ScratchKind.Marker).Select(i => i.Id).ToHashSet();
             if (strokes.Count > 0) {
                 Editor.Update(items => {
                     // Walking backwards lets each stroke be swapped for any number of pieces

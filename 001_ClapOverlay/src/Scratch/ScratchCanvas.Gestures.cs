@@ -7,7 +7,7 @@ public sealed partial class ScratchCanvas //.Gestures
 {
     ScratchItem StrokeItem(Guid id, IReadOnlyList<ScratchPoint> points, ScratchPoint first, bool? pressure = null)
         => new(
-            Tool == ScratchTool.Marker ? ScratchKind.Highlighter : ScratchKind.Pen,
+            Tool == ScratchTool.Marker ? ScratchKind.Marker : ScratchKind.Pen,
             [.. points], id: id,
             style: Board.Style(Tool == ScratchTool.Marker ? ScratchTool.Marker : ScratchTool.Pen))
         { Pressure = pressure ?? Editor.Item(id)?.Pressure ?? false };
@@ -65,7 +65,7 @@ public sealed partial class ScratchCanvas //.Gestures
                 return new(ScratchKind.Line, [new(line.Start, .5), new(line.End, .5)],
                            style: arrow, id: id);
             case ScratchRecognizer.Shape.Line line:
-                return new(ScratchKind.Highlighter,
+                return new(ScratchKind.Marker,
                            [new(line.Start, .5), new(line.End, .5)], id: id, style: style);
             case ScratchRecognizer.Shape.Figure figure:
                 var shapeStyle = Board.Style(ScratchTool.Rectangle);
@@ -90,10 +90,10 @@ public sealed partial class ScratchCanvas //.Gestures
         if (!m.NoSnapping && Tool is not (ScratchTool.Line or ScratchTool.Arrow or ScratchTool.Measure))
             start = ScratchSnapping.SnapPoint(w, SnapTargets(new HashSet<Guid>()), SnapReach).Position;
         ScratchItem item;
-        if (kind == ScratchKind.Pointer)
+        if (kind == ScratchKind.Measure)
         {
-            start = Board.Clamp(w, ScratchKind.Pointer);
-            item = new(ScratchKind.Pointer,
+            start = Board.Clamp(w, ScratchKind.Measure);
+            item = new(ScratchKind.Measure,
                        [new(start, .5), new(start, .5)], style: Board.Style(Tool), id: id);
         }
         else if (kind == ScratchKind.Line)
@@ -125,10 +125,10 @@ public sealed partial class ScratchCanvas //.Gestures
 
         if (tool == ScratchTool.Measure)
         {
-            // A measurement is straightened against its start and clamped like a pointer; it skips
+            // A measurement is straightened against its start and clamped as when it began; it skips
             // snapping and shift squaring.
             var end = Board.Clamp(
-                ScratchPicture.Straightened(w, start), ScratchKind.Pointer);
+                ScratchPicture.Straightened(w, start), ScratchKind.Measure);
             Editor.Update(id, (ref ScratchItem items) => items.Points = [new(start, .5), new(end, .5)]);
             RefreshOverlay();
             return;
@@ -270,9 +270,9 @@ public sealed partial class ScratchCanvas //.Gestures
             (kind.NeedsPicture || kind == ScratchKind.Spotlight))
         {
             // Size is judged on screen by multiplying by Zoom, so a 3-pixel minimum holds at any
-            // zoom level; pointers are measured by length, not box.
+            // zoom level; measures are measured by length, not box.
             var tooSmall = Editor.Item(id) is not { } made ||
-                (made.Kind != ScratchKind.Pointer
+                (made.Kind != ScratchKind.Measure
                     ? made.Box.Width * Zoom < 3 || made.Box.Height * Zoom < 3
                     : made.LineStart.DistanceTo(made.LineEnd) * Zoom < 3);
             if (!dragged || tooSmall) { Editor.Cancel(); return; }

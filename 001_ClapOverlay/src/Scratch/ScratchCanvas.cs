@@ -544,7 +544,7 @@ public sealed partial class ScratchCanvas
             v.CachedBounds = item.BoundsAt(MarkScale);
             v.Faint = Erasing.Contains(v.Id) ? ScratchCanvas.EraserFaint : 1.0;
             Cull(v, area);
-            if (item.Kind == ScratchKind.Picture || item.Kind.IsRedaction) LoadPicture(v);
+            if (item.Kind == ScratchKind.Image || item.Kind.IsRedaction) LoadPicture(v);
             // Changes can only add to what is in sight here. A full recount happens below when
             // items may have gone.
             if (!AnythingInSight && v.CachedBounds.Intersects(inView)) AnythingInSight = true;
@@ -585,7 +585,7 @@ public sealed partial class ScratchCanvas
                 v.CachedBounds = item.BoundsAt(MarkScale);
                 v.Faint = Erasing.Contains(id) ? ScratchCanvas.EraserFaint : 1.0;
                 Cull(v, area);
-                if (item.Kind == ScratchKind.Picture || item.Kind.IsRedaction) LoadPicture(v);
+                if (item.Kind == ScratchKind.Image || item.Kind.IsRedaction) LoadPicture(v);
                 if (!AnythingInSight && v.CachedBounds.Intersects(inView)) AnythingInSight = true;
             }
         Invalidate();

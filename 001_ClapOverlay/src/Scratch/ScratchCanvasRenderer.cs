@@ -169,12 +169,12 @@ public static class ScratchCanvasRenderer
         }
         var text = canvas.Board.Text.EditingId;
         var items = canvas.InOrder;
-        // Only the last Dim item in z-order triggers the dim. It is drawn before that item, and
+        // Only the last spotlight in z-order triggers the dim. It is drawn before that item, and
         // even when that item is culled or faded out, so later items sit above the shade. With no
-        // Dim item, dimmer stays -1 and no dim is drawn.
+        // spotlight, dimmer stays -1 and no dim is drawn.
         var dimmer = -1;
         for (var j = items.Count - 1; j >= 0; j--) {
-            if (items[j].Item.Kind == ScratchKind.Dim) { dimmer = j; break; }
+            if (items[j].Item.Kind == ScratchKind.Spotlight) { dimmer = j; break; }
         }
         for (var i = 0; i < items.Count; i++) {
             if (i == dimmer) DrawDim(dc, canvas, worldToTarget * saved);
