@@ -318,7 +318,7 @@ public sealed partial class ScratchCanvas
         }
         // What the selection carries along moves with it.
         var moved = ids.Union(ScratchContainers.Carried(ids, Editor.Items)).ToHashSet();
-        Editor.Update(moved, i => i with { Box = i.Box.OffsetBy(d.X, d.Y) });
+        Editor.Update(moved, i => i.Moved(d));
     }
 
     /// <summary>Lost keyboard focus: a space held down must not stick, nor a nudge left uncommitted.</summary>
