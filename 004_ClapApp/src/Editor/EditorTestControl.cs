@@ -102,7 +102,7 @@ static class EditorTestControl
                 case "middleDown": m.MiddleDown(p); break;
                 case "middleDrag": m.MiddleDragged(p); break;
                 case "middleUp": m.MiddleUp(p); break;
-                case "wheel": m.WheelZoom(a["notches"]?.GetValue<double>() ?? 1, p); break;
+                case "wheel": m.WheelZoom(a["notches"]?.GetValue<double>() ?? 1, p, precise: false); break;
                 default: throw new ArgumentException("kind: down, drag, up, move, middleDown, middleDrag, middleUp or wheel");
             }
             return State(e);

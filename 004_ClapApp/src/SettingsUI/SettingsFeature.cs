@@ -90,8 +90,8 @@ public static class SettingsFeature
             a["reason"]?.GetValue<string>() switch
             {
                 "first_launch" => WelcomeReason.FirstLaunch,
-                "relaunch" => WelcomeReason.RelaunchAfterCrash,
-                _ => WelcomeReason.Updated,
+                "relaunch" => WelcomeReason.Relaunch,
+                _ => WelcomeReason.Relaunch,
             }).State());
         TestControl.Register("welcome.state", _ => Clap.App.WelcomeUI.WelcomeWindow.Opened?.State() ?? new JsonObject { ["open"] = false });
         TestControl.Register("welcome.close", _ => { Clap.App.WelcomeUI.WelcomeWindow.Opened?.Close(); return true; });
