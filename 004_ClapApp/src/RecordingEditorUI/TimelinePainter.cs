@@ -280,7 +280,7 @@ internal sealed class TimelinePainter : IDisposable
                 var r0 = t.RectOfClip(index);
                 // The copy follows the pointer minus the grab offset and is 3 dips taller at top
                 // and bottom, so it reads as lifted.
-                var r = new CGRect(mc.Point - mc.Grab, r0.MinY - 3, r0.Width, r0.Height + 6);
+                var r = new CGRect(mc.Anchor - mc.Start, r0.MinY - 3, r0.Width, r0.Height + 6);
                 var rd = D(r);
                 using (var shape = RoundedGeometry(r, 6))
                 using (ds.CreateLayer(1, shape))
@@ -289,7 +289,7 @@ internal sealed class TimelinePainter : IDisposable
                     DrawThumbnails(ds, r, index, r0, thumbs, seq, look.Aspect);
                 }
                 ds.DrawRoundedRectangle(rd, 6, 6, look.Accent.Color, 2);
-                if (t.DropX(mc.NaturalLength, mc.Id) is { } gx)
+                if (t.DropX(mc.Handling, mc.Id) is { } gx)
                     ds.FillRoundedRectangle(D(new(gx - 1.5, fr.MinY - 4, 3, fr.Height + 8)), 1.5f, 1.5f, look.Accent.Color);
             }
         }
