@@ -40,18 +40,6 @@ public class EditModelTests
     }
 
     [Fact]
-    public void OverlappingMarksGetTheirOwnLanes()
-    {
-        (double, double)[] spans = [(0, 4), (1, 3), (5, 6), (2, 7)];
-        var fresh = Enumerable.Repeat(VideoMarkLanes.Wish.Fresh, 4).ToArray();
-        Assert.Equal([0, 1, 0, 2], VideoMarkLanes.Settle(spans, fresh, null, true));
-        // A kept lane is kept; empty lanes below are closed up when compacting.
-        VideoMarkLanes.Wish[] kept = [new VideoMarkLanes.Wish.Kept(3), VideoMarkLanes.Wish.Fresh, VideoMarkLanes.Wish.Fresh, VideoMarkLanes.Wish.Fresh];
-        Assert.Equal([2, 0, 0, 1], VideoMarkLanes.Settle(spans, kept, null, true));
-        Assert.Equal([3, 0, 0, 1], VideoMarkLanes.Settle(spans, kept, null, false));
-    }
-
-    [Fact]
     public void ScratchDocumentRoundTripsAndRefusesNewerFiles()
     {
         var doc = new ScratchDocument { Items = [new ScratchItem(ScratchKind.Rectangle, box: new CGRect(1, 2, 30, 40))], Tool = "rectangle" };

@@ -22,20 +22,20 @@ public class PngAndMp4Tests
     }
 
     [Fact]
-    public void VideoWriterMakesAnMp4FromTimedChunks()
+    public void H264SamplesAreMuxedIntoAnMp4()
     {
         var dir = Directory.CreateTempSubdirectory("clap-mp4-").FullName;
         try
         {
             byte[] avcC = [1, 0x42, 0xC0, 0x1E, 0xFF, 0xE1, 0x00, 0x04, 0x67, 0x42, 0xC0, 0x1E, 0x01, 0x00, 0x02, 0x68, 0xCE];
             var url = Path.Combine(dir, "a.mp4");
-            var writer = new VideoWriter(url, 64, 48, avcC);
-            writer.Append([0, 0, 0, 1, 0x65], 1_000_000, true);
-            writer.Append([0, 0, 0, 1, 0x41], 1_040_000, false);
-            writer.Append([0, 0, 0, 1, 0x41], 1_080_000, false);
-            Assert.Equal(url, writer.Finish());
-            Assert.Equal(3, writer.FrameCount);
-            Assert.Equal(0.12, writer.Duration, 6);
+            using (var muxer = new Mp4H264Muxer(url, 64, 48, avcC, 1_000_000))
+            {
+                muxer.Append([0, 0, 0, 1, 0x65], 40_000, true);
+                muxer.Append([0, 0, 0, 1, 0x41], 40_000, false);
+                muxer.Append([0, 0, 0, 1, 0x41], 40_000, false);
+                muxer.Finish();
+            }
 
             var track = Assert.Single(Mp4File.ReadTracks(url));
             Assert.Equal((64, 48), (track.Width, track.Height));
@@ -43,10 +43,10 @@ public class PngAndMp4Tests
             Assert.Equal(0.12, track.Seconds, 6);
             Assert.Single(Directory.GetFiles(dir));
 
-            // A bad configuration fails, and a cancelled video leaves no file behind.
-            Assert.Throws<VideoWriter.Failure>(() => new VideoWriter(Path.Combine(dir, "b.mp4"), 64, 48, [0, 1, 2]));
-            var cancelled = new VideoWriter(Path.Combine(dir, "c.mp4"), 64, 48, avcC);
-            cancelled.Append([1, 2, 3], 0, true);
+            // A bad configuration is refused, and a cancelled video leaves no file behind.
+            Assert.Throws<Mp4Exception>(() => new Mp4H264Muxer(Path.Combine(dir, "b.mp4"), 64, 48, [0, 1, 2]));
+            var cancelled = new Mp4H264Muxer(Path.Combine(dir, "c.mp4"), 64, 48, avcC);
+            cancelled.Append([1, 2, 3], 1, true);
             cancelled.Cancel();
             Assert.Single(Directory.GetFiles(dir));
         }
