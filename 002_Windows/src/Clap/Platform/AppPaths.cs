@@ -11,15 +11,14 @@ public static class AppPaths
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Clap");
 
     /// <summary>Pictures\Clap: where screenshots and recordings are saved.</summary>
-    public static string Captures => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Clap");
+    public static string Captures => Clap.Core.RecordingDocument.CapturesFolder;
 
     /// <summary>The copy of the Chrome native-messaging host that Chrome starts.</summary>
     public static string HostFolder => Path.Combine(Local, "host");
 
-    public static string ScratchPad => Path.Combine(Local, "ScratchPad");
+    public static string ScratchPad => Clap.Core.ScratchStore.DefaultFolder;
 
-    public static string Projects => Path.Combine(Local, "Projects");
+    public static string Projects => Clap.Core.RecordingProject.Root;
 
     public static string Presets => Path.Combine(Local, "Presets");
 

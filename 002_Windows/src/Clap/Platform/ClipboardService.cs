@@ -70,7 +70,7 @@ public static class ClipboardService
     /// A CF_HDROP block: a DROPFILES header (file list at offset 20, wide characters) and the
     /// paths, each NUL-terminated, with one more NUL at the end.
     /// </summary>
-    public static byte[] DropFiles(IReadOnlyList<string> paths)
+    private static byte[] DropFiles(IReadOnlyList<string> paths)
     {
         var list = Encoding.Unicode.GetBytes(string.Concat(paths.Select(p => p + "\0")) + "\0");
         var block = new byte[20 + list.Length];

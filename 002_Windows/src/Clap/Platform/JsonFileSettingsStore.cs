@@ -44,9 +44,6 @@ public sealed class JsonFileSettingsStore : ISettingsStore, IDisposable
         }
     }
 
-    /// <summary>The file the settings live in.</summary>
-    public string FilePath => _path;
-
     public JsonNode? Get(string key)
     {
         lock (_gate) return _values.TryGetValue(key, out var value) ? value.DeepClone() : null;

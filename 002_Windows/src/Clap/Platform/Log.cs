@@ -14,7 +14,7 @@ public static class Log
     private static readonly Lock Gate = new();
 
     /// <summary>The file lines are appended to.</summary>
-    public static string FilePath { get; set; } = Path.Combine(AppPaths.Logs, "Clap.log");
+    public static string FilePath { get; } = Path.Combine(AppPaths.Logs, "Clap.log");
 
     /// <summary>Size past which the file is rolled over to a single previous file.</summary>
     public const long MaxBytes = 4 << 20;

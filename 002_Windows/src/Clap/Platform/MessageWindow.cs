@@ -43,11 +43,6 @@ public sealed class MessageWindow : IDisposable
         lock (_handlers) _handlers.Add(handler);
     }
 
-    public void RemoveHandler(MessageHandler handler)
-    {
-        lock (_handlers) _handlers.Remove(handler);
-    }
-
     public void Dispose()
     {
         if (_hwnd.IsNull) return;
