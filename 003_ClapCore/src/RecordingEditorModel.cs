@@ -407,7 +407,7 @@ public sealed class RecordingEditorModel
         // Without a pointer track there is nothing to follow, so the zoom focuses on the centre of
         // the frame.
         var focus = Document.Track is null ? ZoomFocus.Point(Document.Size.Width / 2, Document.Size.Height / 2) : ZoomFocus.Auto;
-        // A new zoom is capped at 2x. The floor of Scales.Low wins when MaxScale for a narrow
+        // A new zoom is capped at 2x. The floor of Scales.Lowest wins when MaxScale for a narrow
         // picture is lower.
         var scale = Math.Min(2.0, Math.Max(ZoomSegment.Scales.Lowest, ZoomPlanner.MaxScale((int)Document.Size.Width)));
         var segment = new ZoomSegment(start, end, scale, focus, Document.Track is not null);

@@ -40,8 +40,8 @@ public sealed partial class RecordingInspector
         FramePanelSettings = model.Edit.Frame;
 
         var trackEdits = doc.Track is not null;
-        // Max stays at least 0.01 above Start, so the slider never has zero range even when
-        // MaxZoomScale is below Start.
+        // Max stays at least 0.01 above Lowest, so the slider never has zero range even when
+        // MaxZoomScale is below Lowest.
         Depth = new SliderRow("Depth", ZoomSegment.Scales.Lowest, Math.Max(ZoomSegment.Scales.Lowest + 0.01, model.MaxZoomScale), RecordingTimeline.DepthLabel);
         if (trackEdits) Follow = new Item("Follow the pointer");
         AreaNote = new Item("Drag the frame on the video to choose what the zoom shows; drag a corner to zoom closer or wider.");
