@@ -66,4 +66,22 @@ public class SettingsAndLicenceTests
         Assert.True(LicenceTier.Studio.IsClapPurchase());
         Assert.False(LicenceTier.AllAccess.IsClapPurchase());
     }
+
+    [Fact]
+    public async Task SharingWithoutASignedInAccountIsLocked()
+    {
+        var dir = Directory.CreateTempSubdirectory("clap-share-").FullName;
+        try
+        {
+            var png = Path.Combine(dir, "a.png");
+            var mp4 = Path.Combine(dir, "a.mp4");
+            File.WriteAllBytes(png, [1]);
+            File.WriteAllBytes(mp4, [1]);
+            var cloud = new Cloud(null, new Settings(new MemorySettingsStore()), _ => true);
+            Assert.Equal(new Cloud.Outcome.Locked(LicenceFeature.Cloud), await cloud.ShareAsync(png));
+            Assert.Equal(new Cloud.Outcome.Locked(LicenceFeature.CloudVideo), await cloud.ShareAsync(mp4));
+            Assert.IsType<Cloud.Outcome.Unsupported>(await cloud.ShareAsync(Path.Combine(dir, "a.txt")));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }
