@@ -50,14 +50,6 @@ namespace Windows.Win32.Foundation
 
         public static readonly HRESULT S_OK = new HRESULT(0);
         public static readonly HRESULT S_FALSE = new HRESULT(1);
-        public static readonly HRESULT E_NOTIMPL = new HRESULT(unchecked((int)0x80004001));
-        public static readonly HRESULT E_NOINTERFACE = new HRESULT(unchecked((int)0x80004002));
-        public static readonly HRESULT E_POINTER = new HRESULT(unchecked((int)0x80004003));
-        public static readonly HRESULT E_ABORT = new HRESULT(unchecked((int)0x80004004));
-        public static readonly HRESULT E_FAIL = new HRESULT(unchecked((int)0x80004005));
-        public static readonly HRESULT E_UNEXPECTED = new HRESULT(unchecked((int)0x8000FFFF));
-        public static readonly HRESULT E_ACCESSDENIED = new HRESULT(unchecked((int)0x80070005));
-        public static readonly HRESULT E_OUTOFMEMORY = new HRESULT(unchecked((int)0x8007000E));
         public static readonly HRESULT E_INVALIDARG = new HRESULT(unchecked((int)0x80070057));
     }
 }

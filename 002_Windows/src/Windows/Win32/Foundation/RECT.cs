@@ -34,8 +34,6 @@ namespace Windows.Win32.Foundation
             this.bottom = bottom;
         }
 
-        public static RECT FromXYWH(int x, int y, int width, int height) => new RECT(x, y, unchecked(x + width), unchecked(y + height));
-
         public readonly int Width => unchecked(right - left);
 
         public readonly int Height => unchecked(bottom - top);

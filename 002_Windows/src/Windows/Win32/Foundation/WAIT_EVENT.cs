@@ -8,10 +8,6 @@ namespace Windows.Win32.Foundation
     public enum WAIT_EVENT : uint
     {
         WAIT_OBJECT_0 = 0U,
-        WAIT_ABANDONED = 128U,
         WAIT_ABANDONED_0 = 128U,
-        WAIT_IO_COMPLETION = 192U,
-        WAIT_TIMEOUT = 258U,
-        WAIT_FAILED = 4294967295U,
     }
 }

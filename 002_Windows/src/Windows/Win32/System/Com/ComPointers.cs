@@ -21,8 +21,6 @@ namespace Windows.Win32.System.Com
         public uint AddRef() => ((delegate* unmanaged[Stdcall]<IUnknown*, uint>)lpVtbl[1])((IUnknown*)Unsafe.AsPointer(ref this));
 
         public uint Release() => ((delegate* unmanaged[Stdcall]<IUnknown*, uint>)lpVtbl[2])((IUnknown*)Unsafe.AsPointer(ref this));
-
-        public static readonly Guid IID_Guid = new Guid(0x00000000, 0x0000, 0x0000, 0xC0, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x46);
     }
 
     /// <summary>An IDispatch pointer held in a VARIANT or PROPVARIANT; its first three slots are IUnknown's.</summary>

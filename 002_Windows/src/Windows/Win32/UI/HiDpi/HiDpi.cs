@@ -40,24 +40,11 @@ namespace Windows.Win32.UI.HiDpi
         public override int GetHashCode() => Value.GetHashCode();
 
         public override string ToString() => $"0x{Value:x}";
-
-        public static DPI_AWARENESS_CONTEXT DPI_AWARENESS_CONTEXT_UNAWARE => new DPI_AWARENESS_CONTEXT(-1);
-
-        public static DPI_AWARENESS_CONTEXT DPI_AWARENESS_CONTEXT_SYSTEM_AWARE => new DPI_AWARENESS_CONTEXT(-2);
-
-        public static DPI_AWARENESS_CONTEXT DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE => new DPI_AWARENESS_CONTEXT(-3);
-
-        public static DPI_AWARENESS_CONTEXT DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2 => new DPI_AWARENESS_CONTEXT(-4);
-
-        public static DPI_AWARENESS_CONTEXT DPI_AWARENESS_CONTEXT_UNAWARE_GDISCALED => new DPI_AWARENESS_CONTEXT(-5);
     }
 
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.360+505d80fc4e.RR")]
     public enum MONITOR_DPI_TYPE : int
     {
         MDT_EFFECTIVE_DPI = 0,
-        MDT_ANGULAR_DPI = 1,
-        MDT_RAW_DPI = 2,
-        MDT_DEFAULT = 0,
     }
 }

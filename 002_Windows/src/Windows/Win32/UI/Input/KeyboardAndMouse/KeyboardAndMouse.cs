@@ -71,9 +71,6 @@ namespace Windows.Win32.UI.Input.KeyboardAndMouse
     [Flags]
     public enum KEYBD_EVENT_FLAGS : uint
     {
-        KEYEVENTF_EXTENDEDKEY = 0x0001,
-        KEYEVENTF_KEYUP = 0x0002,
-        KEYEVENTF_SCANCODE = 0x0008,
         KEYEVENTF_UNICODE = 0x0004,
     }
 
@@ -118,10 +115,7 @@ namespace Windows.Win32.UI.Input.KeyboardAndMouse
     [Flags]
     public enum TRACKMOUSEEVENT_FLAGS : uint
     {
-        TME_CANCEL = 0x80000000,
-        TME_HOVER = 0x00000001,
         TME_LEAVE = 0x00000002,
-        TME_NONCLIENT = 0x00000010,
         TME_QUERY = 0x40000000,
     }
 
