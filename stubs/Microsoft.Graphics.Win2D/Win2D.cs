@@ -194,12 +194,12 @@ namespace Microsoft.Graphics.Canvas.Geometry
 
 namespace Microsoft.Graphics.Canvas.Text
 {
-    public enum CanvasHorizontalAlignment { Left, Right, Center, Justified }
+    public enum CanvasHorizontalAlignment { Left, Right, Center }
     public enum CanvasVerticalAlignment { Top, Bottom, Center }
     public enum CanvasWordWrapping { Wrap, NoWrap, EmergencyBreak, WholeWord, Character }
     public enum CanvasTextTrimmingGranularity { None, Character, Word }
     public enum CanvasTrimmingSign { None, Ellipsis }
-    [Flags] public enum CanvasDrawTextOptions { Default = 0, NoPixelSnap = 1, Clip = 2, EnableColorFont = 4 }
+    [Flags] public enum CanvasDrawTextOptions { Default = 0, Clip = 2, EnableColorFont = 4 }
     public enum CanvasTextAntialiasing { Auto, ClearType, Grayscale, Aliased }
     public enum CanvasTypographyFeatureName : uint { None = 0, TabularFigures = 0x6d756e74 }
     public struct CanvasLineMetrics { public int CharacterCount, TrailingWhitespaceCount; public float Height, Baseline; public bool IsTrimmed; }

@@ -12,8 +12,8 @@ namespace Vortice.Direct2D1;
 
 public enum FactoryType { SingleThreaded, MultiThreaded }
 public enum DebugLevel { None, Error, Warning, Information }
-public enum DeviceContextOptions { None, EnableMultithreadedOptimizations }
-[Flags] public enum BitmapOptions { None = 0, Target = 1, CannotDraw = 2, CpuRead = 4, GdiCompatible = 8 }
+public enum DeviceContextOptions { None }
+[Flags] public enum BitmapOptions { None = 0, Target = 1, CannotDraw = 2, CpuRead = 4 }
 public enum AntialiasMode { PerPrimitive, Aliased }
 public enum InterpolationMode { NearestNeighbor, Linear, Cubic, MultiSampleLinear, Anisotropic, HighQualityCubic }
 public enum BitmapInterpolationMode { NearestNeighbor, Linear }
@@ -28,14 +28,14 @@ public enum FigureEnd { Open, Closed }
 public enum FillMode { Alternate, Winding }
 public enum SweepDirection { CounterClockwise, Clockwise }
 public enum ArcSize { Small, Large }
-[Flags] public enum PathSegment { None = 0, ForceUnstroked = 1, ForceRoundLineJoin = 2 }
+[Flags] public enum PathSegment { None = 0 }
 [Flags] public enum MapOptions { None = 0, Read = 1, Write = 2, Discard = 4 }
-[Flags] public enum DrawTextOptions { None = 0, NoSnap = 1, Clip = 2, EnableColorFont = 4, DisableColorBitmapSnapping = 8 }
+[Flags] public enum DrawTextOptions { None = 0, Clip = 2, EnableColorFont = 4 }
 public enum TextAntialiasMode { Default, ClearType, Grayscale, Aliased }
-[Flags] public enum LayerOptions1 { None = 0, InitializeFromBackground = 1, IgnoreAlpha = 2 }
-public enum CompositeMode { SourceOver, DestinationOver, SourceIn, DestinationIn, SourceOut, DestinationOut, SourceAtop, DestinationAtop, Xor, Plus, SourceCopy, BoundedSourceCopy, MaskInvert }
+[Flags] public enum LayerOptions1 { None = 0 }
+public enum CompositeMode { SourceOver, DestinationOver, SourceIn, DestinationIn, SourceOut, DestinationOut, SourceAtop, DestinationAtop, Xor, Plus }
 public enum UnitMode { Dips, Pixels }
-public enum StrokeTransformType { Normal, Fixed, Hairline }
+public enum StrokeTransformType { Normal, Fixed }
 public enum ShadowOptimization { Speed, Balanced, Quality }
 public enum GaussianBlurOptimization { Speed, Balanced, Quality }
 public enum BorderMode { Soft, Hard }

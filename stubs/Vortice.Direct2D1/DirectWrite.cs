@@ -8,16 +8,16 @@ using Vortice.Direct2D1;
 
 namespace Vortice.DirectWrite;
 
-public enum FactoryType { Shared, Isolated }
-public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, SemiLight = 350, Normal = 400, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, ExtraBold = 800, Black = 900, ExtraBlack = 950 }
-public enum FontStyle { Normal, Oblique, Italic }
-public enum FontStretch { Undefined, UltraCondensed, ExtraCondensed, Condensed, SemiCondensed, Normal, SemiExpanded, Expanded, ExtraExpanded, UltraExpanded }
-public enum TextAlignment { Leading, Trailing, Center, Justified }
+public enum FactoryType { Shared }
+public enum FontWeight { Thin = 100, Light = 300, Normal = 400, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Black = 900 }
+public enum FontStyle { Normal }
+public enum FontStretch { Undefined, UltraCondensed, ExtraCondensed, Condensed, SemiCondensed, Normal }
+public enum TextAlignment { Leading, Trailing, Center }
 public enum ParagraphAlignment { Near, Far, Center }
 public enum WordWrapping { Wrap, NoWrap, EmergencyBreak, WholeWord, Character }
 public enum TrimmingGranularity { None, Character, Word }
-public enum LineSpacingMethod { Default, Uniform, Proportional }
-public enum FontAxisTag : uint { Weight = 0x74686777, Width = 0x68746477, Slant = 0x746e6c73, OpticalSize = 0x7a73706f, Italic = 0x6c617469 }
+public enum LineSpacingMethod { Default, Uniform }
+public enum FontAxisTag : uint { Weight = 0x74686777, Width = 0x68746477, OpticalSize = 0x7a73706f }
 
 public struct TextRange { public uint StartPosition, Length; public TextRange(uint startPosition, uint length) { StartPosition = startPosition; Length = length; } }
 public struct Trimming { public TrimmingGranularity Granularity; public uint Delimiter, DelimiterCount; }

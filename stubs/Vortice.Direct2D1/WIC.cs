@@ -9,9 +9,9 @@ namespace Vortice.WIC;
 
 public enum BitmapInterpolationMode { NearestNeighbor, Linear, Cubic, Fant, HighQualityCubic }
 public enum BitmapEncoderCacheOption { InMemory, TempFile, NoCache }
-public enum DecodeOptions { CacheOnDemand, CacheOnLoad }
-public enum BitmapDitherType { None = 0, Solid = 0, Ordered4x4 = 1, Ordered8x8 = 2, Ordered16x16 = 3, Spiral4x4 = 4, Spiral8x8 = 5, DualSpiral4x4 = 6, DualSpiral8x8 = 7, ErrorDiffusion = 8 }
-public enum BitmapPaletteType { Custom = 0, MedianCut = 1, FixedBW = 2 }
+public enum DecodeOptions { CacheOnDemand }
+public enum BitmapDitherType { None = 0, Solid = 0 }
+public enum BitmapPaletteType { Custom = 0 }
 [Flags] public enum BitmapTransformOptions { Rotate0 = 0, Rotate90 = 1, Rotate180 = 2, Rotate270 = 3, FlipHorizontal = 8, FlipVertical = 16 }
 public enum ColorContextType { Uninitialized, Profile, ExifColorSpace }
 
