@@ -9,7 +9,7 @@ using Windows.Win32.System.Com;
 namespace Windows.Win32.UI.Accessibility;
 
 /// <summary>
-/// The UI Automation client: elements from windows, points and focus, tree walkers, conditions, cache requests and event registration. Created as the CUIAutomation coclass.
+/// The UI Automation client: elements from windows, points and focus, tree walkers, conditions, cache requests and event registration. Created as the CUIAutomation8 coclass.
 /// </summary>
 [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.360+505d80fc4e.RR")]
 [SupportedOSPlatform("windows6.1")]
@@ -629,14 +629,6 @@ public enum StructureChangeType : int
     StructureChangeType_ChildrenBulkAdded = 3,
     StructureChangeType_ChildrenBulkRemoved = 4,
     StructureChangeType_ChildrenReordered = 5,
-}
-
-/// <summary>The UI Automation client object of Windows 7 (IUIAutomation).</summary>
-[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.360+505d80fc4e.RR")]
-[ComImport]
-[Guid("FF48DBA4-60EF-4201-AA87-54103EEF594E")]
-public class CUIAutomation
-{
 }
 
 /// <summary>The UI Automation client object of Windows 8 and later (IUIAutomation2 and up).</summary>
