@@ -8,16 +8,16 @@ using Vortice.Direct2D1;
 
 namespace Vortice.DirectWrite;
 
-public enum FactoryType { Shared, Isolated }
-public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, SemiLight = 350, Normal = 400, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, ExtraBold = 800, Black = 900, ExtraBlack = 950 }
-public enum FontStyle { Normal, Oblique, Italic }
-public enum FontStretch { Undefined, UltraCondensed, ExtraCondensed, Condensed, SemiCondensed, Normal, SemiExpanded, Expanded, ExtraExpanded, UltraExpanded }
-public enum TextAlignment { Leading, Trailing, Center, Justified }
+public enum FactoryType { Shared }
+public enum FontWeight { Thin = 100, Light = 300, Normal = 400, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Black = 900 }
+public enum FontStyle { Normal }
+public enum FontStretch { Undefined, UltraCondensed, ExtraCondensed, Condensed, SemiCondensed, Normal }
+public enum TextAlignment { Leading, Trailing, Center }
 public enum ParagraphAlignment { Near, Far, Center }
 public enum WordWrapping { Wrap, NoWrap, EmergencyBreak, WholeWord, Character }
 public enum TrimmingGranularity { None, Character, Word }
-public enum LineSpacingMethod { Default, Uniform, Proportional }
-public enum FontAxisTag : uint { Weight = 0x74686777, Width = 0x68746477, Slant = 0x746e6c73, OpticalSize = 0x7a73706f, Italic = 0x6c617469 }
+public enum LineSpacingMethod { Default, Uniform }
+public enum FontAxisTag : uint { Weight = 0x74686777, Width = 0x68746477, OpticalSize = 0x7a73706f }
 
 public struct TextRange { public uint StartPosition, Length; public TextRange(uint startPosition, uint length) { StartPosition = startPosition; Length = length; } }
 public struct Trimming { public TrimmingGranularity Granularity; public uint Delimiter, DelimiterCount; }
@@ -53,9 +53,25 @@ public partial class IDWriteFactory : ComObject
     public IDWriteTextFormat CreateTextFormat(string fontFamilyName, IDWriteFontCollection? fontCollection, FontWeight fontWeight, FontStyle fontStyle, FontStretch fontStretch, float fontSize, string localeName = "") => new() { FontSize = fontSize };
     public IDWriteTextLayout CreateTextLayout(string text, IDWriteTextFormat textFormat, float maxWidth, float maxHeight) => new() { FontSize = textFormat.FontSize, MaxWidth = maxWidth, MaxHeight = maxHeight };
     public IDWriteInlineObject CreateEllipsisTrimmingSign(IDWriteTextFormat textFormat) => new();
+    public void RegisterFontFileLoader(IDWriteFontFileLoader fontFileLoader) { }
+}
+public partial class IDWriteFactory5 : IDWriteFactory
+{
+    public IDWriteInMemoryFontFileLoader CreateInMemoryFontFileLoader() => new();
+    public IDWriteFontSetBuilder1 CreateFontSetBuilder() => new();
+    public IDWriteFontCollection1 CreateFontCollectionFromFontSet(IDWriteFontSet fontSet) => new();
 }
 public partial class IDWriteInlineObject : ComObject { }
-public partial class IDWriteInMemoryFontFileLoader : ComObject { }
+public partial class IDWriteFontFileLoader : ComObject { }
+public partial class IDWriteInMemoryFontFileLoader : IDWriteFontFileLoader
+{
+    public IDWriteFontFile CreateInMemoryFontFileReference(IDWriteFactory factory, IntPtr fontData, uint fontDataSize, IUnknown? ownerObject) => new();
+}
+public partial class IDWriteFontFile : ComObject { }
+public partial class IDWriteFontSet : ComObject { }
+public partial class IDWriteFontSetBuilder : ComObject { public IDWriteFontSet CreateFontSet() => new(); }
+public partial class IDWriteFontSetBuilder1 : IDWriteFontSetBuilder { public void AddFontFile(IDWriteFontFile fontFile) { } }
+public partial class IDWriteFontCollection1 : IDWriteFontCollection { }
 public partial class IDWriteFontCollection : ComObject
 {
     public bool FindFamilyName(string familyName, out uint index) { index = 0; return false; }
