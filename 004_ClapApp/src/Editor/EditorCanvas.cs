@@ -320,8 +320,8 @@ public sealed partial class EditorCanvas : UserControl
         // rate; the first step measures from StartGlide.
         var dt = _glideClock.Elapsed.TotalSeconds;
         _glideClock.Restart();
-        // Stops once the model is no longer gliding or StepGlide reports that it has finished.
-        if (!Model.IsGliding || !Model.StepGlide(dt)) { StopGlide(); }
+        // Stops once StepGlide reports that the glide has finished, or that none is running.
+        if (!Model.StepGlide(dt)) { StopGlide(); }
     }
 
     private nint _boardCursor;
@@ -353,7 +353,7 @@ public sealed partial class EditorCanvas : UserControl
         var shape = c switch
         {
             EditorCursor.Crosshair => InputSystemCursorShape.Cross,
-            EditorCursor.Move or EditorCursor.Grabbing => InputSystemCursorShape.SizeAll,
+            EditorCursor.OpenHand or EditorCursor.ClosedHand => InputSystemCursorShape.SizeAll,
             EditorCursor.IBeam => InputSystemCursorShape.IBeam,
             EditorCursor.ResizeTopLeft or EditorCursor.ResizeBottomRight => InputSystemCursorShape.SizeNorthwestSoutheast,
             EditorCursor.ResizeTopRight or EditorCursor.ResizeBottomLeft => InputSystemCursorShape.SizeNortheastSouthwest,

@@ -257,8 +257,9 @@ internal sealed class BoardMarks : IDisposable
             // throws.
             try
             {
-                BgraImage rendered = ScratchPictureRenderer.Render(items, area, scale, fonts: ScratchPad.Fonts,
-                    fresh: ((Func<ScratchItem, ID2D1Bitmap?>)(item =>
+                // The marks alone, on no backdrop, in the light look.
+                BgraImage rendered = ScratchPictureRenderer.Render(items, area, scale, background: null, dark: false, fonts: ScratchPad.Fonts,
+                    picture: ((Func<ScratchItem, ID2D1Bitmap?>)(item =>
                     {
                         if (!item.Kind.IsRedaction || redactions.Picture(item) is not { } bitmap)
                             return null;

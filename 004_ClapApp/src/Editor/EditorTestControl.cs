@@ -95,9 +95,9 @@ static class EditorTestControl
             switch (a["kind"]!.GetValue<string>())
             {
                 case "down": e.Canvas.PressAt(dip, keys, a["clicks"]?.GetValue<int>() ?? 1); break;
-                case "drag": e.Canvas.MoveTo(dip, keys, down: true); break;
+                case "drag": e.Canvas.MoveTo(dip, keys, pressed: true); break;
                 case "up": e.Canvas.ReleaseAt(dip, keys); break;
-                case "move": e.Canvas.MoveTo(dip, keys, down: false); break;
+                case "move": e.Canvas.MoveTo(dip, keys, pressed: false); break;
                 // The middle button pans; the wheel zooms around the pointer.
                 case "middleDown": m.MiddleDown(p); break;
                 case "middleDrag": m.MiddleDragged(p); break;
@@ -125,10 +125,10 @@ static class EditorTestControl
             var raw = a["space"]?.GetValue<string>();
             var pts = a["points"]!.AsArray().Select(p => Dips(e, ViewPoint(e, p!.AsArray(), raw))).ToList();
             var mods = Keys(Mods(a));
-            e.Canvas.PressAt(pts[0], mods);
+            e.Canvas.PressAt(pts[0], mods, 1);
             // The first point is taken by the press, so moves start at the second. A one-point
             // stroke presses and releases at the same place.
-            foreach (var q in pts.Skip(1)) { e.Canvas.MoveTo(q, mods, down: true); }
+            foreach (var q in pts.Skip(1)) { e.Canvas.MoveTo(q, mods, pressed: true); }
             // The release is at the last point, which is also the last move's point. An empty
             // points array throws here, at pts[0].
             e.Canvas.ReleaseAt(pts[^1], mods);
@@ -410,8 +410,8 @@ static class EditorTestControl
     /// heads), otherwise the kind's own name.</summary>
     private static string KindName(ScratchItem i) => i.Kind switch
     {
-        ScratchKind.rect => "box",
-        ScratchKind.arrow => i.Style.EndHead != ScratchHead.None || i.Style.StartHead != ScratchHead.None ? "arrow" : "line",
+        ScratchKind.Rectangle => "box",
+        ScratchKind.Line => i.Style.EndHead != ScratchHead.None || i.Style.StartHead != ScratchHead.None ? "arrow" : "line",
         var k => k.ToString().ToLowerInvariant(),
     };
 
@@ -429,7 +429,7 @@ static class EditorTestControl
         var points = ValueArray.ToValueArray(m["points"]!.AsArray().Select(p => new CGPoint(p![0]!.GetValue<double>(), p[1]!.GetValue<double>())));
         var tool = AnnotationTools.FromRawName(m["tool"]!.GetValue<string>()) is {} found ? found : throw new ArgumentException("no such tool");
         return new Annotation(tool, color, points,
-            m["lineWidth"]?.GetValue<double>() ?? 2, m["text"]?.GetValue<string>() ?? "", pixelScale, lineEnd: null);
+            m["lineWidth"]?.GetValue<double>() ?? 2, m["text"]?.GetValue<string>() ?? "", pixelScale);
     }
 
     /// <summary>A tool by its raw name, with "box" for the rectangle.</summary>
@@ -560,7 +560,7 @@ static class EditorTestControl
                 ["textLook"] = item.Style.TextLook.ToString().ToLowerInvariant(),
                 ["points"] = item.Kind.IsTwoPoint ? new JsonArray([.. new[] { item.LineStart, item.LineEnd }.Select(p => (JsonNode?)new JsonArray(p.X * ps, p.Y * ps))]) : null,
                 ["box"] = Rect(item.Kind.HasBox ? item.Box : item.Bounds),
-                ["pixelLength"] = item.Kind == ScratchKind.measure
+                ["pixelLength"] = item.Kind == ScratchKind.Measure
                     ? ScratchPicture.MeasuredPixels(item, ps)
                     : null,
             });

@@ -103,7 +103,7 @@ public sealed class Eyedropper
         // Screen coordinates are global across monitors, and every overlay is
         // asked about points in them.
         System.Drawing.Point p = default;
-        Windows.Win32.PInvoke.GetCursorPos(ref p);
+        Windows.Win32.PInvoke.GetCursorPos(out p);
         Pointer = new CGPoint(p.X, p.Y);
 
         // Overlays and frozen images are paired by index, which relies on WhenAll returning

@@ -31,7 +31,7 @@ public sealed class EyedropperOverlay : OverlayWindow
     internal ID2D1Bitmap1? FrozenBitmap => _bitmap;
 
     public EyedropperOverlay(Eyedropper owner, MonitorInfo monitor, BgraImage frozen)
-        : base(monitor.Bounds, OverlayStyle.Topmost | OverlayStyle.ExcludeFromCap, "Clap Eyedropper")
+        : base(monitor.Bounds, OverlayStyle.ExcludeFromCapture, "Clap Eyedropper")
     {
         _owner = owner; Monitor = monitor; _frozen = frozen;
         FrozenWidth = frozen.Width; FrozenHeight = frozen.Height;

@@ -90,7 +90,7 @@ internal static class EyedropperTestControl
         var result = new JsonObject
         {
             ["out"] = Eyedropper.Current is not null,
-            ["last"] = last is { } l ? new JsonObject { ["picked"] = l.Picked, ["hex"] = l.Colour?.Hex } : null,
+            ["last"] = last is { } l ? new JsonObject { ["picked"] = l.Ours, ["hex"] = l.Colour?.Hex } : null,
             ["picker"] = picker is null ? null : new JsonObject { ["sampling"] = picker.Sampling, ["hex"] = picker.Shown.Hex },
             ["cursorCount"] = Eyedropper.CursorCount
         };

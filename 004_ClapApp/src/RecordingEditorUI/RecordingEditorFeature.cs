@@ -89,7 +89,7 @@ public static class RecordingEditorFeature
 	/// <summary>Choose some videos in Explorer, open each.</summary>
 	public static void ChooseVideos(nint owner)
 	{
-		if (!Services.Gate.Check(LicenceFeature.Editor)) return;
+		if (!Services.Gate.Check(LicenceFeature.VideoEditor)) return;
 		foreach (var file in VideoPicker.Choose(owner))
 			Open(file);
 	}
@@ -98,7 +98,7 @@ public static class RecordingEditorFeature
 	/// opens off the main thread; the window is shown once it is ready.</summary>
 	public static void Open(string file)
 	{
-		if (!Services.Gate.Check(LicenceFeature.Editor)) return;
+		if (!Services.Gate.Check(LicenceFeature.VideoEditor)) return;
 		AnalyticsFeature.Capture(AnalyticsEvents.Editor("recording"));
 		var path = Path.GetFullPath(file);
 		var existing = Editors.FirstOrDefault(e => Same(e.Session.Document.File, path) ||
@@ -614,7 +614,7 @@ public static class RecordingEditorFeature
 					// With no step given the picked set becomes empty, since the filter rejects
 					// every mark.
 					editor.Timeline.PickedMarks = model.Edit.Marks
-						.Where(k => number != null && k.Item.Kind == ScratchKind.Number && k.Item.Text == number)
+						.Where(k => number != null && k.Item.Kind == ScratchKind.Step && k.Item.Text == number)
 						.Select(k => k.Id).ToHashSet();
 					break;
 				default: return JsonValue.Create(false);
@@ -666,8 +666,8 @@ public static class RecordingEditorFeature
 	/// <summary>Marks spread over the project, the kinds taking turns.</summary>
 	public static List<VideoMark> MarksSpread(int n, double seconds)
 	{
-		ScratchKind[] kinds = [ScratchKind.Blur, ScratchKind.Arrow, ScratchKind.Note, ScratchKind.Number,
-			ScratchKind.Bracket, ScratchKind.Comment, ScratchKind.Board, ScratchKind.Pen];
+		ScratchKind[] kinds = [ScratchKind.Blur, ScratchKind.Line, ScratchKind.Text, ScratchKind.Step,
+			ScratchKind.Rectangle, ScratchKind.Bubble, ScratchKind.Sticky, ScratchKind.Pen];
 		var marks = new List<VideoMark>(n);
 		for (var i = 0; i < n; i++)
 		{
@@ -678,11 +678,11 @@ public static class RecordingEditorFeature
 			var y = 10 + i * 53 % 140;
 			var item = kind switch
 			{
-				ScratchKind.Arrow => new ScratchItem(ScratchKind.Arrow, [new(x, y, 0.5), new(x + 40, y + 20, 0.5)]),
+				ScratchKind.Line => new ScratchItem(ScratchKind.Line, [new(x, y, 0.5), new(x + 40, y + 20, 0.5)]),
 				ScratchKind.Pen => new ScratchItem(ScratchKind.Pen,
 					[.. Enumerable.Range(0, 6).Select(k => new ScratchPoint(x + k * 5, y + k % 2 * 6, 0.5))]),
-				ScratchKind.Note => new ScratchItem(ScratchKind.Note, Box: new(x, y, 60, 18), Text: $"Note {i}"),
-				_ => new ScratchItem(kind, Box: new(x, y, 30, 20)),
+				ScratchKind.Text => new ScratchItem(ScratchKind.Text, box: new(x, y, 60, 18), text: $"Note {i}"),
+				_ => new ScratchItem(kind, box: new(x, y, 30, 20)),
 			};
 			// Marks start evenly across the length minus three seconds, each lasting three; with n
 			// 4 and 13 seconds they start at 0, 2.5, 5 and 7.5.
@@ -701,17 +701,17 @@ public static class RecordingEditorFeature
 		// Three marks, the last after the first two.
 		"one" =>
 		[
-			Drawn(ScratchKind.Arrow, late: 4), Drawn(ScratchKind.Note, "Click Export", late: 4),
+			Drawn(ScratchKind.Line, late: 4), Drawn(ScratchKind.Text, "Click Export", late: 4),
 			Drawn(ScratchKind.Blur, early: 5, late: 8),
 		],
 		// Eight marks of the common kinds, overlapping in time.
 		_ => [
-			Drawn(ScratchKind.Board, early: 0, late: 12), Drawn(ScratchKind.Arrow),
-			Drawn(ScratchKind.Note, "Click Export"),
-			Drawn(ScratchKind.Number, "1", 1.5, 5),
-			Drawn(ScratchKind.Number, "2", 5.5, 9),
+			Drawn(ScratchKind.Sticky, early: 0, late: 12), Drawn(ScratchKind.Line),
+			Drawn(ScratchKind.Text, "Click Export"),
+			Drawn(ScratchKind.Step, "1", 1.5, 5),
+			Drawn(ScratchKind.Step, "2", 5.5, 9),
 			Drawn(ScratchKind.Blur, early: 3, late: 6.5),
-			Drawn(ScratchKind.Note, "Then Share", 7, 10.5),
+			Drawn(ScratchKind.Text, "Then Share", 7, 10.5),
 			Drawn(ScratchKind.Line, early: 8, late: 11),
 		],
 	};
@@ -724,27 +724,27 @@ public static class RecordingEditorFeature
 		ScratchItem item;
 		switch (kind)
 		{
-			case ScratchKind.Arrow:
-				item = new ScratchItem(ScratchKind.Arrow, [new(140, 90, 0.5), new(300, 180, 0.5)], default, 0, null, "", -24);
+			case ScratchKind.Line:
+				item = new ScratchItem(ScratchKind.Line, [new(140, 90, 0.5), new(300, 180, 0.5)], default, 0, null, "", -24);
 				item.Style.Color = red;
-				item.Style.Size = ScratchSize.Strong;
+				item.Style.Size = ScratchSize.L;
 				item.Style.EndHead = ScratchHead.Arrow;
 				break;
-			case ScratchKind.Note:
-				item = new ScratchItem(ScratchKind.Note, Box: new(60, 50, 0, 36), Text: text);
+			case ScratchKind.Text:
+				item = new ScratchItem(ScratchKind.Text, box: new(60, 50, 0, 36), text: text);
 				item.Style.Color = red;
-				item.Style.Size = ScratchSize.Stronger;
-				item.Style.TextLook = ScratchTextLook.Bare;
+				item.Style.Size = ScratchSize.Xl;
+				item.Style.TextLook = ScratchTextLook.Plain;
 				item = editor.Fitted(item);
 				break;
-			case ScratchKind.Number:
-				item = new ScratchItem(ScratchKind.Number, Box: ScratchSteps.Box(new(330, 200), ScratchSize.Strong), Text: text);
+			case ScratchKind.Step:
+				item = new ScratchItem(ScratchKind.Step, box: ScratchSteps.Box(new(330, 200), ScratchSize.L), text: text);
 				item.Style.Color = red;
 				break;
 			default:
-				item = new ScratchItem(kind, Box: new(300, 170, 120, 60));
+				item = new ScratchItem(kind, box: new(300, 170, 120, 60));
 				item.Style.Color = new(0xFFD60A, 1);
-				item.Style.Size = ScratchSize.Strong;
+				item.Style.Size = ScratchSize.L;
 				break;
 		}
 		return new(item, early, late);
@@ -752,7 +752,7 @@ public static class RecordingEditorFeature
 	private static VideoMark ManyMark(int i)
 	{
 		// Yellow boxes in a grid over the canvas.
-		var item = new ScratchItem(ScratchKind.Blur, Box: new(40 + i % 10 * 52, 40 + i / 10 % 6 * 44, 40, 32));
+		var item = new ScratchItem(ScratchKind.Blur, box: new(40 + i % 10 * 52, 40 + i / 10 % 6 * 44, 40, 32));
 		item.Style.Color = new(0xFFD60A, 1);
 		// Starts step by 0.02 s, so with 80 marks the last appears at 2.08 s; all end at 8 s.
 		return new(item, 0.5 + i * 0.02, 8);

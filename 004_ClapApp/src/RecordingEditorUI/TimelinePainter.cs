@@ -455,7 +455,7 @@ internal sealed class TimelinePainter : IDisposable
         // whether they have any arrow head.
         var tool = item.Kind != ScratchKind.Line
             ? ScratchTools.All.Cast<ScratchTool?>().FirstOrDefault(t => t.Value.Kind == item.Kind) ?? ScratchTool.Arrow
-            : item.Style.EndHead == ScratchHead.None && item.Style.StartHead == ScratchHead.None ? ScratchTool.Number : ScratchTool.Step;
+            : item.Style.EndHead == ScratchHead.None && item.Style.StartHead == ScratchHead.None ? ScratchTool.Line : ScratchTool.Arrow;
         var key = (tool.ToString(), scale);
         // Absence is cached too, so a tool with no icon is not rasterised again at the same scale.
         if (_icons.TryGetValue(key, out var hit)) return hit;

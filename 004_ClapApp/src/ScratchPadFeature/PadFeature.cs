@@ -125,7 +125,7 @@ public static class PadFeature
             // is used.
             CapturesDrawer.Open(
                 a["x"] is { } x ? Monitors.At(x.GetValue<int>(), a["y"]!.GetValue<int>()) : Monitors.UnderPointer(),
-                pad: B(a, "pad"));
+                toPad: B(a, "pad"));
             return DrawerState();
         });
         // Closing with no drawer open is not an error, and closing animates unless `animated` is
@@ -226,8 +226,8 @@ public static class PadFeature
             {
                 ["frames"] = frames, ["periodMs"] = mean, ["missed"] = missed, ["maxWorkMs"] = max,
                 ["meanWorkMs"] = mean_ms,
-                ["gaps"] = new JsonArray(timing.Frames.Skip(1).Select(f => (JsonNode)Math.Round(f.Gap * 1000, 2)).ToArray()),
-                ["work"] = new JsonArray(timing.Frames.Select(f => (JsonNode)Math.Round(f.Work, 2)).ToArray()),
+                ["gaps"] = new JsonArray(timing.Frames.Skip(1).Select(f => (JsonNode)Math.Round(f.PeriodSeconds * 1000, 2)).ToArray()),
+                ["work"] = new JsonArray(timing.Frames.Select(f => (JsonNode)Math.Round(f.WorkMilliseconds, 2)).ToArray()),
             };
         });
 
@@ -290,7 +290,7 @@ public static class PadFeature
             var pad = Pad();
             if (a["area"] is JsonArray arr)
                 pad.CopyPicture(new CGRect(arr[0]!.GetValue<double>(), arr[1]!.GetValue<double>(), arr[2]!.GetValue<double>(), arr[3]!.GetValue<double>()));
-            else pad.CopyPicture(imageOnly: B(a, "imageOnly"), andItems: false);
+            else pad.CopyPicture(imageOnly: B(a, "imageOnly"));
             return Board();
         });
         /// <summary>What the app clipboard holds, decoded the same way a paste reads it.</summary>
@@ -404,7 +404,7 @@ public static class PadFeature
     /// </summary>
     private static CGPoint PadPoint(ScratchPad p, JsonObject a) => a["wx"] is null
         ? new(D(a, "x"), D(a, "y")) // view coordinates
-        : p.Canvas.ToView(new(D(a, "wx"), D(a, "wy"))); // world coordinates
+        : p.Canvas.ToView(new CGPoint(D(a, "wx"), D(a, "wy"))); // world coordinates
 
     /// <summary>
     /// Submenus are converted recursively, so the harness sees the whole tree.
@@ -510,8 +510,8 @@ public static class PadFeature
             ["open"] = pad.IsOpen,
             ["shown"] = pad.Shown,
             ["holding"] = pad.Window.IsHolding,
-            ["revealMiddle"] = pad.RevealEdge.middle,
-            ["revealFade"] = pad.RevealEdge.fade,
+            ["revealMiddle"] = pad.RevealEdge.Middle,
+            ["revealFade"] = pad.RevealEdge.Film,
             ["tool"] = pad.Tool.RawValue,
             ["zoom"] = canvas.Zoom,
             ["center"] = Point(canvas.Center),
@@ -591,7 +591,7 @@ public static class PadFeature
             // A snapshot is taken first, since dismissing a card can alter the stack while it is
             // being walked.
             foreach (var card in CardStack.Cards.Where(c => c.Item.File == path).ToList())
-                card.Dismiss(recycled: true);
+                card.Dismiss();
         }
     }
 

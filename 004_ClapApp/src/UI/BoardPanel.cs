@@ -4,6 +4,7 @@ using Clap.Overlay;
 using Clap.Overlay.Drawer;
 using Clap.Overlay.Scratch;
 using Clap.Platform;
+using ColorPicker = Clap.Overlay.Scratch.ColorPicker;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation.Peers;
