@@ -49,7 +49,10 @@ public sealed partial class BoardPanel : SwapChainPanel, IPadHost
         _board = board;
         board.Attach(this);
         _input = new PadViewInput(board.Chrome.Overlay);
-        SizeChanged += (_, _) => Invalidate();
+        // Transparent, yet hit-testable: presses over the marks reach the panel and its host.
+        Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
+        // The board lays its bars out over the panel's whole size.
+        SizeChanged += (_, e) => { _board.Canvas.SetSize(new CGSize(e.NewSize.Width, e.NewSize.Height)); Invalidate(); };
         Loaded += (_, _) =>
         {
             XamlRoot.Changed += (_, _) => Invalidate();
