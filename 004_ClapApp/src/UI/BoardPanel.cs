@@ -67,7 +67,10 @@ public sealed partial class BoardPanel : SwapChainPanel, IPadHost
 
     public bool Dark => true;
 
-    public double Scale => XamlRoot?.RasterizationScale ?? 1;
+    /// <summary>Device pixels per DIP; UIElement.Scale is the element's own transform, so the host's is explicit.</summary>
+    double RasterScale => XamlRoot?.RasterizationScale ?? 1;
+
+    double IPadHost.Scale => RasterScale;
 
     public nint Cursor
     {
@@ -90,7 +93,7 @@ public sealed partial class BoardPanel : SwapChainPanel, IPadHost
             : TransformToVisual(null).TransformPoint(new Windows.Foundation.Point(p.X, p.Y));
         var origin = new NativePoint();
         if (Handle != 0) ClientToScreen(Handle, ref origin);
-        return new CGPoint(origin.X + at.X * Scale, origin.Y + at.Y * Scale);
+        return new CGPoint(origin.X + at.X * RasterScale, origin.Y + at.Y * RasterScale);
     }
 
     /// <summary>Draws once on the next frame, however many times it is asked for before it.</summary>
@@ -228,7 +231,7 @@ public sealed partial class BoardPanel : SwapChainPanel, IPadHost
     /// <summary>The canvas's marks, the text being typed and the bars, in DIPs at the panel's scale.</summary>
     void Render()
     {
-        var scale = Scale;
+        var scale = RasterScale;
         int w = (int)Math.Ceiling(ActualWidth * scale), h = (int)Math.Ceiling(ActualHeight * scale);
         if (w < 1 || h < 1 || XamlRoot is null) return;
         try
