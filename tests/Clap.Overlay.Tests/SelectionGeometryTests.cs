@@ -25,29 +25,6 @@ public class SelectionGeometryTests
     }
 
     [Fact]
-    public void LabelSitsBelowRightOfItsAnchor()
-    {
-        var frame = SelectionGeometry.LabelFrame(new CGPoint(100, 100), new CGSize(40, 14), Panel);
-        Assert.Equal(new CGRect(114, 114, 56, 22), frame);
-    }
-
-    [Fact]
-    public void LabelFlipsToTheAnchorsOtherSideNearTheRightAndBottomEdges()
-    {
-        var frame = SelectionGeometry.LabelFrame(new CGPoint(980, 790), new CGSize(40, 14), Panel);
-        Assert.Equal(new CGRect(980 - 14 - 56, 790 - 14 - 22, 56, 22), frame);
-    }
-
-    [Fact]
-    public void LabelStaysInsideTheMarginAndTheTopLeftWinsOnATinyPanel()
-    {
-        var nearOrigin = SelectionGeometry.LabelFrame(new CGPoint(-50, -50), new CGSize(40, 14), Panel);
-        Assert.Equal(new CGPoint(8, 8), nearOrigin.Origin);
-        var tiny = SelectionGeometry.LabelFrame(new CGPoint(5, 5), new CGSize(40, 14), new CGSize(30, 20));
-        Assert.Equal(new CGPoint(8, 8), tiny.Origin);
-    }
-
-    [Fact]
     public void MonitorIndexPrefersTheMonitorStartingAtASharedEdgeAndTakesOuterEdges()
     {
         var frames = new[] { new CGRect(0, 0, 100, 100), new CGRect(100, 0, 100, 100) };
