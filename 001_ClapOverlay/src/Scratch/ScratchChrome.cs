@@ -681,7 +681,6 @@ public sealed class ScratchChrome
 					Add(PadIcons.Corners(true), "Round Corners", () => Shown().Rounded, () => _board.Restyle((ref ScratchStyle s) => s.Rounded = true));
 					break;
 				case StyleGroup.StartHead:
-					// Ball is never offered as a start or end head here.
 					foreach (var h in Enum.GetValues<ScratchHead>())
 						Add(PadIcons.Head(h, start: true), h == ScratchHead.None ? "No Start" : "Start: " + Capitalized(h),
 							() => Shown().StartHead == h, () => _board.Restyle((ref ScratchStyle s) => s.StartHead = h));
