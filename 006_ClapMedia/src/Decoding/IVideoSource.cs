@@ -4,7 +4,6 @@ namespace Clap.Media.Decoding;
 /// last <see cref="Seek"/> on (see <see cref="VideoSource.FrameAt"/> for the contract).</summary>
 public interface IVideoSource : IDisposable
 {
-	string Path { get; }
 	int Width { get; }
 	int Height { get; }
 	double Duration { get; }
