@@ -106,7 +106,35 @@ public sealed partial class ScratchCanvas
 
 			case CanvasGesture.Creating c:
 				_pressReach = Math.Max(_pressReach, c.View.DistanceTo(view));
-				DragShape(c.Id, c.Tool, c.Start, point, m);
+				if (c.Tool is ScratchTool.Text or ScratchTool.Sticky)
+				{
+					// Text boxes and notes are not created until the pointer passes 4 pixels, so a
+					// click makes no item.
+					if (c.View.DistanceTo(view) <= 4) break;
+
+					var r = ScratchGeometry.FromCorners(c.Start, point);
+					if (Editor.Item(c.Id) is not { } existing)
+					{
+						// Begin opens an edit, so the first frame's item is part of one undoable action.
+						Editor.Begin();
+						Editor.Update(items => items.Add(new(
+							c.Tool is ScratchTool.Text ? ScratchKind.Text : ScratchKind.Sticky,
+							box: r,
+							style: Board.Style(c.Tool),
+							id: c.Id)
+							{ FixedWidth = c.Tool == ScratchTool.Text }));
+					}
+					else
+					{
+						Editor.Update(items =>
+						{ var i = items.IndexOf(existing);
+							items[i] = existing with { Box = r }; });
+					}
+				}
+				else
+				{
+					DragShape(c.Id, c.Tool, c.Start, point, m);
+				}
 				break;
 
 			case CanvasGesture.Moving mov:
