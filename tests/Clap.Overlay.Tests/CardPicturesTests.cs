@@ -33,4 +33,21 @@ public class CardPicturesTests
         Assert.True(edit.MaxX < copy.MinX);
         Assert.Equal(CardLayout.ButtonFrame(CardLayout.CornerButton.Trash), DrawerTile.PartFrame(TilePart.Trash, true));
     }
+
+    [Fact]
+    public void ATilesDragPictureKeepsItsPixelsWithTheCornersCutRound()
+    {
+        var image = new Clap.Media.BgraImage(40, 30);
+        Array.Fill(image.Pixels, (byte)255);
+        var tile = new DrawerTile("shot.png", canEdit: true, 0);
+        Assert.Null(tile.DragImage(2));
+        tile.SetPicture(null, image, 2, 0, fade: false);
+
+        // Smaller than the tile, so it is not resampled; the corner radius is held to half the short side.
+        var picture = tile.DragImage(2)!;
+        Assert.Equal((40, 30), (picture.Width, picture.Height));
+        Assert.Equal(0, picture.At(0, 0).A);
+        Assert.Equal(255, picture.At(20, 15).A);
+        Assert.Equal(255, picture.At(20, 0).A);
+    }
 }
