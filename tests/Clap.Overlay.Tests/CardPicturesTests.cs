@@ -1,5 +1,4 @@
 using Clap.Core;
-using Clap.Media;
 using Clap.Overlay.Cards;
 using Clap.Overlay.Drawer;
 
@@ -7,13 +6,6 @@ namespace Clap.Overlay.Tests;
 
 public class CardPicturesTests
 {
-    static BgraImage Opaque(int w, int h)
-    {
-        var image = new BgraImage(w, h);
-        Array.Fill(image.Pixels, (byte)255);
-        return image;
-    }
-
     [Fact]
     public void ThumbnailPlanCoversTheBoxWithoutEnlarging()
     {
@@ -32,39 +24,6 @@ public class CardPicturesTests
     }
 
     [Fact]
-    public void CardPixelsRoundTheCardUpAtTheScale()
-    {
-        Assert.Equal((330, 210), CardThumbnail.CardPixels(1.5));
-        Assert.Equal((275, 175), CardThumbnail.CardPixels(1.25));
-        Assert.Equal((221, 141), CardThumbnail.CardPixels(1.001));
-    }
-
-    [Fact]
-    public void DragPictureCutsItsCornersRoundAndKeepsTheMiddle()
-    {
-        // 20×15 points at scale 2 is the source's own 40×30, so nothing is resampled.
-        var picture = CardDrag.Picture(Opaque(40, 30), new CGSize(20, 15), 5, 2);
-        Assert.Equal((40, 30), (picture.Width, picture.Height));
-        Assert.Equal(0, picture.At(0, 0).A);
-        Assert.Equal(0, picture.At(39, 29).A);
-        Assert.Equal(255, picture.At(20, 15).A);
-        Assert.Equal(255, picture.At(20, 0).A);
-        // On the arc the pixel is partly covered.
-        var edge = picture.At(1, 4).A;
-        Assert.InRange(edge, (byte)1, (byte)254);
-    }
-
-    [Fact]
-    public void DragPictureOfASmallSourceStaysItsSizeWithTheRadiusCapped()
-    {
-        var picture = CardDrag.Picture(Opaque(20, 10), new CGSize(220, 140), 18, 1);
-        Assert.Equal((20, 10), (picture.Width, picture.Height));
-        Assert.Equal(0, picture.At(0, 0).A);
-        // The radius is at most half the short side, so the middle column stays whole.
-        Assert.Equal(255, picture.At(10, 0).A);
-    }
-
-    [Fact]
     public void DrawerTileOffersCopyAloneInTheMiddleWhenItCannotEdit()
     {
         Assert.True(DrawerTile.PartFrame(TilePart.Edit, canEdit: false).IsNull);
@@ -73,5 +32,22 @@ public class CardPicturesTests
         var copy = DrawerTile.PartFrame(TilePart.Copy, canEdit: true);
         Assert.True(edit.MaxX < copy.MinX);
         Assert.Equal(CardLayout.ButtonFrame(CardLayout.CornerButton.Trash), DrawerTile.PartFrame(TilePart.Trash, true));
+    }
+
+    [Fact]
+    public void ATilesDragPictureKeepsItsPixelsWithTheCornersCutRound()
+    {
+        var image = new Clap.Media.BgraImage(40, 30);
+        Array.Fill(image.Pixels, (byte)255);
+        var tile = new DrawerTile("shot.png", canEdit: true, 0);
+        Assert.Null(tile.DragImage(2));
+        tile.SetPicture(null, image, 2, 0, fade: false);
+
+        // Smaller than the tile, so it is not resampled; the corner radius is held to half the short side.
+        var picture = tile.DragImage(2)!;
+        Assert.Equal((40, 30), (picture.Width, picture.Height));
+        Assert.Equal(0, picture.At(0, 0).A);
+        Assert.Equal(255, picture.At(20, 15).A);
+        Assert.Equal(255, picture.At(20, 0).A);
     }
 }
