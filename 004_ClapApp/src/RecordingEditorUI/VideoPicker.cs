@@ -40,8 +40,9 @@ static partial class VideoPicker
             "Videos", Clap.Core.RecordingEditor.MovieExtensions, owner);
     }
 
-    /// <summary>The dialogue itself: files of the given extensions (or any), several at once.</summary>
-    internal static IReadOnlyList<string> Open(string title, string kind, IEnumerable<string> extensions, nint owner = 0)
+    /// <summary>The dialogue itself: files of the given extensions (or any), several at once,
+    /// taken with the <paramref name="ok"/> button.</summary>
+    internal static IReadOnlyList<string> Open(string title, string kind, IEnumerable<string> extensions, nint owner = 0, string ok = "Edit")
     {
         // The class is only ever used through this interface; the cast is a QueryInterface on the
         // COM object.
@@ -58,7 +59,7 @@ static partial class VideoPicker
                 new FilterSpec { Name = "All files", Spec = "*.*" }]);
             dialog.SetOptions(FosAllowMultiSelect | FosFileMustExist | FosForceFileSystem);
             dialog.SetTitle(title);
-            dialog.SetOkButtonLabel("Edit");
+            dialog.SetOkButtonLabel(ok);
             // Show returns an HRESULT rather than throwing, so a cancelled dialogue is an ordinary
             // non-zero result here.
             var hr = dialog.Show(owner);

@@ -197,7 +197,7 @@ public sealed class BrandingWindow : Window
             case BrandingForm.Action.Remove: _ = RemoveAsync(); break;
             case BrandingForm.Action.ChooseLogo:
                 var files = VideoPicker.Open("Choose a logo for your shared links", "Images", ["png", "jpg", "jpeg", "webp"],
-                    WinRT.Interop.WindowNative.GetWindowHandle(this));
+                    WinRT.Interop.WindowNative.GetWindowHandle(this), ok: "Choose");
                 if (files.Count > 0) Form.SetLogo(files[0]);
                 break;
             case BrandingForm.Action.Cancel: Close(); break;
