@@ -191,7 +191,8 @@ public sealed class EditorWindow : Window
     void Edited()
     {
         HasUnsavedEdits = true;
-        Canvas.Invalidate();
+        // The board can report an edit while the canvas is still being made.
+        Canvas?.Invalidate();
     }
 
     void ShowCropBar()
