@@ -323,19 +323,7 @@ public sealed class EditorWindow : Window
     public async void RequestClose()
     {
         if (!HasUnsavedEdits) { Discard(); return; }
-        var dialog = new ContentDialog
-        {
-            Title = $"Save the changes to “{DocumentTitle}”?",
-            Content = "Your edits are lost if you don’t save them.",
-            PrimaryButtonText = "Save",
-            SecondaryButtonText = "Don’t Save",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = Content.XamlRoot,
-            RequestedTheme = ElementTheme.Dark,
-        };
-        MacControls.AccentButtons(dialog);
-        switch (await dialog.ShowAsync())
+        switch (await MacControls.AskToSave(Content.XamlRoot, $"Save the changes to “{DocumentTitle}”?", "Your edits are lost if you don’t save them."))
         {
             case ContentDialogResult.Primary: SaveNow(close: true); break;
             case ContentDialogResult.Secondary: Discard(); break;

@@ -31,6 +31,24 @@ public static class MacControls
         return dialog;
     }
 
+    /// <summary>The editors' question about unsaved edits: Save (the accent, and Enter), Don't
+    /// Save, or Cancel.</summary>
+    public static Task<ContentDialogResult> AskToSave(XamlRoot root, string title, string detail)
+    {
+        var dialog = new ContentDialog
+        {
+            Title = title,
+            Content = detail,
+            PrimaryButtonText = "Save",
+            SecondaryButtonText = "Don’t Save",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = root,
+            RequestedTheme = ElementTheme.Dark,
+        };
+        return AccentButtons(dialog).ShowAsync().AsTask();
+    }
+
     /// <summary>A switch in the editors' floating panels: no words, the accent when on.</summary>
     public static ToggleSwitch PanelSwitch(ToggleSwitch toggle)
     {
