@@ -176,6 +176,8 @@ public sealed class Account
     public Licence? Licence { get { lock (gate) return licence; } }
     public bool IsFinishing { get { lock (gate) return isFinishing; } }
     public bool IsSignedIn { get { lock (gate) return session is not null; } }
+    /// <summary>A sign-in was begun in the browser and its callback can still count (see CompleteAsync).</summary>
+    public bool IsWaitingForBrowser { get { lock (gate) return pending is { } p && now() - p.At < TimeSpan.FromMinutes(15); } }
 
     /// <summary>Your email: the licence's, else the one kept with the sign-in.</summary>
     public string? Email { get { lock (gate) return licence?.Email ?? session?.Email; } }

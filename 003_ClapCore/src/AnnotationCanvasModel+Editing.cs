@@ -732,6 +732,10 @@ public sealed partial class AnnotationCanvasModel // Editing
 
     public CGRect? CropBoxPixels => CropDraft is { } draft ? PixelRect(draft) : null;
 
+    /// <summary>What the view draws while cropping: the box in view points, the thirds while the box is dragged, and its size in pixels.</summary>
+    public (CGRect Box, bool Thirds, string Caption)? CropChrome =>
+        CropBoxPixels is { } box ? (CropOverlay.ViewRect(box, PixelToView), _cropDrag != null, CropOverlay.Caption(box)) : null;
+
     double? CropRatio(bool shift, CGRect start)
     {
         if (CropAspects.Ratio(CropAspect, PixelBounds.Size) is { } ratio)
