@@ -505,6 +505,25 @@ public sealed class Cloud
         return true;
     }
 
+    /// <summary>Takes a share off the account (<c>DELETE api/uploads/&lt;id&gt;</c>); after it went through, the link
+    /// recorded for it and its preview are forgotten and the list is read again.  False when it didn’t go
+    /// through.</summary>
+    public async Task<bool> DeleteAsync(SharedFile file)
+    {
+        if (this.account is null || await this.StatusAsync("DELETE", "api/uploads/" + file.Id) != 204)
+            return false;
+        // Its recorded link no longer works: sharing that file again makes a new one.
+        if (this.settings.CloudLinks.Any(kv => kv.Value == file.Url))
+            this.settings.CloudLinks = this.settings.CloudLinks.Where(kv => kv.Value != file.Url).ToDictionary(kv => kv.Key, kv => kv.Value);
+        lock (this.gate)
+            this.thumbs.Remove(file.Id);
+        if (this.ThumbPath(file.Id) is { } path)
+            try { File.Delete(path); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        await this.RefreshAsync();
+        return true;
+    }
+
     /// <summary>Whole seconds since 1970 (UTC), as the server writes dates.</summary>
     public static long UnixSeconds(DateTime d) => (long)Math.Truncate((d.ToUniversalTime() - DateTime.UnixEpoch).TotalSeconds);
 
