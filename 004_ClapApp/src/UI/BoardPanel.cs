@@ -42,8 +42,6 @@ public sealed partial class BoardPanel : SwapChainPanel, IPadHost
     /// <summary>The board's cursor changed: a system cursor's handle or the board's own.</summary>
     public Action<nint>? OnCursor { get; set; }
 
-    public EditorBoard Board => _board;
-
     public BoardPanel(EditorBoard board)
     {
         _board = board;

@@ -49,9 +49,6 @@ public sealed class SettingsWindow : Window
     SettingsPane _pane = SettingsPane.General;
     bool _placed;
 
-    /// <summary>The pane on show.</summary>
-    public SettingsPane Pane => _pane;
-
     /// <summary>Opens the window on <paramref name="pane"/>, or on the pane it was left at; an
     /// open window is brought forward.</summary>
     public static SettingsWindow Show(SettingsPane? pane = null)
