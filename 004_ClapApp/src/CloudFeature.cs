@@ -69,7 +69,7 @@ public static class CloudFeature
     public static bool ShouldAutoShare() =>
         AutoShare.ShouldShare(
             Services.Settings.ShareEveryCapture,
-            Services.Gate.Allows(LicenceFeature.Cloud));
+            Services.Gate.Allows(LicenceFeature.Studio));
 
     public static AutoShare AutoShare { get; } = new()
     {

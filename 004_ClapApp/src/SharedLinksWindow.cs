@@ -433,7 +433,7 @@ public sealed class SharedLinksWindow : Window
             menu.Opening += (_, _) =>
             {
                 menu.Items.Clear();
-                foreach (var item in LinkActions.Menu(File, Services.Gate.Allows(LicenceFeature.Cloud)))
+                foreach (var item in LinkActions.Menu(File, Services.Gate.Allows(LicenceFeature.Studio)))
                 {
                     if (item.Kind == LinkActions.Kind.Separator)
                     {
@@ -531,7 +531,7 @@ public sealed class SharedLinksWindow : Window
                 BrowserLinks.Open(f.Url);
                 break;
             case LinkActions.Kind.SetPassword:
-                if (!Services.Gate.Check(LicenceFeature.Cloud)) break;
+                if (!Services.Gate.Check(LicenceFeature.Studio)) break;
                 // A password passed in skips the dialog, letting the caller drive this without any
                 // UI.
                 password ??= await AskPassword(f);
@@ -546,18 +546,18 @@ public sealed class SharedLinksWindow : Window
                 Tell(LinkActions.PasswordSet(await cloud.UpdateAsync(f, new Some<string>(password), null)));
                 break;
             case LinkActions.Kind.RemovePassword:
-                if (!Services.Gate.Check(LicenceFeature.Cloud)) break;
+                if (!Services.Gate.Check(LicenceFeature.Studio)) break;
                 // An explicit Some holding null marks the password to be cleared, while a plain
                 // null argument leaves that field unchanged.
                 Tell(LinkActions.PasswordRemoved(await cloud.UpdateAsync(f, new Some<string?>(null), null)));
                 break;
             case LinkActions.Kind.Expiry:
-                if (!Services.Gate.Check(LicenceFeature.Cloud)) break;
+                if (!Services.Gate.Check(LicenceFeature.Studio)) break;
                 var when = LinkActions.ExpiryDate(item.Days, DateTime.UtcNow);
                 Tell(LinkActions.ExpirySet(await cloud.UpdateAsync(f, null, new Some<DateTime?>(when)), when));
                 break;
             case LinkActions.Kind.ToggleDownload:
-                if (!Services.Gate.Check(LicenceFeature.Cloud)) break;
+                if (!Services.Gate.Check(LicenceFeature.Studio)) break;
                 // The new value is the opposite of the link's current setting; only a failure is
                 // reported.
                 if (!await cloud.UpdateAsync(f, null, null, !f.AllowDownload)) Tell(LinkActions.DownloadFailed);
