@@ -25,7 +25,7 @@ public static partial class ChromeCapture
         Clap.Overlay.Chrome.ScrollHud.Shared.Start(ToUI);
 
         /// <summary>The channel Chrome hosts report progress on.</summary>
-        var channel = Clap.Core.ProgressChannel.PipeName(ChromePipes.Prefix());
+        var channel = Clap.Core.ProgressChannel.PipeName(ChromeCommandSocket.Prefix());
         try
         {
             // A failure to open the pipe is logged and setup carries on, so the app still runs

@@ -90,7 +90,7 @@ public static class ChromeSharpWindows
     public static async Task<ChromeSharp.Outcome?> MakeAsync(ChromeSharp.Plan plan)
     {
         var transport = SecurePipeTransport.Shared;
-        var prefix = ChromePipes.Prefix(null);
+        var prefix = ChromeCommandSocket.Prefix(null);
         // The picture is only taken for a selection, and only when a host is there to receive it
         Picture? picture = null;
         // No selection, or no host pipe for the plan's process, means no capture. The pixels would
