@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
 using Clap.App.Flyout;
 using Clap.App.SettingsUI;
@@ -25,13 +24,6 @@ public static class UpdateService
     static VelopackAsset? _downloaded;
     static Timer? _timer;
     static bool _checking;
-
-    /// <summary>
-    /// The feed baked into this build (<c>-p:UpdateFeed=…</c> at publish), or null for a build
-    /// made without one.
-    /// </summary>
-    public static string? Feed => typeof(UpdateService).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-        .FirstOrDefault(a => a.Key == "UpdateFeed")?.Value is { Length: > 0 } feed ? feed : null;
 
     static bool ChecksAutomatically
     {
@@ -61,9 +53,11 @@ public static class UpdateService
         SettingsHooks.SetChecksAutomatically = on => { ChecksAutomatically = on; Schedule(); };
         SettingsHooks.SetInstallsAutomatically = on => InstallsAutomatically = on;
 
-        if (Feed is not { } feed || !Services.IsInstalled)
+        // The feed baked into this build (-p:UpdateFeed=… at publish), or null for a build made without one.
+        var feed = StoredSignIn.BakedFeed(typeof(UpdateService).Assembly);
+        if (feed is null || !Services.IsInstalled)
         {
-            Log.Info("updates", Feed is null ? "no feed in this build: not updating" : "not an installed copy: not updating");
+            Log.Info("updates", feed is null ? "no feed in this build: not updating" : "not an installed copy: not updating");
             return;
         }
         try { _manager = new UpdateManager(feed); }
