@@ -3,6 +3,7 @@ using Clap.Core;
 using Clap.Platform;
 using Windows.Win32;
 using Windows.Win32.Foundation;
+using Windows.Win32.UI.Input.KeyboardAndMouse;
 
 namespace Clap.App;
 
@@ -13,16 +14,6 @@ namespace Clap.App;
 public sealed class HotKeys : IDisposable
 {
     public enum Result { Registered, Taken, Invalid }
-
-    private const uint MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, MOD_WIN = 0x8, MOD_NOREPEAT = 0x4000;
-
-    [DllImport("user32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool RegisterHotKey(nint hWnd, int id, uint fsModifiers, uint vk);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool UnregisterHotKey(nint hWnd, int id);
 
     private readonly MessageWindow _window;
     private readonly Dictionary<int, (string Name, uint Key, KeyModifiers Modifiers)> _registered = [];
@@ -50,7 +41,7 @@ public sealed class HotKeys : IDisposable
         Remove(name);
         if (key is 0 or > 0xFF) return Result.Invalid;
         var id = _nextId++;
-        if (!RegisterHotKey(_window.Handle, id, Native(modifiers) | MOD_NOREPEAT, key))
+        if (!PInvoke.RegisterHotKey(_window.Handle, id, Native(modifiers) | HOT_KEY_MODIFIERS.MOD_NOREPEAT, key))
         {
             Log.Info("hotkeys", $"{name}: Windows refused the shortcut (error {Marshal.GetLastWin32Error()})");
             return Result.Taken;
@@ -61,7 +52,7 @@ public sealed class HotKeys : IDisposable
 
     public void RemoveAll()
     {
-        foreach (var id in _registered.Keys) UnregisterHotKey(_window.Handle, id);
+        foreach (var id in _registered.Keys) PInvoke.UnregisterHotKey(_window.Handle, id);
         _registered.Clear();
     }
 
@@ -93,14 +84,14 @@ public sealed class HotKeys : IDisposable
     {
         foreach (var id in _registered.Where(r => r.Value.Name == name).Select(r => r.Key).ToList())
         {
-            UnregisterHotKey(_window.Handle, id);
+            PInvoke.UnregisterHotKey(_window.Handle, id);
             _registered.Remove(id);
         }
     }
 
-    private static uint Native(KeyModifiers m) =>
-        (m.HasFlag(KeyModifiers.Control) ? MOD_CONTROL : 0) | (m.HasFlag(KeyModifiers.Alt) ? MOD_ALT : 0)
-        | (m.HasFlag(KeyModifiers.Shift) ? MOD_SHIFT : 0) | (m.HasFlag(KeyModifiers.Win) ? MOD_WIN : 0);
+    private static HOT_KEY_MODIFIERS Native(KeyModifiers m) =>
+        (m.HasFlag(KeyModifiers.Control) ? HOT_KEY_MODIFIERS.MOD_CONTROL : 0) | (m.HasFlag(KeyModifiers.Alt) ? HOT_KEY_MODIFIERS.MOD_ALT : 0)
+        | (m.HasFlag(KeyModifiers.Shift) ? HOT_KEY_MODIFIERS.MOD_SHIFT : 0) | (m.HasFlag(KeyModifiers.Win) ? HOT_KEY_MODIFIERS.MOD_WIN : 0);
 
     private bool OnMessage(uint msg, WPARAM w, LPARAM l, out LRESULT result)
     {
