@@ -203,7 +203,7 @@ sealed partial class PreviewView : Grid, global::Clap.Media.Playback.IFramePrese
     [ComImport]
     [Guid("63aad0b8-7c24-40ff-85a8-640d944cc325")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface ISwapChainPanelNative
+    internal interface ISwapChainPanelNative
     {
         [PreserveSig]
         int SetSwapChain(nint swapChain);

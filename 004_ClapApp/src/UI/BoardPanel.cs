@@ -89,8 +89,8 @@ public sealed partial class BoardPanel : SwapChainPanel, IPadHost
     {
         var at = XamlRoot is null ? new Windows.Foundation.Point(p.X, p.Y)
             : TransformToVisual(null).TransformPoint(new Windows.Foundation.Point(p.X, p.Y));
-        var origin = new NativePoint();
-        if (Handle != 0) ClientToScreen(Handle, ref origin);
+        var origin = new System.Drawing.Point();
+        if (Handle != 0) Windows.Win32.PInvoke.ClientToScreen((Windows.Win32.Foundation.HWND)Handle, ref origin);
         return new CGPoint(origin.X + at.X * RasterScale, origin.Y + at.Y * RasterScale);
     }
 
@@ -272,7 +272,7 @@ public sealed partial class BoardPanel : SwapChainPanel, IPadHost
                 SwapEffect = DXGI.SwapEffect.FlipSequential,
                 AlphaMode = DXGI.AlphaMode.Premultiplied,
             });
-            Marshal.ThrowExceptionForHR(this.As<ISwapChainPanelNative>().SetSwapChain(_swap.NativePointer));
+            Marshal.ThrowExceptionForHR(this.As<RecordingEditorUI.PreviewView.ISwapChainPanelNative>().SetSwapChain(_swap.NativePointer));
             _size = (w, h);
         }
         else if (_size != (w, h))
@@ -303,22 +303,6 @@ public sealed partial class BoardPanel : SwapChainPanel, IPadHost
         _dc?.Dispose(); _dc = null;
         _swap?.Dispose(); _swap = null;
     }
-
-    [ComImport]
-    [Guid("63aad0b8-7c24-40ff-85a8-640d944cc325")]
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface ISwapChainPanelNative
-    {
-        [PreserveSig]
-        int SetSwapChain(nint swapChain);
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    struct NativePoint { public int X, Y; }
-
-    [LibraryImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool ClientToScreen(nint hwnd, ref NativePoint point);
 
     private enum Press { None, Chrome, Text, Canvas }
 }
