@@ -43,8 +43,8 @@ public sealed class AppController
     /// 0x8001 sits in the WM_APP range, which starts at 0x8000, so it cannot collide with a system
     /// message; the tray.state test command reports it.
     /// </summary>
-    private const uint TrayCallbackMessage = 0x8001;
-    private const uint TrayIconId = 1;
+    internal const uint TrayCallbackMessage = 0x8001;
+    internal const uint TrayIconId = 1;
     /// <summary>
     /// Only used to compare a notice window's display affinity in the notice.excluded test command.
     /// </summary>

@@ -15,11 +15,9 @@ namespace Clap.App;
 /// </summary>
 public sealed class TrayIcon : IDisposable
 {
-    /// <summary>The icon's callback message (in the WM_APP range) and id; AppController's tray.state reports both.</summary>
-    private const uint CallbackMessage = 0x8001;
-    private const uint Id = 1;
-    private const uint NOTIFYICON_VERSION_4 = 4;
-    private const uint NIN_SELECT = PInvoke.WM_USER, NIN_KEYSELECT = PInvoke.WM_USER + 1;
+    /// <summary>The icon's callback message and id: AppController's, which its tray.state reports.</summary>
+    private const uint CallbackMessage = AppController.TrayCallbackMessage;
+    private const uint Id = AppController.TrayIconId;
 
     private readonly MessageWindow _window;
     /// <summary>Broadcast when Explorer (re)starts the taskbar: every icon must be added again.</summary>
@@ -68,7 +66,7 @@ public sealed class TrayIcon : IDisposable
         var data = Data();
         if (!PInvoke.Shell_NotifyIcon(NOTIFY_ICON_MESSAGE.NIM_ADD, data)) Log.Warn("tray", "the taskbar didn't take the icon");
         // Version 4 sends the event in lParam's low word and the anchor point in wParam.
-        data.Anonymous.uVersion = NOTIFYICON_VERSION_4;
+        data.Anonymous.uVersion = PInvoke.NOTIFYICON_VERSION_4;
         PInvoke.Shell_NotifyIcon(NOTIFY_ICON_MESSAGE.NIM_SETVERSION, data);
     }
 
@@ -100,7 +98,7 @@ public sealed class TrayIcon : IDisposable
         var at = new Point((short)(w.Value & 0xFFFF), (short)((w.Value >> 16) & 0xFFFF));
         switch ((uint)(l.Value & 0xFFFF))
         {
-            case NIN_SELECT or NIN_KEYSELECT: Selected?.Invoke(at); break;
+            case PInvoke.NIN_SELECT or (PInvoke.NIN_SELECT | PInvoke.NINF_KEY): Selected?.Invoke(at); break;
             case PInvoke.WM_CONTEXTMENU: ContextRequested?.Invoke(at); break;
         }
         return true;
