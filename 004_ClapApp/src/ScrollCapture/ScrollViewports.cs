@@ -69,14 +69,14 @@ namespace Clap.App.ScrollCapture
                     {
                         // Only the first wake of a window is kept, since TryAdd won't overwrite,
                         // so the grace runs three seconds from then, e.g. woken at tick 10000,
-                        // asks until 12999 get NotYet and from 13000 the Waking problem is
+                        // asks until 12999 get NotYet and from 13000 the no-scroll-area problem is
                         // returned.
                         if (Woken.TryGetValue(window.Hwnd, out long waking)
                                 && System.Environment.TickCount64 - waking < WakingTime.TotalMilliseconds)
                             return new ViewportLookup.NotYet(); // Ask again shortly
                     }
 
-                // Any other result, or a Waking problem past its grace, goes back as it came.
+                // Any other result, or a no-scroll-area problem past its grace, goes back as it came.
                 return lookup;
             }
             finally
