@@ -159,7 +159,7 @@ public sealed partial class EditorCanvas : UserControl
     {
         var m = CanvasModifiers.None;
         if (k.HasFlag(VirtualKeyModifiers.Shift)) { m |= CanvasModifiers.Shift; }
-        // Xaml calls Alt "Menu"; Control becomes the platform-neutral Primary modifier.
+        // Xaml calls Alt "Menu"; Control becomes the canvas's Ctrl modifier.
         if (k.HasFlag(VirtualKeyModifiers.Menu)) { m |= CanvasModifiers.Alt; }
         if (k.HasFlag(VirtualKeyModifiers.Control)) { m |= CanvasModifiers.Ctrl; }
         return m;

@@ -632,7 +632,7 @@ sealed partial class PreviewView : Grid, global::Clap.Media.Playback.IFramePrese
     private static EditorModifiers Modifiers()
     {
         var result = EditorModifiers.None;
-        // Control maps to Command, so the editors' modifier checks work the same across platforms.
+        // Control maps to Ctrl and the menu key to Alt, the editors' own modifiers.
         if (Down(Windows.System.VirtualKey.Control)) result |= EditorModifiers.Ctrl;
         if (Down(Windows.System.VirtualKey.Shift)) result |= EditorModifiers.Shift;
         if (Down(Windows.System.VirtualKey.Menu)) result |= EditorModifiers.Alt;

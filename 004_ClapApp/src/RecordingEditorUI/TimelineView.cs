@@ -903,7 +903,7 @@ public sealed class TimelineView : UserControl
     CGPoint ToTimeline(Windows.Foundation.Point p) => new(p.X, Timeline.Height - p.Y);
 
     /// <summary>
-    /// Control maps to the model's command key and the menu key to option.
+    /// Control maps to the model's Ctrl and the menu key to Alt.
     /// </summary>
     static EditorModifiers Modifiers(Windows.System.VirtualKeyModifiers keys) =>
         (keys.HasFlag(Windows.System.VirtualKeyModifiers.Control) ? EditorModifiers.Ctrl : 0)
