@@ -174,7 +174,7 @@ public sealed class EditorWindow : Window
             var work = monitor.WorkArea;
             var scale = monitor.Scale;
             var size = ScreenshotEditorSession.WindowSize(_picture.Size,
-                new CGSize(work.Width / scale, work.Height / scale), paletteWidth: 480);
+                new CGSize(work.Width / scale, work.Height / scale), paletteWidth: Board.Chrome.Dock.Frame.Width);
             int w = (int)(size.Width * scale), h = (int)(size.Height * scale);
             AppWindow.MoveAndResize(new RectInt32((int)(work.MidX - w / 2.0), (int)(work.MidY - h / 2.0), w, h));
         }
