@@ -399,7 +399,7 @@ public static class RecordingEditorFeature
 			if (w.Session.Engine.Output is not { } output) return null;
 			var image = GraphicsDevice.Shared.ReadBack(output);
 			IOFile.WriteAllBytes(a!["path"]!.GetValue<string>(),
-				ImageCodec.EncodePng(image, 1, null, null));
+				ImageCodec.EncodePng(WindowShot.Unpremultiplied(image), 1, null, null));
 			return (JsonNode)new JsonObject
 			{
 				["width"] = image.Width, ["height"] = image.Height, ["time"] = w.Session.Editor.ShownTime,
