@@ -20,6 +20,13 @@ public static class Program
     {
         using var input = Console.OpenStandardInput();
         using var output = Console.OpenStandardOutput();
+        // The app listens on its channel for scroll progress and for captures handed over; it
+        // answers only to Clap's own binaries, and so does this end. The check reads where Clap is
+        // installed, so it is made when the channel is first reached.
+        var peers = new Lazy<Func<IPipeConnection, bool>>(ClapPeers.Check);
+        PeerCheck.Verify = c => peers.Value(c);
+        var channel = ProgressChannel.PipeName(ChromeCommandSocket.Prefix());
+        using var progress = new ProgressChannel.Sender(SecurePipeTransport.Shared, channel);
         var protocol = new ChromeProtocol(AppPaths.Ensure(AppPaths.Captures))
         {
             HostPid = Environment.ProcessId,
@@ -29,6 +36,8 @@ public static class Program
             Log = line => Console.Error.WriteLine(line),
             // Scrolling captures need a stored licence that holds ScrollingCapture; nothing unlocks them here.
             Allowed = () => Gate.ChromeHostAllows(false, StoredLicence()),
+            Progress = p => progress.Send(p),
+            Saved = (path, note) => HandOver(channel, path, note),
         };
         while (Read(input) is { } bytes)
         {
@@ -41,6 +50,14 @@ public static class Program
         // The browser closed the pipe: pending redraws are answered and open captures dropped.
         protocol.DiscardAll();
         return 0;
+    }
+
+    /// <summary>A finished capture handed to the app as one <c>{"saved": path, "note": note}</c> line; nothing when the app isn't listening.</summary>
+    static void HandOver(string pipe, string path, string? note)
+    {
+        using var c = SecurePipeTransport.Shared.Connect(pipe, TimeSpan.FromSeconds(0.5)).Connection;
+        if (c is null || (PeerCheck.Verify is { } verify && !verify(c))) return;
+        c.Write(new JsonObject { ["saved"] = path, ["note"] = note }.ToJsonString() + "\n", TimeSpan.FromSeconds(0.5));
     }
 
     /// <summary>The licence stored for this user; none where the platform can't read it (DPAPI, the registry).</summary>
