@@ -4,5 +4,5 @@ public interface ISecretStore
 {
     byte[]? Read();
 
-    bool Write(byte[] data);
+    bool Write(byte[]? data);
 }

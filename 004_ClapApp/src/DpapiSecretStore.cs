@@ -29,13 +29,15 @@ public sealed class DpapiSecretStore : ISecretStore
         }
     }
 
-    /// <summary>Seals and writes through a temporary file, so a crash never leaves half a file.</summary>
-    public bool Write(byte[] data)
+    /// <summary>Seals and writes through a temporary file, so a crash never leaves half a file.
+    /// Null (a sign-out) removes the file.</summary>
+    public bool Write(byte[]? data)
     {
         var temporary = _path + ".tmp";
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+            if (data is null) { File.Delete(_path); return true; }
             File.WriteAllBytes(temporary, Dpapi.Protect(data));
             File.Move(temporary, _path, overwrite: true);
             return true;
