@@ -170,9 +170,9 @@ public static class AccountFeature
         // The licence is copied to Services on every change, so the gate always follows the
         // account.
         Services.CurrentLicence = Account?.Licence;
-        // Signed out, cloud details are refreshed here. A sign-in refreshes them itself when it is
-        // handed back.
-        if (Account is { IsSignedIn: false }) CloudFeature.Cloud?.RefreshAsync();
+        // Signed out, cloud details are refreshed here and the last link heard of is forgotten. A
+        // sign-in refreshes them itself when it is handed back.
+        if (Account is { IsSignedIn: false }) { CloudFeature.Cloud?.RefreshAsync(); CloudFeature.ForgetLast(); }
         AccountSettings.Refresh();
         SharedLinksWindow.Refresh();
         SayTrialMoment();
