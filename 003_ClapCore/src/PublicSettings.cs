@@ -82,8 +82,9 @@ public static class PublicSettings
     public static string Json(Settings settings, Shortcuts shortcuts, string? version = null)
     {
         var shortcutsObject = new JsonObject();
-        // Every mode is written, so one with no shortcut gets "none" rather than being left out.
-        foreach (var kind in CaptureKindExtensions.AllCases)
+        // Every mode that takes a shortcut is written, so one with none gets "none" rather than
+        // being left out; the timers take none and share the pad's link name, so they are not.
+        foreach (var kind in CaptureKindExtensions.AllCases.Where(Shortcuts.Defaults.ContainsKey))
             shortcutsObject[kind.LinkName()] = shortcuts.Combo(kind)?.Written ?? "none";
 
         var settingsObject = new JsonObject();

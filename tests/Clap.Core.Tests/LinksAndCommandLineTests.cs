@@ -47,6 +47,22 @@ public class LinksAndCommandLineTests
     }
 
     [Fact]
+    public void SettingsPrintsTheScratchPadsShortcutAndALinkChangesIt()
+    {
+        var settings = new Settings(new MemorySettingsStore());
+        var shortcuts = new Shortcuts(settings);
+        string Scratch()
+        {
+            var output = new StringWriter();
+            CommandLineHelp.Run(["--settings"], output, () => PublicSettings.Json(settings, shortcuts, "test"));
+            return System.Text.Json.Nodes.JsonNode.Parse(output.ToString())!["shortcuts"]!["scratch"]!.GetValue<string>();
+        }
+        Assert.Equal("ctrl+shift+0", Scratch());
+        Assert.IsType<LinkOutcome<string>.Success>(URLCommand.Parse("clap://shortcut/scratch?keys=ctrl+alt+p")!.Change(settings, shortcuts));
+        Assert.Equal("ctrl+alt+p", Scratch());
+    }
+
+    [Fact]
     public void AuthCallbackTakesOnlyTokensOfOurs()
     {
         Assert.Equal(new AuthCallback("ab-1", "x_2"), AuthCallback.FromUrl("clap://auth?code=ab-1&state=x_2&code=zz"));
