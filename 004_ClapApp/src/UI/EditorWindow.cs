@@ -301,10 +301,12 @@ public sealed class EditorWindow : Window
         try
         {
             var destination = _saveDestination(this);
-            var output = EditorExporter.Save(destination, _picture, CurrentEdit(), FrameServices.Backgrounds);
+            var edit = CurrentEdit();
+            var output = EditorExporter.Save(destination, _picture, edit, FrameServices.Backgrounds);
             SavedPath = destination;
             HasUnsavedEdits = false;
             Log.Info("editor", "saved");
+            AnalyticsFeature.Capture(AnalyticsEvents.ScreenshotSaved(edit.Frame));
             if (close) { IsSaving = false; Discard(); }
             return output;
         }
