@@ -1,6 +1,7 @@
 // Plain stand-in for the NuGet package Microsoft.Graphics.Win2D (namespaces Microsoft.Graphics.Canvas.*: a renderer),
 // which no registry here serves. Only what Clap calls; drawing does nothing, measurements are empty and create
 // methods return new empty objects.
+// Fixed figure: CanvasDevice.MaximumBitmapSizeInPixels is 16384 (Direct3D 11's texture limit), which callers take as real.
 using System.Numerics;
 using Microsoft.Graphics.Canvas.Brushes;
 using Microsoft.Graphics.Canvas.Geometry;
@@ -13,10 +14,9 @@ using Windows.UI;
 namespace Microsoft.Graphics.Canvas
 {
     public enum CanvasAlphaMode { Premultiplied, Straight, Ignore }
-    public enum CanvasImageInterpolation { NearestNeighbor, Linear, Cubic, MultiSampleLinear, Anisotropic, HighQualityCubic }
-    public enum CanvasEdgeBehavior { Clamp, Wrap, Mirror }
+    public enum CanvasImageInterpolation { NearestNeighbor, Linear, HighQualityCubic = 5 }
+    public enum CanvasEdgeBehavior { Clamp }
     public interface ICanvasResourceCreator { CanvasDevice Device { get; } }
-    public interface ICanvasResourceCreatorWithDpi : ICanvasResourceCreator { float Dpi { get; } }
     public interface ICanvasImage : IDisposable { }
 
     public sealed class CanvasDevice : ICanvasResourceCreator, IDisposable
@@ -28,7 +28,7 @@ namespace Microsoft.Graphics.Canvas
         public void Dispose() { }
     }
 
-    public class CanvasBitmap : ICanvasImage, ICanvasResourceCreatorWithDpi
+    public class CanvasBitmap : ICanvasImage, ICanvasResourceCreator
     {
         protected CanvasBitmap(ICanvasResourceCreator resourceCreator, float width, float height, float dpi)
         { Device = resourceCreator.Device; Size = new(width, height); Dpi = dpi; }
@@ -58,10 +58,9 @@ namespace Microsoft.Graphics.Canvas
 
     public sealed class CanvasActiveLayer : IDisposable { public void Dispose() { } }
 
-    public sealed class CanvasDrawingSession(CanvasDevice device) : ICanvasResourceCreatorWithDpi, IDisposable
+    public sealed class CanvasDrawingSession(CanvasDevice device) : ICanvasResourceCreator, IDisposable
     {
         public CanvasDevice Device => device;
-        public float Dpi => 96;
         public Matrix3x2 Transform { get; set; } = Matrix3x2.Identity;
         public CanvasTextAntialiasing TextAntialiasing { get; set; }
         public void Clear(Color color) { }
@@ -84,14 +83,10 @@ namespace Microsoft.Graphics.Canvas
         public void DrawRoundedRectangle(float x, float y, float w, float h, float radiusX, float radiusY, Color color, float strokeWidth = 1, CanvasStrokeStyle? strokeStyle = null) { }
         public void FillRoundedRectangle(Rect rect, float radiusX, float radiusY, Color color) { }
         public void FillRoundedRectangle(Rect rect, float radiusX, float radiusY, ICanvasBrush brush) { }
-        public void FillRoundedRectangle(float x, float y, float w, float h, float radiusX, float radiusY, Color color) { }
-        public void DrawEllipse(Vector2 centerPoint, float radiusX, float radiusY, Color color, float strokeWidth = 1, CanvasStrokeStyle? strokeStyle = null) { }
         public void FillEllipse(Vector2 centerPoint, float radiusX, float radiusY, Color color) { }
         public void DrawCircle(Vector2 centerPoint, float radius, Color color, float strokeWidth = 1, CanvasStrokeStyle? strokeStyle = null) { }
         public void FillCircle(Vector2 centerPoint, float radius, Color color) { }
-        public void FillCircle(Vector2 centerPoint, float radius, ICanvasBrush brush) { }
         public void DrawGeometry(CanvasGeometry geometry, Color color, float strokeWidth = 1, CanvasStrokeStyle? strokeStyle = null) { }
-        public void DrawGeometry(CanvasGeometry geometry, ICanvasBrush brush, float strokeWidth = 1, CanvasStrokeStyle? strokeStyle = null) { }
         public void FillGeometry(CanvasGeometry geometry, Color color) { }
         public void FillGeometry(CanvasGeometry geometry, ICanvasBrush brush) { }
         public void DrawText(string text, Vector2 point, Color color, CanvasTextFormat format) { }
@@ -123,8 +118,8 @@ namespace Microsoft.Graphics.Canvas.Brushes
 
 namespace Microsoft.Graphics.Canvas.Effects
 {
-    public enum EffectOptimization { Speed, Balanced, Quality }
-    public enum EffectBorderMode { Soft, Hard }
+    public enum EffectOptimization { Balanced = 1, Quality }
+    public enum EffectBorderMode { Hard = 1 }
     public sealed class ShadowEffect : ICanvasImage
     {
         public ICanvasImage? Source { get; set; }
@@ -152,12 +147,12 @@ namespace Microsoft.Graphics.Canvas.Effects
 
 namespace Microsoft.Graphics.Canvas.Geometry
 {
-    public enum CanvasCapStyle { Flat, Square, Round, Triangle }
-    public enum CanvasLineJoin { Miter, Bevel, Round, MiterOrBevel }
-    public enum CanvasGeometryCombine { Union, Intersect, Xor, Exclude }
+    public enum CanvasCapStyle { Round = 2 }
+    public enum CanvasLineJoin { Round = 2 }
+    public enum CanvasGeometryCombine { Union, Exclude = 3 }
     public enum CanvasFigureLoop { Open, Closed }
     public enum CanvasSweepDirection { CounterClockwise, Clockwise }
-    public enum CanvasArcSize { Small, Large }
+    public enum CanvasArcSize { Small }
     public sealed class CanvasGeometry : IDisposable
     {
         public static CanvasGeometry CreateRectangle(ICanvasResourceCreator resourceCreator, Rect rect) => new();
@@ -194,15 +189,15 @@ namespace Microsoft.Graphics.Canvas.Geometry
 
 namespace Microsoft.Graphics.Canvas.Text
 {
-    public enum CanvasHorizontalAlignment { Left, Right, Center }
-    public enum CanvasVerticalAlignment { Top, Bottom, Center }
-    public enum CanvasWordWrapping { Wrap, NoWrap, EmergencyBreak, WholeWord, Character }
-    public enum CanvasTextTrimmingGranularity { None, Character, Word }
-    public enum CanvasTrimmingSign { None, Ellipsis }
-    [Flags] public enum CanvasDrawTextOptions { Default = 0, Clip = 2, EnableColorFont = 4 }
-    public enum CanvasTextAntialiasing { Auto, ClearType, Grayscale, Aliased }
-    public enum CanvasTypographyFeatureName : uint { None = 0, TabularFigures = 0x6d756e74 }
-    public struct CanvasLineMetrics { public int CharacterCount, TrailingWhitespaceCount; public float Height, Baseline; public bool IsTrimmed; }
+    public enum CanvasHorizontalAlignment { Left }
+    public enum CanvasVerticalAlignment { Top }
+    public enum CanvasWordWrapping { NoWrap = 1 }
+    public enum CanvasTextTrimmingGranularity { Character = 1 }
+    public enum CanvasTrimmingSign { Ellipsis = 1 }
+    [Flags] public enum CanvasDrawTextOptions { Default = 0 }
+    public enum CanvasTextAntialiasing { Grayscale = 2 }
+    public enum CanvasTypographyFeatureName : uint { TabularFigures = 0x6d756e74 }
+    public struct CanvasLineMetrics { public float Baseline; }
 
     public sealed class CanvasTextFormat : IDisposable
     {
@@ -238,10 +233,9 @@ namespace Microsoft.Graphics.Canvas.Text
 namespace Microsoft.Graphics.Canvas.UI.Xaml
 {
     public sealed class CanvasDrawEventArgs(CanvasDrawingSession drawingSession) { public CanvasDrawingSession DrawingSession => drawingSession; }
-    public sealed class CanvasControl : Microsoft.UI.Xaml.Controls.UserControl, ICanvasResourceCreatorWithDpi
+    public sealed class CanvasControl : Microsoft.UI.Xaml.Controls.UserControl, ICanvasResourceCreator
     {
         public CanvasDevice Device { get; } = CanvasDevice.GetSharedDevice();
-        public float Dpi => 96;
         public Color ClearColor { get; set; }
         public event TypedEventHandler<CanvasControl, CanvasDrawEventArgs>? Draw;
         public void Invalidate() { }

@@ -1,5 +1,6 @@
 // Plain stand-in for the NuGet package Vortice.Direct2D1 (namespace Vortice.Direct2D1), which no registry here serves.
 // It holds only the types and members that Clap calls; methods do nothing and create methods return new empty objects.
+// Fixed figure: a render target's MaximumBitmapSize is 16384 pixels (Direct3D 11's texture limit), which callers take as real.
 using System.Numerics;
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
@@ -10,54 +11,50 @@ using Vortice.Mathematics;
 
 namespace Vortice.Direct2D1;
 
-public enum FactoryType { SingleThreaded, MultiThreaded }
-public enum DebugLevel { None, Error, Warning, Information }
+public enum FactoryType { MultiThreaded = 1 }
+public enum DebugLevel { None }
 public enum DeviceContextOptions { None }
 [Flags] public enum BitmapOptions { None = 0, Target = 1, CannotDraw = 2, CpuRead = 4 }
 public enum AntialiasMode { PerPrimitive, Aliased }
-public enum InterpolationMode { NearestNeighbor, Linear, Cubic, MultiSampleLinear, Anisotropic, HighQualityCubic }
+public enum InterpolationMode { NearestNeighbor, Linear, HighQualityCubic = 5 }
 public enum BitmapInterpolationMode { NearestNeighbor, Linear }
-public enum ExtendMode { Clamp, Wrap, Mirror }
-public enum Gamma { StandardRgb, Linear }
-public enum DashStyle { Solid, Dash, Dot, DashDot, DashDotDot, Custom }
-public enum CapStyle { Flat, Square, Round, Triangle }
+public enum ExtendMode { Clamp, Wrap }
+public enum DashStyle { Solid, Custom = 5 }
+public enum CapStyle { Flat, Square, Round }
 public enum LineJoin { Miter, Bevel, Round, MiterOrBevel }
-public enum CombineMode { Union, Intersect, Xor, Exclude }
+public enum CombineMode { Exclude = 3 }
 public enum FigureBegin { Filled, Hollow }
 public enum FigureEnd { Open, Closed }
 public enum FillMode { Alternate, Winding }
-public enum SweepDirection { CounterClockwise, Clockwise }
+public enum SweepDirection { Clockwise = 1 }
 public enum ArcSize { Small, Large }
-[Flags] public enum PathSegment { None = 0 }
-[Flags] public enum MapOptions { None = 0, Read = 1, Write = 2, Discard = 4 }
-[Flags] public enum DrawTextOptions { None = 0, Clip = 2, EnableColorFont = 4 }
-public enum TextAntialiasMode { Default, ClearType, Grayscale, Aliased }
-[Flags] public enum LayerOptions1 { None = 0 }
-public enum CompositeMode { SourceOver, DestinationOver, SourceIn, DestinationIn, SourceOut, DestinationOut, SourceAtop, DestinationAtop, Xor, Plus }
-public enum UnitMode { Dips, Pixels }
-public enum StrokeTransformType { Normal, Fixed }
-public enum ShadowOptimization { Speed, Balanced, Quality }
-public enum GaussianBlurOptimization { Speed, Balanced, Quality }
+[Flags] public enum PathSegment { }
+[Flags] public enum MapOptions { Read = 1 }
+[Flags] public enum DrawTextOptions { None = 0, EnableColorFont = 4 }
+public enum TextAntialiasMode { Grayscale = 2 }
+public enum CompositeMode { SourceOver, Plus = 9 }
+public enum UnitMode { Pixels = 1 }
+public enum StrokeTransformType { Normal }
+public enum ShadowOptimization { Balanced = 1 }
+public enum GaussianBlurOptimization { Balanced = 1, Quality }
 public enum BorderMode { Soft, Hard }
-public enum BorderEdgeMode { Clamp, Wrap, Mirror }
-public enum ColorMatrixAlphaMode { Premultiplied = 1, Straight = 2 }
-public enum AffineTransform2DInterpolationMode { NearestNeighbor, Linear, Cubic, MultiSampleLinear, Anisotropic, HighQualityCubic }
+public enum BorderEdgeMode { Clamp }
+public enum ColorMatrixAlphaMode { Premultiplied = 1 }
+public enum AffineTransform2DInterpolationMode { NearestNeighbor, Linear }
 
 public struct BitmapProperties1
 {
-    public PixelFormat PixelFormat; public float DpiX, DpiY; public BitmapOptions BitmapOptions; public ID2D1ColorContext? ColorContext;
-    public BitmapProperties1(PixelFormat pixelFormat, float dpiX = 96, float dpiY = 96, BitmapOptions bitmapOptions = BitmapOptions.None, ID2D1ColorContext? colorContext = null)
-    { PixelFormat = pixelFormat; DpiX = dpiX; DpiY = dpiY; BitmapOptions = bitmapOptions; ColorContext = colorContext; }
+    public float DpiX, DpiY;
+    public BitmapProperties1(PixelFormat pixelFormat, float dpiX, float dpiY, BitmapOptions bitmapOptions) { DpiX = dpiX; DpiY = dpiY; }
 }
 public struct BitmapBrushProperties1 { public ExtendMode ExtendModeX, ExtendModeY; public InterpolationMode InterpolationMode; }
-public struct StrokeStyleProperties { public CapStyle StartCap, EndCap, DashCap; public LineJoin LineJoin; public float MiterLimit; public DashStyle DashStyle; public float DashOffset; }
+public struct StrokeStyleProperties { public CapStyle StartCap, EndCap, DashCap; public LineJoin LineJoin; public float MiterLimit; public DashStyle DashStyle; }
 public struct StrokeStyleProperties1 { public CapStyle StartCap, EndCap, DashCap; public LineJoin LineJoin; public float MiterLimit; public DashStyle DashStyle; public float DashOffset; public StrokeTransformType TransformType; }
-public struct GradientStop { public float Position; public Color4 Color; public GradientStop(float position, Color4 color) { Position = position; Color = color; } }
-public struct LinearGradientBrushProperties { public Vector2 StartPoint, EndPoint; public LinearGradientBrushProperties(Vector2 startPoint, Vector2 endPoint) { StartPoint = startPoint; EndPoint = endPoint; } }
-public struct RadialGradientBrushProperties { public Vector2 Center, GradientOriginOffset; public float RadiusX, RadiusY; }
-public struct BrushProperties { public float Opacity; public Matrix3x2 Transform; public BrushProperties(float opacity, Matrix3x2 transform) { Opacity = opacity; Transform = transform; } }
-public struct RoundedRectangle { public RawRectF Rect; public float RadiusX, RadiusY; public RoundedRectangle(RawRectF rect, float radiusX, float radiusY) { Rect = rect; RadiusX = radiusX; RadiusY = radiusY; } }
-public struct Ellipse { public Vector2 Point; public float RadiusX, RadiusY; public Ellipse(Vector2 point, float radiusX, float radiusY) { Point = point; RadiusX = radiusX; RadiusY = radiusY; } }
+public struct GradientStop { public float Position; public Color4 Color; }
+public struct LinearGradientBrushProperties { public Vector2 StartPoint, EndPoint; }
+public struct RadialGradientBrushProperties { public Vector2 Center; public float RadiusX, RadiusY; }
+public struct RoundedRectangle { public RoundedRectangle(RawRectF rect, float radiusX, float radiusY) { } }
+public struct Ellipse { public Ellipse(Vector2 point, float radiusX, float radiusY) { } }
 public struct ArcSegment
 {
     public Vector2 Point; public Size Size; public float RotationAngle; public SweepDirection SweepDirection; public ArcSize ArcSize;
@@ -70,12 +67,12 @@ public struct BezierSegment
     public BezierSegment(Vector2 point1, Vector2 point2, Vector2 point3) { Point1 = point1; Point2 = point2; Point3 = point3; }
 }
 public struct QuadraticBezierSegment { public Vector2 Point1, Point2; }
-public struct LayerParameters1 { public Rect ContentBounds; public ID2D1Geometry? GeometricMask; public AntialiasMode MaskAntialiasMode; public Matrix3x2 MaskTransform; public float Opacity; public ID2D1Brush? OpacityBrush; public LayerOptions1 LayerOptions; }
+public struct LayerParameters1 { public Rect ContentBounds; public ID2D1Geometry? GeometricMask; public AntialiasMode MaskAntialiasMode; public Matrix3x2 MaskTransform; public float Opacity; public ID2D1Brush? OpacityBrush; }
 public struct MappedRect { public uint Pitch; public IntPtr Bits; }
 
 public static class D2D1
 {
-    public static T D2D1CreateFactory<T>(FactoryType factoryType = FactoryType.SingleThreaded, DebugLevel debugLevel = DebugLevel.None) where T : ID2D1Factory
+    public static T D2D1CreateFactory<T>(FactoryType factoryType, DebugLevel debugLevel) where T : ID2D1Factory
         => (T)Activator.CreateInstance(typeof(T))!;
 }
 
@@ -110,7 +107,6 @@ public partial class ID2D1Bitmap : ID2D1Image
     public Size Dpi { get; init; } = new(96, 96);
     public Result CopyFromBitmap(ID2D1Bitmap bitmap) => Result.Ok;
     public Result CopyFromBitmap(System.Drawing.Point destinationPoint, ID2D1Bitmap bitmap, System.Drawing.Rectangle sourceRectangle) => Result.Ok;
-    public Result CopyFromMemory(System.Drawing.Rectangle destinationRectangle, IntPtr sourceData, uint pitch) => Result.Ok;
     public Result CopyFromMemory(System.Drawing.Rectangle destinationRectangle, byte[] sourceData, uint pitch) => Result.Ok;
 }
 public partial class ID2D1Bitmap1 : ID2D1Bitmap
@@ -125,14 +121,12 @@ public partial class ID2D1Bitmap1 : ID2D1Bitmap
     }
     public void Unmap() => _mapped = null;
 }
-public partial class ID2D1ColorContext : ID2D1Resource { }
 public partial class ID2D1CommandList : ID2D1Image { public void Close() { } }
 public partial class ID2D1Brush : ID2D1Resource { public Matrix3x2 Transform { get; set; } = Matrix3x2.Identity; public float Opacity { get; set; } = 1; }
 public partial class ID2D1SolidColorBrush : ID2D1Brush { public Color4 Color { get; set; } }
 public partial class ID2D1LinearGradientBrush : ID2D1Brush { }
 public partial class ID2D1RadialGradientBrush : ID2D1Brush { }
-public partial class ID2D1BitmapBrush : ID2D1Brush { }
-public partial class ID2D1BitmapBrush1 : ID2D1BitmapBrush { }
+public partial class ID2D1BitmapBrush1 : ID2D1Brush { }
 public partial class ID2D1GradientStopCollection : ID2D1Resource { }
 public partial class ID2D1StrokeStyle : ID2D1Resource { }
 public partial class ID2D1StrokeStyle1 : ID2D1StrokeStyle { }
@@ -198,11 +192,9 @@ public partial class ID2D1RenderTarget : ID2D1Resource
     public void BeginDraw() { }
     public Result EndDraw() => Result.Ok;
     public void Clear(Color4? clearColor) { }
-    public ID2D1SolidColorBrush CreateSolidColorBrush(Color4 color, BrushProperties? brushProperties = null) => new() { Color = color };
+    public ID2D1SolidColorBrush CreateSolidColorBrush(Color4 color) => new() { Color = color };
     public ID2D1GradientStopCollection CreateGradientStopCollection(GradientStop[] gradientStops, ExtendMode extendMode = ExtendMode.Clamp) => new();
-    public ID2D1GradientStopCollection CreateGradientStopCollection(GradientStop[] gradientStops, Gamma colorInterpolationGamma, ExtendMode extendMode = ExtendMode.Clamp) => new();
     public ID2D1LinearGradientBrush CreateLinearGradientBrush(LinearGradientBrushProperties linearGradientBrushProperties, ID2D1GradientStopCollection gradientStopCollection) => new();
-    public ID2D1LinearGradientBrush CreateLinearGradientBrush(LinearGradientBrushProperties linearGradientBrushProperties, BrushProperties? brushProperties, ID2D1GradientStopCollection gradientStopCollection) => new();
     public ID2D1RadialGradientBrush CreateRadialGradientBrush(RadialGradientBrushProperties radialGradientBrushProperties, ID2D1GradientStopCollection gradientStopCollection) => new();
     public ID2D1Layer CreateLayer() => new();
     public ID2D1Layer CreateLayer(Size? size) => new();
@@ -231,7 +223,7 @@ public partial class ID2D1DeviceContext : ID2D1RenderTarget
         return new() { PixelSize = size, Size = new(size.Width * 96 / dpiX, size.Height * 96 / dpiY), Dpi = new(dpiX, dpiY) };
     }
     public ID2D1Bitmap1 CreateBitmapFromDxgiSurface(IDXGISurface surface, BitmapProperties1? bitmapProperties) => new();
-    public ID2D1BitmapBrush1 CreateBitmapBrush(ID2D1Bitmap bitmap, BitmapBrushProperties1? bitmapBrushProperties = null, BrushProperties? brushProperties = null) => new();
+    public ID2D1BitmapBrush1 CreateBitmapBrush(ID2D1Bitmap bitmap, BitmapBrushProperties1 bitmapBrushProperties) => new();
     public ID2D1CommandList CreateCommandList() => new();
     public void DrawBitmap(ID2D1Bitmap bitmap, Rect? destinationRectangle, float opacity, InterpolationMode interpolationMode, Rect? sourceRectangle, Matrix4x4? perspectiveTransform = null) { }
     public void DrawImage(ID2D1Image image, Vector2? targetOffset = null, Rect? imageRectangle = null, InterpolationMode interpolationMode = InterpolationMode.Linear, CompositeMode compositeMode = CompositeMode.SourceOver) { }

@@ -9,26 +9,26 @@ using Vortice.Direct2D1;
 namespace Vortice.DirectWrite;
 
 public enum FactoryType { Shared }
-public enum FontWeight { Thin = 100, Light = 300, Normal = 400, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Black = 900 }
+public enum FontWeight { Normal = 400, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700 }
 public enum FontStyle { Normal }
-public enum FontStretch { Undefined, UltraCondensed, ExtraCondensed, Condensed, SemiCondensed, Normal }
+public enum FontStretch { Normal = 5 }
 public enum TextAlignment { Leading, Trailing, Center }
-public enum ParagraphAlignment { Near, Far, Center }
-public enum WordWrapping { Wrap, NoWrap, EmergencyBreak, WholeWord, Character }
-public enum TrimmingGranularity { None, Character, Word }
-public enum LineSpacingMethod { Default, Uniform }
-public enum FontAxisTag : uint { Weight = 0x74686777, Width = 0x68746477, OpticalSize = 0x7a73706f }
+public enum ParagraphAlignment { Near, Center = 2 }
+public enum WordWrapping { Wrap, NoWrap }
+public enum TrimmingGranularity { Character = 1, Word }
+public enum LineSpacingMethod { Uniform = 1 }
+public enum FontAxisTag : uint { Weight = 0x74686777, OpticalSize = 0x7a73706f }
 
-public struct TextRange { public uint StartPosition, Length; public TextRange(uint startPosition, uint length) { StartPosition = startPosition; Length = length; } }
-public struct Trimming { public TrimmingGranularity Granularity; public uint Delimiter, DelimiterCount; }
+public struct TextRange { public TextRange(uint startPosition, uint length) { } }
+public struct Trimming { public TrimmingGranularity Granularity; }
 public struct FontAxisValue { public FontAxisTag AxisTag; public float Value; }
-public struct FontMetrics { public ushort DesignUnitsPerEm, Ascent, Descent; public short LineGap; public ushort CapHeight, XHeight; }
-public struct TextMetrics { public float Left, Top, Width, WidthIncludingTrailingWhitespace, Height, LayoutWidth, LayoutHeight; public uint MaxBidiReorderingDepth, LineCount; }
+public struct FontMetrics { public ushort DesignUnitsPerEm, Ascent, Descent, CapHeight; }
+public struct TextMetrics { public float Left, WidthIncludingTrailingWhitespace, Height, LayoutWidth; }
 public struct OverhangMetrics { public float Left, Top, Right, Bottom; }
-public struct LineMetrics { public uint Length, TrailingWhitespaceLength, NewlineLength; public float Height, Baseline; public bool IsTrimmed; }
-public struct ClusterMetrics { public float Width; public ushort Length; public bool CanWrapLineAfter, IsWhitespace, IsNewline, IsSoftHyphen, IsRightToLeft; }
-public struct HitTestMetrics { public uint TextPosition, Length; public float Left, Top, Width, Height; public uint BidiLevel; public bool IsText, IsTrimmed; }
-public struct GlyphOffset { public float AdvanceOffset, AscenderOffset; }
+public struct LineMetrics { public uint Length, TrailingWhitespaceLength; public float Height, Baseline; }
+public struct ClusterMetrics { public float Width; public ushort Length; public bool IsNewline; }
+public struct HitTestMetrics { public uint TextPosition, Length; public float Left, Top, Width, Height; }
+public struct GlyphOffset { }
 public class GlyphRun
 {
     public IDWriteFontFace? FontFace { get; set; }
@@ -39,7 +39,7 @@ public class GlyphRun
     public bool IsSideways { get; set; }
     public uint BidiLevel { get; set; }
 }
-public struct GlyphRunDescription { public string LocaleName, String; public uint StringLength, TextPosition; }
+public struct GlyphRunDescription { public uint TextPosition; }
 
 public static class DWrite
 {
@@ -50,8 +50,8 @@ public static class DWrite
 public partial class IDWriteFactory : ComObject
 {
     public IDWriteFontCollection GetSystemFontCollection(bool checkForUpdates) => new();
-    public IDWriteTextFormat CreateTextFormat(string fontFamilyName, IDWriteFontCollection? fontCollection, FontWeight fontWeight, FontStyle fontStyle, FontStretch fontStretch, float fontSize, string localeName = "") => new() { FontSize = fontSize };
-    public IDWriteTextLayout CreateTextLayout(string text, IDWriteTextFormat textFormat, float maxWidth, float maxHeight) => new() { FontSize = textFormat.FontSize, MaxWidth = maxWidth, MaxHeight = maxHeight };
+    public IDWriteTextFormat CreateTextFormat(string fontFamilyName, IDWriteFontCollection? fontCollection, FontWeight fontWeight, FontStyle fontStyle, FontStretch fontStretch, float fontSize, string localeName = "") => new();
+    public IDWriteTextLayout CreateTextLayout(string text, IDWriteTextFormat textFormat, float maxWidth, float maxHeight) => new() { MaxWidth = maxWidth, MaxHeight = maxHeight };
     public IDWriteInlineObject CreateEllipsisTrimmingSign(IDWriteTextFormat textFormat) => new();
     public void RegisterFontFileLoader(IDWriteFontFileLoader fontFileLoader) { }
 }
@@ -90,7 +90,6 @@ public partial class IDWriteTextFormat : ComObject
 {
     public override T QueryInterface<T>() => (T)Activator.CreateInstance(typeof(T))!;
     public override T? QueryInterfaceOrNull<T>() where T : class => QueryInterface<T>();
-    public float FontSize { get; internal set; }
     public TextAlignment TextAlignment { get; set; }
     public ParagraphAlignment ParagraphAlignment { get; set; }
     public WordWrapping WordWrapping { get; set; }

@@ -29,7 +29,6 @@ public class Crop : ID2D1Effect
 {
     public Crop(ID2D1DeviceContext context) { }
     public Vector4 Rectangle { get; set; }
-    public BorderMode BorderMode { get; set; }
 }
 public class AlphaMask : ID2D1Effect { public AlphaMask(ID2D1DeviceContext context) { } }
 public class ColorMatrix : ID2D1Effect
@@ -43,5 +42,4 @@ public class AffineTransform2D : ID2D1Effect
     public AffineTransform2D(ID2D1DeviceContext context) { }
     public Matrix3x2 TransformMatrix { get; set; } = Matrix3x2.Identity;
     public AffineTransform2DInterpolationMode InterPolationMode { get; set; } = AffineTransform2DInterpolationMode.Linear;
-    public BorderMode BorderMode { get; set; }
 }

@@ -7,9 +7,9 @@ using SharpGen.Runtime.Win32;
 
 namespace Vortice.MediaFoundation;
 
-public enum SourceReaderIndex { FirstVideoStream = unchecked((int)0xFFFFFFFC), AllStreams = unchecked((int)0xFFFFFFFE), AnyStream = unchecked((int)0xFFFFFFFE), MediaSource = unchecked((int)0xFFFFFFFF) }
+public enum SourceReaderIndex { FirstVideoStream = unchecked((int)0xFFFFFFFC), AllStreams = unchecked((int)0xFFFFFFFE), MediaSource = unchecked((int)0xFFFFFFFF) }
 [Flags] public enum SourceReaderControlFlag { None = 0 }
-[Flags] public enum SourceReaderFlag { None = 0, Error = 1, EndOfStream = 2, CurrentMediaTypeChanged = 32 }
+[Flags] public enum SourceReaderFlag { Error = 1, EndOfStream = 2, CurrentMediaTypeChanged = 32 }
 
 public struct SinkWriterStatistics { public ulong NumSamplesReceived, NumSamplesEncoded; }
 
