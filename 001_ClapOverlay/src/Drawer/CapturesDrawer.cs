@@ -6,6 +6,9 @@ using System.Threading;
 using Clap.Core;
 using Clap.Platform;
 using Clap.Overlay.Scratch;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.UI.WindowsAndMessaging;
 
 namespace Clap.Overlay.Drawer;
 
@@ -775,7 +778,7 @@ public sealed class CapturesDrawer
         private static SynchronizationContext? _ui;
         private static nint _mouse, _keys;
         // Delegate fields, not inline allocations: the delegates have to outlive the unmanaged hooks that call them.
-        private static PadNative.HookProc? _mouseProc, _keyProc;
+        private static HOOKPROC? _mouseProc, _keyProc;
 
         public static bool Watching(CapturesDrawer d) => ReferenceEquals(_drawer, d);
 
@@ -790,9 +793,9 @@ public sealed class CapturesDrawer
             if (_mouse != 0 || _ui is null) return;
             _mouseProc = MouseHook;
             _keyProc = KeyHook;
-            nint module = PadNative.GetModuleHandle(null);
-            _mouse = PadNative.SetWindowsHookEx(WH_MOUSE_LL, Marshal.GetFunctionPointerForDelegate(_mouseProc), module, 0);
-            _keys = PadNative.SetWindowsHookEx(WH_KEYBOARD_LL, Marshal.GetFunctionPointerForDelegate(_keyProc), module, 0);
+            HMODULE module = PInvoke.GetModuleHandle(default(PCWSTR));
+            _mouse = PInvoke.SetWindowsHookEx((WINDOWS_HOOK_ID)WH_MOUSE_LL, _mouseProc, module, 0);
+            _keys = PInvoke.SetWindowsHookEx((WINDOWS_HOOK_ID)WH_KEYBOARD_LL, _keyProc, module, 0);
             if (_mouse == 0) Log.Warn("drawer", "couldn't watch the mouse: a click elsewhere won't close it");
         }
 
@@ -802,17 +805,17 @@ public sealed class CapturesDrawer
             // hooks the new drawer is using.
             if (!ReferenceEquals(_drawer, d)) return;
             _drawer = null;
-            if (_mouse != 0) PadNative.UnhookWindowsHookEx(_mouse);
-            if (_keys != 0) PadNative.UnhookWindowsHookEx(_keys);
+            if (_mouse != 0) PInvoke.UnhookWindowsHookEx((HHOOK)_mouse);
+            if (_keys != 0) PInvoke.UnhookWindowsHookEx((HHOOK)_keys);
             _mouse = _keys = 0;
         }
 
         /// <summary>Left and right button downs go to ButtonDown; the click always passes on.</summary>
-        private static nint MouseHook(int code, nint wParam, nint lParam)
+        private static LRESULT MouseHook(int code, WPARAM wParam, LPARAM lParam)
         {
             try
             {
-                if (code >= 0 && (int)wParam is WM_LBUTTONDOWN or WM_RBUTTONDOWN)
+                if (code >= 0 && (int)wParam.Value is WM_LBUTTONDOWN or WM_RBUTTONDOWN)
                 {
                     var hook = Marshal.PtrToStructure<PadNative.MSLLHOOKSTRUCT>(lParam);
                     ButtonDown(hook.Point.X, hook.Point.Y);
@@ -824,15 +827,15 @@ public sealed class CapturesDrawer
             }
             // The mouse hook always passes the event on, even after it has posted a close, so the
             // click that closes the drawer still reaches the window under it.
-            return PadNative.CallNextHookEx(0, code, wParam, lParam);
+            return PInvoke.CallNextHookEx(HHOOK.Null, code, wParam, lParam);
         }
 
         /// <summary>Key downs go to KeyDown; a key that closed the drawer is eaten.</summary>
-        private static nint KeyHook(int code, nint wParam, nint lParam)
+        private static LRESULT KeyHook(int code, WPARAM wParam, LPARAM lParam)
         {
             try
             {
-                if (code >= 0 && (int)wParam is WM_KEYDOWN or WM_SYSKEYDOWN
+                if (code >= 0 && (int)wParam.Value is WM_KEYDOWN or WM_SYSKEYDOWN
                     && KeyDown(Marshal.ReadInt32(lParam), PadNative.ForegroundIsOurs()))
                     return 1;
             }
@@ -840,7 +843,7 @@ public sealed class CapturesDrawer
             {
                 Log.Warn("drawer", $"key hook: {e.Message}");
             }
-            return PadNative.CallNextHookEx(0, code, wParam, lParam);
+            return PInvoke.CallNextHookEx(HHOOK.Null, code, wParam, lParam);
         }
 
         /// <summary>
@@ -850,9 +853,9 @@ public sealed class CapturesDrawer
         public static bool ButtonDown(int x, int y)
         {
             if (_drawer is not { } d) return false;
-            var pt = new PadNative.POINT { X = x, Y = y };
-            nint hit = PadNative.WindowFromPoint(pt);
-            nint window = hit != 0 ? PadNative.GetAncestor(hit, GA_ROOT) : 0;
+            var pt = new System.Drawing.Point(x, y);
+            nint hit = PInvoke.WindowFromPoint(pt);
+            nint window = hit != 0 ? PInvoke.GetAncestor((HWND)hit, (GET_ANCESTOR_FLAGS)GA_ROOT) : 0;
             // Both the hit window and its root are checked, so a click on a child control of the
             // pad or a menu counts as ours as well as one on the top-level window.
             if (d.IsOwn(window) || d.IsOwn(hit)) return false;

@@ -9,6 +9,9 @@ using Windows.Win32;
 using Windows.Win32.Foundation;
 using Windows.Win32.UI.Input.KeyboardAndMouse;
 using static PadNative;
+using static Windows.Win32.PInvoke;
+using static Windows.Win32.UI.WindowsAndMessaging.SET_WINDOW_POS_FLAGS;
+using Windows.Win32.UI.WindowsAndMessaging;
 
 public abstract class DrawnOverlay : OverlayWindow
 {
@@ -24,7 +27,7 @@ public abstract class DrawnOverlay : OverlayWindow
         _proc = Subclass;
         // The replaced procedure is kept so every message this window doesn't handle still reaches
         // it.
-        _previous = SetWindowLongPtr(Handle, GWL_WNDPROC, Marshal.GetFunctionPointerForDelegate(_proc));
+        _previous = SetWindowLongPtr(Handle, WINDOW_LONG_PTR_INDEX.GWL_WNDPROC, Marshal.GetFunctionPointerForDelegate(_proc));
         _cursor = StandardCursors.Arrow;
     }
 
@@ -70,7 +73,7 @@ public abstract class DrawnOverlay : OverlayWindow
             // The shape is applied now only while the pointer is over this window;
             // otherwise WM_SETCURSOR applies it once the pointer gets there.
             (int sx, int sy) at = CursorPos();
-            if (Frame.Contains(new CGPoint(at.sx, at.sy)) && IsOnScreen) SetCursor(value);
+            if (Frame.Contains(new CGPoint(at.sx, at.sy)) && IsOnScreen) SetCursor((HCURSOR)value);
         }
     }
 
@@ -142,7 +145,7 @@ public abstract class DrawnOverlay : OverlayWindow
     /// this is how the drawers stack.</summary>
     public void PlaceBelow(nint above)
     {
-        _ = SetWindowPos(Handle, above, 0, 0, 0, 0,
+        _ = SetWindowPos(Handle, (HWND)above, 0, 0, 0, 0,
             SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE);
     }
 
@@ -151,7 +154,7 @@ public abstract class DrawnOverlay : OverlayWindow
     {
         // An insert-after handle of -1 is HWND_TOPMOST, which also lifts the window above other
         // top-most windows.
-        _ = SetWindowPos(Handle, -1, 0, 0, 0, 0,
+        _ = SetWindowPos(Handle, (HWND)(-1), 0, 0, 0, 0,
             SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE);
     }
 
@@ -167,7 +170,7 @@ public abstract class DrawnOverlay : OverlayWindow
             // Asked whenever the pointer moves over the client area, so the shape is re-applied here.
             if (msg == WM_SETCURSOR && LowWord(lParam) == HTCLIENT)
             {
-                SetCursor(_cursor);
+                SetCursor((HCURSOR)_cursor);
                 // Nonzero tells Windows the cursor is set, so the class cursor doesn't replace it.
                 return 1;
             }

@@ -1,4 +1,4 @@
-using static Clap.Overlay.Drawer.PadNative;
+using Windows.Win32;
 
 namespace Clap.Overlay.Drawer;
 
@@ -9,7 +9,7 @@ public static class StandardCursors
     /// <summary>
     /// Module handle 0 selects the system's predefined cursors, each named by its numeric ID.
     /// </summary>
-    private static nint Load(int id) => LoadCursor(0, id);
+    private static unsafe nint Load(int id) => PInvoke.LoadCursor(default, (char*)id);
 
     public static readonly nint Arrow    = Load(32512);
     public static readonly nint IBeam    = Load(32513);

@@ -6,6 +6,9 @@ using Clap.Platform;
 using Vortice.Direct2D1;
 using Vortice.DirectWrite;
 using Vortice.Mathematics;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.UI.WindowsAndMessaging;
 using CGPoint = Clap.Core.CGPoint;
 using CGRect = Clap.Core.CGRect;
 using Color4 = Vortice.Mathematics.Color4;
@@ -418,7 +421,7 @@ public sealed class ColorPicker : DrawnOverlay
     public bool IsSamplingWithLoupe => _sampling && _sampler is not null;
 
     bool _sampling;
-    PadNative.HookProc? _hookProc;
+    HOOKPROC? _hookProc;
     nint _hook;
     CancellationTokenSource? _sampler;
 
@@ -435,7 +438,7 @@ public sealed class ColorPicker : DrawnOverlay
         // The delegate is held in a field so the garbage collector cannot collect it while native
         // code still calls it through the hook.
         _hookProc = SampleHook;
-        _hook = PadNative.SetWindowsHookEx(14, Marshal.GetFunctionPointerForDelegate(_hookProc), PadNative.GetModuleHandle(null), 0);
+        _hook = PInvoke.SetWindowsHookEx(WINDOWS_HOOK_ID.WH_MOUSE_LL, _hookProc, PInvoke.GetModuleHandle(default(PCWSTR)), 0);
     }
 
     async void SampleWithLoupe(Func<CancellationToken, Task<ScratchColor?>> sample)
@@ -458,7 +461,7 @@ public sealed class ColorPicker : DrawnOverlay
     {
         if (!_sampling) return;
         _sampling = false;
-        if (_hook != 0) PadNative.UnhookWindowsHookEx(_hook);
+        if (_hook != 0) PInvoke.UnhookWindowsHookEx((HHOOK)_hook);
         _hook = 0;
         // The token source is detached before it is cancelled, so the awaiting SampleWithLoupe
         // sees a different owner and returns.
@@ -466,9 +469,9 @@ public sealed class ColorPicker : DrawnOverlay
         if (!IsDisposed) Invalidate();
     }
 
-    nint SampleHook(int code, nint wParam, nint lParam)
+    LRESULT SampleHook(int code, WPARAM wParam, LPARAM lParam)
     {
-        if (code >= 0 && (int)wParam == 0x0201)     // WM_LBUTTONDOWN: take the pixel
+        if (code >= 0 && (int)wParam.Value == 0x0201)     // WM_LBUTTONDOWN: take the pixel
         {
             var hook = Marshal.PtrToStructure<PadNative.MSLLHOOKSTRUCT>(lParam);
             var colour = ScreenPixel(hook.Point.X, hook.Point.Y);
@@ -481,7 +484,7 @@ public sealed class ColorPicker : DrawnOverlay
             }, null);
             return 1;       // eaten: the click that picks a colour picks nothing else
         }
-        return PadNative.CallNextHookEx(0, code, wParam, lParam);
+        return PInvoke.CallNextHookEx(HHOOK.Null, code, wParam, lParam);
     }
 
     [DllImport("user32.dll")] static extern nint GetDC(nint hwnd);

@@ -462,7 +462,7 @@ public sealed class PadWindow : DrawnOverlay, IPadHost, IScratchDropHandler
 
     // ───────────────────────── keys ─────────────────────────
 
-    private static bool KeyHeld(int vk) => (PadNative.GetKeyState(vk) & 0x8000) != 0;
+    private static bool KeyHeld(int vk) => (Windows.Win32.PInvoke.GetKeyState(vk) & 0x8000) != 0;
 
     protected override void OnKeyDown(uint vk, bool repeat)
     {
