@@ -1,5 +1,9 @@
 using System.Runtime.InteropServices;
 using Clap.Core;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.Graphics.Dwm;
+using Windows.Win32.UI.WindowsAndMessaging;
 
 namespace Clap.Platform.Chrome;
 
@@ -14,11 +18,11 @@ public static class ChromeWindows
     /// <summary>The foreground window, up to its top-level owner (a dialog focused inside Chrome still belongs to it).</summary>
     public static (nint hwnd, int pid)? Foreground()
     {
-        var hwnd = ChromeNative.GetForegroundWindow();
+        nint hwnd = PInvoke.GetForegroundWindow();
         if (hwnd == 0) return null;
         // GA_ROOT walks parents up to the top-level window, so a focused child or dialog still
         // reports Chrome's frame.
-        var root = ChromeNative.GetAncestor(hwnd, ChromeNative.GA_ROOT);
+        var root = PInvoke.GetAncestor((HWND)hwnd, GET_ANCESTOR_FLAGS.GA_ROOT);
         if (root != 0) hwnd = root;
         return IsChromeWindow(hwnd, out var pid) ? (hwnd, pid) : null;
     }
@@ -34,7 +38,7 @@ public static class ChromeWindows
     public static unsafe string ClassName(nint hwnd)
     {
         var buf = stackalloc char[256];
-        var n = ChromeNative.GetClassName(hwnd, buf, 256);
+        var n = PInvoke.GetClassName((HWND)hwnd, buf, 256);
         // A failed call returns 0, giving an empty name that never matches WindowClass.
         return n <= 0 ? "" : new string(buf, 0, n);
     }
@@ -42,12 +46,12 @@ public static class ChromeWindows
     /// <summary>The window rect in physical pixels: DWM's extended frame bounds, else the window rect.</summary>
     public static unsafe CGRect? Frame(nint hwnd)
     {
-        ChromeNative.RECT r;
+        RECT r;
         // Extended frame bounds leave out the invisible resize border that GetWindowRect includes;
         // the window rect is used only when DWM fails.
-        if (ChromeNative.DwmGetWindowAttribute(hwnd, ChromeNative.DWMWA_EXTENDED_FRAME_BOUNDS,
-                &r, sizeof(ChromeNative.RECT)) != 0
-            && !ChromeNative.GetWindowRect(hwnd, out r))
+        if (PInvoke.DwmGetWindowAttribute((HWND)hwnd, DWMWINDOWATTRIBUTE.DWMWA_EXTENDED_FRAME_BOUNDS,
+                &r, (uint)sizeof(RECT)) != 0
+            && !PInvoke.GetWindowRect((HWND)hwnd, out r))
             return null;
         // Empty or inverted rects give null, so callers never size a capture to zero.
         return r.right <= r.left || r.bottom <= r.top
@@ -57,11 +61,11 @@ public static class ChromeWindows
     /// <summary>
     /// A DPI of 0 from a failed call is raised to 96, giving scale 1 rather than dividing by zero.
     /// </summary>
-    public static double Scale(nint hwnd) => Math.Max(1u, ChromeNative.GetDpiForWindow(hwnd)) / 96.0;
+    public static double Scale(nint hwnd) => Math.Max(1u, PInvoke.GetDpiForWindow((HWND)hwnd)) / 96.0;
 
     public static CGRect? Bounds(nint hwnd)
     {
-        if (!ChromeNative.GetWindowRect(hwnd, out var r) || r.right <= r.left || r.bottom <= r.top)
+        if (!PInvoke.GetWindowRect((HWND)hwnd, out var r) || r.right <= r.left || r.bottom <= r.top)
             return null;
         return new(r.left, r.top, r.right - r.left, r.bottom - r.top);
     }
@@ -70,17 +74,17 @@ public static class ChromeWindows
     public static unsafe List<nint> Windows(int pid = 0)
     {
         var found = new List<nint>();
-        ChromeNative.EnumWindows((hwnd, _) =>
+        PInvoke.EnumWindows((hwnd, _) =>
         {
-            if (!ChromeNative.IsWindowVisible(hwnd) || ChromeNative.IsIconic(hwnd)
+            if (!PInvoke.IsWindowVisible(hwnd) || PInvoke.IsIconic(hwnd)
                 || ClassName(hwnd) != WindowClass) return true;
             // Skip windows that are visible but cloaked.
             int cloaked = 0;
             // Cloaked windows, such as ones on another virtual desktop, still report visible; the
             // check only skips when the query succeeds.
-            if (ChromeNative.DwmGetWindowAttribute(hwnd, ChromeNative.DWMWA_CLOAKED, &cloaked, sizeof(int)) == 0
+            if (PInvoke.DwmGetWindowAttribute(hwnd, DWMWINDOWATTRIBUTE.DWMWA_CLOAKED, &cloaked, sizeof(int)) == 0
                 && cloaked != 0) return true;
-            ChromeNative.GetWindowThreadProcessId(hwnd, out var winPid);
+            PInvoke.GetWindowThreadProcessId(hwnd, out var winPid);
             if (pid != 0 && (int)winPid != pid) return true;
             // With no pid, each window's process image is checked instead of its pid.
             if (pid == 0 && !ProcessFacts.WindowBelongsTo(hwnd, ExeName, out int _)) return true;
@@ -107,7 +111,7 @@ public static class ChromeWindows
             foreach (var hwnd in windows)
             {
                 if (Frame(hwnd) is not { } f) continue;
-                var scale = Math.Max(1u, ChromeNative.GetDpiForWindow(hwnd)) / 96.0;
+                var scale = Math.Max(1u, PInvoke.GetDpiForWindow((HWND)hwnd)) / 96.0;
                 // Error is the sum of the four edge differences in DIPs; at 150% DPI a frame at x
                 // 300 is 200 DIPs.
                 var error = Math.Abs(f.X / scale - wantedDip.X) + Math.Abs(f.Y / scale - wantedDip.Y)
@@ -123,5 +127,5 @@ public static class ChromeWindows
     }
 
     /// <summary>Raise and focus a window of Chrome's.</summary>
-    public static bool Activate(nint hwnd) => ChromeNative.SetForegroundWindow(hwnd);
+    public static bool Activate(nint hwnd) => PInvoke.SetForegroundWindow((HWND)hwnd);
 }

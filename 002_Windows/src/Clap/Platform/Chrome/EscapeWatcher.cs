@@ -1,4 +1,7 @@
 using System.Runtime.InteropServices;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.UI.WindowsAndMessaging;
 
 namespace Clap.Platform.Chrome;
 
@@ -13,7 +16,7 @@ namespace Clap.Platform.Chrome;
 public sealed class EscapeWatcher : IDisposable
 {
     private const int VkEscape = 27;
-    private readonly ChromeNative.LowLevelKeyboardProc _proc;
+    private readonly HOOKPROC _proc;
     private readonly Action _pressed;
     private IntPtr _hook;
 
@@ -25,8 +28,8 @@ public sealed class EscapeWatcher : IDisposable
         // Kept in a field so the delegate passed to Windows isn't collected while the hook is set;
         // a collected delegate would be called after it's gone.
         _proc = Callback;
-        _hook = ChromeNative.SetWindowsHookEx(ChromeNative.WhKeyboardLl, _proc,
-            ChromeNative.GetModuleHandle(null), 0);
+        _hook = PInvoke.SetWindowsHookEx(WINDOWS_HOOK_ID.WH_KEYBOARD_LL, _proc,
+            PInvoke.GetModuleHandle(default(PCWSTR)), 0);
         // A failed hook leaves the watcher inert, not thrown: IsActive reports it and Dispose has
         // nothing to undo.
         if (_hook == 0)
@@ -36,16 +39,16 @@ public sealed class EscapeWatcher : IDisposable
     /// Whether there's a hook at all.
     public bool IsActive => _hook != 0;
 
-    private unsafe IntPtr Callback(int code, IntPtr wParam, IntPtr lParam)
+    private unsafe LRESULT Callback(int code, WPARAM wParam, LPARAM lParam)
     {
         // A negative code means the hook must not look at the message, only pass it on.
         if (code >= 0 && (wParam == ChromeNative.WmKeyDown || wParam == ChromeNative.WmSysKeyDown))
         {
-            var info = (ChromeNative.KBDLLHOOKSTRUCT*)lParam;
+            var info = (ChromeNative.KBDLLHOOKSTRUCT*)lParam.Value;
             KeyDown(info->vkCode, info->flags);
         }
         // Always let the key run on. CallNextHookEx is what does that.
-        return ChromeNative.CallNextHookEx(_hook, code, wParam, lParam);
+        return PInvoke.CallNextHookEx((HHOOK)_hook, code, wParam, lParam);
     }
 
     /// Whether a keystroke was one this cares about. Public so that one
@@ -64,7 +67,7 @@ public sealed class EscapeWatcher : IDisposable
     public void Dispose()
     {
         // Zeroing the handle makes a second Dispose do nothing.
-        if (_hook != 0) ChromeNative.UnhookWindowsHookEx(_hook);
+        if (_hook != 0) PInvoke.UnhookWindowsHookEx((HHOOK)_hook);
         _hook = 0;
     }
 }

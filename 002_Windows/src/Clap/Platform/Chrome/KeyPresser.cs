@@ -1,5 +1,7 @@
 using System.Runtime.InteropServices;
 using Clap.Core;
+using Windows.Win32;
+using Windows.Win32.UI.Input.KeyboardAndMouse;
 
 namespace Clap.Platform.Chrome;
 
@@ -50,7 +52,7 @@ public static class KeyPresser
     /// <summary>
     /// The high bit of GetAsyncKeyState is set while the key is down now.
     /// </summary>
-    public static bool IsDown(int vk) => (ChromeNative.GetAsyncKeyState(vk) & 0x8000) != 0;
+    public static bool IsDown(int vk) => (PInvoke.GetAsyncKeyState(vk) & 0x8000) != 0;
 
     /// <summary>
     /// Sends the shortcut's keystrokes with SendInput.
@@ -65,31 +67,31 @@ public static class KeyPresser
 
         // The stack buffer is sized by the sequence, which is at most five lets-up, the shortcut's
         // modifiers and two key events.
-        ChromeNative.INPUT* inputs = stackalloc ChromeNative.INPUT[sequence.Count];
+        INPUT* inputs = stackalloc INPUT[sequence.Count];
         for (int i = 0; i < sequence.Count; i++)
         {
             (int vk, bool pressed) = sequence[i];
 
             // The scan code goes alongside the vk, as the keyboard sends it.
-            ushort scan = (ushort)ChromeNative.MapVirtualKeyW((uint)vk, ChromeNative.MapVkToVsc);
+            ushort scan = (ushort)PInvoke.MapVirtualKey((uint)vk, MAP_VIRTUAL_KEY_TYPE.MAPVK_VK_TO_VSC);
             uint flags = pressed ? 0u : ChromeNative.KeyEventFKeyUp;
             // Both Win keys are extended keys; without the flag the scan code would name a
             // different key.
             if (vk is ChromeNative.VkLwin or ChromeNative.VkRwin) flags |= ChromeNative.KeyEventFExtendedKey;
 
-            inputs[i] = new ChromeNative.INPUT
+            inputs[i] = new INPUT
             {
-                type = ChromeNative.InputKeyboard,
-                u = new ChromeNative.INPUTUNION
+                type = INPUT_TYPE.INPUT_KEYBOARD,
+                Anonymous = new INPUT._Anonymous_e__Union
                 {
-                    ki = new ChromeNative.KEYBDINPUT { wVk = (ushort)vk, wScan = scan, dwFlags = flags },
+                    ki = new KEYBDINPUT { wVk = (ushort)vk, wScan = scan, dwFlags = (KEYBD_EVENT_FLAGS)flags },
                 },
             };
         }
 
         // SendInput returns how many inputs went in; fewer means another thread's input or a block
         // got in the way.
-        return (uint)ChromeNative.SendInput((uint)sequence.Count, inputs, sizeof(ChromeNative.INPUT))
+        return (uint)PInvoke.SendInput((uint)sequence.Count, inputs, sizeof(INPUT))
             == (uint)sequence.Count;
     }
 }

@@ -1,4 +1,9 @@
 using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.System.Console;
+using Windows.Win32.System.Threading;
 
 namespace Clap.Platform.Chrome;
 
@@ -14,7 +19,7 @@ public static class ProcessFacts
         // negative into a large pid.
         if (pid <= 0) return null;
 
-        using var process = ChromeNative.OpenProcess(ChromeNative.ProcessQueryLimitedInformation, false, (uint)pid);
+        using var process = new SafeProcessHandle(PInvoke.OpenProcess(PROCESS_ACCESS_RIGHTS.PROCESS_QUERY_LIMITED_INFORMATION, false, (uint)pid), true);
         if (process.IsInvalid) return null;
 
         // Stack space, and the long path form.
@@ -25,7 +30,7 @@ public static class ProcessFacts
             uint length = 32768;
             // On success length is overwritten with the number of characters written, without the
             // terminator.
-            return ChromeNative.QueryFullProcessImageName(process, 0, buffer, ref length)
+            return PInvoke.QueryFullProcessImageName(process, 0, new Span<char>(buffer, 32768), ref length)
                 ? new string(buffer, 0, (int)length)
                 : null;
         }
@@ -132,8 +137,8 @@ public static class ProcessFacts
             if (!ChromeNative.CreateProcess(application, command, 0, 0, false, flags, 0, directory, &startup, &info))
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
         }
-        ChromeNative.CloseHandle(info.hThread);
-        ChromeNative.CloseHandle(info.hProcess);
+        PInvoke.CloseHandle((HANDLE)info.hThread);
+        PInvoke.CloseHandle((HANDLE)info.hProcess);
         return (int)info.dwProcessId;
     }
 
@@ -175,7 +180,7 @@ public static class ProcessFacts
     public static bool WindowBelongsTo(IntPtr hwnd, string exeName, out int pid)
     {
         // A window that doesn't exist gives pid 0, which ImagePath turns into null and so false.
-        ChromeNative.GetWindowThreadProcessId(hwnd, out uint id);
+        PInvoke.GetWindowThreadProcessId((HWND)hwnd, out uint id);
         pid = (int)id;
         string? image = ImagePath(pid);
         return image is not null
@@ -184,14 +189,14 @@ public static class ProcessFacts
 
     /// The standard input or output handle.
     public static IntPtr StandardHandle(bool input) =>
-        ChromeNative.GetStdHandle(input ? ChromeNative.StdInputHandle : ChromeNative.StdOutputHandle);
+        PInvoke.GetStdHandle(input ? STD_HANDLE.STD_INPUT_HANDLE : STD_HANDLE.STD_OUTPUT_HANDLE);
 
     /// The process's own console window: none, hidden or visible.
     public static string DescribeConsole()
     {
-        IntPtr own = ChromeNative.GetConsoleWindow();
+        IntPtr own = PInvoke.GetConsoleWindow();
         // A process with no console, like one started detached, has no window at all.
         if (own == IntPtr.Zero) return "none";
-        return ChromeNative.IsWindowVisible(own) ? "visible" : "hidden";
+        return PInvoke.IsWindowVisible((HWND)own) ? "visible" : "hidden";
     }
 }

@@ -5,6 +5,7 @@ using System.Security.Principal;
 using System.Threading;
 using Clap.Core;
 using Microsoft.Win32.SafeHandles;
+using Windows.Win32;
 
 namespace Clap.Platform.Chrome;
 
@@ -78,7 +79,7 @@ public sealed class SecurePipeTransport : NamedPipeTransport
     }
 
     protected override int? ClientProcessId(NamedPipeServerStream server)
-        => ChromeNative.GetNamedPipeClientProcessId(server.SafePipeHandle, out var pid) && pid > 0
+        => PInvoke.GetNamedPipeClientProcessId(server.SafePipeHandle, out var pid) && pid > 0
             ? (int)pid : null;
 
     protected override int? ServerProcessId(NamedPipeClientStream client)
