@@ -310,18 +310,7 @@ public abstract class OverlayWindow : IDisposable
             ? DXGI.SwapChainFlags.FrameLatencyWaitableObject : DXGI.SwapChainFlags.None;  // the frame-latency waitable
         if (_swap is null)
         {
-            var desc = new DXGI.SwapChainDescription1
-            {
-                Width = (uint)w, Height = (uint)h,
-                Format = DXGI.Format.B8G8R8A8_UNorm,
-                SampleDescription = new DXGI.SampleDescription(1, 0),
-                BufferUsage = DXGI.Usage.RenderTargetOutput,
-                BufferCount = 2,
-                Scaling = DXGI.Scaling.Stretch,
-                SwapEffect = DXGI.SwapEffect.FlipSequential,
-                AlphaMode = DXGI.AlphaMode.Premultiplied,
-                Flags = flags,
-            };
+            var desc = SwapChainDescription(w, h, flags);
             // On the shared GraphicsDevice, through the factory that owns its adapter; no output restriction.
             _swap = OverlayGraphics.DxgiFactory.CreateSwapChainForComposition(Clap.Media.GraphicsDevice.Shared.Device, desc);
             if (flags.HasFlag(DXGI.SwapChainFlags.FrameLatencyWaitableObject))
@@ -341,6 +330,20 @@ public abstract class OverlayWindow : IDisposable
 
         _bufferW = w; _bufferH = h;
     }
+
+    /// <summary>The composition swap chain's description: two premultiplied BGRA buffers of w by h pixels.</summary>
+    public static DXGI.SwapChainDescription1 SwapChainDescription(int w, int h, DXGI.SwapChainFlags flags) => new()
+    {
+        Width = (uint)w, Height = (uint)h,
+        Format = DXGI.Format.B8G8R8A8_UNorm,
+        SampleDescription = new DXGI.SampleDescription(1, 0),
+        BufferUsage = DXGI.Usage.RenderTargetOutput,
+        BufferCount = 2,
+        Scaling = DXGI.Scaling.Stretch,
+        SwapEffect = DXGI.SwapEffect.FlipSequential,
+        AlphaMode = DXGI.AlphaMode.Premultiplied,
+        Flags = flags,
+    };
 
     // ---- message pump ----
     static LRESULT WndProc(HWND hwnd, uint msg, WPARAM wParam, LPARAM lParam)

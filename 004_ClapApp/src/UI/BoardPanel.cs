@@ -261,17 +261,8 @@ public sealed partial class BoardPanel : SwapChainPanel, IPadHost
         _dc ??= OverlayGraphics.D2DDevice.CreateDeviceContext(D2D.DeviceContextOptions.None);
         if (_swap is null)
         {
-            _swap = OverlayGraphics.DxgiFactory.CreateSwapChainForComposition(Clap.Media.GraphicsDevice.Shared.Device, new DXGI.SwapChainDescription1
-            {
-                Width = (uint)w, Height = (uint)h,
-                Format = DXGI.Format.B8G8R8A8_UNorm,
-                SampleDescription = new DXGI.SampleDescription(1, 0),
-                BufferUsage = DXGI.Usage.RenderTargetOutput,
-                BufferCount = 2,
-                Scaling = DXGI.Scaling.Stretch,
-                SwapEffect = DXGI.SwapEffect.FlipSequential,
-                AlphaMode = DXGI.AlphaMode.Premultiplied,
-            });
+            _swap = OverlayGraphics.DxgiFactory.CreateSwapChainForComposition(Clap.Media.GraphicsDevice.Shared.Device,
+                OverlayWindow.SwapChainDescription(w, h, DXGI.SwapChainFlags.None));
             Marshal.ThrowExceptionForHR(this.As<RecordingEditorUI.PreviewView.ISwapChainPanelNative>().SetSwapChain(_swap.NativePointer));
             _size = (w, h);
         }

@@ -300,6 +300,17 @@ public sealed class RecordingExport
 		}
 	}
 
+	/// <summary>Clears the renderer's output to opaque black.</summary>
+	internal static void ClearBlack(RecordingFrameRenderer renderer)
+	{
+		var device = GraphicsDevice.Shared;
+		using (device.ContextLock.EnterScope())
+		{
+			using var target = device.Device.CreateRenderTargetView(renderer.Output);
+			device.Context.ClearRenderTargetView(target, new Color4(0f, 0f, 0f, 1f));
+		}
+	}
+
 	private void Draw(RecordingFrameRenderer renderer, RecordingRenderPlan plan, SequenceComposition.Plan composition, double t, long ticks, FrameStream main, FrameStream? webcam, FrameStream? beneath, FrameStream? pointerPatch)
 	{
 		var wait = TimeSpan.FromSeconds(20);
@@ -322,12 +333,7 @@ public sealed class RecordingExport
 		// Timeline positions that map to no main source time are drawn as opaque black.
 		if (composition.Main.SourceTime(ticks) is not { } source)
 		{
-			var device = GraphicsDevice.Shared;
-			using (device.ContextLock.EnterScope())
-			{
-				using var target = device.Device.CreateRenderTargetView(renderer.Output);
-				device.Context.ClearRenderTargetView(target, new Color4(0f, 0f, 0f, 1f));
-			}
+			ClearBlack(renderer);
 			return;
 		}
 

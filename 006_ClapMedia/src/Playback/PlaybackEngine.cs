@@ -4,7 +4,6 @@ using Clap.Media.Editing;
 using Clap.Media.Recording;
 using Clap.Platform;
 using Vortice.Direct3D11;
-using Vortice.Mathematics;
 
 namespace Clap.Media.Playback;
 
@@ -304,12 +303,7 @@ public sealed class PlaybackEngine : IEditorPlayer, IDisposable
 		if (composition.Main.SourceTime(ticks) is not { } source)
 		{
 			// A time that maps to no source is drawn black.
-			var device = GraphicsDevice.Shared;
-			using (device.ContextLock.EnterScope())
-			{
-				using var target = device.Device.CreateRenderTargetView(renderer.Output);
-				device.Context.ClearRenderTargetView(target, new Color4(0f, 0f, 0f, 1f));
-			}
+			RecordingExport.ClearBlack(renderer);
 			return Shown(renderer, t, presenter, current: true);
 		}
 
