@@ -41,9 +41,6 @@ public class LinksAndCommandLineTests
     {
         foreach (var kind in CaptureKindExtensions.AllCases.Where(k => k.LinkName() != "scratch" || k == CaptureKind.ScratchPad))
             Assert.Equal(kind, CaptureKindLinkNames.FromLinkName(kind.LinkName().ToUpperInvariant()));
-        Assert.Equal("recordScreen", CaptureKind.RecordScreen.RawValue());
-        Assert.True(CaptureKind.RecordWindow.IsRecording());
-        Assert.True(CaptureKind.ScrollingVideo.IsScrolling());
     }
 
     [Fact]

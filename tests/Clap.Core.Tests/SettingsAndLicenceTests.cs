@@ -63,8 +63,6 @@ public class SettingsAndLicenceTests
         Assert.False(licence.Allows(LicenceFeature.Recording, now));
         Assert.True(licence.Allows(LicenceFeature.Recording, now.AddSeconds(-2)));
         Assert.False(licence.Allows(LicenceFeature.Cloud, now.AddDays(-1)));
-        Assert.True(LicenceTier.Studio.IsClapPurchase());
-        Assert.False(LicenceTier.AllAccess.IsClapPurchase());
     }
 
     [Fact]

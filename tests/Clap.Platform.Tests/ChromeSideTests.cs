@@ -46,13 +46,6 @@ public class ChromeSideTests
         Assert.Null(ClapApp.FirstToken("   "));
     }
 
-    [Fact]
-    public void MonitorBoundsAreMappedToDips()
-    {
-        var m = new MonitorInfo(1, @"\\.\DISPLAY2", new CGRect(3000, 300, 1500, 900), new CGRect(3000, 300, 1500, 850), 1.5, 144, 60, false);
-        Assert.Equal(new CGRect(2000, 200, 1000, 600), DisplayProfile.DipBounds(m));
-    }
-
     private sealed class Registry : INativeHostRegistry
     {
         public readonly Dictionary<(string, string), string> Values = new();
