@@ -27,6 +27,10 @@ public static class Program
         PeerCheck.Verify = c => peers.Value(c);
         var channel = ProgressChannel.PipeName(ChromeCommandSocket.Prefix());
         using var progress = new ProgressChannel.Sender(SecurePipeTransport.Shared, channel);
+        // The app's own settings file: the extension's speed and quality are the app's, and the
+        // shortcuts it reports are the ones the app presses and names.
+        using var store = new JsonFileSettingsStore();
+        var settings = new Settings(store);
         var protocol = new ChromeProtocol(AppPaths.Ensure(AppPaths.Captures))
         {
             HostPid = Environment.ProcessId,
@@ -34,22 +38,74 @@ public static class Program
             Send = message => Write(output, message),
             // Standard output belongs to the protocol, so the log goes to standard error, which Chrome keeps.
             Log = line => Console.Error.WriteLine(line),
+            DisplaySpace = window => OperatingSystem.IsWindows() ? DisplayProfile.ForWindow(window, Console.Error.WriteLine) : null,
+            Settings = () => new JsonObject
+            {
+                ["speed"] = SwiftRawValue.Of(settings.ScrollVideoSpeed),
+                ["quality"] = SwiftRawValue.Of(settings.VideoQuality),
+            },
+            // A value the app doesn't know leaves its setting as it was; the reply tells what stands.
+            SetSettings = s =>
+            {
+                if (s["speed"] is JsonValue v && v.TryGetValue<string>(out var raw)
+                    && SwiftRawValue.Parse<ScrollVideoSpeed>(raw) is { } speed) settings.ScrollVideoSpeed = speed;
+                if (s["quality"] is JsonValue q && q.TryGetValue<string>(out raw)
+                    && SwiftRawValue.Parse<VideoQuality>(raw) is { } quality) settings.VideoQuality = quality;
+            },
+            LearnedShortcuts = shortcuts => settings.ChromeShortcuts = shortcuts,
             // Scrolling captures need a stored licence that holds ScrollingCapture; nothing unlocks them here.
             Allowed = () => Gate.ChromeHostAllows(false, StoredLicence()),
             Progress = p => progress.Send(p),
             Saved = (path, note) => HandOver(channel, path, note),
         };
+        // The app and the scroll panel reach this host on its own pipe; their commands run on the
+        // pipe's threads, so the protocol is only ever entered under its lock.
+        var pipe = ChromeCommandSocket.PipeName(ChromeCommandSocket.Prefix(), protocol.BrowserPid, protocol.HostPid);
+        using var commands = Listen(pipe, (line, reply) => Command(protocol, line, reply));
         while (Read(input) is { } bytes)
         {
             JsonObject? message;
             try { message = JsonNode.Parse(bytes) as JsonObject; }
             catch (JsonException e) { protocol.Log("unreadable message: " + e.Message); continue; }
             if (message is null) { protocol.Log("message is not an object"); continue; }
-            protocol.Handle(message);
+            lock (protocol) protocol.Handle(message);
         }
         // The browser closed the pipe: pending redraws are answered and open captures dropped.
-        protocol.DiscardAll();
+        lock (protocol) protocol.DiscardAll();
         return 0;
+    }
+
+    /// <summary>Serves the command pipe; null, and a line in the log, where this platform can't.</summary>
+    static IDisposable? Listen(string pipe, Action<string, Action<string, bool>> handler)
+    {
+        try { return ChromeCommandSocket.Listen(SecurePipeTransport.Shared, pipe, handler); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or PlatformNotSupportedException)
+        {
+            Console.Error.WriteLine($"not serving {pipe}: {e.Message}");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// One command line on the host's pipe. A <c>static</c> redraw is asked of the extension and its answer is the
+    /// last line; one still open after <see cref="ChromeStatic.Timeout"/> is ended as timed out. The protocol has no
+    /// message that stops a capture in the browser, so <c>stop</c> and <c>cancel</c> are answered that it can't.
+    /// </summary>
+    static void Command(ChromeProtocol protocol, string line, Action<string, bool> reply)
+    {
+        if (ChromeStatic.Request.Parse(line) is not { } request)
+        {
+            reply((line is "stop" or "cancel"
+                ? ChromeStatic.Answer.Failure("unsupported", "Clap for Chrome can’t be told to " + line + " from here.")
+                : ChromeStatic.Answer.Failure("bad-request", "Bad capture request.")).Line, true);
+            return;
+        }
+        using var answered = new ManualResetEventSlim();
+        string id;
+        lock (protocol) id = protocol.RequestStatic(request, answer => { reply(answer.Line, true); answered.Set(); });
+        answered.Wait(TimeSpan.FromSeconds(ChromeStatic.Timeout));
+        // Answered or not, its leftover pieces go; one still open gets the timeout as its answer.
+        lock (protocol) protocol.ExpireStatic(id);
     }
 
     /// <summary>A finished capture handed to the app as one <c>{"saved": path, "note": note}</c> line; nothing when the app isn't listening.</summary>

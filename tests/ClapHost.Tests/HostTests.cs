@@ -45,6 +45,64 @@ public class HostTests
         return Convert.ToBase64String(Png.Encode(image));
     }
 
+    // As Chrome starts it: the host, then the calling extension's origin. Its app-data folder is
+    // home/Clap (LOCALAPPDATA on Windows; here the app-data root is missing, so relative to home).
+    static Process Start(string home)
+    {
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            WorkingDirectory = home,
+        };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ClapHost.dll"));
+        start.ArgumentList.Add($"chrome-extension://{HostManifest.ExtensionIds[0]}/");
+        start.Environment["HOME"] = home;
+        start.Environment["LOCALAPPDATA"] = home;
+        foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_PICTURES_DIR" })
+            start.Environment.Remove(name);
+        return Process.Start(start)!;
+    }
+
+    [Fact]
+    public void HostSharesTheAppsSettings()
+    {
+        var home = Directory.CreateTempSubdirectory("claphost-").FullName;
+        var file = Path.Combine(home, "Clap", "settings.json");
+        Directory.CreateDirectory(Path.Combine(home, "Clap"));
+        File.WriteAllText(file, """{ "videoQuality": "4k" }""");
+        try
+        {
+            using (var host = Start(home))
+            {
+                var stdin = host.StandardInput.BaseStream;
+                var stdout = host.StandardOutput.BaseStream;
+                // The extension reports its shortcuts in hello and is told the app's quality.
+                Send(stdin, new JsonObject
+                {
+                    ["type"] = "hello", ["protocol"] = ChromeProtocol.ProtocolVersion,
+                    ["shortcuts"] = new JsonObject { ["scroll"] = "Alt+Shift+S" },
+                });
+                Assert.Equal("4k", (string?)Receive(stdout)!["settings"]!["quality"]);
+                Send(stdin, new JsonObject { ["type"] = "setSettings", ["id"] = "s", ["settings"] = new JsonObject { ["speed"] = "slow" } });
+                Assert.Equal("slow", (string?)Receive(stdout)!["settings"]!["speed"]);
+                stdin.Close();
+                Assert.True(host.WaitForExit(30_000), "the host did not end when its input closed");
+            }
+            using var store = new Clap.Platform.JsonFileSettingsStore(file);
+            var settings = new Settings(store);
+            Assert.Equal(ScrollVideoSpeed.Slow, settings.ScrollVideoSpeed);
+            Assert.Equal(VideoQuality.K4, settings.VideoQuality);
+            Assert.Equal("Alt+Shift+S", settings.ChromeShortcuts["scroll"]);
+        }
+        finally
+        {
+            Directory.Delete(home, recursive: true);
+        }
+    }
+
     [Fact]
     public async Task HostAnswersHelloAndRefusesAScrollCaptureWithoutALicence()
     {
@@ -53,23 +111,7 @@ public class HostTests
         Directory.CreateDirectory(Path.Combine(home, "Pictures"));
         try
         {
-            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                WorkingDirectory = home,
-            };
-            // As Chrome starts it: the host, then the calling extension's origin.
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ClapHost.dll"));
-            start.ArgumentList.Add($"chrome-extension://{HostManifest.ExtensionIds[0]}/");
-            start.Environment["HOME"] = home;
-            start.Environment["LOCALAPPDATA"] = home;
-            foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_PICTURES_DIR" })
-                start.Environment.Remove(name);
-
-            using var host = Process.Start(start)!;
+            using var host = Start(home);
             var errors = host.StandardError.ReadToEndAsync();
             var stdin = host.StandardInput.BaseStream;
             var stdout = host.StandardOutput.BaseStream;
