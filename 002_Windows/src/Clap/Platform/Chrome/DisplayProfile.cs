@@ -53,6 +53,6 @@ public static class DisplayProfile
             var path = new string(buffer);
             return File.Exists(path) ? path : null;
         }
-        finally { ChromeNative.DeleteDC(dc); }
+        finally { Windows.Win32.PInvoke.DeleteDC(new Windows.Win32.Graphics.Gdi.HDC(dc)); }
     }
 }
