@@ -42,10 +42,10 @@ public sealed class EscapeWatcher : IDisposable
     private unsafe LRESULT Callback(int code, WPARAM wParam, LPARAM lParam)
     {
         // A negative code means the hook must not look at the message, only pass it on.
-        if (code >= 0 && (wParam == ChromeNative.WmKeyDown || wParam == ChromeNative.WmSysKeyDown))
+        if (code >= 0 && (wParam == PInvoke.WM_KEYDOWN || wParam == PInvoke.WM_SYSKEYDOWN))
         {
-            var info = (ChromeNative.KBDLLHOOKSTRUCT*)lParam.Value;
-            KeyDown(info->vkCode, info->flags);
+            var info = (KBDLLHOOKSTRUCT*)lParam.Value;
+            KeyDown(info->vkCode, (uint)info->flags);
         }
         // Always let the key run on. CallNextHookEx is what does that.
         return PInvoke.CallNextHookEx((HHOOK)_hook, code, wParam, lParam);
