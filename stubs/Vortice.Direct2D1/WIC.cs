@@ -5,17 +5,16 @@
 //   header, else 96 DPI.
 // - The format converter (24bpp BGR, 32bpp BGRA, 32bpp premultiplied BGRA), scaler (area average), clipper and
 //   flip-rotator work on those pixels.
-// - Encoders write PNG (chunks of its own, zlib of System.IO.Compression, pHYs from SetResolution) and JPEG
-//   (StbImageWriteSharp, ImageQuality from the options bag) to the stream under the IWICStream.
+// - Encoders write PNG (Clap.Core's PngWriter, pHYs from SetResolution) and JPEG (StbImageWriteSharp, ImageQuality
+//   from the options bag) to the stream under the IWICStream.
 // - Colour contexts and the metadata reader stay plain: a frame has no profile and no metadata, so it counts as sRGB
 //   and upright; the colour transform declines, as WIC does for a pair of formats it can't take.
 // Failures are SharpGenExceptions with WIC's codes. The format and container GUIDs are the Windows SDK's identifiers.
 using System.Buffers.Binary;
-using System.IO.Compression;
-using System.IO.Hashing;
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 using SharpGen.Runtime.Win32;
+using Clap.Core.Imaging;
 using StbImageSharp;
 using StbImageWriteSharp;
 using Vortice.Mathematics;
@@ -470,70 +469,22 @@ public partial class IWICBitmapFrameEncode : ComObject
     {
         int bpp = Raster.BytesPerPixel(format), stride = width * bpp;
         if (rows.Length != (long)stride * height) throw Wincodec.Fail(Wincodec.WrongState, "the frame's rows are not all written");
-        // Both writers take RGB order.
-        var rgb = rows.ToArray();
-        for (int i = 0; i < rgb.Length; i += bpp) (rgb[i], rgb[i + 2]) = (rgb[i + 2], rgb[i]);
-        if (container == ContainerFormatGuids.Jpeg) new ImageWriter().WriteJpg(rgb, width, height, WriteComponents.RedGreenBlue, output, quality);
-        else WritePng(rgb, stride, bpp);
-    }
-
-    private void WritePng(byte[] rgb, int stride, int bpp)
-    {
-        output.Write([137, 80, 78, 71, 13, 10, 26, 10]);
-        var header = new byte[13];
-        BinaryPrimitives.WriteInt32BigEndian(header, width);
-        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
-        (header[8], header[9]) = (8, (byte)(bpp == 4 ? 6 : 2));
-        Chunk("IHDR"u8, header);
-        if (resolution is var (dpiX, dpiY))
+        var pixels = new Raster(width, height, format, rows.ToArray());
+        if (container == ContainerFormatGuids.Jpeg)
         {
-            var phys = new byte[9];
-            BinaryPrimitives.WriteUInt32BigEndian(phys, (uint)Math.Round(dpiX / 0.0254));
-            BinaryPrimitives.WriteUInt32BigEndian(phys.AsSpan(4), (uint)Math.Round(dpiY / 0.0254));
-            phys[8] = 1;
-            Chunk("pHYs"u8, phys);
+            // The JPEG writer takes RGB order.
+            var rgb = pixels.Data;
+            for (int i = 0; i < rgb.Length; i += bpp) (rgb[i], rgb[i + 2]) = (rgb[i + 2], rgb[i]);
+            new ImageWriter().WriteJpg(rgb, width, height, WriteComponents.RedGreenBlue, output, quality);
+            return;
         }
-        using var packed = new MemoryStream();
-        using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal, leaveOpen: true))
+        // PNG through Clap's own writer, which takes BGRA rows; SetResolution's dpi becomes its pHYs.
+        using var png = new PngWriter(output, width, height, new PngWriteOptions
         {
-            // Each row takes whichever of the five filters (none, sub, up, average, Paeth) leaves the smallest sum of differences.
-            var prior = new byte[stride];
-            var tries = new byte[5 * stride];
-            var sums = new long[5];
-            for (int row = 0; row < height; row++)
-            {
-                var line = rgb.AsSpan(row * stride, stride);
-                Array.Clear(sums);
-                for (int i = 0; i < stride; i++)
-                {
-                    int x = line[i], a = i >= bpp ? line[i - bpp] : 0, b = prior[i], c = i >= bpp ? prior[i - bpp] : 0;
-                    int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-                    int paeth = pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
-                    (tries[i], tries[stride + i], tries[2 * stride + i]) = ((byte)x, (byte)(x - a), (byte)(x - b));
-                    (tries[3 * stride + i], tries[4 * stride + i]) = ((byte)(x - (a + b) / 2), (byte)(x - paeth));
-                    for (int f = 0; f < 5; f++) sums[f] += Math.Abs((int)(sbyte)tries[f * stride + i]);
-                }
-                int best = Array.IndexOf(sums, sums.Min());
-                zlib.WriteByte((byte)best);
-                zlib.Write(tries, best * stride, stride);
-                line.CopyTo(prior);
-            }
-        }
-        Chunk("IDAT"u8, packed.ToArray());
-        Chunk("IEND"u8, []);
-    }
-
-    private void Chunk(ReadOnlySpan<byte> type, ReadOnlySpan<byte> data)
-    {
-        Span<byte> number = stackalloc byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
-        output.Write(number);
-        output.Write(type);
-        output.Write(data);
-        var crc = new Crc32();
-        crc.Append(type);
-        crc.Append(data);
-        BinaryPrimitives.WriteUInt32BigEndian(number, crc.GetCurrentHashAsUInt32());
-        output.Write(number);
+            HasAlpha = bpp == 4,
+            Scale = resolution?.X / RasterImage.DefaultDotsPerInchPerScale,
+        });
+        png.WriteRows(pixels.Convert(PixelFormat.Format32bppBGRA).Data, height);
+        png.Finish();
     }
 }
