@@ -94,7 +94,7 @@ public sealed partial class FrameSource : IScrollFrames<PixelFrame>, IDisposable
 
     /// <summary>
     /// Copies the source rectangle of a captured frame into the readback texture and keeps its
-    /// bytes as the latest frame; a frame whose small thumbnail differs from the last counts as
+    /// bytes as the latest frame; a frame whose motion thumbnail moved from the last counts as
     /// a change.
     /// </summary>
     private void OnFrame(CapturedFrame frame)
@@ -130,9 +130,9 @@ public sealed partial class FrameSource : IScrollFrames<PixelFrame>, IDisposable
                 }
                 finally { gfx.Context.Unmap(_staging, 0); }
             }
-            byte[] thumb = Thumbnail(back, w, h);
+            byte[] thumb = FrameMotion.Thumbnail(back, w, h, w * 4);
             _frames++;
-            if (_thumb is null || _w != w || _h != h || !_thumb.AsSpan().SequenceEqual(thumb))
+            if (_thumb is null || _w != w || _h != h || FrameMotion.Changed(_thumb, thumb))
             {
                 _changes++;
                 _lastChange = Now;
@@ -143,17 +143,6 @@ public sealed partial class FrameSource : IScrollFrames<PixelFrame>, IDisposable
             _latest = back;
             (_w, _h) = (w, h);
         }
-    }
-
-    /// <summary>Every 8th pixel of every 8th row: enough to tell a scrolled or repainted frame
-    /// from a repeat.</summary>
-    private static byte[] Thumbnail(byte[] bgra, int w, int h)
-    {
-        var thumb = new List<byte>((w / 8 + 1) * (h / 8 + 1) * 4);
-        for (int y = 0; y < h; y += 8)
-            for (int x = 0; x < w; x += 8)
-                thumb.AddRange(bgra.AsSpan((y * w + x) * 4, 4));
-        return thumb.ToArray();
     }
 
     private async Task<bool> WaitForFrameAsync(double timeout)
