@@ -161,21 +161,9 @@ public sealed class EditorMedia : IRecordingMedia
         }
         string? reason;
         bool decodable = CanDecode(path, out reason);
-        bool hdr = IsHdr(video, trak);
+        bool hdr = Transfer(trak) is not null;
         return new VideoFacts(size, duration, video.Codec, CodecName(video.Codec), transform, frames, decodable,
             tracks.Count(t => t.Handler == "soun"), hdr) { TrackDuration = trackDuration };
-    }
-
-    /// Whether the video track's colour box names an HDR transfer: PQ (16) or HLG (18) in an
-    /// `nclx` colour description of its sample entry.
-    private static bool IsHdr(Mp4Track video, Mp4Box? trak)
-    {
-        Mp4Box? entry = trak?.Find("mdia", "minf", "stbl")?.Child("stsd")?.Children is { Count: > 0 } entries ? entries[0] : null;
-        byte[]? colr = entry?.Child("colr")?.Payload;
-        // nclx, then primaries, transfer and matrix as 16-bit numbers.
-        if (colr is not { Length: >= 10 } || System.Text.Encoding.ASCII.GetString(colr, 0, 4) != "nclx") return false;
-        ushort transfer = BinaryPrimitives.ReadUInt16BigEndian(colr.AsSpan(6));
-        return transfer is 16 or 18;
     }
 
     private static VideoFacts? DecoderFacts(string path)
