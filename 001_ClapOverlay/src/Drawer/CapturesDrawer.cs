@@ -817,8 +817,8 @@ public sealed class CapturesDrawer
             {
                 if (code >= 0 && (int)wParam.Value is WM_LBUTTONDOWN or WM_RBUTTONDOWN)
                 {
-                    var hook = Marshal.PtrToStructure<PadNative.MSLLHOOKSTRUCT>(lParam);
-                    ButtonDown(hook.Point.X, hook.Point.Y);
+                    var hook = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
+                    ButtonDown(hook.pt.X, hook.pt.Y);
                 }
             }
             catch (Exception e)

@@ -18,14 +18,6 @@ public static class PadNative
     public struct POINT { public int X, Y; }
 
     [StructLayout(LayoutKind.Sequential)]
-    public struct MSLLHOOKSTRUCT
-    {
-        public POINT Point;
-        public uint MouseData, Flags, Time;
-        public nint ExtraInfo;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
     public struct COMPOSITIONFORM
     {
         public uint Style;

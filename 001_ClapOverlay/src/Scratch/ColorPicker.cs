@@ -473,8 +473,8 @@ public sealed class ColorPicker : DrawnOverlay
     {
         if (code >= 0 && (int)wParam.Value == 0x0201)     // WM_LBUTTONDOWN: take the pixel
         {
-            var hook = Marshal.PtrToStructure<PadNative.MSLLHOOKSTRUCT>(lParam);
-            var colour = ScreenPixel(hook.Point.X, hook.Point.Y);
+            var hook = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
+            var colour = ScreenPixel(hook.pt.X, hook.pt.Y);
             // The hook callback only reads the pixel. Unhooking and updating the colour are
             // deferred to the posted callback, outside the hook.
             SynchronizationContext.Current?.Post(_ =>
