@@ -401,7 +401,7 @@ public sealed partial class AudioCapture : IDisposable
     // Declared in vtable order; this file calls only a few of them.
 
     [ComImport, Guid("1CB9AD4C-DBFA-4c32-B178-C2F568A703B2"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IAudioClient
+    internal interface IAudioClient
     {
         [PreserveSig]
         int Initialize(int shareMode, uint streamFlags, long bufferDuration, long periodicity, nint format, nint sessionGuid);
