@@ -24,30 +24,12 @@ public static class CardDrag
     }
 
     /// <summary>The centre of <paramref name="image"/>, at most <paramref name="width"/> by
-    /// <paramref name="height"/>, its corners cut round with <paramref name="radius"/> pixels and
-    /// their edges anti-aliased.</summary>
+    /// <paramref name="height"/>, its corners cut round with <paramref name="radius"/> pixels.</summary>
     internal static BgraImage Rounded(BgraImage image, int width, int height, double radius)
     {
         int w = Math.Min(width, image.Width), h = Math.Min(height, image.Height);
         var result = image.Crop((image.Width - w) / 2, (image.Height - h) / 2, w, h);
-        double r = Math.Clamp(radius, 0, Math.Min(w, h) / 2.0);
-        if (r <= 0) return result;
-        for (int y = 0; y < h; y++)
-        {
-            // Only the rows within a corner's reach change.
-            double cy = y + 0.5 < r ? r : y + 0.5 > h - r ? h - r : double.NaN;
-            if (double.IsNaN(cy)) continue;
-            var row = result.Row(y);
-            for (int x = 0; x < w; x++)
-            {
-                double cx = x + 0.5 < r ? r : x + 0.5 > w - r ? w - r : double.NaN;
-                if (double.IsNaN(cx)) continue;
-                // Coverage falls from 1 to 0 across the pixel that the corner's arc passes through.
-                double d = Math.Sqrt((x + 0.5 - cx) * (x + 0.5 - cx) + (y + 0.5 - cy) * (y + 0.5 - cy));
-                double coverage = Math.Clamp(r - d + 0.5, 0, 1);
-                row[x * 4 + 3] = (byte)Math.Round(row[x * 4 + 3] * coverage);
-            }
-        }
+        WindowShot.CutCorners(result, radius);
         return result;
     }
 }
