@@ -31,26 +31,20 @@ public sealed class GifExportWriter : IDisposable
 	/// before only lengthens it.</summary>
 	internal void Add(BgraImage image, double seconds)
 	{
+		// The compositor's pixels are premultiplied BGRA; the GIF takes straight RGBA.
+		BgraImage straight = WindowShot.Unpremultiplied(image);
 		byte[] rgba = new byte[_width * _height * 4];
-		int width = Math.Min(_width, image.Width), height = Math.Min(_height, image.Height);
+		int width = Math.Min(_width, straight.Width), height = Math.Min(_height, straight.Height);
 		for (int y = 0; y < height; y++)
 		{
-			Span<byte> row = image.Row(y);
+			Span<byte> row = straight.Row(y);
 			Span<byte> target = rgba.AsSpan(y * _width * 4, _width * 4);
 			for (int x = 0; x < width; x++)
 			{
-				// The compositor's pixels are premultiplied BGRA; the GIF takes straight RGBA.
-				byte b = row[x * 4], g = row[x * 4 + 1], r = row[x * 4 + 2], a = row[x * 4 + 3];
-				if (a is not 0 and not 255)
-				{
-					r = (byte)Math.Min(255, r * 255 / a);
-					g = (byte)Math.Min(255, g * 255 / a);
-					b = (byte)Math.Min(255, b * 255 / a);
-				}
-				target[x * 4] = r;
-				target[x * 4 + 1] = g;
-				target[x * 4 + 2] = b;
-				target[x * 4 + 3] = a;
+				target[x * 4] = row[x * 4 + 2];
+				target[x * 4 + 1] = row[x * 4 + 1];
+				target[x * 4 + 2] = row[x * 4];
+				target[x * 4 + 3] = row[x * 4 + 3];
 			}
 		}
 		if (_frames.Count > 0 && _frames[^1].Rgba.AsSpan().SequenceEqual(rgba))
