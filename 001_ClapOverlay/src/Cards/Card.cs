@@ -456,7 +456,7 @@ public sealed class Card : AnimatedOverlay
             HoverChanged(element, true);
             Redraw(); // the hover wash on a corner button isn't an animation
         }
-        if (element != Element.None) PInvoke.SetCursor((Windows.Win32.UI.WindowsAndMessaging.HCURSOR)Drawer.StandardCursors.Hand);
+        if (element != Element.None) Chrome.HandCursor.Set();
 
         // Dropping the picture into another app: a drag that doesn't start on a button.
         if (_dragOrigin is { } origin && _pressed == Element.None &&
