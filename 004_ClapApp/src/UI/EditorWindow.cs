@@ -233,15 +233,14 @@ public sealed class EditorWindow : Window
         Canvas.Invalidate();
     }
 
-    /// <summary>The picture's words, on the clipboard.</summary>
+    /// <summary>The picture's words, on the clipboard, told as a text capture tells them.</summary>
     public async void CopyText()
     {
         var lines = await Read();
         if (lines is null) return;
-        var text = Ocr.Join(lines);
-        if (text.Length == 0) { CaptureService.Notice?.Invoke("No text found", "There are no words in this picture"); return; }
-        ClipboardService.SetText(text);
-        CaptureService.Notice?.Invoke("Text copied", text.Length > 60 ? text[..60] + "…" : text);
+        var delivery = TextDelivery.For(Ocr.Join(lines));
+        if (delivery.Copy is { } copy) ClipboardService.SetText(copy);
+        CaptureService.Notice?.Invoke(delivery.Title, delivery.Detail);
     }
 
     async Task<IReadOnlyList<OcrTextLine>?> Read()
