@@ -1,3 +1,4 @@
+using Clap.Overlay.Drawer;
 using Windows.Win32;
 using Windows.Win32.Foundation;
 using Windows.Win32.UI.WindowsAndMessaging;
@@ -20,9 +21,6 @@ public static class FrontApp
         return hwnd;
     }
 
-    private static bool IsOthers(HWND hwnd)
-    {
-        PInvoke.GetWindowThreadProcessId(hwnd, out var pid);
-        return pid != (uint)Environment.ProcessId && PInvoke.IsWindowVisible(hwnd) && !PInvoke.IsIconic(hwnd);
-    }
+    private static bool IsOthers(HWND hwnd) =>
+        !PadNative.IsOurs(hwnd) && PInvoke.IsWindowVisible(hwnd) && !PInvoke.IsIconic(hwnd);
 }
