@@ -21,12 +21,8 @@ namespace Clap.App.SettingsUI;
 /// </summary>
 public sealed class SettingsWindow : Window
 {
-    /// <summary>The panes, in the sidebar's order.</summary>
-    static readonly SettingsPane[] Panes =
-    [
-        SettingsPane.General, SettingsPane.Shortcuts, SettingsPane.Recording, SettingsPane.Presets,
-        SettingsPane.Sharing, SettingsPane.Account, SettingsPane.About,
-    ];
+    /// <summary>The panes, in the sidebar's order: Core's own.</summary>
+    static readonly SettingsPane[] Panes = Enum.GetValues<SettingsPane>();
 
     const double SidebarWidth = 190;
     const double Height = 640;
