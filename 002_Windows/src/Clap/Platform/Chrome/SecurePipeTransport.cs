@@ -6,6 +6,8 @@ using System.Threading;
 using Clap.Core;
 using Microsoft.Win32.SafeHandles;
 using Windows.Win32;
+using Windows.Win32.Security;
+using Windows.Win32.Storage.FileSystem;
 
 namespace Clap.Platform.Chrome;
 
@@ -39,7 +41,7 @@ public sealed class SecurePipeTransport : NamedPipeTransport
         }
     }
 
-    protected override NamedPipeServerStream CreateServer(string name)
+    protected override unsafe NamedPipeServerStream CreateServer(string name)
     {
         bool first;
         // Only the first creation of a name in this process asks for first-instance; later
@@ -53,11 +55,11 @@ public sealed class SecurePipeTransport : NamedPipeTransport
                                   new Win32Exception(Marshal.GetLastWin32Error()));
         try
         {
-            var attrs = new ChromeNative.SECURITY_ATTRIBUTES { nLength = Marshal.SizeOf<ChromeNative.SECURITY_ATTRIBUTES>(), lpSecurityDescriptor = sd };
+            var attrs = new SECURITY_ATTRIBUTES { nLength = (uint)sizeof(SECURITY_ATTRIBUTES), lpSecurityDescriptor = (void*)sd };
 
             uint open = ChromeNative.PIPE_ACCESS_DUPLEX
-                      | ChromeNative.FILE_FLAG_OVERLAPPED
-                      | (first ? ChromeNative.FILE_FLAG_FIRST_PIPE_INSTANCE : 0);
+                      | (uint)FILE_FLAGS_AND_ATTRIBUTES.FILE_FLAG_OVERLAPPED
+                      | (first ? (uint)FILE_FLAGS_AND_ATTRIBUTES.FILE_FLAG_FIRST_PIPE_INSTANCE : 0);
             // Remote clients are refused by the pipe itself, whatever the descriptor says.
             uint mode = ChromeNative.PIPE_TYPE_BYTE | ChromeNative.PIPE_REJECT_REMOTE_CLIENTS;
 

@@ -4,7 +4,6 @@ namespace Windows.Win32.Storage.FileSystem
     [global::System.Flags]
     public enum FILE_FLAGS_AND_ATTRIBUTES : uint
     {
-        FILE_ATTRIBUTE_DIRECTORY = 0x00000010,
         FILE_FLAG_OVERLAPPED = 0x40000000,
         FILE_FLAG_FIRST_PIPE_INSTANCE = 0x00080000,
     }
