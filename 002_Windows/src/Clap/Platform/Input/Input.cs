@@ -1,5 +1,5 @@
 using System.Collections.Frozen;
-using global::Windows.Win32;
+using Clap.Platform.Chrome;
 
 namespace Clap.Platform.Input;
 
@@ -51,6 +51,6 @@ public static class Keys
     /// <summary>VK_MENU and the left and right Alt keys (VK_LMENU, VK_RMENU).</summary>
     public static readonly FrozenSet<uint> AltKeys = new uint[] { 0x12, 0xA4, 0xA5 }.ToFrozenSet();
 
-    /// <summary>Whether the key is down right now (the high bit of GetAsyncKeyState).</summary>
-    public static bool IsDown(uint vk) => (PInvoke.GetAsyncKeyState((int)vk) & 0x8000) != 0;
+    /// <summary>Whether the key is down right now, as <see cref="KeyPresser.IsDown"/> reads it.</summary>
+    public static bool IsDown(uint vk) => KeyPresser.IsDown((int)vk);
 }

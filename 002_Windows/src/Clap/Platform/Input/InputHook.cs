@@ -18,7 +18,6 @@ public sealed class InputHook
     private static int _active;
 
     private const uint LlmhfInjected = 0x01;
-    private const uint LlkhfInjected = 0x10;
 
     private readonly InputRules _rules;
     private readonly Action<Action> _post;
@@ -169,7 +168,7 @@ public sealed class InputHook
             };
             if (down is { } d)
             {
-                var e = new KeyInput(data->vkCode, d, ((uint)data->flags & LlkhfInjected) != 0);
+                var e = new KeyInput(data->vkCode, d, (data->flags & KBDLLHOOKSTRUCT_FLAGS.LLKHF_INJECTED) != 0);
                 if (_key is { } handler) _post(() => handler(e));
                 if (_rules.SwallowKeys.Contains(e.Vk)) return new LRESULT(1);
             }
