@@ -33,9 +33,7 @@ namespace Windows.Win32.UI.Input.KeyboardAndMouse
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.360+505d80fc4e.RR")]
     public enum INPUT_TYPE : uint
     {
-        INPUT_MOUSE = 0U,
         INPUT_KEYBOARD = 1U,
-        INPUT_HARDWARE = 2U,
     }
 
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.360+505d80fc4e.RR")]
@@ -134,9 +132,5 @@ namespace Windows.Win32.UI.Input.KeyboardAndMouse
     public enum MAP_VIRTUAL_KEY_TYPE : uint
     {
         MAPVK_VK_TO_VSC = 0U,
-        MAPVK_VSC_TO_VK = 1U,
-        MAPVK_VK_TO_CHAR = 2U,
-        MAPVK_VSC_TO_VK_EX = 3U,
-        MAPVK_VK_TO_VSC_EX = 4U,
     }
 }
