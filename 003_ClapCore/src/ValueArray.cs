@@ -23,7 +23,6 @@ public readonly struct ValueArray<T> : IReadOnlyList<T>, IEquatable<ValueArray<T
     public int Length => Count;
     public bool IsEmpty => Count == 0;
     public T this[int index] => (_items ?? [])[index];
-    public ReadOnlySpan<T> AsSpan() => _items;
 
     public T[] ToArray() => _items is null ? [] : (T[])_items.Clone();
 
@@ -43,7 +42,6 @@ public readonly struct ValueArray<T> : IReadOnlyList<T>, IEquatable<ValueArray<T
 
     public static implicit operator ValueArray<T>(T[] items) => new((T[])items.Clone());
     public static implicit operator ValueArray<T>(List<T> items) => new([.. items]);
-    public static implicit operator ReadOnlySpan<T>(ValueArray<T> array) => array._items;
 
     public bool Equals(ValueArray<T> other)
     {

@@ -19,7 +19,6 @@ public sealed class VideoWriter
     private readonly string _url;
     private readonly Mp4H264Muxer _muxer;
     private (byte[] Data, long Time, bool Key)? _pending;
-    private long? _first;
 
     public VideoWriter(string url, int width, int height, byte[] avcC)
     {
@@ -39,7 +38,6 @@ public sealed class VideoWriter
     /// than the one before it gets a zero duration.</summary>
     public void Append(byte[] data, long time, bool key)
     {
-        _first ??= time;
         if (_pending is { } p) Guarded(() => _muxer.Append(p.Data, Math.Max(0, time - p.Time), p.Key));
         _pending = (data, time, key);
         FrameCount++;
