@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json.Nodes;
 using Clap.Core;
-using Clap.Core.Imaging;
 
 namespace ClapHost.Tests;
 
@@ -27,22 +26,6 @@ public class HostTests
         var bytes = new byte[BinaryPrimitives.ReadInt32LittleEndian(header)];
         stdout.ReadExactly(bytes);
         return (JsonObject)JsonNode.Parse(bytes)!;
-    }
-
-    // A 200×150 frame of a made-up page: opaque dark stripes whose shade follows the page row.
-    static string Frame(int pos)
-    {
-        using var image = new BgraImage(200, 150) { HasAlpha = false };
-        for (int y = 0; y < 150; y++)
-        {
-            var row = image.Row(y);
-            for (int x = 0; x < 200; x++)
-            {
-                row.Slice(x * 4, 3).Fill((byte)((pos + y) % 64));
-                row[x * 4 + 3] = 255;
-            }
-        }
-        return Convert.ToBase64String(Png.Encode(image));
     }
 
     // As Chrome starts it: the host, then the calling extension's origin. Its app-data folder is
@@ -123,7 +106,8 @@ public class HostTests
             Assert.Null(hello["error"]);
             Assert.NotNull(hello["settings"] as JsonObject);
 
-            // A two-frame scroll capture: begin, frames at scroll positions 0 and 100, end.
+            // A two-frame scroll capture: begin, frames at scroll positions 0 and 100 (their pictures are
+            // never read once the capture is refused), end.
             Send(stdin, new JsonObject
             {
                 ["type"] = "begin", ["id"] = "scroll-1",
@@ -134,7 +118,7 @@ public class HostTests
                 Send(stdin, new JsonObject
                 {
                     ["type"] = "frame", ["id"] = "scroll-1", ["pos"] = pos, ["index"] = index,
-                    ["scrollHeight"] = 250, ["png"] = Frame(pos),
+                    ["scrollHeight"] = 250, ["png"] = "",
                 });
             Send(stdin, new JsonObject { ["type"] = "end", ["id"] = "scroll-1", ["ended"] = "end" });
             stdin.Close();
