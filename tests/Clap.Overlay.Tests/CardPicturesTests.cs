@@ -7,18 +7,13 @@ namespace Clap.Overlay.Tests;
 public class CardPicturesTests
 {
     [Fact]
-    public void ThumbnailPlanCoversTheBoxWithoutEnlarging()
+    public void ThumbnailPlanCoversTheBoxWithoutEnlargingAndKeepsTheTopOfATallSource()
     {
         var (scale, rows) = CardThumbnail.Plan(1920, 1080, 440, 280);
         Assert.Equal(280 / 1080.0, scale, 9);
         Assert.Equal(1080, rows);
         Assert.Equal((1.0, 100), CardThumbnail.Plan(100, 100, 440, 280));
-    }
-
-    [Fact]
-    public void ThumbnailPlanKeepsOnlyTheTopOfAVeryTallSource()
-    {
-        var (scale, rows) = CardThumbnail.Plan(1000, 5000, 300, 200);
+        (scale, rows) = CardThumbnail.Plan(1000, 5000, 300, 200);
         Assert.Equal(0.3, scale, 9);
         Assert.Equal(667, rows);
     }
