@@ -1,8 +1,8 @@
 // Stand-in for the Windows Imaging Component part of the NuGet package Vortice.Direct2D1 (namespace Vortice.WIC), which
 // no registry here serves: a small working codec library holding the types and members Clap calls, written from its callers.
 // - Decoders read PNG, JPEG, BMP and GIF (its first frame) through StbImageSharp; any other container fails as WIC fails
-//   for a missing codec (WINCODEC_ERR_COMPONENTNOTFOUND). The resolution is PNG's pHYs, JPEG's JFIF density or BMP's
-//   header, else 96 DPI.
+//   for a missing codec (WINCODEC_ERR_COMPONENTNOTFOUND). The resolution is PNG's pHYs (read by Clap.Core's Png), JPEG's
+//   JFIF density or BMP's header, else 96 DPI.
 // - The format converter (24bpp BGR, 32bpp BGRA, 32bpp premultiplied BGRA), scaler (area average), clipper and
 //   flip-rotator work on those pixels.
 // - Encoders write PNG (Clap.Core's PngWriter, pHYs from SetResolution) and JPEG (StbImageWriteSharp, ImageQuality
@@ -314,15 +314,8 @@ public partial class IWICBitmapFrameDecode : IWICBitmapSource
             var d = file.AsSpan();
             if (container == ContainerFormatGuids.Png)
             {
-                for (int p = 8; p + 12 <= d.Length;)
-                {
-                    int length = BinaryPrimitives.ReadInt32BigEndian(d[p..]);
-                    var type = d.Slice(p + 4, 4);
-                    if (type.SequenceEqual("pHYs"u8) && length == 9 && p + 17 <= d.Length && d[p + 16] == 1)
-                        return (BinaryPrimitives.ReadUInt32BigEndian(d[(p + 8)..]) * Metre, BinaryPrimitives.ReadUInt32BigEndian(d[(p + 12)..]) * Metre);
-                    if (length < 0 || type.SequenceEqual("IDAT"u8)) break;
-                    p += 12 + length;
-                }
+                try { Png.Decode(d, out var png); return (png.DpiX ?? 96, png.DpiY ?? 96); }
+                catch (PngException) { return (96, 96); }
             }
             else if (container == ContainerFormatGuids.Jpeg && d.Length >= 18 && d[2..4].SequenceEqual([(byte)0xFF, (byte)0xE0])
                      && d.Slice(6, 5).SequenceEqual("JFIF\0"u8) && d[13] is 1 or 2)

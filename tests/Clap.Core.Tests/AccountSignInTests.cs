@@ -10,7 +10,7 @@ public class AccountSignInTests
     {
         public byte[]? Data;
         public byte[]? Read() => Data;
-        public bool Write(byte[] data) { Data = data; return true; }
+        public bool Write(byte[]? data) { Data = data; return true; }
     }
 
     /// Sign-in against the service stand-in (stubs/ClapService, built beside the tests) on a free loopback port:

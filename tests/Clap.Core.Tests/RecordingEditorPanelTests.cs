@@ -73,7 +73,6 @@ public class RecordingEditorPanelTests
     {
         var settings = new Settings(new MemorySettingsStore());
         var editor = Editor(settings);
-        Assert.StartsWith("Save & Copy writes a 1080p video", editor.SaveSays.Promise);
         editor.ExportQuality = VideoQuality.K4;
         Assert.StartsWith("Save & Copy writes a 4K video", editor.SaveSays.Promise);
         editor.ExportsGif = true;

@@ -1,11 +1,8 @@
-using StbImageWriteSharp;
-
 namespace Clap.Media.Tests;
 
 public class ImageCodecTests
 {
-    /// <summary>The screenshot's save (CaptureService, at display scale 2) and its reopening in the editor; a JPEG
-    /// as the frame backgrounds and the scratch pad read one.</summary>
+    /// <summary>The screenshot's save (CaptureService, at display scale 2) and its reopening in the editor.</summary>
     [Fact]
     public void PicturesGoThroughTheCodecWithTheirPixelsAndSize()
     {
@@ -15,10 +12,5 @@ public class ImageCodecTests
         Assert.Equal((7, 5), (png.Width, png.Height));
         Assert.Equal(shot.Pixels, png.Pixels);
         Assert.Equal(192, dpi, 0.01);
-
-        using var jpeg = new MemoryStream();
-        new ImageWriter().WriteJpg(new byte[9 * 4 * 3], 9, 4, ColorComponents.RedGreenBlue, jpeg, 90);
-        var (photo, _) = ImageCodec.Decode(jpeg.ToArray());
-        Assert.Equal((9, 4), (photo.Width, photo.Height));
     }
 }

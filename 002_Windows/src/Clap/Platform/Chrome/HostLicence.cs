@@ -62,6 +62,6 @@ public static class HostLicence
         }
 
         /// Never writes.
-        public bool Write(byte[] data) => false;
+        public bool Write(byte[]? data) => false;
     }
 }
