@@ -228,8 +228,9 @@ public sealed class EditorWindow : Window
         var lines = await Read();
         if (lines is null) return;
         var found = SensitiveText.Find(lines.Select(l => l.Words ?? (IReadOnlyList<OcrWordBox>)[]));
-        var added = Board.AddRedactions(found.Select(m => m.Bounds));
-        if (added == 0) CaptureService.Notice?.Invoke("Nothing to hide", "No emails, keys or numbers were found");
+        var added = Board.AddRedactions(found.Select(m => SensitiveText.Padded(m.Bounds)));
+        var (title, detail) = SensitiveText.Notice(found, added);
+        CaptureService.Notice?.Invoke(title, detail);
         Canvas.Invalidate();
     }
 
