@@ -126,7 +126,8 @@ public sealed class EditorWindow : Window
         Grid.SetColumn(save, 1);
         actions.Children.Add(save);
 
-        _panelHost = new Grid { Width = PanelWidth, Background = new SolidColorBrush(PanelLook.Surface) };
+        _panelHost = new Grid { Width = PanelWidth, Background = new SolidColorBrush(PanelLook.Surface),
+            Visibility = Services.Settings.FramePanelVisible ? Visibility.Visible : Visibility.Collapsed };
         _panelHost.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         _panelHost.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _panelHost.Children.Add(Panel);
@@ -215,8 +216,11 @@ public sealed class EditorWindow : Window
 
     public void Redo() => Board.Redo();
 
-    public void TogglePanel() =>
+    public void TogglePanel()
+    {
         _panelHost.Visibility = PanelVisible ? Visibility.Collapsed : Visibility.Visible;
+        Services.Settings.FramePanelVisible = PanelVisible;
+    }
 
     public void TypeForTests(string text) => Canvas.BoardLayer.Type(text);
 
