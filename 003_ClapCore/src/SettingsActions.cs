@@ -28,6 +28,9 @@ public sealed class SettingsActions{
   // window of its own to say it in — a look saved, say.
   public Action<string, string, double> Notice{ get; set; } = (_, _, _) => {};
 
+  // Copy-a-link-after-every-capture switched off or on: its pause is forgotten.
+  public Action ResetAutoShare{ get; set; } = ()=>{};
+
   // Start Clap when the user signs in to their Mac.
   public Action<bool> SetOpenAtLogin{ get; set; } = _ => {};
 

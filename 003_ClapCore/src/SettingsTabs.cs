@@ -352,6 +352,7 @@ public sealed class SettingsTabs(Settings settings, Shortcuts shortcuts, Gate ga
                         // and the setting is left unchanged.
                         if (on && !gate.Check(LicenceFeature.Studio)) { reload(); return; }
                         settings.ShareEveryCapture = on;
+                        Actions.ResetAutoShare();
                         if (on) Actions.Notice("Every capture gets a link", "It’s on the clipboard a moment after the capture", 3);
                     })),
             new("sharing.branding", "Share page branding", "Your name, website, color and logo on your share pages.",

@@ -72,6 +72,7 @@ static class SettingsLive
     {
         Open = url => ShellOps.Open(url),
         Notice = (title, detail, duration) => CaptureService.Notice?.Invoke(title, detail),
+        ResetAutoShare = CloudFeature.AutoShare.Reset,
         SetOpenAtLogin = LoginItemSwitch.Set,
         PlaySound = () => (SettingsHooks.PlaySound ?? CaptureService.PlayShutter)?.Invoke(),
         Flash = () =>
