@@ -55,6 +55,8 @@ public static class Program
             LearnedShortcuts = shortcuts => settings.ChromeShortcuts = shortcuts,
             // Scrolling captures need a stored licence that holds ScrollingCapture; nothing unlocks them here.
             Allowed = () => Gate.ChromeHostAllows(false, StoredLicence()),
+            // A refused capture opens Clap's All Access prompt; a running Clap is handed the link by its own start.
+            Locked = () => { if (OperatingSystem.IsWindows()) ClapApp.Start(["clap://all-access?feature=chrome_capture"], Console.Error.WriteLine); },
             Progress = p => progress.Send(p),
             Saved = (path, note) => HandOver(channel, path, note),
         };
@@ -108,10 +110,12 @@ public static class Program
         lock (protocol) protocol.ExpireStatic(id);
     }
 
-    /// <summary>A finished capture handed to the app as one <c>{"saved": path, "note": note}</c> line; nothing when the app isn't listening.</summary>
+    /// <summary>A finished capture handed to the app as one <c>{"saved": path, "note": note}</c> line; where Clap isn't running,
+    /// Clap started with the file's path instead.</summary>
     static void HandOver(string pipe, string path, string? note)
     {
         using var c = SecurePipeTransport.Shared.Connect(pipe, TimeSpan.FromSeconds(0.5)).Connection;
+        if (c is null && OperatingSystem.IsWindows() && !ClapApp.IsRunning()) ClapApp.Start([path], Console.Error.WriteLine);
         if (c is null || (PeerCheck.Verify is { } verify && !verify(c))) return;
         c.Write(new JsonObject { ["saved"] = path, ["note"] = note }.ToJsonString() + "\n", TimeSpan.FromSeconds(0.5));
     }

@@ -44,6 +44,8 @@ public class HostTests
         start.ArgumentList.Add($"chrome-extension://{HostManifest.ExtensionIds[0]}/");
         start.Environment["HOME"] = home;
         start.Environment["LOCALAPPDATA"] = home;
+        // A refusal starts Clap on Windows; a CLAP_APP_EXE that doesn't exist keeps an installed one from opening.
+        start.Environment["CLAP_APP_EXE"] = Path.Combine(home, "Clap.exe");
         foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_PICTURES_DIR" })
             start.Environment.Remove(name);
         return Process.Start(start)!;
