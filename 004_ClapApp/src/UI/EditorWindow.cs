@@ -126,7 +126,8 @@ public sealed class EditorWindow : Window
         Grid.SetColumn(save, 1);
         actions.Children.Add(save);
 
-        _panelHost = new Grid { Width = PanelWidth, Background = new SolidColorBrush(PanelLook.Surface) };
+        _panelHost = new Grid { Width = PanelWidth, Background = new SolidColorBrush(PanelLook.Surface),
+            Visibility = Services.Settings.FramePanelVisible ? Visibility.Visible : Visibility.Collapsed };
         _panelHost.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         _panelHost.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         _panelHost.Children.Add(Panel);
@@ -215,8 +216,11 @@ public sealed class EditorWindow : Window
 
     public void Redo() => Board.Redo();
 
-    public void TogglePanel() =>
+    public void TogglePanel()
+    {
         _panelHost.Visibility = PanelVisible ? Visibility.Collapsed : Visibility.Visible;
+        Services.Settings.FramePanelVisible = PanelVisible;
+    }
 
     public void TypeForTests(string text) => Canvas.BoardLayer.Type(text);
 
@@ -228,8 +232,9 @@ public sealed class EditorWindow : Window
         var lines = await Read();
         if (lines is null) return;
         var found = SensitiveText.Find(lines.Select(l => l.Words ?? (IReadOnlyList<OcrWordBox>)[]));
-        var added = Board.AddRedactions(found.Select(m => m.Bounds));
-        if (added == 0) CaptureService.Notice?.Invoke("Nothing to hide", "No emails, keys or numbers were found");
+        var added = Board.AddRedactions(found.Select(m => SensitiveText.Padded(m.Bounds)));
+        var (title, detail) = SensitiveText.Notice(found, added);
+        CaptureService.Notice?.Invoke(title, detail);
         Canvas.Invalidate();
     }
 
