@@ -226,7 +226,7 @@ internal static class PanelKit
 		private readonly List<Shape> _glyphs = new();
 		private bool _setting;
 
-		public Segments(IReadOnlyList<string> labels, string id, Func<int, Shape?>? glyph = null)
+		public Segments(IReadOnlyList<string> labels, string id, Func<int, Shape?>? glyph = null, IReadOnlyList<string>? tips = null)
 		{
 			for (var i = 0; i < labels.Count; i++)
 			{
@@ -239,8 +239,8 @@ internal static class PanelKit
 					TextTrimming = TextTrimming.CharacterEllipsis,
 				};
 				// Labels are still required when a glyph factory is given: they become the tooltip
-				// and the automation name, and a null from the factory falls back to the text
-				// label.
+				// (unless tips are given) and the automation name, and a null from the factory
+				// falls back to the text label.
 				if (glyph != null && glyph(i) is { } shape)
 				{
 					_glyphs.Add(shape);
@@ -258,9 +258,9 @@ internal static class PanelKit
 					BorderThickness = new Thickness(0.5),
 				};
 				Look(b);
-				if (glyph != null)
+				if (glyph != null || tips != null)
 				{
-					ToolTipService.SetToolTip(b, labels[i]);
+					ToolTipService.SetToolTip(b, tips?[i] ?? labels[i]);
 				}
 				var index = i;
 				// A ToggleButton flips IsChecked itself on click; Select then rewrites every
