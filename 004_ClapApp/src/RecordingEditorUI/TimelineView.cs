@@ -112,6 +112,8 @@ public sealed class TimelineView : UserControl
         _filmTimer.IsRepeating = false;
         _filmTimer.Tick += (_, _) => LoadFilmstrip();
         Timeline.OnScaleChange += FilmstripChanged;
+        // A snap guide newly taken ticks, as the picture editor's measure does.
+        Timeline.AlignmentFeedback = Clap.App.Feedback.Feedback.MeasureTick;
         Timeline.Later = (seconds, run) =>
         {
             var timer = DispatcherQueue.GetForCurrentThread().CreateTimer();
