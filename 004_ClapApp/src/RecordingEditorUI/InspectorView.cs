@@ -110,6 +110,9 @@ internal sealed class InspectorView
         _showing = false;
     }
 
+    /// <summary>Write-only: every tab's page usable, or frozen (the Frame panel among them) while saving.</summary>
+    public bool IsEnabled { set { foreach (var page in _pages.Values) if (page is Control control) control.IsEnabled = value; } }
+
     void Page(RecordingInspector.Tab tab, params FrameworkElement?[] rows)
     {
         var stack = new StackPanel { Spacing = PanelKit.RowGap, Padding = new Thickness(PanelKit.Padding) };

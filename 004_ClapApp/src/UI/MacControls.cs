@@ -32,16 +32,17 @@ public static class MacControls
     }
 
     /// <summary>The editors' question about unsaved edits: Save (the accent, and Enter), Don't
-    /// Save, or Cancel.</summary>
-    public static Task<ContentDialogResult> AskToSave(XamlRoot root, string title, string detail)
+    /// Save, or Cancel, or the three <paramref name="buttons"/> given in that order.</summary>
+    public static Task<ContentDialogResult> AskToSave(XamlRoot root, string title, string detail, IReadOnlyList<string>? buttons = null)
     {
+        buttons ??= ["Save", "Don’t Save", "Cancel"];
         var dialog = new ContentDialog
         {
             Title = title,
             Content = detail,
-            PrimaryButtonText = "Save",
-            SecondaryButtonText = "Don’t Save",
-            CloseButtonText = "Cancel",
+            PrimaryButtonText = buttons[0],
+            SecondaryButtonText = buttons[1],
+            CloseButtonText = buttons[2],
             DefaultButton = ContentDialogButton.Primary,
             XamlRoot = root,
             RequestedTheme = ElementTheme.Dark,
