@@ -194,6 +194,7 @@ internal sealed class InspectorView
     void ShowKeyframes()
     {
         var rows = _inspector.WebcamKeyframes;
+        _keyframes.Height = WebcamKeyframeList.Height(rows.Count);
         if (rows.SequenceEqual(_keyframesShown)) return;
         _keyframesShown = rows;
         _keyframes.Children.Clear();
