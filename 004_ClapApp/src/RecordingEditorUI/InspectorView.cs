@@ -110,6 +110,9 @@ internal sealed class InspectorView
         _showing = false;
     }
 
+    /// <summary>Write-only: every tab's page usable, or frozen (the Frame panel among them) while saving.</summary>
+    public bool IsEnabled { set { foreach (var page in _pages.Values) if (page is Control control) control.IsEnabled = value; } }
+
     void Page(RecordingInspector.Tab tab, params FrameworkElement?[] rows)
     {
         var stack = new StackPanel { Spacing = PanelKit.RowGap, Padding = new Thickness(PanelKit.Padding) };
@@ -191,6 +194,7 @@ internal sealed class InspectorView
     void ShowKeyframes()
     {
         var rows = _inspector.WebcamKeyframes;
+        _keyframes.Height = WebcamKeyframeList.Height(rows.Count);
         if (rows.SequenceEqual(_keyframesShown)) return;
         _keyframesShown = rows;
         _keyframes.Children.Clear();
