@@ -629,7 +629,7 @@ sealed partial class PreviewView : Grid, global::Clap.Media.Playback.IFramePrese
         ds.DrawCircle(c, size / 2, Windows.UI.Color.FromArgb(0x28, 0, 0, 0), 0.5f);
     }
 
-    private static EditorModifiers Modifiers()
+    internal static EditorModifiers Modifiers()
     {
         var result = EditorModifiers.None;
         // Control maps to Ctrl and the menu key to Alt, the editors' own modifiers.
