@@ -341,7 +341,7 @@ public static class CardStack
         {
             // Below every visible card: the cards are raised over it, oldest first, the newest last on top.
             _shadows = new CardShadows(column, m.Scale);
-            _shadows.Show();
+            if (!_hidden) _shadows.Show();
             foreach (var c in Toasts.AsEnumerable().Reverse()) if (c.IsVisible) c.Raise();
             _clearPanel?.Raise();
         }
