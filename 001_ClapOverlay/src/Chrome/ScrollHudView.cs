@@ -210,7 +210,7 @@ public sealed partial class ScrollHudView
         {
             // The width keeps the second line clear of the left inset and right margin; NoWrap
             // plus character trimming keeps it to one line.
-            using var second = Write.CreateTextLayout(d, DetailFont, (float)(bounds.Width - 16 - Height - 10 - 16), 16);
+            using var second = Write.CreateTextLayout(d, DetailFont, (float)(bounds.Width - Height - 16), 16);
             second.WordWrapping = WordWrapping.NoWrap;
             using var ellipsis = Write.CreateEllipsisTrimmingSign(DetailFont);
             second.SetTrimming(new Trimming { Granularity = TrimmingGranularity.Character }, ellipsis);
