@@ -245,6 +245,7 @@ public sealed class CapturesDrawer
             if (target <= 0) Window.FadeWindowOut(0.18);
             Action land = () =>
             {
+                if (_gone) return;
                 if (target > 0) SetDepth(target);
                 if (target >= CapturesDrawerMaths.Edge) Window.Moving = false;
                 Settled(target);
@@ -311,6 +312,7 @@ public sealed class CapturesDrawer
     private static CapturesDrawer? _leaving;
     private bool _closing;
     private bool _shown;
+    private bool _gone;
 
     private void Step(double now)
     {
@@ -730,6 +732,7 @@ public sealed class CapturesDrawer
 
     private void Gone()
     {
+        _gone = true;
         StopSpring();
         StopShelf();
         if (Pad is { } pad)
