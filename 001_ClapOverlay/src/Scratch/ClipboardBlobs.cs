@@ -76,6 +76,7 @@ public static class ClipboardBlobs
 
             if (size >= 52)
             {
+                if (dib.Length < (size >= 56 ? 56 : 52)) return null;
                 redMask = U32(dib, 40);
                 greenMask = U32(dib, 44);
                 blueMask = U32(dib, 48);
