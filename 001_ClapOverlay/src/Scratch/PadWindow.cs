@@ -594,7 +594,7 @@ public sealed class PadWindow : DrawnOverlay, IPadHost, IScratchDropHandler
             case WM_MOUSEACTIVATE:
                 // A closed Pad neither activates nor passes on the click that would have activated
                 // it.
-                if (!_pad.IsOpen) return 3; // MA_NOACTIVATEANDEAT
+                if (!_pad.IsOpen) return 4; // MA_NOACTIVATEANDEAT
                 break;
         }
         return null;
