@@ -128,4 +128,11 @@ public class ScratchCanvasTests
         Assert.Equal(c.ZoomRange.Max, c.Zoom);
         Assert.Equal(under.X, c.ToWorld(pointer).X, 6);
     }
+
+    [Fact]
+    public void AFileWithAnUpperCaseExtensionIsTakenAsAPicture()
+    {
+        var c = new ScratchClipboardContents(null, [@"C:\Shots\Shot.PNG"], null, null, []);
+        Assert.Equal(new ScratchPasteboard.Picture.File(@"C:\Shots\Shot.PNG"), Assert.Single(ScratchPasteboard.Pictures(c)));
+    }
 }

@@ -9,10 +9,10 @@ namespace Clap.Overlay.Scratch;
 public static class ScratchPasteboard
 {
     /// <summary>File extensions treated as pictures.</summary>
-    private static readonly HashSet<string> PictureTypes = new()
+    private static readonly HashSet<string> PictureTypes = new(StringComparer.OrdinalIgnoreCase)
         { "png", "jpg", "gif", "svg", "jpeg", "webp", "heic", "avif" };
     /// <summary>File extensions treated as videos.</summary>
-    private static readonly HashSet<string> VideoTypes = new()
+    private static readonly HashSet<string> VideoTypes = new(StringComparer.OrdinalIgnoreCase)
         { "mp4", "mkv", "avi", "mov", "wmv", "webm" };
 
     /// <summary>The board whose drag this pasteboard carries.</summary>
@@ -45,8 +45,8 @@ public static class ScratchPasteboard
     public static List<Picture> Pictures(ScratchClipboardContents c)
     {
         var pictures = new List<Picture>();
-        // Extension matching here is case-sensitive, so a file ending in ".PNG" is not taken,
-        // while web URL extensions below are lowercased before matching.
+        // Extension matching here ignores case, so a file ending in ".PNG" is taken,
+        // just as web URL extensions below are lowercased before matching.
         foreach (var file in c.Files)
             if (IsPicture(file) || IsVideo(file)) pictures.Add(new Picture.File(file));
         // Any matching file wins outright, and the pasteboard's image bytes and URLs are then
