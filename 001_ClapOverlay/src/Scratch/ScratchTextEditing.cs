@@ -64,6 +64,7 @@ public sealed partial class ScratchTextEditing(ScratchBoard board)
         caret = text.Length;
         undo.Clear();
         redo.Clear();
+        coalescing = false;
         blinkFrom = FrameClock.Now;
 
         board.Canvas.Sync(false);
@@ -443,7 +444,7 @@ public sealed partial class ScratchTextEditing(ScratchBoard board)
                 if (!fixedWidth && align != ScratchAlign.Left)
                     box = align == ScratchAlign.Center
                         ? new CGRect(item.Box.MidX - box.Width / 2, box.Y, box.Width, box.Height)
-                        : new CGRect(item.Box.MaxX - box.Width + font, box.Y, box.Width, box.Height);
+                        : new CGRect(item.Box.MaxX - box.Width, box.Y, box.Width, box.Height);
                 return (new CGRect(box.X, box.Y, box.Width, Math.Max(box.Height, line)), fixedWidth, align);
             }
             case ScratchKind.Sticky:
