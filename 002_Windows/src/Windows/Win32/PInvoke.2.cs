@@ -484,7 +484,7 @@ partial class PInvoke
                 hCursorLocal = (UI.WindowsAndMessaging.HCURSOR)(nint)0;
             }
 
-            var __result = new DestroyCursorSafeHandle((nint)0, true);
+            var __result = new DestroyCursorSafeHandle((nint)0, false);
             // The native call returns the previously set cursor, or zero if there was none.
             UI.WindowsAndMessaging.HCURSOR __PInvokeResult = SetCursor(hCursorLocal);
             global::System.Runtime.InteropServices.Marshal.InitHandle(__result, (nint)__PInvokeResult);
