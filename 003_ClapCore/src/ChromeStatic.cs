@@ -53,6 +53,7 @@ public static class ChromeStatic
         // are kept as they are and are still labelled sRGB.
         SrgbConverter.Create(source ?? img.ColorSpace)?.Convert(bytes, w * h);
         var srgb = new BgraImage(w, h, bytes) { HasAlpha = false, ColorSpace = ColorSpace.SRGB };
+        var created = false;
         try
         {
             var directory = Path.GetDirectoryName(path);
@@ -60,6 +61,7 @@ public static class ChromeStatic
             // CreateNew refuses to overwrite an existing file, and the resulting IOException takes
             // the failure path.
             using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            created = true;
             // The file is marked hidden before any bytes are written to it.
             CaptureFiles.MarkHidden(path);
             Png.Write(srgb, stream, new PngWriteOptions { HasAlpha = false, Color = null, Scale = scale });
@@ -68,7 +70,7 @@ public static class ChromeStatic
             (e is IOException or UnauthorizedAccessException or PngException)
         {
             // A surface we can't write is not a screenshot.
-            try { File.Delete(path); }
+            if (created) try { File.Delete(path); }
             catch (Exception ee) when (ee is IOException or UnauthorizedAccessException) { }
             throw Stitcher.Failure.Io("PNG");
         }

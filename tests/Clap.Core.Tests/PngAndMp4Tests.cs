@@ -22,6 +22,20 @@ public class PngAndMp4Tests
     }
 
     [Fact]
+    public void StaticCaptureNeverDeletesAFileItRefusedToOverwrite()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"clap-static-{Guid.NewGuid():N}.png");
+        File.WriteAllText(path, "kept");
+        try
+        {
+            var png = Png.Encode(new BgraImage(1, 1, [1, 2, 3, 255]), new PngWriteOptions());
+            Assert.Throws<Stitcher.Failure>(() => ChromeStatic.WriteSRGB(png, ColorSpace.SRGB, 1, path));
+            Assert.Equal("kept", File.ReadAllText(path));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public void H264SamplesAreMuxedIntoAnMp4()
     {
         var dir = Directory.CreateTempSubdirectory("clap-mp4-").FullName;
