@@ -81,7 +81,7 @@ public sealed class EditedSound
             if (_runIndex >= _runs.Count || Failure != null) return null;
             var run = _runs[_runIndex];
             if (_source == null && !StartRun(run)) return null;
-            if (_source?.Failure is { } opened) { Failure = opened; return null; }
+            if (_source?.Failure is { } opened) { Failure = opened; _source?.Dispose(); _source = null; return null; }
             // Windows already added cover everything before _frameStart, but nothing past the
             // run's end is ever emitted.
             var ready = Math.Min(_frameStart, run.End); // frames before the next window are complete
@@ -100,6 +100,8 @@ public sealed class EditedSound
             }
             AddWindow(run);
         }
+        _source?.Dispose();
+        _source = null;
         return null;
     }
 
