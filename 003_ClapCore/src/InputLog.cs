@@ -70,6 +70,9 @@ public sealed class InputLog
             }
             result.Add(new Move(move.T - timeline.PausedBefore(move.T), move.Point, move.Cursor));
         }
+        // A move still resting when the moves run out is placed where its pause stops.
+        if (resting is {} last && timeline.Stop(last.T) is {} stop)
+            result.Add(new Move(stop, last.Point, last.Cursor));
         return result;
     }
 

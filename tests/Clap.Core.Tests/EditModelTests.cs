@@ -40,6 +40,18 @@ public class EditModelTests
     }
 
     [Fact]
+    public void APointerRestingInTheLastPauseIsKept()
+    {
+        var log = new InputLog();
+        log.AddMove(1, new CGPoint(10, 10), 0);
+        log.AddMove(3, new CGPoint(50, 60), 0);
+        var timeline = new PauseTimeline();
+        timeline.Pause(2);
+        timeline.Resume(4);
+        Assert.Equal(new InputLog.Move(2, new CGPoint(50, 60), 0), log.RemovingPauses(timeline).Moves[^1]);
+    }
+
+    [Fact]
     public void ScratchDocumentRoundTripsAndRefusesNewerFiles()
     {
         var doc = new ScratchDocument { Items = [new ScratchItem(ScratchKind.Rectangle, box: new CGRect(1, 2, 30, 40))], Tool = "rectangle" };
