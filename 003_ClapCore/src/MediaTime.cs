@@ -26,7 +26,7 @@ public readonly struct MediaTime : IEquatable<MediaTime>, IComparable<MediaTime>
     /// Floors, so 1.0099 seconds at scale 100 becomes 100, never a later tick.
     /// </summary>
     public static MediaTime FromSeconds(double seconds, int timescale) =>
-        new((long)Math.Floor(seconds * timescale), timescale);
+        new((long)(Math.Round(seconds * timescale) / timescale == seconds ? Math.Round(seconds * timescale) : Math.Floor(seconds * timescale)), timescale);
 
     public MediaTime ConvertScale(int timescale) =>
         timescale == Timescale ? this : new((long)CGMath.Rounded((double)Value * timescale / Timescale), timescale);

@@ -36,6 +36,11 @@ public class PngAndMp4Tests
     }
 
     [Fact]
+    public void AFrameTimeLandsOnItsOwnTick() =>
+        // Frame 11 at 60 fps is 110000 ticks at 600000, not the tick before it.
+        Assert.Equal(110000, MediaTime.FromSeconds(11 / 60.0, 600_000).Value);
+
+    [Fact]
     public void H264SamplesAreMuxedIntoAnMp4()
     {
         var dir = Directory.CreateTempSubdirectory("clap-mp4-").FullName;
