@@ -141,6 +141,8 @@ public sealed class Mp4Box
             var content = data.Slice(at + headerSize, (int)size - headerSize);
             var box = Read(type, content, parent);
             box.Offset = baseOffset + at;
+            // Children were read from the payload after the container's own fields, so shift them to this span.
+            foreach (var d in box.Descendants().Skip(1)) d.Offset += box.Offset + headerSize + box.Payload.Length;
             boxes.Add(box);
             at += (int)size;
         }   // a tail shorter than a header ends the boxes
