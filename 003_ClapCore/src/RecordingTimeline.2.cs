@@ -425,7 +425,7 @@ public sealed partial class RecordingTimeline {
     public static string DepthLabel(double scale) => (scale == CGMath.Rounded(scale) ? CFormat.Fixed(scale, 0) : CFormat.G(scale, 2)) + "×";
 
     public static string Label(double t, double step) {
-        var s = (int) Math.Floor(t);
+        var s = (int) Math.Floor(step < 1 ? CGMath.Rounded(t * 10) / 10 : t);
         var head = string.Create(CultureInfo.InvariantCulture, $"{s / 60}:{s % 60:00}");
         // Tenths are shown only when ticks are under a second apart. For example, t = 65.27 gives
         // "1:05.3".

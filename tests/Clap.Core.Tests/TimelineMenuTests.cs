@@ -40,4 +40,11 @@ public class TimelineMenuTests
         Assert.Equal(["Delete Zoom"], Titles(timeline.Menu(row)));
         Assert.Equal(zoom.Id, model.Selection);
     }
+
+    [Fact]
+    public void RulerTenthsCarryIntoTheNextSecond()
+    {
+        // 59.97 rounds to a whole minute, not to 0:59 with a wrapped tenth.
+        Assert.Equal("1:00.0", RecordingTimeline.Label(59.97, 0.5));
+    }
 }
