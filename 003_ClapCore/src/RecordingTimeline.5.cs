@@ -228,7 +228,7 @@ public sealed partial class RecordingTimeline {
 			var reaching = new EditSequence.PlacedClip(placed.Clip with { End = _model.Duration }, placed.Start, _model.Edit.SlowMos);
 			if (Snapped(
 				reaching.OutputTime(s),
-				[..Sequence.Placed.Take(index + 1).Select(c => c.Start), .. _clicks.Where(c => c <= placed.Clip.End).Select(c => reaching.OutputTime(c))]
+				[..Sequence.Placed.Take(index + 1).Select(c => c.Start), .. _clicks.Where(c => c <= reaching.Clip.End).Select(c => reaching.OutputTime(c))]
 			) is { } guided) s = ClipEdgeFor(placed, false, guided - placed.End);
 		}
 		_model.Change((ref edit) => edit.SetClipEdge(id, left, s, _model.Duration), true);
