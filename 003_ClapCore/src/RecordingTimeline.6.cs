@@ -165,16 +165,17 @@ public sealed partial class RecordingTimeline
             // Each WheelNotchPoints of deltaY moves the rows by one MarkPitch. A positive deltaY
             // scrolls the rows back.
             ScrollMarks(MarksScroll - deltaY * MarkPitch / WheelNotchPoints);
-            // If the scroll did not change, the rows are at an end. The event goes on unhandled,
-            // so the ruler does not take it either.
-            if (MarksScroll == before)
-                return;                                       // at the end of the rows: let it through
-            if (_drag == null)
-                Pointed(new CGPoint(x, y));                   // the card may have scrolled under the cursor
-            else
-                Redrag();
-            ShowMarksKnob(true);
-            return;
+            // If the scroll did not change, the rows are at an end. The event falls through,
+            // so the ruler takes it.
+            if (MarksScroll != before)
+            {
+                if (_drag == null)
+                    Pointed(new CGPoint(x, y));               // the card may have scrolled under the cursor
+                else
+                    Redrag();
+                ShowMarksKnob(true);
+                return;
+            }
         }
 
         // The scale is saved before the change so that a zoom or pan clamped at a bound can be
