@@ -71,7 +71,7 @@ public static class Redaction
     /// (3 standard deviations), clamped to the image. Everything else in the
     /// image never reaches a pixel you can see.
     public static CGRect BlurSource(CGRect px, double radius, int width, int height)
-        => px.InsetBy(-radius * 3, -radius * 3)
+        => px.InsetBy(-Math.Ceiling(radius * 3), -Math.Ceiling(radius * 3))
             .Intersection(new CGRect(0, 0, width, height));
 
     /// <summary>

@@ -78,4 +78,13 @@ public class EditModelTests
         model.MouseUp(new CGPoint(10, 10));
         Assert.Empty(model.Annotations);
     }
+
+    [Fact]
+    public void BlurAtTheImagesRightEdgeKeepsItsLastColumn()
+    {
+        // A radius of 6.6 reaches 19.8 pixels: the source must still hold the crop's last column.
+        byte[] image = [.. Enumerable.Repeat<byte>(200, 40 * 40 * 4)];
+        var blurred = Redaction.Blurred(image, 40, 40, 160, new CGRect(20, 0, 20, 40), 6.6);
+        Assert.All(blurred, b => Assert.Equal(200, b));
+    }
 }
