@@ -29,10 +29,10 @@ public static class ScratchPadReveal
         // The knee is capped at 0.45 so the two bends never overlap across the middle.
         double knee = Math.Min(2 * reach / dir, 0.45);
         // The sag is the full -hidden at q = 0 and gone once q reaches the knee.
-        double sag = -hidden * (1 - Smooth(q / knee));
+        double sag = knee == 0 ? (q > 0 ? 0 : -hidden) : -hidden * (1 - Smooth(q / knee));
         // The end bend adds up to reach over the last knee of progress, so at q = 1 the edge
         // stands at height + reach.
-        double sine = reach * Smooth((q - (1 - knee)) / knee);
+        double sine = knee == 0 ? 0 : reach * Smooth((q - (1 - knee)) / knee);
         return spline + sag + sine;
     }
 }
