@@ -338,7 +338,7 @@ public sealed class HandheldShape
         // or right edge of a portrait body and the top or bottom edge of a landscape one.
         CGRect Button(double at, double length, bool left) => portrait
             ? new CGRect(left ? body.MinX - outset : body.MaxX - rim, body.MaxY - longSide * at - longSide * length, thick, longSide * length)
-            : new CGRect(body.MinX + longSide * at, left ? body.MaxY - rim : body.MinY - outset, longSide * length, thick);
+            : new CGRect(body.MinX + longSide * at, left ? body.MinY - outset : body.MaxY - rim, longSide * length, thick);
 
         // An iPhone gets three buttons on the left and one on the right; every other kind gets two
         // on the right.
