@@ -159,7 +159,8 @@ public static class SwiftJson
                 // Doubles get Swift's description; other numbers keep their written text
                 // unless it carries a fraction or an exponent.
                 if (value.TryGetValue<double>(out var d)
-                    && !value.TryGetValue<long>(out _) && !value.TryGetValue<int>(out _))
+                    && !value.TryGetValue<long>(out _) && !value.TryGetValue<int>(out _)
+                    && !value.TryGetValue<ulong>(out _))
                 {
                     sb.Append(FormatDouble(d));
                     return;

@@ -26,6 +26,10 @@ public class EditModelTests
     }
 
     [Fact]
+    public void SwiftJsonKeepsEveryDigitOfALargeWholeNumber() =>
+        Assert.Equal("18446744073709551615", SwiftJson.Write(System.Text.Json.Nodes.JsonNode.Parse("18446744073709551615")!, SwiftJsonFormatting.None));
+
+    [Fact]
     public void ClampedKeepsEverythingInsideTheRecording()
     {
         var edit = new RecordingEdit(10)
