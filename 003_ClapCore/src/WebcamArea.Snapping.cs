@@ -33,12 +33,12 @@ public sealed partial class WebcamArea
 
         // near is set only by an edge snap. Both axes snapping to an edge puts the overlay in a
         // corner and keeps its stored position unchanged.
-        if (x.near is { } right && y.near is { } top)
+        if (x.near is { } right && y.near is { } bottom)
         {
             var cornered = overlay;
             cornered.Corner = right
-                ? (top ? WebcamCorner.TopRight : WebcamCorner.BottomRight)
-                : (top ? WebcamCorner.TopLeft : WebcamCorner.BottomLeft);
+                ? (bottom ? WebcamCorner.BottomRight : WebcamCorner.TopRight)
+                : (bottom ? WebcamCorner.BottomLeft : WebcamCorner.TopLeft);
             return cornered;
         }
 

@@ -82,4 +82,12 @@ public class RecordingEditorPanelTests
         Assert.True(next.ExportsGif);
         Assert.Equal(VideoQuality.K4, next.ExportQuality);
     }
+
+    [Fact]
+    public void WebcamDraggedIntoTheBottomRightSnapsToThatCorner()
+    {
+        var area = new WebcamArea { Canvas = new CGSize(1600, 900) };
+        var placed = area.Placed(new WebcamOverlay { Corner = WebcamCorner.TopLeft }, new CGRect(1400, 700, 190, 190), true);
+        Assert.Equal(WebcamCorner.BottomRight, placed.Corner);
+    }
 }
