@@ -80,6 +80,7 @@ public record struct WebcamPopOut : ISwiftCodable<WebcamPopOut>
 			for (var x = 0; x < width; x++)
 			{
 				if (mask[y * width + x] > 127) { run++; if (run >= stripe) break; }
+				else run = 0;
 			}
 			if (run >= stripe) { topRow = y; break; }
 		}

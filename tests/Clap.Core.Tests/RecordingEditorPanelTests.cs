@@ -90,4 +90,14 @@ public class RecordingEditorPanelTests
         var placed = area.Placed(new WebcamOverlay { Corner = WebcamCorner.TopLeft }, new CGRect(1400, 700, 190, 190), true);
         Assert.Equal(WebcamCorner.BottomRight, placed.Corner);
     }
+
+    [Fact]
+    public void PopOutHeadIsTheFirstUnbrokenRunNotSpecks()
+    {
+        // Row 0 has three lone specks; the head starts at row 3.
+        var mask = new byte[10 * 12];
+        mask[0] = mask[2] = mask[4] = 255;
+        for (var i = 30; i < mask.Length; i++) mask[i] = 255;
+        Assert.Equal(0.75, WebcamPopOut.Find(mask, 10, 12)!.Value.HeadTop, 9);
+    }
 }
