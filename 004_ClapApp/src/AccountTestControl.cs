@@ -59,7 +59,7 @@ internal static class AccountTestControl
         {
             // These are the Windows power-broadcast event codes carried in wParam. Any
             // unrecognised or missing "event" becomes the settings-changed code.
-            const uint Suspend = 0x0004, Resume = 0x0007, ChangedSettings = 0x0012;
+            const uint Suspend = 0x0004, Resume = 0x0007, ChangedSettings = 0x8013;
             var e = a["event"]?.GetValue<string>() switch
             {
                 "suspend" => Suspend,
