@@ -145,7 +145,7 @@ public static class EditorFeature
             }
             // A save whose placement failed still writes somewhere: to the copy itself, so the
             // edit isn't lost.
-            return placed ?? copy;
+            return placed ??= copy;
         })
         {
             // Closing without ever saving leaves the copy behind; it was never anyone's original,
