@@ -124,11 +124,16 @@ public sealed class SourceImage
         _tiles[device] = tiles;
         // The handler takes the lock again, so the cache stays consistent when loss is raised
         // while another thread is inside Tiles.
+        var weak = new WeakReference<SourceImage>(this);
         device.DeviceLost += (_, _) =>
         {
-            using (_lock.EnterScope())
+            if (!weak.TryGetTarget(out var self))
             {
-                _tiles.Remove(device);
+                return;
+            }
+            using (self._lock.EnterScope())
+            {
+                self._tiles.Remove(device);
             }
         };
         return tiles;
