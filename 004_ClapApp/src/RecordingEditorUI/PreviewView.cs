@@ -169,6 +169,7 @@ sealed partial class PreviewView : Grid, global::Clap.Media.Playback.IFramePrese
             _swapChain = swapChain;
             _canPresent = new FrameLatencyWait(swapChain.FrameLatencyWaitableObject);
             _swapSize = (width, height);
+            _swapScale = default;
         }
 
         // The panel size is now laid out against the new chain, which also sets _panelSize for the
