@@ -352,7 +352,7 @@ internal static partial class ScrollTargets {
         ["frame"] = Rect(Overlay.Selection.WindowList.Frame(t.Hwnd)),
         ["viewport"] = Viewport(t) is { } viewport ? Rect(viewport) : null,
         ["toolbar"] = t.ToolbarPixels, ["scrollY"] = ScrollY(t),
-        ["documentHeight"] = t.Bands * 10.0 + (t.Sticky ? BandsPerImage : 0),
+        ["documentHeight"] = t.Bands * 10.0 + (t.Sticky ? 60 : 0),
         ["bandPixels"] = t.BandPixels,
     };
 
