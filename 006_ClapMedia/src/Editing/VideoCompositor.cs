@@ -611,8 +611,9 @@ public sealed class VideoCompositor : IDisposable
             }, maskLayer);
         }
 
-        _dc.DrawImage(shadow.Output, new Vector2((float)s.Offset.X, (float)s.Offset.Y), null,
-            InterpolationMode.Linear, CompositeMode.SourceOver);
+        using (var shadowOutput = shadow.Output)
+            _dc.DrawImage(shadowOutput, new Vector2((float)s.Offset.X, (float)s.Offset.Y), null,
+                InterpolationMode.Linear, CompositeMode.SourceOver);
         if (maskLayer != null)
         {
             _dc.PopLayer();
