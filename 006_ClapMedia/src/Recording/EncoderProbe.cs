@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Clap.Platform;
@@ -157,8 +158,11 @@ public static class EncoderProbe
             // One slot per opened writer; a stream dropped after its texture was created still has
             // an entry in sources, but indices 0..writers.Count-1 line up with both lists.
             var fps = new double[writers.Count];
+            Exception? failure = null;
             var threads = writers.Select((wr, i) => new Thread(() =>
             {
+                try
+                {
                 var (writer, scaler) = wr;
                 var (tex, rtv) = sources[i];
                 var td = tex.Description;
@@ -186,9 +190,16 @@ public static class EncoderProbe
                 // Finish runs after the stopwatch stops, so flushing the file isn't counted in the
                 // rate.
                 fps[i] = frames / sw.Elapsed.TotalSeconds;
+                }
+                catch (Exception ex) when (ScreenRecordingWriter.IsMediaError(ex))
+                {
+                    // Handed to the calling thread so the probe reports a failed verdict.
+                    Interlocked.CompareExchange(ref failure, ex, null);
+                }
             }) { IsBackground = true }).ToList();
             foreach (var t in threads) t.Start();
             foreach (var t in threads) t.Join();
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
             string enc = writers.Count > 0 ? writers[0].wr.EncoderName : "?";
             return (fps, fps.Length > 0 ? fps.Min() : 0, enc, opened);
         }
