@@ -190,6 +190,7 @@ public sealed class FrameChanges : IDisposable
     public void Missed()
     {
         _whole = true;
+        _seen = false;
         _pending = [];
     }
 
