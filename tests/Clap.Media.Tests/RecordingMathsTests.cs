@@ -109,4 +109,11 @@ public class RecordingMathsTests
         Assert.Equal("ProRes", EditorMedia.CodecName("apch"));
         Assert.Equal("AV1", EditorMedia.CodecName("av01"));
     }
+
+    [Fact]
+    public void ZeroSizedContentStillCropsToOnePixel()
+    {
+        var monitor = new Clap.Platform.MonitorInfo(0, "", new CGRect(0, 0, 1920, 1080), new CGRect(0, 0, 1920, 1080), 1, 96, 60, true);
+        Assert.Equal(new RectI(0, 0, 1, 1), new RecordingTarget.Display(monitor).Crop(0, 0));
+    }
 }

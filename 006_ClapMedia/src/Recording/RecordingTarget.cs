@@ -120,8 +120,8 @@ public abstract record RecordingTarget
         // The far edge is clamped to at least x+1, so the box is always one pixel wide or more.
         // Example: a region from 1920 to 2000 on 1920-wide content gives x=1919 and r2=1920, a
         // width of 1.
-        var r2 = (int)Math.Clamp(Math.Round(local.MaxX), x + 1, contentWidth);
-        var b2 = (int)Math.Clamp(Math.Round(local.MaxY), y + 1, contentHeight);
+        var r2 = (int)Math.Clamp(Math.Round(local.MaxX), x + 1, Math.Max(x + 1, contentWidth));
+        var b2 = (int)Math.Clamp(Math.Round(local.MaxY), y + 1, Math.Max(y + 1, contentHeight));
         // RectI takes a width and height, not a right and bottom edge, so the edges are turned
         // back into sizes here.
         return new Vortice.Mathematics.RectI(x, y, r2 - x, b2 - y);
