@@ -44,7 +44,7 @@ public static class SequenceComposition
     /// Uses floor rather than rounding, so both ends of a span round down together. For example,
     /// 1/240 s gives 250 ticks.
     /// </summary>
-    public static long Time(double s) => (long)Math.Floor(s * Timescale);
+    public static long Time(double s) => MediaTime.FromSeconds(s, Timescale).Value;
 
     /// <summary>
     /// Rescales to the track timescale, so labels and span ticks are compared in the same units.
