@@ -102,7 +102,7 @@ public sealed partial class WebcamArea
         var right = corner is WebcamCorner.TopRight or WebcamCorner.BottomRight;
         var top = corner is WebcamCorner.TopLeft or WebcamCorner.TopRight;
         return anchor.X == (right ? start.MaxX : start.MinX) &&
-               anchor.Y == (top ? start.MaxY : start.MinY);
+               anchor.Y == (top ? start.MinY : start.MaxY);
     }
 
     /// <summary>
