@@ -271,7 +271,8 @@ public sealed class VideoCompositor : IDisposable
         // At a weight of 1 the colour matrix is skipped entirely.
         if (Math.Abs(weight - 1f) > 1e-6)
         {
-            weighted.SetInput(0, border.Output, true);
+            using (var bordered = border.Output)
+                weighted.SetInput(0, bordered, true);
             image = weighted.Output;
         }
         else
