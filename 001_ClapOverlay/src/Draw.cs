@@ -128,7 +128,8 @@ public static class Draw
         shadow.SetInput(0, commands, true);
         // The shadow goes down first and the recording over it, so the content sits above its own
         // shadow. Only the shadow is moved by the offset.
-        dc.DrawImage(shadow.Output, new System.Numerics.Vector2((float)offset.X, (float)offset.Y));
+        using (var shadowOutput = shadow.Output)
+            dc.DrawImage(shadowOutput, new System.Numerics.Vector2((float)offset.X, (float)offset.Y));
         dc.DrawImage(commands);
         previous?.Dispose();
     }
