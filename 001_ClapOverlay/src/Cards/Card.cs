@@ -677,7 +677,8 @@ public sealed class Card : AnimatedOverlay
                 // The effect blurs before the transform scales it, e.g. blur 6 at fit 2 needs
                 // deviation 3 to look like 6 points.
                 _blurEffect.StandardDeviation = (float)(blur / fit);
-                dc.DrawImage(_blurEffect.Output, interpolationMode: InterpolationMode.HighQualityCubic);
+                using (var output = _blurEffect.Output)
+                    dc.DrawImage(output, interpolationMode: InterpolationMode.HighQualityCubic);
             }
         }
         finally { dc.Transform = previous; }
