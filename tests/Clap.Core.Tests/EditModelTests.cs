@@ -26,6 +26,10 @@ public class EditModelTests
     }
 
     [Fact]
+    public void SwiftJsonKeepsEveryDigitOfALargeWholeNumber() =>
+        Assert.Equal("18446744073709551615", SwiftJson.Write(System.Text.Json.Nodes.JsonNode.Parse("18446744073709551615")!, SwiftJsonFormatting.None));
+
+    [Fact]
     public void ClampedKeepsEverythingInsideTheRecording()
     {
         var edit = new RecordingEdit(10)
@@ -37,6 +41,18 @@ public class EditModelTests
         Assert.Equal(10, clamped.Length, 9);
         // An edit never loses its last clip.
         Assert.Single((edit with { Clips = ValueArray<Clip>.Empty }).Clamped(10).Clips);
+    }
+
+    [Fact]
+    public void APointerRestingInTheLastPauseIsKept()
+    {
+        var log = new InputLog();
+        log.AddMove(1, new CGPoint(10, 10), 0);
+        log.AddMove(3, new CGPoint(50, 60), 0);
+        var timeline = new PauseTimeline();
+        timeline.Pause(2);
+        timeline.Resume(4);
+        Assert.Equal(new InputLog.Move(2, new CGPoint(50, 60), 0), log.RemovingPauses(timeline).Moves[^1]);
     }
 
     [Fact]
@@ -65,5 +81,14 @@ public class EditModelTests
         model.MouseDown(new CGPoint(10, 10));
         model.MouseUp(new CGPoint(10, 10));
         Assert.Empty(model.Annotations);
+    }
+
+    [Fact]
+    public void BlurAtTheImagesRightEdgeKeepsItsLastColumn()
+    {
+        // A radius of 6.6 reaches 19.8 pixels: the source must still hold the crop's last column.
+        byte[] image = [.. Enumerable.Repeat<byte>(200, 40 * 40 * 4)];
+        var blurred = Redaction.Blurred(image, 40, 40, 160, new CGRect(20, 0, 20, 40), 6.6);
+        Assert.All(blurred, b => Assert.Equal(200, b));
     }
 }

@@ -22,6 +22,25 @@ public class PngAndMp4Tests
     }
 
     [Fact]
+    public void StaticCaptureNeverDeletesAFileItRefusedToOverwrite()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"clap-static-{Guid.NewGuid():N}.png");
+        File.WriteAllText(path, "kept");
+        try
+        {
+            var png = Png.Encode(new BgraImage(1, 1, [1, 2, 3, 255]), new PngWriteOptions());
+            Assert.Throws<Stitcher.Failure>(() => ChromeStatic.WriteSRGB(png, ColorSpace.SRGB, 1, path));
+            Assert.Equal("kept", File.ReadAllText(path));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void AFrameTimeLandsOnItsOwnTick() =>
+        // Frame 11 at 60 fps is 110000 ticks at 600000, not the tick before it.
+        Assert.Equal(110000, MediaTime.FromSeconds(11 / 60.0, 600_000).Value);
+
+    [Fact]
     public void H264SamplesAreMuxedIntoAnMp4()
     {
         var dir = Directory.CreateTempSubdirectory("clap-mp4-").FullName;

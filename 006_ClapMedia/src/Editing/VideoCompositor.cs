@@ -271,7 +271,8 @@ public sealed class VideoCompositor : IDisposable
         // At a weight of 1 the colour matrix is skipped entirely.
         if (Math.Abs(weight - 1f) > 1e-6)
         {
-            weighted.SetInput(0, border.Output, true);
+            using (var bordered = border.Output)
+                weighted.SetInput(0, bordered, true);
             image = weighted.Output;
         }
         else
@@ -611,8 +612,9 @@ public sealed class VideoCompositor : IDisposable
             }, maskLayer);
         }
 
-        _dc.DrawImage(shadow.Output, new Vector2((float)s.Offset.X, (float)s.Offset.Y), null,
-            InterpolationMode.Linear, CompositeMode.SourceOver);
+        using (var shadowOutput = shadow.Output)
+            _dc.DrawImage(shadowOutput, new Vector2((float)s.Offset.X, (float)s.Offset.Y), null,
+                InterpolationMode.Linear, CompositeMode.SourceOver);
         if (maskLayer != null)
         {
             _dc.PopLayer();
