@@ -218,7 +218,7 @@ public record struct RecordingEdit : ISwiftCodable<RecordingEdit>, IEquatable<Re
             placed.End = Math.Min(placed.End, length);
             // A non-finite speed falls back to 0.5 before it is held within the allowed range.
             placed.Speed = Math.Min(Math.Max(double.IsFinite(placed.Speed) ? placed.Speed : 0.5, SlowMo.Speeds.Item1), SlowMo.Speeds.Item2);
-            if (placed.End - placed.Start >= 0.3 - 1e-9) slowMos.Add(placed);
+            if (placed.End - placed.Start >= SlowMo.MinimumLength - 1e-9) slowMos.Add(placed);
         }
         edit.SlowMos = ValueArray.Create(slowMos.ToArray());
         edit.MotionBlur = Math.Min(Math.Max(edit.MotionBlur, 0), 1);

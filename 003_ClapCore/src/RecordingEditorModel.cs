@@ -549,7 +549,7 @@ public sealed class RecordingEditorModel
         if (section.Any(x => x.Start <= s + 1e-9 && s < x.End - 1e-9)) { return null; }
         var gapStart = Math.Max(section.LastOrNull(x => x.End <= s + 1e-9)?.End ?? 0, clip.Clip.Start);
         var gapEnd = Math.Min(section.FirstOrNull(x => x.Start >= s - 1e-9)?.Start ?? Duration, clip.Clip.End);
-        if (gapEnd - gapStart < 0.3 - 1e-9) { return null; }
+        if (gapEnd - gapStart < SlowMo.MinimumLength - 1e-9) { return null; }
         // For example, with a gap of 2–3 and s = 2.5, the section starts at 2, stops at 3 and
         // cannot slide further, so it is 1 s long. Any gap of at least 0.3 s gives a section that
         // fits in it.

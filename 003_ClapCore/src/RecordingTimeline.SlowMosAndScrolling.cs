@@ -93,8 +93,8 @@ public sealed partial class RecordingTimeline
 
         // Each edge stays at least 0.3 from the opposite edge. The left edge is also kept at or
         // above lo, and the right edge at or below hi.
-        var clamped = left ? Math.Min(Math.Max(held, lo), spot.End - 0.3)
-            : Math.Max(Math.Min(held, hi), spot.Start + 0.3);
+        var clamped = left ? Math.Min(Math.Max(held, lo), spot.End - SlowMo.MinimumLength)
+            : Math.Max(Math.Min(held, hi), spot.Start + SlowMo.MinimumLength);
         if (Math.Abs(clamped - held) > 1e-9)
             guide = null;
         _model.Change((ref RecordingEdit s) => s = s with
@@ -123,7 +123,7 @@ public sealed partial class RecordingTimeline
             var held = Math.Max(end, spot.Start + SlowMo.MinimumLength);
             return placed.SourceTimeExtrapolating(SlowReach.Route(held, others, +1, spot.Start + SlowMo.MinimumLength));
         }
-        var lo = spot.Start + 0.3;
+        var lo = spot.Start + SlowMo.MinimumLength;
         var hi2 = Math.Max(lo, hi);
         // Outside the searchable range, the result lands 1e-6 past the bound, so the caller's
         // clamp takes effect.
