@@ -204,7 +204,7 @@ public record struct RecordingEdit : ISwiftCodable<RecordingEdit>, IEquatable<Re
             placed.Scale = Math.Min(Math.Max(placed.Scale, ZoomSegment.Scales.Item1), ZoomSegment.Scales.Item2);
             // A zoom pushed or cut to under 0.5 s is dropped and never becomes a later zoom's
             // floor.
-            if (placed.End - placed.Start >= 0.5 - 1e-9) zooms.Add(placed);
+            if (placed.End - placed.Start >= ZoomSegment.MinimumLength - 1e-9) zooms.Add(placed);
         }
         edit.Zooms = ValueArray.Create(zooms.ToArray());
 
