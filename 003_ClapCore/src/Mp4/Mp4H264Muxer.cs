@@ -184,11 +184,10 @@ public sealed class Mp4H264Muxer : IDisposable
         // One edit maps the whole track from media time 0 at rate 1.0.
         var edit = new Writer(); edit.U32(0); edit.U32(1); edit.U32(MovieDuration); edit.U32(0); edit.U32(0x00010000);
 
-        var now2 = now;
         byte[] Mdhd()
         {
             var w = new Writer();
-            w.U32(0); w.U32(now2); w.U32(now2); w.U32(_timescale);
+            w.U32(0); w.U32(now); w.U32(now); w.U32(_timescale);
             // Saturating, too: a long recording's duration can run past 32 bits.
             w.U32((uint)Math.Min(0xFFFFFFFFL, MediaDuration)); w.U16(Mp4Metadata.LanguageUnd); w.U16(0);
             return w.ToArray();
