@@ -5,7 +5,7 @@ namespace Clap.Core;
 
 /// <summary>
 /// <see cref="PickerPurpose.Scrolling"/> picks Scrolling Capture's source (video or
-/// stitched stills) instead of a singleshot capture's target. Capture intent, like #20:
+/// stitched stills) instead of a singleshot capture's target. Capture intent:
 /// the column changes, the picker bar stays.
 /// </summary>
 public abstract record PickerPurpose {
