@@ -162,7 +162,7 @@ namespace Clap.Core
             var payload = new JsonObject
             {
                 ["distinct_id"] = distinct,
-                ["events"] = new JsonArray(batch.Select(e => (JsonNode)e.DeepClone()).ToArray())
+                ["events"] = new JsonArray(batch.Select(e => e.DeepClone()).ToArray())
             };
             sending = true;
 

@@ -172,7 +172,7 @@ public static class ChromeSharp
         }
 
         var scaleOrNull = answer.Scale;
-        var scale = scaleOrNull is { } s ? (int)s : (int)plan.Sharpness;
+        var scale = scaleOrNull is { } s ? s : (int)plan.Sharpness;
 
         if (plan.FillsScreen && (System.Math.Abs(view.Width - plan.WindowSize.Width) > 1 || System.Math.Abs(view.Height - plan.WindowSize.Height) > 1))
         {

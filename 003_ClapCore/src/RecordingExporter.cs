@@ -123,7 +123,7 @@ public static class RecordingExporter
     /// Anything up to 1920x1080 pixels gets the 1080p bitrate, and larger frames get the 4K one.
     /// </summary>
     public static int Bitrate(int width, int height) => width * height <= 1920 * 1080
-        ? (int)VideoQuality.P1080.Bitrate() : (int)VideoQuality.K4.Bitrate();
+        ? VideoQuality.P1080.Bitrate() : VideoQuality.K4.Bitrate();
 
     /// <summary>A recording’s picture at the size it would be exported: framed when its shape is the original one, then
     /// fitted to the quality’s cap and rounded to even numbers.</summary>

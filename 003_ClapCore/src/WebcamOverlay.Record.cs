@@ -426,7 +426,7 @@ namespace Clap.Core
             // An absent corner key decodes as free-floating. This matches ToJson, which leaves the
             // key out when Corner is null.
             var corner = RecordingJson.TryString(o, "corner") is {} raw ?
-                (WebcamCorner?)WebcamCorners.FromRaw(raw) : null;
+                WebcamCorners.FromRaw(raw) : null;
             // A missing or malformed centre falls back to the default, and any stored value is
             // clamped into the unit square.
             var center = TryPoint(o, "center") is {} point ?

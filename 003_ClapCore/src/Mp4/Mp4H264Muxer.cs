@@ -82,7 +82,7 @@ public sealed class Mp4H264Muxer : IDisposable
             // first sample at byte 2036.
             var movie = ftyp.Size + moov.Size + (wide ? 16 : 8);
             var offsets = new long[(_sizes.Count + SamplesPerChunk - 1) / SamplesPerChunk];
-            long cumulative = (long)movie;
+            long cumulative = movie;
             for (var i = 0; i < _sizes.Count; i++)
             {
                 // Each chunk's offset is where its first sample lands; chunk k begins at sample
