@@ -1,10 +1,10 @@
 namespace Clap.Core;
 
 /// <summary>
-/// Image files the editors can open (screenshot editor, M.14; annotating a recording, M.70) —
+/// Image files the editors can open (screenshot editor; annotating a recording) —
 /// ImageFiles.swift. <c>CanOpen</c> is the extension list
 /// (ImageFiles.extensions; HEIF/AVIF: WIC decodes HEIC given the HEVC Video/VP9 image codecs,
-/// where heic.swift's CGImageSource never could). Files are opened as a COPY: its original is never changed (M.16.3).
+/// where heic.swift's CGImageSource never could). Files are opened as a COPY: its original is never changed.
 /// </summary>
 public static class ImageFiles
 {
@@ -44,7 +44,7 @@ public static class ImageFiles
     }
 
     /// <summary>The "couldn't open" message copy: an unreadable codec (HEIC/AVIF without the
-    /// HEVC/VP9 image codecs, M.29 item 2) explains itself in plain words.</summary>
+    /// HEVC/VP9 image codecs) explains itself in plain words.</summary>
     public static (string Title, string Message) CantOpen(string path, bool missingCodec) => missingCodec && IsHeif(path)
         ? ($"Couldn’t open “{Path.GetFileName(path)}”", "HEIC pictures need the HEIF Image Extensions from the Microsoft Store")
         : missingCodec

@@ -15,7 +15,7 @@ public sealed class ScreenshotEditorSession : IDisposable
     public PresetPicker Presets { get; }
     public FrameSettings PanelSettings { get; private set; }
 
-    /// <summary>Raised when the frame changes under the panel, e.g. preset chips (M.15).</summary>
+    /// <summary>Raised when the frame changes under the panel, e.g. preset chips.</summary>
     public event Action<FrameSettings>? PanelApply;
     public bool SourceFramed { get; }
     private readonly Settings _settings;
@@ -70,7 +70,7 @@ public sealed class ScreenshotEditorSession : IDisposable
     }
 
     /// <summary>Size chip <paramref name="i"/>. With <paramref name="remember"/> (the chip click),
-    /// the choice sticks as the new default. Otherwise (M.8's palette reveal) it just applies
+    /// the choice sticks as the new default. Otherwise (the palette reveal) it just applies
     /// the current size's chip.</summary>
     public void PickSize(int i, bool remember)
     {
@@ -86,7 +86,7 @@ public sealed class ScreenshotEditorSession : IDisposable
     public int InitialSizeIndex => Math.Clamp(_settings.AnnotationSize, 0, EditorPalette.Sizes.Count - 1);
 
     /// <summary>An overlay panel changed the frame (the editor's Swift path, onChange:): auto-apply
-    /// it and remember it. <paramref name="continuing"/> is M.15's within-one-adjustment flag.</summary>
+    /// it and remember it. <paramref name="continuing"/> is the within-one-adjustment flag.</summary>
     public void PanelChanged(FrameSettings fs, bool continuing)
     {
         // Manual on/off resumes remembering; sliders while "off" stay temporary.
@@ -112,7 +112,7 @@ public sealed class ScreenshotEditorSession : IDisposable
     private void ShowInPanel(FrameSettings fs)
     {
         PanelSettings = fs;
-        PanelApply?.Invoke(fs);   // M.15's silent apply — show without re-entering AutoApply
+        PanelApply?.Invoke(fs);   // silent apply — show without re-entering AutoApply
         Presets.Refresh();
     }
 
