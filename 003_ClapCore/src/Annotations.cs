@@ -211,16 +211,15 @@ public record struct Annotation(
   }
 
   public bool Hit(CGPoint p, double tolerance, double scale) {
-    var tol = tolerance;
-    var band = tol + LineWidth / 2;
+    var band = tolerance + LineWidth / 2;
     switch (Tool) {
       case AnnotationTool.Text or AnnotationTool.Highlight or
            AnnotationTool.Pixelate or AnnotationTool.Blur:
-        return Bounds(scale).InsetBy(-tol, -tol).Contains(p);
+        return Bounds(scale).InsetBy(-tolerance, -tolerance).Contains(p);
       case AnnotationTool.Spotlight:
         // Spotlight is hit only on a band around its edge, 3 screen points plus tolerance wide
         // each side, so clicks inside the lit area fall through to marks beneath.
-        var pad = tol + 3 / scale;
+        var pad = tolerance + 3 / scale;
         var outset = Box.InsetBy(-pad, -pad);
         var core = Box.InsetBy(pad, pad);
         return outset.Contains(p) &&
@@ -229,8 +228,8 @@ public record struct Annotation(
         if (Points.Count == 0) return false;
         var unit = MeasureUnit(scale);
         // The whole span, the ticks included
-        if (Distance(p, First, Last) <= tol + MeasureTick(unit)) return true;
-        return MeasureLabelRect(unit).InsetBy(-tol, -tol).Contains(p);
+        if (Distance(p, First, Last) <= tolerance + MeasureTick(unit)) return true;
+        return MeasureLabelRect(unit).InsetBy(-tolerance, -tolerance).Contains(p);
       case AnnotationTool.Box:
         var ring = Box.InsetBy(-band, -band);
         var hole = Box.InsetBy(band, band);

@@ -39,9 +39,8 @@ public static class CanvasViewport
         // Only an image at least 2.5 times taller than fit, relative to the width fit, opens at
         // width; e.g. fit 0.2 and width fit 1 give zoom 5.
         if (naturalFit / fit < TallRatio) return (1, CGPoint.Zero);
-        var scale = naturalFit;
         return (naturalFit / fit,
-            new CGPoint(0, area.Height / 2 - image.Height * scale / 2 - padding * scale));
+            new CGPoint(0, area.Height / 2 - image.Height * naturalFit / 2 - padding * naturalFit));
     }
 
     public static CGRect ImageRect(CGSize image, CGRect area, double scale, CGPoint pan)
