@@ -18,14 +18,14 @@ public record struct WebcamStyle : ISwiftCodable<WebcamStyle>
     /// Every parameter has a default, so a call that names only some of them keeps the rest at the
     /// bubble's usual look: 0.24 size, a circle, border, shadow, mirrored, bottom-right.
     /// </summary>
-    public WebcamStyle(double size = 0.24, WebcamShape shape = WebcamShape.Circle, bool border = true, bool shadow = true, bool mirrored = true, WebcamCorner? corner = WebcamCorner.BottomRight)
+    public WebcamStyle(double size = WebcamOverlay.DefaultSize, WebcamShape shape = WebcamShape.Circle, bool border = true, bool shadow = true, bool mirrored = true, WebcamCorner? corner = WebcamCorner.BottomRight)
         => (Size, Shape, Border, Shadow, Mirrored, Corner) = (size, shape, border, shadow, mirrored, corner);
 
     /// <summary>
     /// A parameterless record struct constructor would otherwise zero every field; chaining here
     /// gives `new WebcamStyle()` the same defaults as the full constructor.
     /// </summary>
-    public WebcamStyle() : this(0.24) { }
+    public WebcamStyle() : this(WebcamOverlay.DefaultSize) { }
 
     /// <summary>A style read the way a <see cref="WebcamOverlay"/> is read; a node without a <c>corner</c> key leaves <see cref="Corner"/> null.</summary>
     public static WebcamStyle FromJson(JsonNode? node)
