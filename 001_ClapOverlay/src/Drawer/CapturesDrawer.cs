@@ -61,8 +61,8 @@ public sealed class CapturesDrawer
 
     /// <param name="monitor">Which screen the drawer opens on.</param>
     /// <param name="files">What the drawer holds; null for the newest captures the host keeps.</param>
-    /// <param name="shown">false to have a drawer without bringing it up: the playground's captures mode (#551) is on the shelf until Captures or the grabber draws it down.</param>
-    /// <param name="toPad">Open with the pad (#551 §5): the drawer still comes up behind its awning and the pad takes over from there, climbing and coming apart.</param>
+    /// <param name="shown">false to have a drawer without bringing it up: the playground's captures mode is on the shelf until Captures or the grabber draws it down.</param>
+    /// <param name="toPad">Open with the pad: the drawer still comes up behind its awning and the pad takes over from there, climbing and coming apart.</param>
     public static CapturesDrawer Open(MonitorInfo monitor, IReadOnlyList<string>? files = null, bool shown = true, bool toPad = false)
     {
         // Closing without animation first means the old drawer's windows, hooks and pad are
@@ -102,7 +102,7 @@ public sealed class CapturesDrawer
     public static void Dismiss() => Current?.Close();
 
     public double ShelfShown { get; private set; } = 1;
-    /// <summary>#551's two-layer reveal (changelog 2026-09-24): the shelf, shown or not, under its own button or the shelf gesture.</summary>
+    /// <summary>The two-layer reveal (changelog 2026-09-24): the shelf, shown or not, under its own button or the shelf gesture.</summary>
     public double ShelfTarget { get; private set; } = 1;
 
     private CapturesDrawer(MonitorInfo monitor, IReadOnlyList<string> files, bool tilesLater)
@@ -140,9 +140,9 @@ public sealed class CapturesDrawer
 
     /// <summary>The drawer's notion of where it sits: 0..1 without the pad, 0..1 then 1..2 with it (changelog 2026-08-03): captures stay at one, the pad climbs the rest.</summary>
     public double Depth { get; private set; }
-    /// <summary>The scratch pad while the pad is up (#534): attached the moment the gesture is worth that much, not at open, so a drawer that's only ever closed costs nothing. Shared (#539).</summary>
+    /// <summary>The scratch pad while the pad is up: attached the moment the gesture is worth that much, not at open, so a drawer that's only ever closed costs nothing. Shared.</summary>
     public ScratchPad? Pad { get; private set; }
-    /// <summary>Whether the shelf and the pad move apart (#551 §5) rather than as one.</summary>
+    /// <summary>Whether the shelf and the pad move apart rather than as one.</summary>
     public bool ShelfApart { get; private set; }
 
     private void Show(bool activate)
@@ -178,7 +178,7 @@ public sealed class CapturesDrawer
 
     /// <summary>
     /// The single place the two layers are drawn (changelog 2026-08-03). Progress 0..1 moves the captures; past a screen the captures stay where they
-    /// are and the pad climbs the rest. Apart (#551 §5), the pad follows Depth and the captures follow the shelf.
+    /// are and the pad climbs the rest. Apart, the pad follows Depth and the captures follow the shelf.
     /// </summary>
     private void SetDepth(double d)
     {
@@ -287,13 +287,13 @@ public sealed class CapturesDrawer
     /// <summary>Where a shelf drag started from, until ReleaseShelf.</summary>
     private double? _shelfPullFrom;
 
-    /// <summary>A live gesture's view: a point now, or null for a view with nothing behind it (#539), which falls back to the last value it produced.</summary>
+    /// <summary>A live gesture's view: a point now, or null for a view with nothing behind it, which falls back to the last value it produced.</summary>
     private Func<double?>? _live;
     /// <summary>Where a live gesture is pointed: the presses aim here instead of the drawer's own speed.</summary>
     private double _liveTarget;
-    /// <summary>When the live view last produced something: a drag this fast that misses a frame still has somewhere to aim (v1.3.8 #526 §g).</summary>
+    /// <summary>When the live view last produced something: a drag this fast that misses a frame still has somewhere to aim.</summary>
     private double? _lastFollow;
-    /// <summary>Whether the live view has produced anything at all: the first press has to start the reveal, but once it has, a dry view is a gesture that's over (#575 §b), not the start of one.</summary>
+    /// <summary>Whether the live view has produced anything at all: the first press has to start the reveal, but once it has, a dry view is a gesture that's over, not the start of one.</summary>
     private bool _liveSeen;
     /// <summary>Where the pull began, for the commit distance.</summary>
     private double _pullStart;
@@ -367,9 +367,9 @@ public sealed class CapturesDrawer
         if (FrameLoop.CanTick) UiDelay.After(seconds, a);
     }
 
-    // MARK: Controlled animation (#535)
+    // MARK: Controlled animation
 
-    /// <summary>#551: towards the captures (the shelf's own button, or the shelf gesture's click/release tail — those only fire while apart). In: towards the pad.</summary>
+    /// <summary>Out: towards the captures (the shelf's own button, or the shelf gesture's click/release tail — those only fire while apart). In: towards the pad.</summary>
     public void ToggleShelf()
     {
         if (!ShelfApart)
@@ -392,7 +392,7 @@ public sealed class CapturesDrawer
         //(changelog 2026-10-13)
         if (target < 0.5 && ShelfTarget > 0.5) Window.FadeOut();
         ShelfTarget = target;
-        Window.IgnoresMouseEvents = target < 0.5; //opaque only while coming up (#535 §3.1): the drawer must not eat clicks it can't see
+        Window.IgnoresMouseEvents = target < 0.5; //opaque only while coming up: the drawer must not eat clicks it can't see
         Pad?.ShelfChanged(target > 0.5);
         if (target > 0.5) //(changelog 2026-09-24, round 5) the captures show the instant they're wanted
         {
@@ -477,14 +477,14 @@ public sealed class CapturesDrawer
         _linked = false;
     }
 
-    // MARK: Gestures (#535 §4)
+    // MARK: Gestures
 
     /// <summary>Whether the pad should take a wheel tick that arrived over the window: yes once it's open and no gesture is live.</summary>
     private bool PassesToPad(CGPoint p) =>
         Pad is { IsOpen: true } && _live is null && p.Y >= CapturesDrawerMaths.Edge;
 
     /// <summary>
-    /// The pad, alongside this drawer. Shared (#539), and nothing is constructed until a drawer needs it (#575 §b).
+    /// The pad, alongside this drawer. Shared, and nothing is constructed until a drawer needs it.
     /// </summary>
     private void AttachPad()
     {
@@ -506,7 +506,7 @@ public sealed class CapturesDrawer
         if (!_closing && _shown) Window.ShowActivating();
     }
 
-    /// <summary>Toggle's second press (changelog 2026-07-09) and "open with pad" (#551): bring the pad up in place. On a shown drawer at rest the pad is attached and prepared first; otherwise AnimateToDepth's own creation rule attaches it as it climbs.</summary>
+    /// <summary>Toggle's second press (changelog 2026-07-09) and "open with pad": bring the pad up in place. On a shown drawer at rest the pad is attached and prepared first; otherwise AnimateToDepth's own creation rule attaches it as it climbs.</summary>
     public void OpenPad()
     {
         if (!PadEnabled) return;
@@ -553,7 +553,7 @@ public sealed class CapturesDrawer
             // same distance the first delta reported.
             _pullOrigin = Pointer() is { } p ? PointsDown(p) - delta : null;
         }
-        //#540: a grab anywhere in the drawer, not just on the strip: the design names it, the hit testing rejects it, and #135's
+        //A grab anywhere in the drawer, not just on the strip: the design names it, the hit testing rejects it, and the
         //fast release out of the board frame needs the same range the swipe already has
         double limit = PadEnabled ? Room : CapturesDrawerMaths.Edge;
         Follow(Math.Clamp(_pullFrom.Value + delta, 0, limit), () =>
@@ -563,7 +563,7 @@ public sealed class CapturesDrawer
 
     /// <summary>
     /// Whether a live gesture has the depth — a pull or a held Z — that a first
-    /// reveal would fight for (#575 §a).
+    /// reveal would fight for.
     /// </summary>
     public bool IsFollowing => _live is not null;
     /// <summary>Whether the spring is mid-flight at all.</summary>
@@ -573,7 +573,7 @@ public sealed class CapturesDrawer
     {
         // Once committed, further pulls are ignored so the pointer can't fight the takeover
         // spring.
-        if (Committed) return; //The takeover is on the way: the same point the drawer will turn up at, and aimed forward it snaps back toward it every frame on the rebound (#574)
+        if (Committed) return; //The takeover is on the way: the same point the drawer will turn up at, and aimed forward it snaps back toward it every frame on the rebound
         _spring = null; //the pointer gets the pull back (changelog 2026-09-24): whatever the release sprang towards is an old target
         _springDone = null;
         // Only the first follow of a gesture resets its bookkeeping; later calls keep the start
@@ -582,7 +582,7 @@ public sealed class CapturesDrawer
         _live = live;
         Window.Moving = true;
         // A reading is taken at once rather than waiting for the next tick.
-        if (live() is { } first) //sampling on the hop, v1.3.8 #526 §a: the presses used to wait for the tick to land them
+        if (live() is { } first) //sampling on the hop: the presses used to wait for the tick to land them
         {
             _liveTarget = first;
             if (CommitIfFar(first)) return;
@@ -608,7 +608,7 @@ public sealed class CapturesDrawer
         {
             // A view that has produced a point and then goes dry means the button was let go
             // somewhere unseen; it's treated as a release with no speed.
-            if (_liveSeen) { Release(0); return; } //the gesture was let go elsewhere (#575 §b): flinging on an origin depth that's long gone was the drawer shrinking while the captures stayed full size
+            if (_liveSeen) { Release(0); return; } //the gesture was let go elsewhere: flinging on an origin depth that's long gone was the drawer shrinking while the captures stayed full size
             if (_liveTarget != Depth) SetDepth(_liveTarget); //a source without ticks (the tests' scripted point, backstops) arrives on its own
             return;
         }
@@ -662,7 +662,7 @@ public sealed class CapturesDrawer
         //gesture is heading at the release.
         double depth = CapturesDrawerMaths.Settle(HeadingDepth, velocity, CapturesDrawerMaths.Edge, Room, PadEnabled);
         // A settle at or below 0 is a close, carrying the release speed into the closing spring.
-        if (depth <= 0) { Close(velocity: velocity); return; } //the closing drawer leaves at its release speed (#533)
+        if (depth <= 0) { Close(velocity: velocity); return; } //the closing drawer leaves at its release speed
         AnimateToDepth(depth, velocity);
     }
 
@@ -680,14 +680,14 @@ public sealed class CapturesDrawer
             }
             return;
         }
-        //#551 §7: any press but a release while there's no pad marks the pad as opened from the drawer
+        //Any press but a release while there's no pad marks the pad as opened from the drawer
         if (pull is not ShelfPull.Ended && Pad is null)
             ScratchPad.Shared.OpenedVia = "drawer";
         switch (pull)
         {
             case ShelfPull.Moved m: PullBy(m.Dy); break;
             case ShelfPull.Ended e: Release(e.Velocity); break;
-            case ShelfPull.GrabberClick: //The chevron (#541 §a): with the pad open it's the way down again; anywhere else it climbs to the pad
+            case ShelfPull.GrabberClick: //The chevron: with the pad open it's the way down again; anywhere else it climbs to the pad
                 if (Pad?.IsOpen == true) AnimateToDepth(CapturesDrawerMaths.Edge);
                 else OpenPad();
                 break;
@@ -727,7 +727,7 @@ public sealed class CapturesDrawer
         AnimateToDepth(0, velocity, null, Gone);
     }
 
-    /// <summary>Whether the drawer has begun closing, for callers that built it (#579): a controller waiting for the close gesture must not drive it a second time, and a gate must be able to refuse a reopen while the one it's closing is still animating out.</summary>
+    /// <summary>Whether the drawer has begun closing, for callers that built it: a controller waiting for the close gesture must not drive it a second time, and a gate must be able to refuse a reopen while the one it's closing is still animating out.</summary>
     public bool IsClosing => _closing;
 
     private void Gone()
@@ -750,7 +750,7 @@ public sealed class CapturesDrawer
         PadNative.RestoreForeground();
     }
 
-    // MARK: Clicks (#541 §4)
+    // MARK: Clicks
     //
     // The drawer's own Deactivated isn't enough on its own: the pad lives in this process and makes itself the
     // foreground on purpose when it's attached, so a click elsewhere is watched with low-level hooks instead.
