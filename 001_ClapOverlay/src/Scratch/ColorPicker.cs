@@ -471,7 +471,7 @@ public sealed class ColorPicker : DrawnOverlay
 
     LRESULT SampleHook(int code, WPARAM wParam, LPARAM lParam)
     {
-        if (code >= 0 && (int)wParam.Value == 0x0201)     // WM_LBUTTONDOWN: take the pixel
+        if (code >= 0 && (int)wParam.Value == PInvoke.WM_LBUTTONDOWN)     // take the pixel
         {
             var hook = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
             var colour = ScreenPixel(hook.pt.X, hook.pt.Y);

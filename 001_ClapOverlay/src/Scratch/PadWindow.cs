@@ -570,7 +570,7 @@ public sealed class PadWindow : DrawnOverlay, IPadHost, IScratchDropHandler
             case 269: // WM_IME_STARTCOMPOSITION
                 PlaceImeWindow();
                 break;
-            case 533: // WM_CAPTURECHANGED, whose lParam is the window GAINING capture
+            case Windows.Win32.PInvoke.WM_CAPTURECHANGED: // lParam is the window GAINING capture
                 // A capture loss to this window itself is not a lost press.
                 if (_press != Press.None && lParam != (nint)Handle)
                 {
@@ -582,7 +582,7 @@ public sealed class PadWindow : DrawnOverlay, IPadHost, IScratchDropHandler
                     MouseUp(new(p, new CGPoint(sx, sy), 0, false, false, false, 1, 0));
                 }
                 break;
-            case 0x001A: // WM_SETTINGCHANGE - follow the system theme.
+            case Windows.Win32.PInvoke.WM_SETTINGCHANGE: // follow the system theme.
                 // Theme handling is posted so it runs after the message has returned.
                 Post(() =>
                 {
