@@ -502,7 +502,7 @@ public sealed class CapturesDrawer
         pad.Detach();
         //The pad's window is gone now (Detach closed it); without this the next AttachPad re-adopts a dead handle.
         Window.PadControls = null;
-        //Engineering feedback round 3: a click that was on the pad at this point is gone now, but the captures under it are still the foreground window
+        //A click that was on the pad at this point is gone now, but the captures under it are still the foreground window
         if (!_closing && _shown) Window.ShowActivating();
     }
 
