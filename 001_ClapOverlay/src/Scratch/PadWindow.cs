@@ -344,7 +344,7 @@ public sealed class PadWindow : DrawnOverlay, IPadHost, IScratchDropHandler
                     // to the canvas before the current point.
                     foreach (var (sx, sy) in PadNative.MovesBetween(last, screenX, screenY, time))
                     {
-                        var seg = m with { Point = FromScreen(new((double)sx, (double)sy)) };
+                        var seg = m with { Point = FromScreen(new(sx, sy)) };
                         _pad.Canvas.MouseDragged(CanvasMouseFrom(seg));
                     }
                     // The next supersampled span starts from here.
@@ -577,7 +577,7 @@ public sealed class PadWindow : DrawnOverlay, IPadHost, IScratchDropHandler
                     // The gesture's up is lost to the new owner, so release here, at the
                     // current cursor: the message carries no coordinates.
                     var (sx, sy) = PadNative.CursorPos();
-                    var p = FromScreen(new((double)sx, (double)sy));
+                    var p = FromScreen(new(sx, sy));
                     // The synthesized release is button 0 with no modifiers.
                     MouseUp(new(p, new CGPoint(sx, sy), 0, false, false, false, 1, 0));
                 }
