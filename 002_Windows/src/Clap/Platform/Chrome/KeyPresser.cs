@@ -91,7 +91,7 @@ public static class KeyPresser
 
         // SendInput returns how many inputs went in; fewer means another thread's input or a block
         // got in the way.
-        return (uint)PInvoke.SendInput((uint)sequence.Count, inputs, sizeof(INPUT))
+        return PInvoke.SendInput((uint)sequence.Count, inputs, sizeof(INPUT))
             == (uint)sequence.Count;
     }
 }
