@@ -98,13 +98,13 @@ public sealed class FrameFeatures {
       if (!Informative(cell)) return false;
 
       // The tile width in pixels converts per-pixel bounds into sums.
-      int cells = Layout.tiles[tile].Count;
+      int width = Layout.tiles[tile].Count;
       int lo = Low[cell];
       int hi = lo + Spread[cell];
       int total = (int) Sum[cell];
 
       // 12 is InformativeSpread as a ratio, so that the deviation stays in the integers.
-      return Math.Min(total - (lo * cells), (hi * cells) - total) * InformativeSpread >= Spread[cell] * cells;
+      return Math.Min(total - (lo * width), (hi * width) - total) * InformativeSpread >= Spread[cell] * width;
    }
 
    [MethodImpl(MethodImplOptions.AggressiveInlining)]
