@@ -138,14 +138,14 @@ internal sealed class TimelinePainter : IDisposable
         // divide by it.
         _scale = look.Scale > 0 ? look.Scale : 1;
         ds.TextAntialiasing = CanvasTextAntialiasing.Grayscale;
-        var m2 = m.Edit; var seq = m.Sequence; var s = t.Scale;
+        var edit = m.Edit; var seq = m.Sequence; var s = t.Scale;
         var fullRow = new CGRect(0, 0, t.Width, t.Height);
         var thumbs = Thumbnails(t, seq, look);
         DrawRuler(ds);
         var fr = t.FilmRow;
         Groove(ds, fr.InsetBy(s.Inset - 1, -2), 7);
         var clipSel = m.ClipSelectionSet;
-        var slows = m2.SlowMos.Select(spot => (Spot: spot, Shown: t.Pieces(spot))).ToList();
+        var slows = edit.SlowMos.Select(spot => (Spot: spot, Shown: t.Pieces(spot))).ToList();
         // Clips wholly outside 0…Width are dropped before drawing; those that overlap an edge are
         // kept.
         var clips = Enumerable.Range(0, seq.Placed.Count)
@@ -245,7 +245,7 @@ internal sealed class TimelinePainter : IDisposable
         // Zoom well.
         var zr = t.ZoomRow;
         Groove(ds, zr.InsetBy(s.Inset - 3, 0), 9);
-        foreach (var spot in m2.Zooms)
+        foreach (var spot in edit.Zooms)
         {
             bool sel = m.ZoomSelection.Contains(spot.Id);
             var hovered = t.Hovered is RecordingTimeline.Hit.Zoom zh && zh.Id == spot.Id
