@@ -271,16 +271,16 @@ public sealed class PersonSegmentation : IDisposable
         {
             // Per band scratch rows: the coefficients interpolated vertically for one frame row,
             // before the horizontal taps.
-            var a2 = new float[ww];
-            var a1 = new float[ww];
+            var rowA = new float[ww];
+            var rowB = new float[ww];
             for (var y = y0; y < y1; y++)
             {
-                Array.Clear(a2); Array.Clear(a1);
+                Array.Clear(rowA); Array.Clear(rowB);
                 for (var k = 0; k < tapsY.Count[y]; k++)
                 {
                     var wy = tapsY.Weights[y * tapsY.Stride + k];
                     var row = ((tapsY.Start[y] + k) * ww);
-                    for (var kx = 0; kx < ww; kx++) { a2[kx] += meanA[row + kx] * wy; a1[kx] += meanB[row + kx] * wy; }
+                    for (var kx = 0; kx < ww; kx++) { rowA[kx] += meanA[row + kx] * wy; rowB[kx] += meanB[row + kx] * wy; }
                 }
                 var rowPixels = y * frame.Stride;
                 for (var kx = 0; kx < w; kx++)
@@ -291,8 +291,8 @@ public sealed class PersonSegmentation : IDisposable
                     for (var t = 0; t < count; t++)
                     {
                         var wx = taps.Weights[kx * taps.Stride + t];
-                        az += a2[start + t] * wx;
-                        bz += a1[start + t] * wx;
+                        az += rowA[start + t] * wx;
+                        bz += rowB[start + t] * wx;
                     }
                     // The upsampled coefficients are applied to the full-resolution luma, which is
                     // what lets the mask's edge follow the frame's detail.
