@@ -283,7 +283,7 @@ public static class PlacedRecording
                 //  place, and put in its place already muted, so that the project points at its
                 //  own output already muted when the editor picks the new one up and checks.
                 string work = CaptureFiles.TemporaryPath(directory, "mp4");
-                // The edit's pictures of one recording are one paint session (NSM-206) and are
+                // The edit's pictures of one recording are one paint session and are
                 //  gone from the project once it has its own output, so they are taken
                 //  now, under the old output, and kept for as long as they’re wanted.
                 bool keptCapture = keepsCapture && CaptureFiles.Keeps(recording);
@@ -295,7 +295,7 @@ public static class PlacedRecording
                         // The making writes only to the work file. Until a move below, the
                         // published output is untouched.
                         duration = make(work);
-                        // NSM-246: the work files need their absences and shares laid out as a
+                        // The work files need their absences and shares laid out as a
                         //  file, only when the project has a sharing session to record in.
                         if (MediaExporting.Necessary(project.Id))
                         {
@@ -341,7 +341,7 @@ public static class PlacedRecording
                     finally
                     { TryDelete(work); }
                 }
-                // NSM-365: only the attempt is put back, which is the last state left behind, and
+                // Only the attempt is put back, which is the last state left behind, and
                 //  only a backup once the file has left its work file, so a stopped attempt is not
                 //  marked as unsaved.
                 finally
@@ -351,7 +351,7 @@ public static class PlacedRecording
                     if (backup is not null && making.IsStopped)
                     {
                         project.MarkFinished();
-                        // The backup holds the finished recording (NSM-358), so taking it is
+                        // The backup holds the finished recording, so taking it is
                         //  what leaves the project open rather than just edited.
                         CaptureFiles.Take(recording, output);
                         project.CheckName();
@@ -365,7 +365,7 @@ public static class PlacedRecording
             {
                 AppMigrations.NotYet($"{ProjectLink.Fullname(project.Id)} from editing",
                     ex);
-                // NSM-257: whether it worked is the one thing done asks to be told, and why
+                // Whether it worked is the one thing done asks to be told, and why
                 //  it didn't work is the next, so both are said to the person rather than
                 //  written out by each caller. A cancelled one is asked about afterwards.
                 string? why = making.IsStopped
