@@ -302,8 +302,8 @@ public static class PlacedRecording
                             RecordingProject target = RecordingProject.OpenOrCreate(project.Id,
                                 duration, -1);
                             File.Move(output,
-                                CaptureFiles.BackupPath(output) is string path4
-                                    ? (backup = path4) : "", true);
+                                CaptureFiles.BackupPath(output) is string path
+                                    ? (backup = path) : "", true);
                             // The new output stands muted already, off the name the project
                             //  will have, so its periods already know they are all that it sounds.
                             if (SoundTracks(work) == 0 || Mp4Settings.Mute(work, null,
