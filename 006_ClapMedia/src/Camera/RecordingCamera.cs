@@ -123,10 +123,10 @@ public sealed class RecordingCamera : IDisposable
 				var beneathArea = burner.BeneathFromTop;
 				// The covered area gets a bitrate of its own, worked out from its size against the
 				// full video's width, height and bitrate.
-				var bitrate2 = BeneathWriter.Bitrate((int)beneathArea.Width, (int)beneathArea.Height,
+				var beneathBitrate = BeneathWriter.Bitrate((int)beneathArea.Width, (int)beneathArea.Height,
 					width, height, bitrate);
 				_beneath = BeneathWriter.Create(project.PatchPath, project.PartialPatchPath,
-					(int)beneathArea.Width, (int)beneathArea.Height, frameRate, bitrate2);
+					(int)beneathArea.Width, (int)beneathArea.Height, frameRate, beneathBitrate);
 				if (_beneath is { } beneath)
 				{
 					_burner = burner;
