@@ -143,11 +143,11 @@ public static class FrameDrawing
         var outer = new ShowcaseGeometry(s.Showcase).OuterRect(content, unit);
         // The copy lets the device be drawn with square image corners without changing the
         // caller's settings.
-        var s2 = s;
-        s2.Radius = 0;
+        var squared = s;
+        squared.Radius = 0;
         // Layout uses the original settings, so a radius the device shapes read from them is kept.
         var items = ShowcaseLayout.Device(s, outer, content, unit);
-        Draw(ds, backgrounds, s2, outer, unit, shadowScale, m, shapeShadow: false, background: background,
+        Draw(ds, backgrounds, squared, outer, unit, shadowScale, m, shapeShadow: false, background: background,
             content: cds =>
             {
                 foreach (var item in items)
