@@ -334,10 +334,10 @@ public sealed class RecordingFrameRenderer : IDisposable
         FrameLayer? layer = null;
         double radius = 0;
         var content = Flipped(plan.Content, height);
-        if (plan.Frame is { } s2 && s2.Showcase != FrameSettings.ShowcaseKind.None)
+        if (plan.Frame is { } showcaseFrame && showcaseFrame.Showcase != FrameSettings.ShowcaseKind.None)
         {
-            layer = ShowcaseLayer(s2, plan.OutputSize, plan.Content, plan.Unit);
-            if (layer == null) background = FrameBackgrounds.Fill(s2); // no layer: the frame's own fill
+            layer = ShowcaseLayer(showcaseFrame, plan.OutputSize, plan.Content, plan.Unit);
+            if (layer == null) background = FrameBackgrounds.Fill(showcaseFrame); // no layer: the frame's own fill
         }
         else if (plan.Frame is { } settings)
         {
