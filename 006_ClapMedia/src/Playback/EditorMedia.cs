@@ -277,7 +277,7 @@ public sealed class EditorMedia : IRecordingMedia
             }
             // Every entry, empty ones too, advances the movie-time position, so later edits start
             // after any leading gap.
-            var due2 = new MediaTimeRange(new(due, (int)movieScale), new(length, (int)movieScale));
+            var movieRange = new MediaTimeRange(new(due, (int)movieScale), new(length, (int)movieScale));
             due += length;
             // A media time of -1 marks an empty edit. It is skipped after due has already moved
             // on.
@@ -285,7 +285,7 @@ public sealed class EditorMedia : IRecordingMedia
             // The edit length is in movie ticks and is converted to the media scale so the range
             // matches the media start. For example, 600 ticks at 600 becomes 90000 at 90000.
             MediaTime end = new MediaTime(length, (int)movieScale).ConvertScale((int)mediaScale);
-            result.Add((new MediaTimeRange(new(media, (int)mediaScale), end), due2));
+            result.Add((new MediaTimeRange(new(media, (int)mediaScale), end), movieRange));
         }
         return result;
     }
