@@ -44,7 +44,7 @@ public sealed class AudioTimeline
     public long? Origin => _origin;
 
     private long TimeOf(long sample) => _origin!.Value + (long)Math.Round(sample * TicksPerSecond / Rate);
-    private long SampleAt(long ticks) => (long)Math.Round((ticks - _origin!.Value) * (long)Rate / TicksPerSecond);
+    private long SampleAt(long ticks) => (long)Math.Round((ticks - _origin!.Value) * Rate / TicksPerSecond);
 
     /// <summary>Adds a packet of <paramref name="frames"/> interleaved stereo frames that began at <paramref name="ticks"/>.</summary>
     public void Push(ReadOnlySpan<float> interleaved, int frames, long ticks)

@@ -261,7 +261,7 @@ public sealed class FrameStream : IDisposable
 	/// <summary>Drops the least recently used frames over the budget (under the lock).</summary>
 	void Trim()
 	{
-		while ((long)_cache.Count * _frameBytes > _budget && _cache.Count > 1)
+		while (_cache.Count * _frameBytes > _budget && _cache.Count > 1)
 		{
 			CachedFrame? oldest = null;
 			foreach (CachedFrame candidate in _cache.Values)

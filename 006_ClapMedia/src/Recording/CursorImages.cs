@@ -40,7 +40,7 @@ public static class CursorImages
                     var requested = new HCURSOR(stretched.Value);
                     if (Info(requested) is (var w, var h, _, _) && w == targetWidth && h == targetHeight
                         && Draw(requested, targetWidth, targetHeight) is { } stretchedImage)
-                        return new CursorShape((nint)cursor.Value, size.Width, size.Height,
+                        return new CursorShape(cursor.Value, size.Width, size.Height,
                             nativeHotspotX / monitorScale, nativeHotspotY / monitorScale,
                             targetWidth / size.Width, stretchedImage);
                 }
@@ -49,7 +49,7 @@ public static class CursorImages
         }
         var image = Draw(cursor, nativeWidth, nativeHeight);
         if (image is null) return null;
-        return new CursorShape((nint)cursor.Value, size.Width, size.Height,
+        return new CursorShape(cursor.Value, size.Width, size.Height,
             nativeHotspotX / monitorScale, nativeHotspotY / monitorScale, monitorScale, image);
     }
 

@@ -196,7 +196,7 @@ public sealed class SystemInputSource : IInputSource
     {
         var info = new CURSORINFO { cbSize = (uint)sizeof(CURSORINFO) };
         if (!PInvoke.GetCursorInfo(ref info) || (info.flags & CURSORINFO_FLAGS.CURSOR_SHOWING) == 0 || info.hCursor.IsNull) return null;
-        var key = (nint)info.hCursor.Value;
+        var key = info.hCursor.Value;
         // Cached per cursor handle, including null results, so each shape is rendered once until
         // Stop clears the cache.
         lock (_shapes) if (_shapes.TryGetValue(key, out var cached)) return cached;
