@@ -29,7 +29,7 @@ public static class CameraPicture
         var count = Math.Max(1, (int)Math.Round(duration * frameRate));
         var overlay = WebcamLayer.Make(camera.Style.Overlay, new(width, height));
         using var compositor = new VideoCompositor(width, height);
-        using var output_ = new VideoExportWriter(output, width, height, bitrate, frameRate);
+        using var writer = new VideoExportWriter(output, width, height, bitrate, frameRate);
         // Both readers advance by holding the current frame and peeking at the next, so each
         // output frame shows the latest frame not after its moment.
         var current = screen.ReadNext() ?? throw new InvalidOperationException("The recording has no frames.");
@@ -59,11 +59,11 @@ public static class CameraPicture
                     Moments = [new(current.Texture, Matrix3x2.Identity, 1)],
                     HighQuality = true, Bubble = bubble
                 });
-            output_.WriteFrame(compositor.Output, index);
+            writer.WriteFrame(compositor.Output, index);
             // Progress is reported every 15 frames and reaches 1 only after Finish.
             if (index % 15 == 0) progress?.Invoke(index / (double)count);
         }
-        output_.Finish(null, cancelled);
+        writer.Finish(null, cancelled);
         progress?.Invoke(1);
         return duration;
     }
