@@ -200,9 +200,9 @@ public sealed class FrameChanges : IDisposable
     public static IReadOnlyList<RectI> Parts(IReadOnlyList<Windows.Graphics.RectInt32>? dirty,
         RectI crop, bool whole)
     {
-        var whole_ = new RectI(0, 0, crop.Width, crop.Height);
+        var wholeRect = new RectI(0, 0, crop.Width, crop.Height);
         // Parts are relative to the crop: (0,0) is the crop's top left corner.
-        if (whole || dirty is null || dirty.Count == 0) return [whole_];
+        if (whole || dirty is null || dirty.Count == 0) return [wholeRect];
         var all = new List<RectI>();
         foreach (var r in dirty)
         {
