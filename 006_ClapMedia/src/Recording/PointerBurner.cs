@@ -276,9 +276,9 @@ public sealed class PointerBurner(int width, int height, double pixelsPerPoint, 
 		_lastTime = Math.Max(_lastTime, time);
 		// The same rule as for drawn frames, so given-up and drawn frames share one rising
 		// timeline.
-		var out_ = time <= _lastOut ? _lastOut + Nudge : time;
-		_lastOut = out_;
-		Hand(texture, crop, out_, NothingPatch());
+		var outTime = time <= _lastOut ? _lastOut + Nudge : time;
+		_lastOut = outTime;
+		Hand(texture, crop, outTime, NothingPatch());
 	}
 
 	private void MakeStillFrame(long time)
