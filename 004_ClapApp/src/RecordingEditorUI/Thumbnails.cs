@@ -73,7 +73,7 @@ internal sealed class Thumbnails(string path) : IDisposable
         }
         var width = Math.Max(1, (int)(image.Width / scale));
         height = Math.Max(1, height);
-        var out_ = new BgraImage(width, height);
+        var shrunk = new BgraImage(width, height);
         // Truncated to a whole pixel count and at least 1, so a fractional scale such as 2.5
         // averages 2×2 blocks.
         var stride = Math.Max(1, (int)scale);
@@ -91,10 +91,10 @@ internal sealed class Thumbnails(string path) : IDisposable
                 int i = (y * width + x) * 4;
                 // Guards the division when a block falls wholly outside the source.
                 n = Math.Max(1, n);
-                out_.Pixels[i] = (byte)(r / n); out_.Pixels[i + 1] = (byte)(g / n); out_.Pixels[i + 2] = (byte)(b / n); out_.Pixels[i + 3] = 255;
+                shrunk.Pixels[i] = (byte)(r / n); shrunk.Pixels[i + 1] = (byte)(g / n); shrunk.Pixels[i + 2] = (byte)(b / n); shrunk.Pixels[i + 3] = 255;
             }
         }
-        return out_;
+        return shrunk;
     }
 
     public void Dispose()
