@@ -411,7 +411,7 @@ public static class NativeScrollFeature
             Log.Info("scroll", $"probe: content {content}");
             var viewH = t.ViewHeight;
             var tiles = new TileLayout(frame.Width, t.Scale);
-            var steps_ = new JsonArray();
+            var stepResults = new JsonArray();
             var exact = 0;
             var toggle = t.Value ?? 0;
             var step = viewH * 0.4;
@@ -452,7 +452,7 @@ public static class NativeScrollFeature
                     && Math.Abs(expected - registration.Offset) <= 1)
                     exact++;
                 Log.Info("scroll", $"probe: step {i}: {Clap.Scroll.Registration.RawValue(registration.Outcome)} {registration.Offset} (app {app})");
-                steps_.Add(new JsonObject
+                stepResults.Add(new JsonObject
                 {
                     ["setMs"] = setMs,
                     ["moved"] = moved,
@@ -471,8 +471,8 @@ public static class NativeScrollFeature
             // in the finally block on every path, including errors and the stuck return.
             if (original is { } restore) t.Set(restore);
             var r = Describe(t);
-            r["kind"] = "probe"; r["steps"] = steps_;
-            r["exact"] = string.Create(CultureInfo.InvariantCulture, $"{exact}/{steps_.Count}");
+            r["kind"] = "probe"; r["steps"] = stepResults;
+            r["exact"] = string.Create(CultureInfo.InvariantCulture, $"{exact}/{stepResults.Count}");
             return r;
         }
         finally { fs.Stop(); }
