@@ -140,8 +140,8 @@ public sealed class H264Writer : IDisposable
 				output.Set(MF_MT_TRANSFER_FUNCTION, 7U);     // sRGB
 				output.Set(MF_MT_YUV_MATRIX, 1U);            // BT.709
 				// Input and output carry the same colour tags, so the NV12 frames are read as
-				// full-range BT.709 primaries and matrix with an sRGB curve.
-				output.Set(MF_MT_VIDEO_NOMINAL_RANGE, 2U);   // 0..255
+				// studio-range BT.709 primaries and matrix with an sRGB curve.
+				output.Set(MF_MT_VIDEO_NOMINAL_RANGE, 2U);   // 16..235
 				_video = _writer.AddStream(output);
 			}
 			{
@@ -155,7 +155,7 @@ public sealed class H264Writer : IDisposable
 				input.Set(MF_MT_VIDEO_PRIMARIES, 2U);        // BT.709
 				input.Set(MF_MT_TRANSFER_FUNCTION, 7U);      // sRGB
 				input.Set(MF_MT_YUV_MATRIX, 1U);             // BT.709
-				input.Set(MF_MT_VIDEO_NOMINAL_RANGE, 2U);    // 0..255
+				input.Set(MF_MT_VIDEO_NOMINAL_RANGE, 2U);    // 16..235
 				_writer.SetInputMediaType(_video, input, null!);
 			}
 
