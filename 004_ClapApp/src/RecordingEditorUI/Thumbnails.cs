@@ -87,11 +87,11 @@ internal sealed class Thumbnails(string path) : IDisposable
                 // does not alias.
                 int r = 0, g = 0, b = 0, n = 0;
                 for (var yy = sy; yy < Math.Min(image.Height, sy + stride); yy++)
-                    for (var xx = sx; xx < Math.Min(image.Width, sx + stride); xx++) { var px = image.At(xx, yy); r += px.Item3; g += px.Item2; b += px.Item1; n++; }
+                    for (var xx = sx; xx < Math.Min(image.Width, sx + stride); xx++) { var px = image.At(xx, yy); r += px.Item1; g += px.Item2; b += px.Item3; n++; }
                 int i = (y * width + x) * 4;
                 // Guards the division when a block falls wholly outside the source.
                 n = Math.Max(1, n);
-                shrunk.Pixels[i] = (byte)(r / n); shrunk.Pixels[i + 1] = (byte)(g / n); shrunk.Pixels[i + 2] = (byte)(b / n); shrunk.Pixels[i + 3] = 255;
+                shrunk.Pixels[i] = (byte)(b / n); shrunk.Pixels[i + 1] = (byte)(g / n); shrunk.Pixels[i + 2] = (byte)(r / n); shrunk.Pixels[i + 3] = 255;
             }
         }
         return shrunk;
