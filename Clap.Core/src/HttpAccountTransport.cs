@@ -50,10 +50,15 @@ public sealed class HttpAccountTransport : IAccountTransport, IDisposable
             // Without a body there is no content object, so a Content-Type header is dropped.
             if (contentType != null) msg.Content.Headers.TryAddWithoutValidation("Content-Type", contentType);
         }
-        using var resp = await client.SendAsync(msg, cts.Token);
-        // The deadline token also covers reading the body, so a slow body counts against the same
-        // 20-second (or per-request) budget.
-        return (await resp.Content.ReadAsByteArrayAsync(cts.Token), (int)resp.StatusCode);
+        try
+        {
+            using var resp = await client.SendAsync(msg, cts.Token);
+            // The deadline token also covers reading the body, so a slow body counts against the same
+            // 20-second (or per-request) budget.
+            return (await resp.Content.ReadAsByteArrayAsync(cts.Token), (int)resp.StatusCode);
+        }
+        // No response came back (unreachable, refused, or past the deadline): -1, as the contract says.
+        catch (Exception error) when (error is HttpRequestException or OperationCanceledException) { return ([], -1); }
     }
 
     public void Dispose() => client.Dispose();

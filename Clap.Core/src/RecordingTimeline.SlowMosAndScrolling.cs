@@ -121,7 +121,7 @@ public sealed partial class RecordingTimeline
             // The end is never taken shorter than SlowMo.MinimumLength before routing, so
             // Route always gets a nonempty span.
             var held = Math.Max(end, spot.Start + SlowMo.MinimumLength);
-            return placed.SourceTimeExtrapolating(SlowReach.Route(held, others, +1, spot.Start + SlowMo.MinimumLength));
+            return placed.OutputTime(SlowReach.Route(held, others, +1, spot.Start + SlowMo.MinimumLength));
         }
         var lo = spot.Start + SlowMo.MinimumLength;
         var hi2 = Math.Max(lo, hi);

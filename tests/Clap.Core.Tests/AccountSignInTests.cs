@@ -13,6 +13,20 @@ public class AccountSignInTests
         public bool Write(byte[]? data) { Data = data; return true; }
     }
 
+    /// A refused connection is no response: -1 (offline, retryable), never a throw.
+    [Fact]
+    public async Task AnUnreachableServiceIsOfflineNotAnException()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var transport = new HttpAccountTransport();
+        var (body, status) = await transport.SendAsync(new AccountRequest("GET", $"http://localhost:{port}/api/licence", new Dictionary<string, string>()));
+        Assert.Equal(-1, status);
+        Assert.Empty(body);
+    }
+
     /// Sign-in against the service stand-in (stubs/ClapService, built beside the tests) on a free loopback port:
     /// the browser's connect page, the code handed back, no licence, an analytics batch, sign-out.
     [Fact]

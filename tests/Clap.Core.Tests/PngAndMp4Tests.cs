@@ -22,6 +22,21 @@ public class PngAndMp4Tests
     }
 
     [Fact]
+    public void ATextChunkThatInflatesPastTheLimitIsDroppedAndThePictureStillReads()
+    {
+        var png = Png.Encode(new BgraImage(1, 1, [1, 2, 3, 255]), new PngWriteOptions());
+        using var deflated = new MemoryStream();
+        using (var z = new System.IO.Compression.ZLibStream(deflated, System.IO.Compression.CompressionLevel.SmallestSize, true))
+            z.Write(new byte[9_000_000]);
+        byte[] chunk = [0, 0, 0, 0, .. "zTXtBig\0\0"u8, .. deflated.ToArray(), 0, 0, 0, 0];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(chunk, chunk.Length - 12);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(chunk.AsSpan(chunk.Length - 4), System.IO.Hashing.Crc32.HashToUInt32(chunk.AsSpan(4, chunk.Length - 8)));
+        var back = Png.Decode([.. png.AsSpan(0, 33), .. chunk, .. png.AsSpan(33)], out var metadata);
+        Assert.Equal([1, 2, 3, 255], back.Pixels);
+        Assert.False(metadata.Text.ContainsKey("Big"));
+    }
+
+    [Fact]
     public void StaticCaptureNeverDeletesAFileItRefusedToOverwrite()
     {
         var path = Path.Combine(Path.GetTempPath(), $"clap-static-{Guid.NewGuid():N}.png");

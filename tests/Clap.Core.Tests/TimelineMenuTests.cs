@@ -42,6 +42,26 @@ public class TimelineMenuTests
     }
 
     [Fact]
+    public void SlowMoRightEdgeFollowsThePointerOnAClipStartingLaterInTheSource()
+    {
+        // The only clip plays source 5..10 from the edit's start, so source and edit times differ.
+        var edit = new RecordingEdit(10);
+        edit.Split(5);
+        edit.Clips = ValueArray.Create(edit.Clips[1]);
+        var spot = new SlowMo(6, 7, eases: false);
+        edit.SlowMos = ValueArray.Create(spot);
+        var model = new RecordingEditorModel(new RecordingDocument("a.mp4", "a.mov", null, null, null, 10, new CGSize(1280, 720), null, false), edit);
+        var timeline = new RecordingTimeline(600, model);
+        var bar = timeline.Pieces(spot)[0].Rect;
+
+        // Dragging the right edge a second further on the edit ends the slow-mo a second later in
+        // the source, past it at normal speed.
+        timeline.MouseDown(new CGPoint(bar.MaxX, bar.MidY));
+        timeline.MouseDragged(new CGPoint(bar.MaxX + timeline.Scale.PointsPerSecond, bar.MidY), EditorModifiers.Alt);
+        Assert.Equal(8, Assert.Single(model.Edit.SlowMos).End, 6);
+    }
+
+    [Fact]
     public void RulerTenthsCarryIntoTheNextSecond()
     {
         // 59.97 rounds to a whole minute, not to 0:59 with a wrapped tenth.

@@ -115,6 +115,19 @@ public class ScratchCanvasTests
     }
 
     [Fact]
+    public void UngroupTakesTheWholeGroupApartFromOneMember()
+    {
+        var a = Box(ScratchKind.Rectangle, new(0, 0, 10, 10));
+        var b = Box(ScratchKind.Ellipse, new(20, 0, 10, 10));
+        var board = new Board(a, b);
+        board.Editor.Select(a.Id, b.Id);
+        board.Canvas.GroupSelection();
+        board.Editor.Select(a.Id);
+        board.Canvas.UngroupSelection();
+        Assert.All(board.Editor.Items, i => Assert.Null(i.Group));
+    }
+
+    [Fact]
     public void APinchZoomsAboutThePointerWithinTheZoomRange()
     {
         var c = new Board().Canvas;

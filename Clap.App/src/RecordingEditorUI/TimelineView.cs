@@ -188,10 +188,10 @@ public sealed class TimelineView : UserControl
             _frozen = value;
             if (value && _pressed)
             {
-                // The captures go first, and the gesture ends at its last point, since no release
-                // of its own will arrive now.
-                ReleasePointerCaptures();
+                // The gesture ends at its last point, since no release of its own will arrive now,
+                // before the captures go, so the capture-lost that follows doesn't end it twice.
                 EndPress(_last, _lastMods);
+                ReleasePointerCaptures();
             }
             if (value)
             {
@@ -400,8 +400,8 @@ public sealed class TimelineView : UserControl
         // A second touch pointer while one is down abandons the first, at where it last was.
         if (_pressed && e.Pointer.PointerId != _pointerId && e.Pointer.PointerDeviceType == PointerDeviceType.Touch)
         {
-            ReleasePointerCaptures();
             EndPress(_last, _lastMods);
+            ReleasePointerCaptures();
             return;
         }
         // Only the left button starts a gesture; one already in hand keeps its own pointer.

@@ -334,12 +334,18 @@ public static partial class Png
         return (b >> shift) & ((1 << bits) - 1);
     }
 
+    /// <summary>The most a compressed text or colour-profile chunk may inflate to; past it the
+    /// chunk counts as bad.</summary>
+    private const int MaxInflatedChunk = 8_000_000;
+
     private static byte[] Inflate(ReadOnlySpan<byte> z)
     {
         using var src = new MemoryStream(z.ToArray());
         using var inflater = new ZLibStream(src, CompressionMode.Decompress);
         using var dest = new MemoryStream();
-        inflater.CopyTo(dest);
+        var buffer = new byte[81920];
+        for (int n; (n = inflater.Read(buffer)) > 0; dest.Write(buffer, 0, n))
+            if (dest.Length + n > MaxInflatedChunk) throw new InvalidDataException("A PNG chunk inflates past its limit.");
         return dest.ToArray();
     }
 

@@ -346,8 +346,8 @@ public static class PlacedRecording
                 //  marked as unsaved.
                 finally
                 {
-                    // A restore happens only when the old output was moved to a backup and the
-                    // making was stopped.
+                    // When the old output was moved to a backup and the making was stopped, the
+                    // project takes it back.
                     if (backup is not null && making.IsStopped)
                     {
                         project.MarkFinished();
@@ -357,6 +357,9 @@ public static class PlacedRecording
                         project.CheckName();
                         project.MarkFinished();
                     }
+                    // Any other failure after the move puts the old output back. MoveBack never
+                    // replaces a file, so a new output that took its place stays.
+                    else if (backup is not null) MoveBack(backup, output);
                 }
             }
             // Why an edit is undone and saved must not outlive the main window exiting, or a

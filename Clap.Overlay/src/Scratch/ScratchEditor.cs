@@ -537,7 +537,7 @@ public sealed class ScratchEditor
   /// <summary>Take the whole group(s) of the given elements apart -- one undo step.</summary>
   public void Ungroup(IReadOnlySet<Guid> ids)
     => Perform(items
-      => { for (int i = 0; i < items.Count; i++) if (ids.Contains(items[i].Id)) { ScratchItem it = items[i]; it.Group = null; items[i] = it; } });
+      => { var whole = ScratchArrange.WithGroups(ids, items); for (int i = 0; i < items.Count; i++) if (whole.Contains(items[i].Id)) { ScratchItem it = items[i]; it.Group = null; items[i] = it; } });
 
   /// <summary>A locked item is not in the hit-test list: no click, marquee,
   /// drag or edit reaches it -- exactly as if it were not in the pile.</summary>
